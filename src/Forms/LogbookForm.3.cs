@@ -1,0 +1,470 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ShackAssistant.Helpers;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Forms;
+
+public partial class LogbookForm : Form
+{
+    // Bulk edit dialog: validates the ticked fields and writes them into
+    // every selected QSO.
+    private sealed partial class BulkEditState
+    {
+        internal void ApplyClick(object? s, EventArgs e)
+        {
+            int count = fields.Count(BulkFieldSelected);
+            if (count == 0)
+            {
+                MessageBox.Show(jhp, "No fields selected.", "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            foreach (var (check, input, key) in fields)
+            {
+                if (check.Checked && BulkFormats.TryGetValue(key, out QsoFormat.Kind kind))
+                {
+                    string? problem = QsoFormat.Problem(kind, check.Text, input.Text);
+                    if (problem != null)
+                    {
+                        MessageBox.Show(jhp, problem, "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        input.Focus();
+                        return;
+                    }
+                }
+            }
+
+            if (MessageBox.Show(jhp, $"Apply {count} field change(s) to {selected.Count} QSO(s)?\n\nThis cannot be undone.",
+                    "Bulk Edit — Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return;
+
+            string today = DateTime.Now.ToString("yyyy-MM-dd");
+            jhp._bulkNewlyIn = fields.Any(BulkFieldMarksNew)
+                ? selected.Select(RecordAt).Where(BulkRecordIsNew).ToList()
+                : new List<QsoRecord>();
+
+            foreach (var (check, input, key) in fields)
+            {
+                if (!check.Checked) continue;
+
+                string value = ReadBulkValue(input);
+                if (BulkFormats.TryGetValue(key, out QsoFormat.Kind kind))
+                    value = QsoFormat.Clean(kind, value);
+
+                foreach (int index in selected)
+                {
+                    QsoRecord rec = jhp._logbook.Records[index];
+                    switch (key)
+                    {
+                        case "band": rec.Band = value; break;
+                        case "mode": rec.Mode = value; break;
+                        case "submode": rec.Submode = value; break;
+                        case "sent": rec.Sent = value; break;
+                        case "received": rec.Received = value; break;
+                        case "stx": rec.SentExchange = value; break;
+                        case "srx": rec.ReceivedExchange = value; break;
+                        case "contest": rec.Contest = value; break;
+                        case "frequency": rec.Frequency = value; break;
+                        case "name": rec.Name = value; break;
+                        case "country": rec.Country = value; break;
+                        case "locator": rec.Locator = value; break;
+                        case "cqzone": rec.CqZone = value; break;
+                        case "ituzone": rec.ItuZone = value; break;
+                        case "state": rec.State = value; break;
+                        case "arrlsect": rec.ArrlSect = value; break;
+                        case "transmitter": rec.Transmitter = value; break;
+                        case "station": rec.StationName = value; break;
+                        case "radionr": rec.RadioNr = value; break;
+                        case "prop": rec.Propagation = value; break;
+                        case "satellite": rec.Satellite = value; break;
+                        case "freqrx": rec.FrequencyRx = value; break;
+                        case "bandrx": rec.BandRx = value; break;
+                        case "mycall": rec.MyCallsign = value; break;
+                        case "myop": rec.MyOperator = value; break;
+                        case "myloc": rec.MyLocator = value; break;
+                        case "myloc2": rec.MyLocation = value; break;
+                        case "myarrlsect": rec.MyArrlSect = value; break;
+                        case "pota": rec.PotaRef = Refs.Join(value); break;
+                        case "wwff": rec.WwffRef = Refs.Join(value); break;
+                        case "sota": rec.SotaRef = Refs.Join(value); break;
+                        case "iota": rec.IotaRef = Refs.Join(value); break;
+                        case "mypota": rec.MyPotaRef = Refs.Join(value); break;
+                        case "mywwff": rec.MyWwffRef = Refs.Join(value); break;
+                        case "mysota": rec.MySotaRef = Refs.Join(value); break;
+                        case "myiota": rec.MyIotaRef = Refs.Join(value); break;
+                        case "qslsent":
+                            rec.QslSent = value;
+                            if (!IsChecked("qslsentdate"))
+                            {
+                                if (value == "Yes") rec.QslSentDate = today;
+                                else if (value == "No") rec.QslSentDate = "";
+                            }
+                            break;
+                        case "qslsentdate": rec.QslSentDate = value; break;
+                        case "qslsentvia": rec.QslSentVia = value; break;
+                        case "qslrcvd":
+                            rec.QslReceived = value;
+                            if (!IsChecked(""))
+                            {
+                                if (value == "Yes") rec.QslReceivedDate = today;
+                                else if (value == "No") rec.QslReceivedDate = "";
+                            }
+                            break;
+                        case "qslrcvddate": rec.QslReceivedDate = value; break;
+                        case "qslrcvdvia": rec.QslReceivedVia = value; break;
+                        case "lotwsent":
+                            rec.LotwSent = value;
+                            if (!IsChecked("lotwsentdate"))
+                            {
+                                if (value == "Yes") rec.LotwSentDate = today;
+                                else if (value == "No") rec.LotwSentDate = "";
+                            }
+                            break;
+                        case "lotwsentdate": rec.LotwSentDate = value; break;
+                        case "lotwrcvd":
+                            rec.LotwReceived = value;
+                            if (!IsChecked(""))
+                            {
+                                if (value == "Yes") rec.LotwReceivedDate = today;
+                                else if (value == "No") rec.LotwReceivedDate = "";
+                            }
+                            break;
+                        case "lotwrcvddate": rec.LotwReceivedDate = value; break;
+                        case "eqslsent":
+                            rec.EqslSent = value;
+                            if (!IsChecked("eqslsentdate"))
+                            {
+                                if (value == "Yes") rec.EqslSentDate = today;
+                                else if (value == "No") rec.EqslSentDate = "";
+                            }
+                            break;
+                        case "eqslsentdate": rec.EqslSentDate = value; break;
+                        case "eqslrcvd":
+                            rec.EqslReceived = value;
+                            if (!IsChecked(""))
+                            {
+                                if (value == "Yes") rec.EqslReceivedDate = today;
+                                else if (value == "No") rec.EqslReceivedDate = "";
+                            }
+                            break;
+                        case "eqslrcvddate": rec.EqslReceivedDate = value; break;
+                        case "comment": rec.Comment = value; break;
+                    }
+                }
+            }
+
+            dlg.DialogResult = DialogResult.OK;
+        }
+
+        internal bool IsChecked(string key)
+        {
+            return fields.FirstOrDefault(x => x.Item3 == key).Item1?.Checked ?? false;
+        }
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return jhp._logbook.Records[i];
+        }
+    }
+
+    // QRZ name lookup for the selected QSOs.
+    private sealed class NameLookupJob
+    {
+        public List<int> sel = null!;
+        public LogbookForm form = null!;
+        public string user = null!;
+        public string password = null!;
+        public int updated;
+        public IDisposable wait = null!;
+
+        internal async Task RunAsync()
+        {
+            foreach (int index in sel)
+            {
+                QsoRecord rec = form._logbook.Records[index];
+                var (name, ok, _) = await QrzService.LookupNameAsync(rec.Callsign, user, password);
+                if (ok && !string.IsNullOrEmpty(name))
+                {
+                    rec.Name = name;
+                    updated++;
+                }
+            }
+            form.Invoke(new Action(Finish));
+        }
+
+        internal void Finish()
+        {
+            wait.Dispose();
+            form.Save();
+            form.RefreshGrid();
+            form.LogbookChanged?.Invoke();
+            MessageBox.Show(form, $"Updated name for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+    }
+
+    // QRZ station info lookup (name, country, locator, DXCC) for the selected QSOs.
+    private sealed class StationLookupJob
+    {
+        public List<int> sel = null!;
+        public LogbookForm form = null!;
+        public string user = null!;
+        public string password = null!;
+        public int updated;
+        public IDisposable wait = null!;
+
+        internal async Task RunAsync()
+        {
+            foreach (int index in sel)
+            {
+                QsoRecord rec = form._logbook.Records[index];
+                var (info, ok, _) = await QrzService.LookupStationAsync(rec.Callsign, user, password);
+                if (ok && info != null)
+                {
+                    if (!string.IsNullOrEmpty(info.Name))
+                        rec.Name = info.Name;
+                    if (!string.IsNullOrEmpty(info.Country))
+                        rec.Country = info.Country;
+                    if (!string.IsNullOrEmpty(info.Locator))
+                        rec.Locator = info.Locator;
+                    if (!string.IsNullOrEmpty(info.Dxcc))
+                        rec.Dxcc = info.Dxcc;
+                    updated++;
+                }
+            }
+            form.Invoke(new Action(Finish));
+        }
+
+        internal void Finish()
+        {
+            wait.Dispose();
+            form.Save();
+            form.RefreshGrid();
+            form.LogbookChanged?.Invoke();
+            MessageBox.Show(form, $"Updated station info for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+    }
+
+    // Uploads QSOs one by one to the QRZ logbook.
+    private sealed class QrzUploadJob
+    {
+        public LogbookForm form = null!;
+        public float sc;
+        public List<QsoRecord> recs = null!;
+        public string myCall = null!;
+        public string apiKey = null!;
+        public int ok;
+        public int fail;
+        public List<string> failures = null!;
+        public ProgressBar pgBar = null!;
+        public Label lblProg = null!;
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return form._logbook.Records[i];
+        }
+
+        internal int Scale(int px)
+        {
+            return (int)(px * sc);
+        }
+
+        internal async Task UploadAllAsync()
+        {
+            for (int i = 0; i < recs.Count; i++)
+            {
+                QsoRecord rec = recs[i];
+                string adif = AdifHelper.ExportSingle(rec, myCall);
+                AppLogger.QrzUpload.Info($"Bulk upload {i + 1}/{recs.Count}: {rec.Callsign}");
+                string result = await QrzService.UploadQsoAsync(adif, apiKey);
+                if (result.StartsWith("QRZ upload OK"))
+                {
+                    ok++;
+                }
+                else
+                {
+                    fail++;
+                    failures.Add(rec.Callsign + ": " + result);
+                }
+                int prog = i + 1;
+                pgBar.Invoke(new Action(() =>
+                {
+                    pgBar.Value = prog;
+                    lblProg.Text = $"Uploading {prog} / {recs.Count}...";
+                }));
+            }
+        }
+    }
+
+    // Uploads QSOs one by one to the QO-100 DX service; stops when the key is refused.
+    private sealed class Qo100UploadJob
+    {
+        public LogbookForm form = null!;
+        public float sc;
+        public List<QsoRecord> recs = null!;
+        public string myCall = null!;
+        public string apiKey = null!;
+        public int ok;
+        public int fail;
+        public List<string> failures = null!;
+        public bool keyRefused;
+        public ProgressBar pgBar = null!;
+        public Label lblProg = null!;
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return form._logbook.Records[i];
+        }
+
+        internal int Scale(int px)
+        {
+            return (int)(px * sc);
+        }
+
+        internal async Task UploadAllAsync()
+        {
+            for (int i = 0; i < recs.Count && !keyRefused; i++)
+            {
+                QsoRecord rec = recs[i];
+                var (status, body) = await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(rec, myCall), apiKey, null);
+                if (status == 200)
+                {
+                    ok++;
+                }
+                else
+                {
+                    fail++;
+                    failures.Add($"{rec.Callsign} {rec.Date}: {Qo100DxService.Explain(status, body)}");
+                    keyRefused = status == 401;
+                }
+                int prog = i + 1;
+                pgBar.Invoke(new Action(() =>
+                {
+                    pgBar.Value = prog;
+                    lblProg.Text = $"Uploading {prog} / {recs.Count}...";
+                }));
+            }
+        }
+    }
+
+    // Club Log bulk upload window.
+    private sealed class ClubLogUploadJob
+    {
+        public LogbookForm form = null!;
+        public float sc;
+        public Form wnd = null!;
+        public Button btnUpload = null!;
+        public Button btnCancel = null!;
+        public Label lblStatus = null!;
+        public TextBox txtOutput = null!;
+        public List<QsoRecord> recs = null!;
+        public string myCall = null!;
+        public string email = null!;
+        public string password = null!;
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return form._logbook.Records[i];
+        }
+
+        internal int Scale(int px)
+        {
+            return (int)(px * sc);
+        }
+
+        internal void CancelClick(object? s, EventArgs e)
+        {
+            wnd.Close();
+        }
+
+        internal async void UploadClick(object? s, EventArgs e)
+        {
+            btnUpload.Enabled = false;
+            btnCancel.Enabled = false;
+            lblStatus.Text = "Building ADIF...";
+            txtOutput.AppendText($"Preparing {recs.Count} QSO(s) for upload...{Environment.NewLine}");
+            string adif = AdifHelper.Export(recs, myCall, AdifHelper.ExportFormat.Normal);
+            lblStatus.Text = "Uploading to Club Log...";
+            txtOutput.AppendText("Sending to https://clublog.org/putlogs.php ..." + Environment.NewLine);
+            var (success, message) = await Task.Run(() => ClubLogService.UploadAdifBulkAsync(adif, email, password, myCall));
+            txtOutput.AppendText(message + Environment.NewLine);
+            txtOutput.ScrollToCaret();
+            if (success)
+            {
+                lblStatus.ForeColor = Color.DarkGreen;
+                lblStatus.Text = "Submitted — processing may take up to 60 seconds.";
+            }
+            else
+            {
+                lblStatus.ForeColor = Color.OrangeRed;
+                lblStatus.Text = "Upload failed.";
+            }
+            btnCancel.Text = "Close";
+            btnCancel.Enabled = true;
+        }
+    }
+
+    // LoTW upload window; keeps the ten most recent station locations.
+    private sealed partial class LotwUploadJob
+    {
+        public LogbookForm form = null!;
+        public float sc;
+        public string defaultLocation = null!;
+        public Form wnd = null!;
+        public ComboBox cmbLocation = null!;
+        public Button btnUpload = null!;
+        public Button btnCancel = null!;
+        public Label lblStatus = null!;
+        public List<QsoRecord> recs = null!;
+        public string tqslPath = null!;
+        public TextBox txtOutput = null!;
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return form._logbook.Records[i];
+        }
+
+        internal int Scale(int px)
+        {
+            return (int)(px * sc);
+        }
+
+        internal string LocationAt(string key)
+        {
+            return form._settings.Get("lotw_locations", key, "");
+        }
+
+        internal bool IsNotDefault(string location)
+        {
+            return location != defaultLocation;
+        }
+
+        internal void CancelClick(object? s, EventArgs e)
+        {
+            wnd.Close();
+        }
+
+        internal void RememberLocation(string location)
+        {
+            if (string.IsNullOrWhiteSpace(location))
+                return;
+
+            List<string> recent = form._settings.GetSectionKeys("lotw_locations")
+                .OrderBy(k => k)
+                .Select(k => form._settings.Get("lotw_locations", k, ""))
+                .Where(v => !string.IsNullOrWhiteSpace(v) && v != location)
+                .Take(9)
+                .ToList();
+            recent.Insert(0, location);
+
+            foreach (string key in form._settings.GetSectionKeys("lotw_locations").ToList())
+                form._settings.RemoveKey("lotw_locations", key);
+            for (int i = 0; i < recent.Count; i++)
+                form._settings.Set("lotw_locations", $"loc_{i:D2}", recent[i]);
+            form._settings.Save();
+        }
+    }
+}

@@ -1,0 +1,590 @@
+using ShackAssistant.Helpers;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Forms;
+
+public partial class LogbookForm
+{
+    private Control LayLeft(string label, Control ctrl, string field)
+    {
+        int xOff = col == 0 ? 0 : U(370);
+        int yy = col == 0 ? yL : yR;
+        var chk = new CheckBox { Text = label, Location = new Point(U(10) + xOff, yy), Width = U(130), Height = U(22) };
+        ctrl.Location = new Point(U(148) + xOff, yy);
+        ctrl.Width = U(210);
+        if (ctrl is ComboBox cb)
+        {
+            cb.DropDownStyle = ComboBoxStyle.DropDownList;
+        }
+        fields.Add((chk, ctrl, field));
+        if (col == 0) { yL += U(28); col = 1; } else { yR += U(28); col = 0; }
+        return ctrl;
+    }
+
+    private void Apply(object? s, EventArgs e)
+    {
+        int cnt = fields.Count(x => x.Item1.Checked);
+        if (cnt == 0)
+        {
+            MessageBox.Show(this, "No fields selected.", "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        if (MessageBox.Show(this, $"Apply {cnt} field change(s) to {selected.Count} QSO(s)?\n\nThis cannot be undone.",
+            "Bulk Edit — Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+        {
+            return;
+        }
+        string today = DateTime.Now.ToString("yyyy-MM-dd");
+        _bulkNewlyIn = fields.Any(x => x.Item3 is "lotwrcvd" or "qslrcvd")
+            ? selected.Select(i => _logbook.Records[i]).Where(r => r.LotwReceived != "Yes" && r.QslReceived != "Yes").ToList()
+            : [];
+        foreach (var (chk, ctrl, field) in fields)
+        {
+            if (!chk.Checked)
+            {
+                continue;
+            }
+
+            string val = BulkValue(ctrl);
+
+            foreach (int idx in selected)
+            {
+                var r = _logbook.Records[idx];
+
+                switch (field)
+                {
+                    case "band":
+                        r.Band = val;
+                        break;
+                    case "mode":
+                        r.Mode = val;
+                        break;
+                    case "submode":
+                        r.Submode = val;
+                        break;
+                    case "sent":
+                        r.Sent = val;
+                        break;
+                    case "received":
+                        r.Received = val;
+                        break;
+                    case "stx":
+                        r.SentExchange = val;
+                        break;
+                    case "srx":
+                        r.ReceivedExchange = val;
+                        break;
+                    case "contest":
+                        r.Contest = val;
+                        break;
+                    case "frequency":
+                        r.Frequency = val;
+                        break;
+                    case "name":
+                        r.Name = val;
+                        break;
+                    case "country":
+                        r.Country = val;
+                        break;
+                    case "locator":
+                        r.Locator = val;
+                        break;
+                    case "cqzone":
+                        r.CqZone = val;
+                        break;
+                    case "ituzone":
+                        r.ItuZone = val;
+                        break;
+                    case "state":
+                        r.State = val;
+                        break;
+                    case "arrlsect":
+                        r.ArrlSect = val;
+                        break;
+                    case "transmitter":
+                        r.Transmitter = val;
+                        break;
+                    case "station":
+                        r.StationName = val;
+                        break;
+                    case "radionr":
+                        r.RadioNr = val;
+                        break;
+                    case "prop":
+                        r.Propagation = val;
+                        break;
+                    case "satellite":
+                        r.Satellite = val;
+                        break;
+                    case "freqrx":
+                        r.FrequencyRx = val;
+                        break;
+                    case "bandrx":
+                        r.BandRx = val;
+                        break;
+                    case "mycall":
+                        r.MyCallsign = val;
+                        break;
+                    case "myop":
+                        r.MyOperator = val;
+                        break;
+                    case "myloc":
+                        r.MyLocator = val;
+                        break;
+                    case "myloc2":
+                        r.MyLocation = val;
+                        break;
+                    case "myarrlsect":
+                        r.MyArrlSect = val;
+                        break;
+                    case "qslsent":
+                        r.QslSent = val;
+                        if (!IsChecked("qslsentdate"))
+                        {
+                            if (val == "Yes")
+                            {
+                                r.QslSentDate = today;
+                            }
+                            else if (val == "No")
+                            {
+                                r.QslSentDate = "";
+                            }
+                        }
+                        break;
+                    case "qslsentdate":
+                        r.QslSentDate = val;
+                        break;
+                    case "qslsentvia":
+                        r.QslSentVia = val;
+                        break;
+                    case "qslrcvd":
+                        r.QslReceived = val;
+                        if (!IsChecked(""))
+                        {
+                            if (val == "Yes")
+                            {
+                                r.QslReceivedDate = today;
+                            }
+                            else if (val == "No")
+                            {
+                                r.QslReceivedDate = "";
+                            }
+                        }
+                        break;
+                    case "qslrcvddate":
+                        r.QslReceivedDate = val;
+                        break;
+                    case "qslrcvdvia":
+                        r.QslReceivedVia = val;
+                        break;
+                    case "lotwsent":
+                        r.LotwSent = val;
+                        if (!IsChecked("lotwsentdate"))
+                        {
+                            if (val == "Yes")
+                            {
+                                r.LotwSentDate = today;
+                            }
+                            else if (val == "No")
+                            {
+                                r.LotwSentDate = "";
+                            }
+                        }
+                        break;
+                    case "lotwsentdate":
+                        r.LotwSentDate = val;
+                        break;
+                    case "lotwrcvd":
+                        r.LotwReceived = val;
+                        if (!IsChecked(""))
+                        {
+                            if (val == "Yes")
+                            {
+                                r.LotwReceivedDate = today;
+                            }
+                            else if (val == "No")
+                            {
+                                r.LotwReceivedDate = "";
+                            }
+                        }
+                        break;
+                    case "lotwrcvddate":
+                        r.LotwReceivedDate = val;
+                        break;
+                    case "comment":
+                        r.Comment = val;
+                        break;
+                }
+            }
+        }
+        dlg.DialogResult = DialogResult.OK;
+        bool IsChecked(string f) => fields.FirstOrDefault(x => x.Item3 == f).Item1?.Checked == true;
+    }
+
+    private async Task ApplyQrzNames(List<int> sel, string user, string pass, IDisposable wait)
+    {
+        int updated = 0;
+
+        foreach (int idx in sel)
+        {
+            var rec = _logbook.Records[idx];
+            var (name, ok, _) = await QrzService.LookupNameAsync(rec.Callsign, user, pass);
+
+            if (ok && !string.IsNullOrEmpty(name))
+            {
+                rec.Name = name;
+                updated++;
+            }
+        }
+
+        Invoke(() =>
+        {
+            wait.Dispose();
+            Save();
+            RefreshGrid();
+            LogbookChanged?.Invoke();
+            MessageBox.Show(this, $"Updated name for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        });
+    }
+
+    private async Task ApplyQrzStation(List<int> sel, string user, string pass, IDisposable wait)
+    {
+        int updated = 0;
+
+        foreach (int idx in sel)
+        {
+            QsoRecord rec = _logbook.Records[idx];
+            var (station, ok, _) = await QrzService.LookupStationAsync(rec.Callsign, user, pass);
+
+            if (!ok || station is null)
+            {
+                continue;
+            }
+
+            if (!string.IsNullOrEmpty(station.Name))
+            {
+                rec.Name = station.Name;
+            }
+
+            if (!string.IsNullOrEmpty(station.Country))
+            {
+                rec.Country = station.Country;
+            }
+
+            if (!string.IsNullOrEmpty(station.Locator))
+            {
+                rec.Locator = station.Locator;
+            }
+
+            if (!string.IsNullOrEmpty(station.Dxcc))
+            {
+                rec.Dxcc = station.Dxcc;
+            }
+
+            updated++;
+        }
+
+        Invoke(() =>
+        {
+            wait.Dispose();
+            Save();
+            RefreshGrid();
+            LogbookChanged?.Invoke();
+            MessageBox.Show(this, $"Updated station info for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        });
+    }
+
+    private async Task<(int Ok, int Fail, List<string> Failures)> UploadToQRZ(List<QsoRecord> recs, string myCall, string apiKey)
+    {
+        int ok = 0, fail = 0;
+        var failures = new List<string>();
+
+        for (int i = 0; i < recs.Count; i++)
+        {
+            QsoRecord rec = recs[i];
+            string result = await QrzService.UploadQsoAsync(AdifHelper.ExportSingle(rec, myCall), apiKey);
+
+            if (result.StartsWith("QRZ upload OK"))
+            {
+                ok++;
+            }
+            else
+            {
+                fail++;
+                failures.Add(rec.Callsign + ": " + result);
+            }
+
+            // Update progress on UI thread
+            int prog = i + 1;
+            _pgBar.Invoke(() =>
+            {
+                _pgBar.Value = prog;
+                _lblProg.Text = $"Uploading {prog} / {recs.Count}...";
+            });
+        }
+
+        return (ok, fail, failures);
+    }
+
+    private async Task<(int Ok, int Fail, List<string> Failures, bool KeyRefused)> UploadToQO100Dx(List<QsoRecord> recs, string myCall, string apiKey)
+    {
+        int ok = 0, fail = 0, done = 0;
+        var failures = new List<string>();
+        bool refused = false;
+
+        for (int i = 0; i < recs.Count && !refused; i++)
+        {
+            QsoRecord rec = recs[i];
+            (int status, string body) = await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(rec, myCall), apiKey, null);
+
+            if (status == 200)
+            {
+                ok++;
+            }
+            else
+            {
+                fail++;
+                failures.Add($"{rec.Callsign} {rec.Date}: {Qo100DxService.Explain(status, body)}");
+
+                // A dead key is a dead key — don't retry it against every QSO.
+                if (status == 401)
+                {
+                    refused = true;
+                }
+            }
+
+            done = i + 1;
+            _pgBar.Invoke(() =>
+            {
+                _pgBar.Value = done;
+                _lblProg.Text = $"Uploading {done} / {recs.Count}...";
+            });
+        }
+
+        return (ok, fail, failures, refused);
+    }
+
+    private async Task UploadToClubLog(List<QsoRecord> recs, string myCall, string email, string password)
+    {
+        Form wnd = new()
+        {
+            Text = $"Club Log Bulk Upload — {recs.Count} QSOs",
+            Size = new Size(U(560), U(460)),
+            StartPosition = FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            MinimizeBox = false,
+            MaximizeBox = false,
+        };
+
+        Label lblStatus = new()
+        {
+            Text = $"Ready to upload {recs.Count} QSO(s) to Club Log for {myCall}.",
+            Location = new Point(U(12), U(12)),
+            Size = new Size(U(532), U(22)),
+            AutoEllipsis = true,
+        };
+        TextBox txtOutput = new()
+        {
+            Location = new Point(U(12), U(40)),
+            Size = new Size(U(532), U(320)),
+            Multiline = true,
+            ReadOnly = true,
+            ScrollBars = ScrollBars.Vertical,
+            Font = new Font("Consolas", 9f),
+            BackColor = Color.FromArgb(0x1E, 0x1E, 0x1E),
+            ForeColor = Color.FromArgb(0xCC, 0xFF, 0xCC),
+        };
+        Button btnUpload = new()
+        {
+            Text = "Upload",
+            Location = new Point(U(348), U(375)),
+            Size = new Size(U(86), U(28)),
+        };
+        Button btnCancel = new()
+        {
+            Text = "Cancel",
+            Location = new Point(U(442), U(375)),
+            Size = new Size(U(86), U(28)),
+            DialogResult = DialogResult.Cancel,
+        };
+        new ToolTip().SetToolTip(txtOutput, "Club Log's response to the upload — success or error detail.");
+        wnd.Controls.AddRange([lblStatus, txtOutput, btnUpload, btnCancel]);
+        wnd.CancelButton = btnCancel;
+
+        btnCancel.Click += (_, _) => wnd.Close();
+        btnUpload.Click += async (_, _) =>
+        {
+            btnUpload.Enabled = false;
+            btnCancel.Enabled = false;
+            lblStatus.Text = "Building ADIF...";
+            txtOutput.AppendText($"Preparing {recs.Count} QSO(s) for upload...{Environment.NewLine}");
+
+            string adif = AdifHelper.Export(recs, myCall, AdifHelper.ExportFormat.Normal);
+
+            lblStatus.Text = "Uploading to Club Log...";
+            txtOutput.AppendText("Sending to https://clublog.org/putlogs.php ..." + Environment.NewLine);
+
+            (bool submitted, string message) = await Task.Run(() => ClubLogService.UploadAdifBulkAsync(adif, email, password, myCall));
+
+            txtOutput.AppendText(message + Environment.NewLine);
+            txtOutput.ScrollToCaret();
+
+            if (submitted)
+            {
+                lblStatus.ForeColor = Color.DarkGreen;
+                lblStatus.Text = "Submitted — processing may take up to 60 seconds.";
+            }
+            else
+            {
+                lblStatus.ForeColor = Color.OrangeRed;
+                lblStatus.Text = "Upload failed.";
+            }
+
+            btnCancel.Text = "Close";
+            btnCancel.Enabled = true;
+        };
+
+        _ = wnd.ShowDialog(this);
+    }
+
+    private void UploadLotw(List<QsoRecord> recs, string myCall, string defaultLocation, string tqslPath)
+    {
+        Form wnd = new()
+        {
+            Text = $"LoTW Upload — {recs.Count} QSOs",
+            Size = new Size(U(560), U(480)),
+            StartPosition = FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            MinimizeBox = false,
+            MaximizeBox = false,
+        };
+
+        Label lblLoc = new()
+        {
+            Text = $"Station Location ({myCall}):",
+            Location = new Point(U(12), U(15)),
+            AutoSize = true,
+        };
+        ComboBox cmbLocation = new()
+        {
+            Location = new Point(U(12), U(35)),
+            Width = U(280),
+            DropDownStyle = ComboBoxStyle.DropDown,
+        };
+        List<string> savedLocs = _settings.GetSectionKeys("lotw_locations")
+            .OrderBy(k => k, StringComparer.OrdinalIgnoreCase)
+            .Select(k => _settings.Get("lotw_locations", k, ""))
+            .Where(v => !string.IsNullOrWhiteSpace(v))
+            .Take(9)
+            .ToList();
+
+        if (!string.IsNullOrWhiteSpace(defaultLocation))
+        {
+            savedLocs = savedLocs.Where(l => l != defaultLocation).ToList();
+            savedLocs.Insert(0, defaultLocation);
+        }
+        cmbLocation.Items.AddRange([.. savedLocs]);
+
+        if (cmbLocation.Items.Count > 0)
+        {
+            cmbLocation.SelectedIndex = 0;
+        }
+        cmbLocation.Text = defaultLocation;
+        Label lblStatus = new()
+        {
+            Text = $"Ready to upload {recs.Count} QSO(s) to LoTW for {myCall}.",
+            Location = new Point(U(12), U(70)),
+            Size = new Size(U(532), U(26)),
+        };
+        TextBox txtOutput = new()
+        {
+            Location = new Point(U(12), U(108)),
+            Size = new Size(U(532), U(310)),
+            Multiline = true,
+            ReadOnly = true,
+            ScrollBars = ScrollBars.Vertical,
+            Font = new Font("Consolas", 9f),
+            BackColor = Color.FromArgb(0x1E, 0x1E, 0x1E),
+            ForeColor = Color.FromArgb(0xCC, 0xFF, 0xCC),
+        };
+        Button btnUpload = new() { Text = "Upload to LoTW", Location = new Point(U(270), U(430)), Size = new Size(U(110), U(28)) };
+        Button btnCancel = new() { Text = "Cancel", Location = new Point(U(440), U(430)), Size = new Size(U(104), U(28)), DialogResult = DialogResult.Cancel };
+        wnd.Controls.AddRange([lblLoc, cmbLocation, lblStatus, txtOutput, btnUpload, btnCancel]);
+        wnd.CancelButton = btnCancel;
+
+        btnCancel.Click += (_, _) => wnd.Close();
+        new ToolTip().SetToolTip(txtOutput, "TQSL's response to the upload — success or signing error detail.");
+        new ToolTip().SetToolTip(cmbLocation, "TQSL Station Location to sign with — must match the selected callsign.");
+        btnUpload.Click += async (_, _) =>
+        {
+            string location = cmbLocation.Text.Trim();
+
+            if (string.IsNullOrWhiteSpace(location))
+            {
+                _ = MessageBox.Show(wnd, $"Please enter the TQSL Station Location name for {myCall}.\nEnsure it is selected in the main window.", "LoTW Upload", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            btnUpload.Enabled = false;
+            btnCancel.Enabled = false;
+            lblStatus.Text = "Building ADIF...";
+            txtOutput.AppendText($"Preparing {recs.Count} QSO(s) for upload...{Environment.NewLine}");
+
+            string adif = AdifHelper.Export(recs, myCall, AdifHelper.ExportFormat.Normal);
+
+            lblStatus.Text = "Uploading to LoTW...";
+            txtOutput.AppendText("Invoking TQSL..." + Environment.NewLine);
+
+            (bool success, string message) = await Task.Run(() => LotwService.UploadAdifBulkAsync(adif, myCall, tqslPath));
+
+            txtOutput.AppendText(message + Environment.NewLine);
+            txtOutput.ScrollToCaret();
+
+            if (success)
+            {
+                lblStatus.ForeColor = Color.DarkGreen;
+                lblStatus.Text = "Upload complete.";
+                PersistLotwLocation(location);
+                RefreshQslSummary();
+            }
+            else
+            {
+                lblStatus.ForeColor = Color.OrangeRed;
+                lblStatus.Text = "Upload failed or TQSL returned an error.";
+            }
+
+            btnCancel.Text = "Close";
+            btnCancel.Enabled = true;
+        };
+        _ = wnd.ShowDialog(this);
+    }
+
+    private void PersistLotwLocation(string location)
+    {
+        if (string.IsNullOrWhiteSpace(location))
+        {
+            return;
+        }
+
+        var history = _settings.GetSectionKeys("lotw_locations")
+            .OrderBy(k => k)
+            .Select(k => _settings.Get("lotw_locations", k, ""))
+            .Where(v => !string.IsNullOrWhiteSpace(v) && v != location)
+            .Take(9)
+            .ToList();
+
+        history.Insert(0, location);
+
+        // Rebuild the section so the list order matches the displayed order.
+        foreach (string key in _settings.GetSectionKeys("lotw_locations").ToList())
+        {
+            _settings.RemoveKey("lotw_locations", key);
+        }
+
+        for (int i = 0; i < history.Count; i++)
+        {
+            _settings.Set("lotw_locations", $"loc_{i:D2}", history[i]);
+        }
+
+        _settings.Save();
+    }
+}
