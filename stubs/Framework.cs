@@ -12,6 +12,15 @@ namespace System
             public static int Size => IntPtr.Size;
         }
 
+        extension(IO.File)
+        {
+            public static void Move(string sourceFileName, string destFileName, bool overwrite)
+            {
+                if (overwrite && IO.File.Exists(destFileName)) IO.File.Delete(destFileName);
+                IO.File.Move(sourceFileName, destFileName);
+            }
+        }
+
         extension(Environment)
         {
             public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() * 1000 / Diagnostics.Stopwatch.Frequency;
@@ -101,6 +110,14 @@ namespace System.Windows.Forms
     /// <summary>.NET 9's colour modes; Mono's Windows Forms has the classic light look only.</summary>
     public enum SystemColorMode { Classic = 0, System = 1, Dark = 2 }
 
+    public delegate void DpiChangedEventHandler(object? sender, DpiChangedEventArgs e);
+
+    public class DpiChangedEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public int DeviceDpiOld { get; } = 96;
+        public int DeviceDpiNew { get; } = 96;
+    }
+
     public static class WinFormsShims
     {
         extension(Application)
@@ -118,6 +135,12 @@ namespace System.Windows.Forms
         extension(MessageBoxButtons)
         {
             public static MessageBoxButtons CancelTryContinue => (MessageBoxButtons)6;
+        }
+
+        extension(Form f)
+        {
+            /// <summary>Mono never moves a window to another DPI, so the event never fires.</summary>
+            public DpiChangedEventHandler? DpiChanged { get => null; set { } }
         }
 
         extension(Control c)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Linq;
-using System.Threading.Channels;
 
 namespace ShackAssistant.Helpers;
 

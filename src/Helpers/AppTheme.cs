@@ -60,6 +60,33 @@ namespace ShackAssistant.Helpers
 
         public static Color Pick(Color light, Color dark) => IsDark ? dark : light;
 
+        /// <summary>The theme key that Install was given (SettingsForm's ThemeChoices).</summary>
+        private static string _theme = Light;
+
+        public static bool IsSlate => _theme == "slate";
+        public static bool IsGrey => _theme == "grey";
+
+        public static readonly Color SlateFace = Color.FromArgb(196, 204, 214);
+        public static readonly Color SlateRaised = Color.FromArgb(176, 186, 198);
+        public static readonly Color SlateButton = Color.FromArgb(150, 162, 178);
+        public static readonly Color GreyFace = Color.FromArgb(206, 207, 210);
+        public static readonly Color GreyTab = Color.FromArgb(194, 195, 198);
+
+        /// <summary>
+        /// The night themes keep the eyes dark-adapted: every painted colour is turned into a
+        /// shade of red or green of the same brightness. Other themes leave it as it is.
+        /// </summary>
+        public static Color Tint(Color c)
+        {
+            if (_theme != "night_red" && _theme != "night_green") return c;
+            int v = (c.R * 30 + c.G * 59 + c.B * 11) / 100;
+            return _theme == "night_red" ? Color.FromArgb(c.A, v, v / 8, v / 8) : Color.FromArgb(c.A, v / 8, v, v / 8);
+        }
+
+        /// <summary>The text colour of an owner-drawn list or combo item.</summary>
+        public static Color Ink(DrawItemEventArgs e) =>
+            Tint((e.State & DrawItemState.Selected) != 0 ? SystemColors.HighlightText : e.ForeColor);
+
         #endregion
 
         #region Taking controls in
@@ -602,6 +629,7 @@ namespace ShackAssistant.Helpers
         {
             // The colour mode has to be set before any window is created, or the forms already
             // made keep the old palette.
+            _theme = theme;
             Application.SetColorMode(ModeFor(theme));
 
             // The Idle handler stays attached for the life of the app, so forms opened later are

@@ -1,4 +1,3 @@
-using ShackAssistant.Check;
 using ShackAssistant.Forms;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
