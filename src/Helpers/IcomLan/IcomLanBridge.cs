@@ -96,6 +96,7 @@ public sealed class IcomLanBridge : IDisposable
         new Thread(AcceptLoop) { IsBackground = true, Name = "IcomLan bridge" }.Start();
         IcomLanScope.WantedChanged += ApplyScope;
         IcomLanScope.SpanRequested += SendSpan;
+        IcomLanScope.FrequencyRequested += SetFrequency;
         IcomLanScope.VfoRequested += SelectVfo;
         IcomLanScope.MemoryRequested += SelectMemory;
         IcomLanScope.BankRequested += SelectBank;
@@ -128,7 +129,7 @@ public sealed class IcomLanBridge : IDisposable
             var lost = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
             link.Lost = why => lost.TrySetResult(why);
             var err = await link.OpenAsync(_cfg.Host, _cfg.Port, _cfg.User, _cfg.Password,
-                controlPort: _cfg.CivPortOrDefault, audioPort: _cfg.AudioPortOrDefault).ConfigureAwait(false);
+                serialPort: _cfg.CivPortOrDefault, audioPort: _cfg.AudioPortOrDefault).ConfigureAwait(false);
             if (_stop) { link.Dispose(); return; }
             if (err == null)
             {
@@ -254,7 +255,7 @@ public sealed class IcomLanBridge : IDisposable
         f.Length == 7 && f[0] == 0xFE && f[1] == 0xFE && f[4] == 0x25 && f[5] == 0x00 && f[6] == 0xFD;
 
     /// <summary>Turns a <c>03</c> frequency answer into the <c>25 00</c> answer rigctld asked for.</summary>
-    internal static byte[] AsSelectedFreqAnswer(ReadOnlySpan<byte> f)
+    internal static byte[] AsSelectedFreqAnswer(Span<byte> f)
     {
         // Example: a 03 answer FE FE E0 94 03 f1 f2 f3 f4 f5 FD (11 bytes) becomes FE FE E0 94 25
         // 00 f1 f2 f3 f4 f5 FD (12 bytes); the five frequency bytes move up one place to make room
@@ -279,7 +280,7 @@ public sealed class IcomLanBridge : IDisposable
         Interlocked.Exchange(ref _traceUntil, Environment.TickCount64 + 4000);
     }
 
-    private void Trace(string dir, ReadOnlySpan<byte> f)
+    private void Trace(string dir, Span<byte> f)
     {
         if (_traceLeft <= 0 || Environment.TickCount64 > Interlocked.Read(ref _traceUntil)) return;
         // Scope frames are skipped and not counted, so a running sweep cannot use up the 40 trace
@@ -376,6 +377,14 @@ public sealed class IcomLanBridge : IDisposable
             foreach (var frame in SpanFrames(to, halfHz)) await SendOwn(frame);
         });
         AppLogger.Hamlib.Info("Icom LAN: scope span " + IcomLanScope.SpanText(halfHz));
+    }
+
+    /// <summary>Tunes the radio from the scope: CI-V 05 with the frequency in BCD.</summary>
+    private void SetFrequency(long hz)
+    {
+        var to = _radioAddr;
+        if (_link == null || to == 0 || hz <= 0) return;
+        _ = SendOwn([0xFE, 0xFE, to, ScopeController, 0x05, .. ScopeAssembler.FreqBcd(hz), 0xFD]);
     }
 
     /// <summary>The frames that set the scope to centre mode with the given span.</summary>
@@ -876,6 +885,7 @@ public sealed class IcomLanBridge : IDisposable
         // _pttOn is set before sending, so a key-up pending from an earlier unkey sees it and
         // stops repeating.
         _pttOn = on;
+        IcomLanScope.TransmittingByLan = on;
         var frame = PttFrame(to, on);
         StartTrace();
         link.SendCiv(frame);
@@ -912,9 +922,11 @@ public sealed class IcomLanBridge : IDisposable
                 _link.SendCiv(off);
             }
             _pttOn = false;
+            IcomLanScope.TransmittingByLan = false;
         }
         IcomLanScope.WantedChanged -= ApplyScope;
         IcomLanScope.SpanRequested -= SendSpan;
+        IcomLanScope.FrequencyRequested -= SetFrequency;
         IcomLanScope.VfoRequested -= SelectVfo;
         IcomLanScope.MemoryRequested -= SelectMemory;
         IcomLanScope.BankRequested -= SelectBank;

@@ -300,7 +300,7 @@ public static class IcomLanControl
     /// The value a reply carries for a setting: its bytes after its own command, read
     /// by kind.
     /// </summary>
-    public static int? Value(ReadOnlySpan<byte> f, RigSetting s)
+    public static int? Value(Span<byte> f, RigSetting s)
     {
         if (VfoRead(s))
         {
@@ -382,7 +382,7 @@ public static class IcomLanControl
     /// The 0–255 reading out of a transceiver reply for the asked meter, or null where the
     /// reply is not that meter's.
     /// </summary>
-    public static int? MeterValue(ReadOnlySpan<byte> f, RigMeter m)
+    public static int? MeterValue(Span<byte> f, RigMeter m)
     {
         int n = f.Length > 0 && f[^1] == IcomLanScope.Post ? f.Length - 1 : f.Length;
         var sub = MeterSub(m);

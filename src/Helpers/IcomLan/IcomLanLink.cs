@@ -10,7 +10,7 @@ namespace ShackAssistant.Helpers.IcomLan;
 /// Talks to an Icom radio over LAN with no middleware - the three UDP "tunnels" the radio uses. No
 /// Hamlib in the path.
 /// </summary>
-public sealed class IcomLanLink : IDisposable
+public sealed class IcomLanLink : IDisposable, ILanAudioLink
 {
     public const int DefaultControlPort = 50001;
     public const int DefaultSerialPort = 50002;
@@ -143,7 +143,7 @@ public sealed class IcomLanLink : IDisposable
     private readonly object _civSendLock = new();
 
     /// <summary>Wraps one CI-V frame for the radio and sends it. One Icom packet per frame.</summary>
-    public void SendCiv(ReadOnlySpan<byte> frame)
+    public void SendCiv(Span<byte> frame)
     {
         // Frames above 0xC8 (200) bytes are dropped silently, and nothing is sent before the
         // stream is open.
@@ -333,7 +333,7 @@ public sealed class IcomLanLink : IDisposable
         _pttState = state;
         lock (_txAudioLock) { if (_txBurstFrames > 0) { if (state == 1) _txPttOnAnswers++; else _txPttOffAnswers++; } }
     }
-    internal static short[] DecodeAudio(ReadOnlySpan<byte> data, IcomLanAudioFormat f, ref short prev)
+    internal static short[] DecodeAudio(Span<byte> data, IcomLanAudioFormat f, ref short prev)
     {
         // With 8-bit codecs one byte is one sample; with 16-bit codecs a trailing odd byte is
         // ignored.
@@ -518,7 +518,7 @@ public sealed class IcomLanLink : IDisposable
 
     // The last CI-V each way, so a stream failure can print what was exchanged right up to it.
     private readonly Queue<string> _recent = new();
-    void Remember(string dir, ReadOnlySpan<byte> f)
+    void Remember(string dir, Span<byte> f)
     {
         // Scope sweeps would push everything else out - counted instead
         if (f.Length > 5 && f[4] == 0x27 && f[5] == 0x00) { Interlocked.Increment(ref _scopeSkipped); return; }

@@ -8,11 +8,44 @@ namespace ShackAssistant.Helpers.IcomLan;
 /// </summary>
 public static class IcomLanScope
 {
+    /// <summary>A CI-V frame's preamble byte (twice) and its end byte.</summary>
+    public const byte Pre = 0xFE, Post = 0xFD;
+
     /// <summary>
-    /// Half-spans in Hz, running from ±2.5 kHz to ±500 kHz.
+    /// Icom's half-spans in Hz, running from ±2.5 kHz to ±500 kHz.
     /// </summary>
-    public static readonly long[] Spans =
+    public static readonly long[] IcomSpans =
         { 2_500, 5_000, 10_000, 25_000, 50_000, 100_000, 250_000, 500_000 };
+
+    /// <summary>The half-spans the connected radio offers; Icom's until a transport sets its own.</summary>
+    public static IReadOnlyList<long> Spans { get; private set; } = IcomSpans;
+
+    /// <summary>Whether a fixed-edge sweep names its width too (the radio's edges are its span).</summary>
+    public static bool FullSpanNames { get; set; }
+
+    public static event System.Action? SpansChanged;
+
+    public static void SetSpans(IReadOnlyList<long> halfSpans)
+    {
+        Spans = halfSpans.ToArray();
+        SpansChanged?.Invoke();
+    }
+
+    /// <summary>Lists the radio's spans again - Icom's fixed ones when none are set.</summary>
+    public static void RequestSpanList() => SetSpans(Spans.Count > 0 ? Spans : IcomSpans);
+
+    /// <summary>The finest wheel step worth offering: a 250th of the narrowest half-span.</summary>
+    public static long FinestStepHz => Spans.Count == 0 ? WheelSteps[0] : Spans.Min() / 250;
+
+    /// <summary>The radio's dial frequency as the last centred sweep reported it; 0 until one came.</summary>
+    public static long RigHz { get; private set; }
+
+    /// <summary>The LAN link keys the radio (PTT over the network) right now.</summary>
+    public static bool TransmittingByLan { get; internal set; }
+
+    /// <summary>The panel's request to tune the radio, Hz; the LAN transport performs the set.</summary>
+    internal static event System.Action<long>? FrequencyRequested;
+    public static void RequestFrequency(long hz) => FrequencyRequested?.Invoke(hz);
 
     /// <summary>The wheel's tuning steps, Hz.</summary>
     public static readonly long[] WheelSteps =
@@ -81,7 +114,11 @@ public static class IcomLanScope
         AvailabilityChanged?.Invoke(up);
     }
 
-    internal static void Deliver(ScopeSweep s) => Sweep?.Invoke(s);
+    internal static void Deliver(ScopeSweep s)
+    {
+        if (s.Centre) RigHz = (s.LoHz + s.HiHz) / 2;
+        Sweep?.Invoke(s);
+    }
 
     public static int AmpMaxFor(string? radioName) => IcomModel.For(radioName).AmpMax;
 
@@ -161,7 +198,7 @@ public static class IcomLanScope
 
     /// <summary>The name at the tail of a memory contents reply; empty for a blank channel or any
     /// other frame. Non-printable bytes read as spaces.</summary>
-    public static string MemoryName(System.ReadOnlySpan<byte> reply, int nameLen, int groupBytes = 0)
+    public static string MemoryName(System.Span<byte> reply, int nameLen, int groupBytes = 0)
     {
         // The shortest acceptable reply is the header, command, subcommand and two channel bytes
         // plus the terminator, with any group bytes added on.
@@ -248,7 +285,7 @@ public static class IcomLanScope
         };
 
     /// <summary>Reads a level reply off a frame. Null when the frame is not the kind asked for.</summary>
-    public static int? LevelValue(System.ReadOnlySpan<byte> f, RxLevel kind)
+    public static int? LevelValue(System.Span<byte> f, RxLevel kind)
     {
         // The length is counted without a trailing 0xfd, so the checks below work whether or not
         // the terminator is present.

@@ -147,11 +147,11 @@ internal sealed class IcomStream : IDisposable
     }
 
     /// <summary>Idle + PING timers: idle every
-    /// 100 ms when <paramref name="idle"/>, PING every 500 ms from
+    /// 100 ms when <paramref name="sign"/>, PING every 500 ms from
     /// <paramref name="firstPingSeq"/>.</summary>
-    public void StartKeepAlive(ushort firstPingSeq, bool idle = true)
+    public void StartKeepAlive(ushort firstPingSeq, bool sign = true)
     {
-        _pingSeq = firstPingSeq; _pinging = true; _idle = idle;
+        _pingSeq = firstPingSeq; _pinging = true; _idle = sign;
         // The timer fires every 100 ms; pings go out every fifth tick, so once every 500 ms.
         _timer = new System.Threading.Timer(_ => KeepAlive(), null, 100, 100);
     }

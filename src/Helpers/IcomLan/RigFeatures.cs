@@ -3,7 +3,7 @@ using System.Linq;
 namespace ShackAssistant.Helpers.IcomLan;
 
 public sealed record RigFeatures(string Name, byte[] ModOff, byte[] ModData,
-    (string, int)[] Inputs, byte[] AccLevel, byte[] UsbLevel, byte[] LanLevel, string LanName,
+    (string Name, int Value)[] Inputs, byte[] AccLevel, byte[] UsbLevel, byte[] LanLevel, string LanName,
     bool IpPlus, bool DataMode, int[] Modes, bool VfoAB, bool MainSub, double PowerFull, string PowerUnit,
     int Antennas = 1, bool RxAnt = false, bool Repeater = false, bool Duplex = true,
     bool Tuner = true, bool Transmit = true, bool IpPlus1A07 = false, RigSetting[] Only = null,

@@ -3,7 +3,7 @@ namespace ShackAssistant.Helpers.IcomLan;
 /// <summary>
 /// One complete sweep — the amplitude bins against the range the radio swept.
 /// </summary>
-public sealed record ScopeSweep(byte[] Amp, long LoHz, long HiHz, int AmpMax, bool OutOfRange, bool Centre = false)
+public sealed record ScopeSweep(byte[] Amp, long LoHz, long HiHz, int AmpMax, bool OutOfRange, bool Centre = false, string? Note = null)
 {
     /// <summary>The half-span the sweep covers — Hz either side of the current frequency, when in
     /// centre mode. Zero otherwise.</summary>
@@ -21,7 +21,7 @@ public sealed class ScopeAssembler
     bool _oor, _started, _centre;
 
     /// <summary>Adds one frame; returns the sweep once its last division is in, null otherwise.</summary>
-    public ScopeSweep? Take(System.ReadOnlySpan<byte> f, int ampMax)
+    public ScopeSweep? Take(System.Span<byte> f, int ampMax)
     {
         if (!IsScope(f) || f.Length < 10) return null;
         // Only frames with 0 in byte 6 are assembled; any other value is ignored.
@@ -59,7 +59,7 @@ public sealed class ScopeAssembler
         return new ScopeSweep(_amp.ToArray(), _lo, _hi, ampMax, _oor, _centre);
     }
 
-    public static bool IsScope(System.ReadOnlySpan<byte> f)
+    public static bool IsScope(System.Span<byte> f)
         => f.Length >= 6 && f[0] == 0xfe && f[1] == 0xfe && f[4] == 0x27 && f[5] == 0;
 
     static int Bcd(byte b) => (b >> 4) * 10 + (b & 0xF);
@@ -78,7 +78,7 @@ public sealed class ScopeAssembler
         return b;
     }
 
-    public static long BcdFreq(System.ReadOnlySpan<byte> b)
+    public static long BcdFreq(System.Span<byte> b)
     {
         long hz = 0, scale = 1;
         foreach (byte x in b)

@@ -36,7 +36,7 @@ public static class ScuCodec
 
     private static byte[] BuildTable(int size)
     {
-        ReadOnlySpan<int> phases = [0x00, 0xff, 0xfe, 0x05];
+        Span<int> phases = [0x00, 0xff, 0xfe, 0x05];
         var t = new byte[size];
         for (var i = 0; i < size; i++)
             t[i] = (byte)((4 * (i / 4) + 6 + phases[i % 4]) & 0xff);
@@ -45,7 +45,7 @@ public static class ScuCodec
 
     /// <summary>Wraps a body in the 14-byte header: magic, length, seq, (key xor seq xor 0xfc),
     /// (key xor channel), (key xor 3), (key xor type), key, and the key-mixed body length.</summary>
-    public static byte[] Frame(byte seq, byte channel, byte type, ReadOnlySpan<byte> body, byte key)
+    public static byte[] Frame(byte seq, byte channel, byte type, Span<byte> body, byte key)
     {
         var n = body.Length;
         var pkt = new byte[14 + n];
@@ -71,7 +71,7 @@ public static class ScuCodec
     }
 
     /// <summary>Unwraps and verifies; false means not a valid frame.</summary>
-    public static bool TryOpen(ReadOnlySpan<byte> d, out byte seq, out byte channel, out byte type, out byte[] body)
+    public static bool TryOpen(Span<byte> d, out byte seq, out byte channel, out byte type, out byte[] body)
     {
         seq = channel = type = 0;
         body = [];

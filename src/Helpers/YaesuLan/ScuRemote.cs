@@ -52,6 +52,7 @@ internal sealed class ScuRemote : IDisposable
         IcomLanScope.FullSpanNames = true;
         IcomLanScope.SetSpans(HalfSpans);
         IcomLanScope.SpanRequested += OnSpan;
+        IcomLanScope.FrequencyRequested += OnFrequency;
         IcomLanScope.LevelRequested += OnLevel;
         IcomLanScope.LevelsReadRequested += OnLevelsRead;
         IcomLanControl.Requested += OnSetting;
@@ -90,6 +91,9 @@ internal sealed class ScuRemote : IDisposable
         RigSetting.ScopeFixed,
         RigSetting.OtherFreq
     ];
+
+    /// <summary>Tunes the selected VFO from the scope.</summary>
+    private void OnFrequency(long hz) => _b.Tell($"{(_b.VfoB ? "FB" : "FA")}{hz:D9};");
 
     /// <summary>The SS06 value for a scope mode; values from 3 up keep their slot.</summary>
     internal static int RawFor(int mode, int raw) =>
@@ -696,6 +700,7 @@ internal sealed class ScuRemote : IDisposable
         if (_disposed) return;
         _disposed = true;
         IcomLanScope.SpanRequested -= OnSpan;
+        IcomLanScope.FrequencyRequested -= OnFrequency;
         IcomLanScope.LevelRequested -= OnLevel;
         IcomLanScope.LevelsReadRequested -= OnLevelsRead;
         IcomLanControl.Requested -= OnSetting;
