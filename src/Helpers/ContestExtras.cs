@@ -1,3 +1,5 @@
+using ShackAssistant.Models;
+
 namespace ShackAssistant.Helpers
 {
     /// <summary>
@@ -136,6 +138,10 @@ namespace ShackAssistant.Helpers
 
         /// <summary>Which SA* keys the file carried, for the log.</summary>
         public List<string> Keys { get; } = new();
+
+        /// <summary>The SA* keys the file carried, by the line <see cref="Keys"/> gives each.</summary>
+        public IEnumerator<KeyValuePair<string, string>> GetEnumerator()
+            => Keys.Select(k => new KeyValuePair<string, string>(k, "")).GetEnumerator();
 
         public string LocationOther { get; private set; } = "";
         public List<string> LocationOwn { get; } = new();

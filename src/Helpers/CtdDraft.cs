@@ -282,19 +282,19 @@ public sealed class CtdDraft
             var i = boxes.FindIndex(b => b.Equals(box, StringComparison.OrdinalIgnoreCase));
             return i >= 0 && i < labels.Length ? labels[i] : "";
         }
-        d.SendSerial = HasBox("");
+        d.SendSerial = HasBox("SntNrText");
         d.AskName = HasBox("NameText");
         d.AskComment = HasBox("CommentText");
         d.AskMisc = HasBox("MiscText");
         var qso = Get("QsoErrorString");
-        d.RxSerial = HasBox("");
+        d.RxSerial = HasBox("RcvNrText");
         d.RxLocator = HasBox("GridSquareText");
         d.RxOther = HasBox("Exchange1Text");
         d.RxOtherNumeric = qso.StartsWith("Numeric", StringComparison.OrdinalIgnoreCase);
         d.RxMayBeEmpty = qso.Equals("Any", StringComparison.OrdinalIgnoreCase)
             || qso.EndsWith("_or_Empty", StringComparison.OrdinalIgnoreCase);
         labels = Get("FrameText").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
-        d.RxSerialLabel = LabelOf("");
+        d.RxSerialLabel = LabelOf("RcvNrText");
         d.RxLocatorLabel = LabelOf("GridSquareText");
         d.RxOtherLabel = LabelOf("Exchange1Text");
         // A layout that differs from the one Build() would write is kept as the file has it.
