@@ -21,6 +21,15 @@ namespace System
             }
         }
 
+        extension(Security.Cryptography.MD5)
+        {
+            public static byte[] HashData(byte[] source)
+            {
+                using var md5 = Security.Cryptography.MD5.Create();
+                return md5.ComputeHash(source);
+            }
+        }
+
         extension(Environment)
         {
             public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() * 1000 / Diagnostics.Stopwatch.Frequency;
