@@ -353,7 +353,7 @@ public sealed class ScoreForm : Form
         base.OnLoad(e);
 
         // Column widths scaled to the device, then captured as the baseline for StretchBands.
-        foreach (ColumnHeader c in _bands.Columns) c.Width = LogicalToDeviceUnits(c.Width);
+        foreach (ColumnHeader c in _bands.Columns) c.Width = this.LogicalToDeviceUnits(c.Width);
         _bandCols = _bands.Columns.Cast<ColumnHeader>().Select(c => c.Width).ToArray();
         StretchBands();
 
@@ -363,10 +363,10 @@ public sealed class ScoreForm : Form
         {
             var (b, savedDpi) = saved;
             // Saved at another DPI: scale the size to this one.
-            if (savedDpi > 0 && savedDpi != DeviceDpi)
+            if (savedDpi > 0 && savedDpi != this.DeviceDpi)
             {
                 // For example, 800×600 saved at 96 DPI opens as 1200×900 at 144 DPI.
-                float scale = (float)DeviceDpi / savedDpi;
+                float scale = (float)this.DeviceDpi / savedDpi;
                 b = new Rectangle(b.X, b.Y, (int)(b.Width * scale), (int)(b.Height * scale));
             }
 
@@ -407,7 +407,7 @@ public sealed class ScoreForm : Form
     {
         // DeviceDpi is stored alongside so that OnLoad can rescale when the window next opens on a
         // display with a different DPI.
-        _settings.SaveWindowBounds("ScoreWindow", Bounds, DeviceDpi);
+        _settings.SaveWindowBounds("ScoreWindow", Bounds, this.DeviceDpi);
         _settings.Save();
         base.OnFormClosing(e);
     }
