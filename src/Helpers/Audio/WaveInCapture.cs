@@ -31,13 +31,13 @@ namespace ShackAssistant.Helpers.Audio
         private nint[] _buffers = System.Array.Empty<nint>();
         private int _channels = 1;
 
-        public WaveInCapture(int deviceIndex, int sampleRate = DefaultSampleRate, int bufferSamples = 4096, int bufferCount = 4)
+        public WaveInCapture(int deviceIndex, int sampleRate = DefaultSampleRate, int framesPerBuffer = 4096, int buffers = 4)
         {
             // The network audio entry has the index one past the last waveIn device, so an index
             // equal to the device count selects the radio path instead of a sound card.
             _lan = deviceIndex == waveInGetNumDevs();
             _deviceIndex = deviceIndex; SampleRate = sampleRate;
-            _bufferSamples = bufferSamples; _bufferCount = bufferCount;
+            _bufferSamples = framesPerBuffer; _bufferCount = buffers;
         }
 
         public static List<string> Devices()
