@@ -189,6 +189,19 @@ public static class AdifHelper
         A("LOTW_QSL_RCVD", r.LotwReceived);
         A("LOTW_QSLSDATE", r.LotwSentDate?.Replace("-", ""));
         A("LOTW_QSLRDATE", r.LotwReceivedDate?.Replace("-", ""));
+        A("EQSL_QSL_SENT", r.EqslSent);
+        A("EQSL_QSL_RCVD", r.EqslReceived);
+        A("EQSL_QSLSDATE", r.EqslSentDate?.Replace("-", ""));
+        A("EQSL_QSLRDATE", r.EqslReceivedDate?.Replace("-", ""));
+        A("EQSL_AG", r.EqslAg);
+        A("POTA_REF", r.PotaRef);
+        A("WWFF_REF", r.WwffRef);
+        A("SOTA_REF", r.SotaRef);
+        A("IOTA", r.IotaRef);
+        A("MY_POTA_REF", r.MyPotaRef);
+        A("MY_WWFF_REF", r.MyWwffRef);
+        A("MY_SOTA_REF", r.MySotaRef);
+        A("MY_IOTA", r.MyIotaRef);
 
         // Contest exchange: purely numeric values go to STX/SRX, anything else to
         // STX_STRING/SRX_STRING.
@@ -323,6 +336,19 @@ public static class AdifHelper
                 case "LOTW_QSL_RCVD": r.LotwReceived = val; break;
                 case "LOTW_QSLSDATE": r.LotwSentDate = FormatDate(val); break;
                 case "LOTW_QSLRDATE": r.LotwReceivedDate = FormatDate(val); break;
+                case "EQSL_QSL_SENT": r.EqslSent = val; break;
+                case "EQSL_QSL_RCVD": r.EqslReceived = val; break;
+                case "EQSL_QSLSDATE": r.EqslSentDate = FormatDate(val); break;
+                case "EQSL_QSLRDATE": r.EqslReceivedDate = FormatDate(val); break;
+                case "EQSL_AG": r.EqslAg = val; break;
+                case "POTA_REF": r.PotaRef = Refs.Join(val); break;
+                case "WWFF_REF": r.WwffRef = Refs.Join(val); break;
+                case "SOTA_REF": r.SotaRef = Refs.Join(val); break;
+                case "IOTA": r.IotaRef = Refs.Join(val); break;
+                case "MY_POTA_REF": r.MyPotaRef = Refs.Join(val); break;
+                case "MY_WWFF_REF": r.MyWwffRef = Refs.Join(val); break;
+                case "MY_SOTA_REF": r.MySotaRef = Refs.Join(val); break;
+                case "MY_IOTA": r.MyIotaRef = Refs.Join(val); break;
 
                 // Sent and received exchange, including the N1MM variants.
                 case "STX_STRING":

@@ -103,6 +103,40 @@ public class QsoRecord
     [JsonProperty("LWSD")] public string LotwSentDate { get; set; } = "";
     [JsonProperty("LWR")] public string LotwReceived { get; set; } = "";
     [JsonProperty("LWRD")] public string LotwReceivedDate { get; set; } = "";
+    [JsonProperty("EQS", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string EqslSent { get; set; } = "";
+    [JsonProperty("EQSD", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string EqslSentDate { get; set; } = "";
+    [JsonProperty("EQR", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string EqslReceived { get; set; } = "";
+    [JsonProperty("EQRD", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string EqslReceivedDate { get; set; } = "";
+    /// <summary>"Y" when the eQSL came from an Authenticity Guaranteed member</summary>
+    [JsonProperty("EQAG", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string EqslAg { get; set; } = "";
+    /// <summary>"Y" when Club Log matched the QSO</summary>
+    [JsonProperty("CLM", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string ClubLogMatch { get; set; } = "";
+    [JsonProperty("CLMD", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string ClubLogMatchDate { get; set; } = "";
+    /// <summary>The other station's references, each a comma list (see Refs)</summary>
+    [JsonProperty("POTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string PotaRef { get; set; } = "";
+    [JsonProperty("WWFF", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string WwffRef { get; set; } = "";
+    [JsonProperty("SOTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string SotaRef { get; set; } = "";
+    [JsonProperty("IOTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string IotaRef { get; set; } = "";
+    /// <summary>Our own references while activating (see MyRefs)</summary>
+    [JsonProperty("MYPOTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string MyPotaRef { get; set; } = "";
+    [JsonProperty("MYWWFF", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string MyWwffRef { get; set; } = "";
+    [JsonProperty("MYSOTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string MySotaRef { get; set; } = "";
+    [JsonProperty("MYIOTA", DefaultValueHandling = DefaultValueHandling.Ignore)] [DefaultValue("")]
+    public string MyIotaRef { get; set; } = "";
 
     /// <summary>The band name trimmed and in lower case; "" when blank.</summary>
     public static string NormalizeBand(string band) =>
