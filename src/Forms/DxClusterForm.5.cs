@@ -13,7 +13,11 @@ internal sealed record DxSpot(
     string SpotterContinent,
     string Spotter,   // call that posted the spot (relayed from the cluster node)
     string Comment,
-    DateTime Dt);     // sort key derived from the spot time
+    DateTime Dt)      // sort key derived from the spot time
+{
+    /// <summary>One of our own band-map marks (<see cref="Helpers.BandMapMarks"/>), not a cluster spot.</summary>
+    public bool Mark { get; init; }
+}
 
 // One cluster endpoint.
 internal sealed record ClusterEntry(string Host, int Port);

@@ -98,9 +98,11 @@ namespace ShackAssistant.Forms
     {
         private readonly Label _status;
         private readonly Button _stop;
-        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly string _title;
 
         public CancellationToken Token => _cts.Token;
+        public CancellationTokenSource StopCts => _cts;
         public bool Stopped => _cts.IsCancellationRequested;
 
         public LotwProgressForm(string first, string title = "Check LoTW Confirmations")
@@ -108,7 +110,7 @@ namespace ShackAssistant.Forms
             SuspendLayout();
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
-            Text = title;
+            Text = _title = title;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             // With no control box there is no close button, so Stop is the user's only way to
             // interrupt.
@@ -128,6 +130,29 @@ namespace ShackAssistant.Forms
             ResumeLayout(false);
             Load += (s, e) => Relayout();
             Helpers.UITheme.Apply(this);
+        }
+
+        /// <summary>The caller's stop action runs on Stop as well as the token's cancel.</summary>
+        public LotwProgressForm(string first, Action onStop) : this(first)
+        {
+            _stop.Click += (s, e) => onStop();
+        }
+
+        /// <summary>A fresh token for a new run, so an earlier Stop does not cancel it.</summary>
+        public void ResetStop()
+        {
+            if (_cts.IsCancellationRequested) { _cts.Dispose(); _cts = new CancellationTokenSource(); }
+            _stop.Enabled = true;
+        }
+
+        public void SetText(string text) => SetStatus(text);
+
+        /// <summary>Request n of total, shown in the title.</summary>
+        public void SetProgress(int n, int total)
+        {
+            if (IsDisposed) return;
+            if (InvokeRequired) { try { BeginInvoke(new Action(() => SetProgress(n, total))); } catch (InvalidOperationException) { } return; }
+            Text = $"{_title} ({n}/{total})";
         }
 
         private void Relayout()
