@@ -1,5 +1,6 @@
 // Stand-in: members of .NET 5+ and of .NET's Windows Forms that net48 and Mono lack,
 // written as the framework names them (C# 14 extension members), so the project's calls stay as written.
+global using static System.Windows.Forms.DpiUnits;
 using System.Text;
 
 namespace System
@@ -109,6 +110,16 @@ namespace System.Windows.Forms
 {
     /// <summary>.NET 9's colour modes; Mono's Windows Forms has the classic light look only.</summary>
     public enum SystemColorMode { Classic = 0, System = 1, Dark = 2 }
+
+    /// <summary>
+    /// A control's own DeviceDpi and LogicalToDeviceUnits, for the calls that a control makes on
+    /// itself without a receiver (extension members are found only through one). Mono draws at 96 dpi.
+    /// </summary>
+    public static class DpiUnits
+    {
+        public static int DeviceDpi => 96;
+        public static int LogicalToDeviceUnits(int value) => value;
+    }
 
     public delegate void DpiChangedEventHandler(object? sender, DpiChangedEventArgs e);
 
