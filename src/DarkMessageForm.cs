@@ -120,7 +120,7 @@ internal sealed class DarkMessageForm : Form
             MessageBoxButtons.YesNoCancel       => new[] { ("&Yes", DialogResult.Yes), ("&No", DialogResult.No), ("Cancel", DialogResult.Cancel) },
             MessageBoxButtons.YesNo             => new[] { ("&Yes", DialogResult.Yes), ("&No", DialogResult.No) },
             MessageBoxButtons.RetryCancel       => new[] { ("&Retry", DialogResult.Retry), ("Cancel", DialogResult.Cancel) },
-            MessageBoxButtons.CancelTryContinue => new[] { ("Cancel", DialogResult.Cancel), ("&Try Again", DialogResult.TryAgain), ("&Continue", DialogResult.Continue) },
+            var b6 when b6 == MessageBoxButtons.CancelTryContinue => new[] { ("Cancel", DialogResult.Cancel), ("&Try Again", DialogResult.TryAgain), ("&Continue", DialogResult.Continue) },
             _                                   => new[] { ("OK", DialogResult.OK) },
         };
 
