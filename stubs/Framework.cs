@@ -1,5 +1,6 @@
 // Stand-in: members of .NET 5+ and of .NET's Windows Forms that net48 and Mono lack,
 // written as the framework names them (C# 14 extension members), so the project's calls stay as written.
+global using static System.Windows.Forms.DpiUnits;
 using System.Text;
 
 namespace System
@@ -10,6 +11,24 @@ namespace System
         {
             public static IntPtr Zero => IntPtr.Zero;
             public static int Size => IntPtr.Size;
+        }
+
+        extension(IO.File)
+        {
+            public static void Move(string sourceFileName, string destFileName, bool overwrite)
+            {
+                if (overwrite && IO.File.Exists(destFileName)) IO.File.Delete(destFileName);
+                IO.File.Move(sourceFileName, destFileName);
+            }
+        }
+
+        extension(Security.Cryptography.MD5)
+        {
+            public static byte[] HashData(byte[] source)
+            {
+                using var md5 = Security.Cryptography.MD5.Create();
+                return md5.ComputeHash(source);
+            }
         }
 
         extension(Environment)
@@ -101,6 +120,24 @@ namespace System.Windows.Forms
     /// <summary>.NET 9's colour modes; Mono's Windows Forms has the classic light look only.</summary>
     public enum SystemColorMode { Classic = 0, System = 1, Dark = 2 }
 
+    /// <summary>
+    /// A control's own DeviceDpi and LogicalToDeviceUnits, for the calls that a control makes on
+    /// itself without a receiver (extension members are found only through one). Mono draws at 96 dpi.
+    /// </summary>
+    public static class DpiUnits
+    {
+        public static int DeviceDpi => 96;
+        public static int LogicalToDeviceUnits(int value) => value;
+    }
+
+    public delegate void DpiChangedEventHandler(object? sender, DpiChangedEventArgs e);
+
+    public class DpiChangedEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public int DeviceDpiOld { get; } = 96;
+        public int DeviceDpiNew { get; } = 96;
+    }
+
     public static class WinFormsShims
     {
         extension(Application)
@@ -118,6 +155,12 @@ namespace System.Windows.Forms
         extension(MessageBoxButtons)
         {
             public static MessageBoxButtons CancelTryContinue => (MessageBoxButtons)6;
+        }
+
+        extension(Form f)
+        {
+            /// <summary>Mono never moves a window to another DPI, so the event never fires.</summary>
+            public DpiChangedEventHandler? DpiChanged { get => null; set { } }
         }
 
         extension(Control c)
