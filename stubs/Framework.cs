@@ -66,16 +66,20 @@ namespace System
     }
 }
 
-namespace System.Text
+namespace System
 {
+    // In System, so that a call written System.Text.Encoding.Latin1 finds it without a using of System.Text.
     public static class EncodingShims
     {
-        extension(Encoding)
+        extension(Text.Encoding)
         {
-            public static Encoding Latin1 => Encoding.GetEncoding(28591);
+            public static Text.Encoding Latin1 => Text.Encoding.GetEncoding(28591);
         }
     }
+}
 
+namespace System.Text
+{
     /// <summary>Mono carries the code pages itself; registering this provider adds nothing.</summary>
     public sealed class CodePagesEncodingProvider : EncodingProvider
     {

@@ -13,7 +13,7 @@ public sealed class RttyKeyer : ITextKeyer, IDisposable
     public double Volume { get; set; } = 0.5;
 
     public string KeyPort { get; set; } = "";
-    public RttyKeyOutput Output { get; set; } = RttyKeyOutput.Audio;
+    public RttyKeyOutput Output { get; set; } = RttyKeyOutput.AfskAudio;
     public int DeviceIndex { get; set; } = -1;
     public bool InvertFsk { get; set; }
 
@@ -194,7 +194,7 @@ public sealed class RttyKeyer : ITextKeyer, IDisposable
         try
         {
             Ptt?.Invoke(true);
-            if (Output == RttyKeyOutput.Audio) RunAfsk();
+            if (Output == RttyKeyOutput.AfskAudio) RunAfsk();
             else RunSerial();
         }
         catch (Exception ex) { AppLogger.App.Exception("RTTY keyer", ex); Failed?.Invoke(ex.Message); }
@@ -297,7 +297,7 @@ public sealed class RttyKeyer : ITextKeyer, IDisposable
     private void RunSerial()
     {
         SerialLines line = SerialLines.Acquire(KeyPort);
-        bool onRts = Output == RttyKeyOutput.SerialRts;
+        bool onRts = Output == RttyKeyOutput.RtsFsk;
         using var fast = new PreciseTimer.Period();
         try
         {
