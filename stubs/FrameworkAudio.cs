@@ -43,15 +43,6 @@ namespace System
                 copy.CopyTo(span);
             }
         }
-
-        extension(IO.File)
-        {
-            public static void Move(string from, string to, bool overwrite)
-            {
-                if (overwrite && IO.File.Exists(to)) IO.File.Delete(to);
-                IO.File.Move(from, to);
-            }
-        }
     }
 }
 
