@@ -60,8 +60,8 @@ public sealed class AwardsForm : Form
         // clamped into the working area, so the window opens fully visible and never smaller than
         // MinimumSize. For example, 1000 px saved at 96 DPI becomes 1500 px at 144 DPI. Grid
         // heights are set here, in device units, and the award results are first computed here.
-        Load += (s, e) => { if (saved != null) { var (b, dpi) = saved.Value; if (dpi > 0 && dpi != DeviceDpi) { var k = (float)DeviceDpi / dpi; b = new Rectangle(b.X, b.Y, (int)(b.Width * k), (int)(b.Height * k)); } var wa = Screen.FromRectangle(b).WorkingArea; int w = Math.Max(MinimumSize.Width, Math.Min(b.Width, wa.Width)), h = Math.Max(MinimumSize.Height, Math.Min(b.Height, wa.Height)); Bounds = new Rectangle(Math.Max(wa.Left, Math.Min(b.X, wa.Right - w)), Math.Max(wa.Top, Math.Min(b.Y, wa.Bottom - h)), w, h); } _grid.RowTemplate.Height = LogicalToDeviceUnits(22); _grid.ColumnHeadersHeight = LogicalToDeviceUnits(38); ComputeAll(); };
-        FormClosing += (s, e) => _settings.SaveWindowBounds("AwardsWindow", Bounds, DeviceDpi);
+        Load += (s, e) => { if (saved != null) { var (b, dpi) = saved.Value; if (dpi > 0 && dpi != this.DeviceDpi) { var k = (float)this.DeviceDpi / dpi; b = new Rectangle(b.X, b.Y, (int)(b.Width * k), (int)(b.Height * k)); } var wa = Screen.FromRectangle(b).WorkingArea; int w = Math.Max(MinimumSize.Width, Math.Min(b.Width, wa.Width)), h = Math.Max(MinimumSize.Height, Math.Min(b.Height, wa.Height)); Bounds = new Rectangle(Math.Max(wa.Left, Math.Min(b.X, wa.Right - w)), Math.Max(wa.Top, Math.Min(b.Y, wa.Bottom - h)), w, h); } _grid.RowTemplate.Height = this.LogicalToDeviceUnits(22); _grid.ColumnHeadersHeight = this.LogicalToDeviceUnits(38); ComputeAll(); };
+        FormClosing += (s, e) => _settings.SaveWindowBounds("AwardsWindow", Bounds, this.DeviceDpi);
     }
 
     private void BuildUi(string logbookName)
@@ -145,10 +145,10 @@ public sealed class AwardsForm : Form
         top.Controls.AddRange(new Control[] { _lblTitle, _lblDesc, lblSrc, _pnlSources, lblBand, _cboBand, lblMode, _cboMode, lblShow, _cboShow, _lblView, _cboView, _lblRegion, _cboRegion, _barRegion, _lblSummary, _lnkUnknown });
         void LayoutTop()
         {
-            int pad = LogicalToDeviceUnits(8);
+            int pad = this.LogicalToDeviceUnits(8);
             int y = 0;
             _lblTitle.Location = new Point(0, y);
-            y = _lblTitle.Bottom + LogicalToDeviceUnits(2);
+            y = _lblTitle.Bottom + this.LogicalToDeviceUnits(2);
             // An AutoSize label wraps at MaximumSize.Width, and 0 would mean no limit. The floor
             // of 10 keeps a collapsed panel from letting the text run on one line.
             _lblDesc.MaximumSize = new Size(Math.Max(10, top.ClientSize.Width), 0);
@@ -161,27 +161,27 @@ public sealed class AwardsForm : Form
             // margins, whichever is more. DefaultIfEmpty covers an empty panel.
             int rows = Math.Max(_cboShow.Height, _pnlSources.Controls.OfType<Control>().Select(c => c.Height + c.Margin.Vertical).DefaultIfEmpty(0).Max());
             lblSrc.Location = new Point(0, y + (rows - lblSrc.Height) / 2);
-            _pnlSources.SetBounds(left, y, Math.Max(10, top.ClientSize.Width - left), rows); y += rows + LogicalToDeviceUnits(4);
+            _pnlSources.SetBounds(left, y, Math.Max(10, top.ClientSize.Width - left), rows); y += rows + this.LogicalToDeviceUnits(4);
             lblBand.Location = new Point(0, y + (_cboBand.Height - lblBand.Height) / 2);
             _cboBand.Location = new Point(left, y);
             lblMode.Location = new Point(_cboBand.Right + pad, y + (_cboMode.Height - lblMode.Height) / 2);
-            _cboMode.Location = new Point(lblMode.Right + LogicalToDeviceUnits(4), y);
-            y = _cboBand.Bottom + LogicalToDeviceUnits(4);
+            _cboMode.Location = new Point(lblMode.Right + this.LogicalToDeviceUnits(4), y);
+            y = _cboBand.Bottom + this.LogicalToDeviceUnits(4);
             lblShow.Location = new Point(0, y + (_cboShow.Height - lblShow.Height) / 2);
             _cboShow.Location = new Point(left, y);
             _lblView.Location = new Point(_cboShow.Right + pad * 2, y + (_cboView.Height - _lblView.Height) / 2);
-            _cboView.Location = new Point(_lblView.Right + LogicalToDeviceUnits(4), y);
+            _cboView.Location = new Point(_lblView.Right + this.LogicalToDeviceUnits(4), y);
             _lblRegion.Location = new Point(_cboMode.Right + pad * 2, _cboMode.Top + (_cboRegion.Height - _lblRegion.Height) / 2);
-            _cboRegion.Location = new Point(_lblRegion.Right + LogicalToDeviceUnits(4), _cboMode.Top);
-            _barRegion.SetBounds(_cboRegion.Right + pad, _cboRegion.Top + (_cboRegion.Height - _barRegion.Height) / 2, LogicalToDeviceUnits(120), _barRegion.Height);
+            _cboRegion.Location = new Point(_lblRegion.Right + this.LogicalToDeviceUnits(4), _cboMode.Top);
+            _barRegion.SetBounds(_cboRegion.Right + pad, _cboRegion.Top + (_cboRegion.Height - _barRegion.Height) / 2, this.LogicalToDeviceUnits(120), _barRegion.Height);
             y = _cboShow.Bottom + pad;
             _lblSummary.Location = new Point(0, y);
             _lblSummary.MaximumSize = new Size(Math.Max(10, top.ClientSize.Width), 0);
             y = _lblSummary.Bottom;
             // The link takes space only while FillGrid has it shown.
-            if (_unknownShown) { _lnkUnknown.Location = new Point(0, y + LogicalToDeviceUnits(4)); y = _lnkUnknown.Bottom; }
+            if (_unknownShown) { _lnkUnknown.Location = new Point(0, y + this.LogicalToDeviceUnits(4)); y = _lnkUnknown.Bottom; }
             // The panel grows with its content, and since it docks Top the grid gets what is left.
-            top.Height = y + LogicalToDeviceUnits(6);
+            top.Height = y + this.LogicalToDeviceUnits(6);
         }
         // Kept so FillGrid can lay out again after the summary text and link change.
         _layoutTop = LayoutTop;
@@ -227,7 +227,7 @@ public sealed class AwardsForm : Form
         var btnClose = new Button { Text = "Close", Width = 80, Height = 25, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         btnClose.Click += (s, e) => Close();
         bottom.Controls.AddRange(new Control[] { lblLegend, btnRefresh, btnClose });
-        bottom.Resize += (s, e) => { int m = LogicalToDeviceUnits(6); btnClose.Location = new Point(bottom.ClientSize.Width - btnClose.Width, (bottom.ClientSize.Height - btnClose.Height) / 2); btnRefresh.Location = new Point(btnClose.Left - m - btnRefresh.Width, btnClose.Top); };
+        bottom.Resize += (s, e) => { int m = this.LogicalToDeviceUnits(6); btnClose.Location = new Point(bottom.ClientSize.Width - btnClose.Width, (bottom.ClientSize.Height - btnClose.Height) / 2); btnRefresh.Location = new Point(btnClose.Left - m - btnRefresh.Width, btnClose.Top); };
 
         // Docking is laid out from the last-added control inward, so the Fill grid is added first
         // and the top and bottom panels dock before it. The same holds for the form: the list
@@ -686,7 +686,7 @@ public sealed class AwardsForm : Form
         using var f = new Form
         {
             Text = title,
-            Size = new Size(LogicalToDeviceUnits(760), LogicalToDeviceUnits(420)),
+            Size = new Size(this.LogicalToDeviceUnits(760), this.LogicalToDeviceUnits(420)),
             StartPosition = FormStartPosition.CenterParent,
             Font = new Font("Arial", 9),
             MinimizeBox = false,
@@ -704,7 +704,7 @@ public sealed class AwardsForm : Form
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
         };
-        grid.RowTemplate.Height = LogicalToDeviceUnits(22);
+        grid.RowTemplate.Height = this.LogicalToDeviceUnits(22);
         foreach (var h in new[] { "Date", "Time", "Callsign", "Band", "Mode", "Country", "State", "Grid", "Refs", "QSL rcvd", "LoTW rcvd" })
             grid.Columns.Add(h, h);
         foreach (var q in qsos.OrderBy(q => q.Date).ThenBy(q => q.Time))
@@ -716,5 +716,5 @@ public sealed class AwardsForm : Form
         f.ShowDialog(this);
     }
 
-    private int cad(int px) => LogicalToDeviceUnits(px);
+    private int cad(int px) => this.LogicalToDeviceUnits(px);
 }

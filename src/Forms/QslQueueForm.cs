@@ -121,10 +121,10 @@ namespace ShackAssistant.Forms
             btnClear.Click += (s, e) => ClearQueue();
             bottom.Controls.AddRange(new Control[] { btnLabels, btnSheets, btnCards, btnRemove, btnClear, btnClose });
             // Keeps Close pinned 10 logical pixels from the right edge as the panel resizes.
-            bottom.Resize += (s, e) => btnClose.Left = bottom.ClientSize.Width - btnClose.Width - LogicalToDeviceUnits(10);
+            bottom.Resize += (s, e) => btnClose.Left = bottom.ClientSize.Width - btnClose.Width - this.LogicalToDeviceUnits(10);
             // Sets the position once now as well, since Resize may not fire before the form is
             // first shown.
-            btnClose.Left = bottom.ClientSize.Width - btnClose.Width - LogicalToDeviceUnits(10);
+            btnClose.Left = bottom.ClientSize.Width - btnClose.Width - this.LogicalToDeviceUnits(10);
 
             Controls.Add(_dgv);
             Controls.Add(top);
@@ -368,7 +368,7 @@ namespace ShackAssistant.Forms
         {
             // The dialog turns off autoscaling, so every size is scaled by hand from a 96-DPI
             // base. For example, at 144 DPI, 440 becomes 660.
-            int Px(int v) => (int)(DeviceDpi / 96f * v);
+            int Px(int v) => (int)(this.DeviceDpi / 96f * v);
             using var dlg = new Form
             {
                 Text = "Some QSOs already printed",
@@ -417,7 +417,7 @@ namespace ShackAssistant.Forms
         // Small two-choice modal for what to do with the just-printed QSOs
         private QueueDisposition AskQueueDisposition(int count)
         {
-            int Px(int v) => (int)(DeviceDpi / 96f * v);   // dp at 96 -> this screen
+            int Px(int v) => (int)(this.DeviceDpi / 96f * v);   // dp at 96 -> this screen
             using var dlg = new Form
             {
                 Text = "Printed",

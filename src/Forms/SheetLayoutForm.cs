@@ -84,7 +84,7 @@ public class SheetLayoutForm : Form
         {
             // The offsets are converted to device units each time, because the panel's size is in
             // device pixels after DPI scaling.
-            int m = LogicalToDeviceUnits(10), gap = LogicalToDeviceUnits(8), y = LogicalToDeviceUnits(7);
+            int m = this.LogicalToDeviceUnits(10), gap = this.LogicalToDeviceUnits(8), y = this.LogicalToDeviceUnits(7);
             btnCancel.Location = new Point(bottom.ClientSize.Width - btnCancel.Width - m, y);
             btnOk.Location = new Point(btnCancel.Left - btnOk.Width - gap, y);
         }
@@ -256,11 +256,11 @@ public class SheetLayoutForm : Form
             RowSpacing.Fix(left, 8);
             // Widen the panel to its content plus padding so the group boxes don't hug the
             // window border.
-            int contentW = left.Controls.Cast<Control>().Max(c => c.Right) + left.Padding.Right + LogicalToDeviceUnits(6);
+            int contentW = left.Controls.Cast<Control>().Max(c => c.Right) + left.Padding.Right + this.LogicalToDeviceUnits(6);
             if (contentW > left.Width) left.Width = contentW;
             // The content bottom is measured again after spacing is fixed, so the minimum height
             // reflects the grown group boxes.
-            contentBottom = left.Controls.Cast<Control>().Max(c => c.Bottom) + LogicalToDeviceUnits(6);
+            contentBottom = left.Controls.Cast<Control>().Max(c => c.Bottom) + this.LogicalToDeviceUnits(6);
         }
         void FitHeight(object? s, EventArgs e)
         {
@@ -272,7 +272,7 @@ public class SheetLayoutForm : Form
             int minH = Math.Min(want, avail);
             // The extra 300 logical pixels of width keep some room for the preview beside the
             // settings panel.
-            MinimumSize = new Size(left.Width + LogicalToDeviceUnits(300) + nonClientW, minH);
+            MinimumSize = new Size(left.Width + this.LogicalToDeviceUnits(300) + nonClientW, minH);
             Height = Math.Max(Height, minH);
         }
 

@@ -37,7 +37,7 @@ public static class AwardCatalog
 
     /// <summary>The Mixed, CW, Phone and Digital columns, one column per band given,
     /// then the satellite column.</summary>
-    internal static List<AwardColumn> Standard(IEnumerable<string> bands, bool sat)
+    internal static List<AwardColumn> Standard(IEnumerable<string> bands, bool sat = false)
     {
         // Extras and other code look columns up by these ids ("CW", "PHONE", "DIGITAL", the band
         // names), so the ids must not change. Mixed and the mode columns take satellite QSOs as

@@ -11,8 +11,8 @@ namespace ShackAssistant.Helpers.Awards
     // (SOTA's unnamed refs). Record-driven awards (WAZ/WAS) pass no `values`; rows are what's there.
     public sealed record AwardStanding(
         int Score,
-        (int Level, string Name)? Reached,
-        (int Level, string Name)? Next,
+        (int Value, string Name)? Reached,
+        (int Value, string Name)? Next,
         string? Missing) // null = all columns complete
     {
         /// <summary>
