@@ -350,6 +350,21 @@ static void *capture_loop(void *arg)
     return NULL;
 }
 
+static void write_out(Device *d, WAVEHDR *h, uint64_t frames)
+{
+    if (!d->out) return;
+    fwrite(h->lpData, 1, frames * frame_bytes(d), d->out);
+    d->outBytes += (uint32_t)(frames * frame_bytes(d));
+    wav_header(d);
+}
+
+/* Frames of the buffer now playing that have been played out. */
+static uint64_t played_into(Device *d)
+{
+    double into = seconds_since(&d->start) * d->fmt.nSamplesPerSec - (double)d->done;
+    return into <= 0 ? 0 : into < d->current ? (uint64_t)into : d->current;
+}
+
 /* Playback: buffers play back to back from the moment they are written; each is appended to
  * the WAV file and handed back once its playing time has passed. */
 static void *playback_loop(void *arg)
@@ -376,12 +391,7 @@ static void *playback_loop(void *arg)
         struct timespec due = d->start;
         add_seconds(&due, (double)(d->done + d->current) / d->fmt.nSamplesPerSec);
         if (pthread_cond_timedwait(&d->cond, &d->lock, &due) == 0) continue;
-        if (d->out)
-        {
-            fwrite(h->lpData, 1, d->current * frame_bytes(d), d->out);
-            d->outBytes += (uint32_t)(d->current * frame_bytes(d));
-            wav_header(d);
-        }
+        write_out(d, h, d->current);
         d->done += d->current;
         d->current = 0;
         finish_first(d);
@@ -452,12 +462,14 @@ static int enqueue(void *h, int capture, WAVEHDR *hdr, int size)
     return rc;
 }
 
-/* Stops the device and hands every queued buffer back as done. */
+/* Stops the device and hands every queued buffer back as done; what was played of the
+ * buffer now playing goes to the WAV file. */
 static int reset(void *h, int capture)
 {
     Device *d = device(h, capture);
     if (!d) return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->lock);
+    if (!capture && d->current > 0) write_out(d, d->queue[0], played_into(d));
     while (d->count > 0) finish_first(d);
     d->running = 0; d->done = 0; d->current = 0;
     clock_gettime(CLOCK_MONOTONIC, &d->start);
@@ -558,12 +570,7 @@ int waveOutGetPosition(void *h, MMTIME *t, int size)
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!t || size < (int)sizeof *t) return MMSYSERR_INVALPARAM;
     pthread_mutex_lock(&d->lock);
-    uint64_t frames = d->done;
-    if (d->current > 0)
-    {
-        double into = seconds_since(&d->start) * d->fmt.nSamplesPerSec - (double)d->done;
-        if (into > 0) frames += into < d->current ? (uint64_t)into : d->current;
-    }
+    uint64_t frames = d->done + played_into(d);
     pthread_mutex_unlock(&d->lock);
     if (t->wType == TIME_SAMPLES) t->u = (uint32_t)frames;
     else { t->wType = TIME_BYTES; t->u = (uint32_t)(frames * frame_bytes(d)); }
