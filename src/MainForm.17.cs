@@ -338,7 +338,7 @@ public partial class MainForm : Form
         _rxFilling = true;
         try
         {
-            if (kind == RxLevel.Rf)
+            if (kind == RxLevel.RfGain)
             {
                 ShowLevel(_tbRfGain, _lblRfGain, value);
                 ShowLevel(_tbRfGainX, _lblRfGainX, value);

@@ -10,6 +10,9 @@ namespace ShackAssistant.Helpers;
 /// </summary>
 public static class CatCommand
 {
+    /// <summary>CI-V: the PC's address, the end of a frame, and the radio's OK and NG answers.</summary>
+    public const byte Pc = 0xE0, CivEnd = 0xFD, Ack = 0xFB, Rejected = 0xFA;
+
     private static readonly Regex Tag = new(
         @"<\s*CAT\s*(HEX|ASC)\b([^>]*)>",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);

@@ -43,6 +43,10 @@ namespace ShackAssistant.Helpers
         /// one.
         /// </summary>
         public const int RIG_VFO_CURR = 1 << 29;
+        public const int RIG_VFO_CURRENT = RIG_VFO_CURR;
+
+        /// <summary>RIG_FUNC_SATMODE, bit 26 of Hamlib's setting_t.</summary>
+        public const ulong RIG_FUNC_SATMODE = 1UL << 26;
 
         /// <summary>
         /// Hamlib calls return this on success. The negative codes are translated by ErrorText.
@@ -108,11 +112,24 @@ namespace ShackAssistant.Helpers
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int rig_get_freq(nint rig, int vfo, out double freq);
 
-        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int rig_set_mode(nint rig, int vfo, ulong mode, int width);
+        // pbwidth_t and token_t are C longs: 64 bits on Linux, 32 on Windows; nint carries both.
+        public static int rig_set_mode(nint rig, int vfo, ulong mode, int width) => rig_set_mode_native(rig, vfo, mode, width);
+
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "rig_set_mode")]
+        private static extern int rig_set_mode_native(nint rig, int vfo, ulong mode, nint width);
+
+        public static int rig_get_mode(nint rig, int vfo, out ulong mode, out int width)
+        {
+            int r = rig_get_mode_native(rig, vfo, out mode, out nint w);
+            width = (int)w;
+            return r;
+        }
+
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "rig_get_mode")]
+        private static extern int rig_get_mode_native(nint rig, int vfo, out ulong mode, out nint width);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int rig_get_mode(nint rig, int vfo, out ulong mode, out int width);
+        public static extern int rig_get_func(nint rig, int vfo, ulong func, out int status);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int rig_set_ptt(nint rig, int vfo, int ptt);
@@ -126,11 +143,21 @@ namespace ShackAssistant.Helpers
         /// <summary>
         /// The token returned here is what rig_set_conf expects as its token argument.
         /// </summary>
-        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int rig_token_lookup(nint rig, [MarshalAs(UnmanagedType.LPStr)] string name);
+        public static int rig_token_lookup(nint rig, string name) => (int)rig_token_lookup_native(rig, name);
 
-        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int rig_set_conf(nint rig, int token, [MarshalAs(UnmanagedType.LPStr)] string val);
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "rig_token_lookup")]
+        private static extern nint rig_token_lookup_native(nint rig, [MarshalAs(UnmanagedType.LPStr)] string name);
+
+        public static int rig_set_conf(nint rig, int token, string val) => rig_set_conf_native(rig, token, val);
+
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "rig_set_conf")]
+        private static extern int rig_set_conf_native(nint rig, nint token, [MarshalAs(UnmanagedType.LPStr)] string val);
+
+        /// <summary>A setting's value as text, into a buffer of the given length.</summary>
+        public static int rig_get_conf2(nint rig, int token, System.Text.StringBuilder val, int valLen) => rig_get_conf2_native(rig, token, val, valLen);
+
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "rig_get_conf2")]
+        private static extern int rig_get_conf2_native(nint rig, nint token, [MarshalAs(UnmanagedType.LPStr)] System.Text.StringBuilder val, int valLen);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void rig_set_cache_timeout_ms(nint rig, int hctype, int ms);
