@@ -37,6 +37,9 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 
     public static readonly string UserFilesFolder = PickDocsFolder("UserFiles");
 
+    /// <summary>The one folder exports go to, each kind in its own subfolder (see ExportFolders).</summary>
+    public static readonly string ExportFolder = PickDocsFolder("Export");
+
     public const string DefaultUser = "Default";
 
     public static string ActiveUser { get; private set; } = DefaultUser;

@@ -126,7 +126,7 @@ public static class MyRefs
         foreach (var p in new[] { RefProgram.Sota, RefProgram.Pota, RefProgram.Wwff })
             foreach (var r in active.GetValueOrDefault(p) ?? new List<string>())
             {
-                RefEntry? e = RefLists.Resolve(p, r);
+                RefEntry? e = RefLists.Resolve(p, r, 0);
                 if (e is null) continue;
                 string g = (e.Grid ?? "").Trim().ToUpperInvariant();
                 if (g.Length >= 6 && StationSetupForm.IsValidLocator(g[..6])) return g[..6];
