@@ -1,5 +1,6 @@
 // Stand-in: members of .NET 5+ and of .NET's Windows Forms that net48 and Mono lack,
 // written as the framework names them (C# 14 extension members), so the project's calls stay as written.
+global using static System.Windows.Forms.DpiUnits;
 using System.Text;
 
 namespace System
@@ -18,6 +19,15 @@ namespace System
             {
                 if (overwrite && IO.File.Exists(destFileName)) IO.File.Delete(destFileName);
                 IO.File.Move(sourceFileName, destFileName);
+            }
+        }
+
+        extension(Security.Cryptography.MD5)
+        {
+            public static byte[] HashData(byte[] source)
+            {
+                using var md5 = Security.Cryptography.MD5.Create();
+                return md5.ComputeHash(source);
             }
         }
 
@@ -75,16 +85,20 @@ namespace System
     }
 }
 
-namespace System.Text
+namespace System
 {
+    // In System, so that a call written System.Text.Encoding.Latin1 finds it without a using of System.Text.
     public static class EncodingShims
     {
-        extension(Encoding)
+        extension(Text.Encoding)
         {
-            public static Encoding Latin1 => Encoding.GetEncoding(28591);
+            public static Text.Encoding Latin1 => Text.Encoding.GetEncoding(28591);
         }
     }
+}
 
+namespace System.Text
+{
     /// <summary>Mono carries the code pages itself; registering this provider adds nothing.</summary>
     public sealed class CodePagesEncodingProvider : EncodingProvider
     {
@@ -109,6 +123,16 @@ namespace System.Windows.Forms
 {
     /// <summary>.NET 9's colour modes; Mono's Windows Forms has the classic light look only.</summary>
     public enum SystemColorMode { Classic = 0, System = 1, Dark = 2 }
+
+    /// <summary>
+    /// A control's own DeviceDpi and LogicalToDeviceUnits, for the calls that a control makes on
+    /// itself without a receiver (extension members are found only through one). Mono draws at 96 dpi.
+    /// </summary>
+    public static class DpiUnits
+    {
+        public static int DeviceDpi => 96;
+        public static int LogicalToDeviceUnits(int value) => value;
+    }
 
     public delegate void DpiChangedEventHandler(object? sender, DpiChangedEventArgs e);
 
