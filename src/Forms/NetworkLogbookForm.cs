@@ -216,8 +216,8 @@ public sealed class NetworkLogbookForm : Form
 
     private void LayoutServer()
     {
-        int margin = LogicalToDeviceUnits(8);
-        int gap = LogicalToDeviceUnits(8);
+        int margin = this.LogicalToDeviceUnits(8);
+        int gap = this.LogicalToDeviceUnits(8);
         int right = _grpServer.ClientSize.Width - margin;
         _lblWho.Left = margin;
         _lblWho.Width = TextRenderer.MeasureText(_lblWho.Text, _lblWho.Font).Width + 2;
@@ -226,7 +226,7 @@ public sealed class NetworkLogbookForm : Form
             return;
         }
         _cboServer.Left = _lblWho.Right + gap;
-        _cboServer.Width = Math.Max(LogicalToDeviceUnits(80), right - _cboServer.Left);
+        _cboServer.Width = Math.Max(this.LogicalToDeviceUnits(80), right - _cboServer.Left);
     }
 
     private void Fill()
@@ -297,7 +297,7 @@ public sealed class NetworkLogbookForm : Form
         {
             // Port clamped into 1-65535, the TCP range; for example a saved 0 becomes 1 and 70000
             // becomes 65535. Database is left blank, as this is the server, not a logbook in it.
-            return new NetworkTarget(_server.Host.Trim(), Math.Clamp(_server.Port, 1, 65535), _server.User.Trim(), _server.Password, "");
+            return new NetworkTarget(_server.Host.Trim(), Math.Clamp(_server.Port, 1, 65535), _server.User.Trim(), NetworkServers.PasswordFor(_server), "");
         }
         // Blanks with the usual MySQL port; an empty Host is what Fill and Connect test for
         // "nothing chosen".
@@ -318,7 +318,7 @@ public sealed class NetworkLogbookForm : Form
 
     private void SizeColumns()
     {
-        int[] widths = ColumnWidths(_list.ClientSize.Width, SystemInformation.VerticalScrollBarWidth, DeviceDpi / 96f);
+        int[] widths = ColumnWidths(_list.ClientSize.Width, SystemInformation.VerticalScrollBarWidth, this.DeviceDpi / 96f);
         for (int i = 0; i < widths.Length && i < _list.Columns.Count; i++)
         {
             _list.Columns[i].Width = widths[i];
@@ -731,7 +731,7 @@ public sealed class NetworkLogbookForm : Form
     {
         // The dialog has AutoScaleMode.None, so every size is scaled by hand from this window's
         // DPI; at 120 DPI, 430 becomes 537.
-        int Scaled(int px) => (int)(DeviceDpi / 96f * px);
+        int Scaled(int px) => (int)(this.DeviceDpi / 96f * px);
 
         var dlg = new Form
         {
@@ -783,7 +783,7 @@ public sealed class NetworkLogbookForm : Form
 
     private (string Database, string Error) CreateWatched(NetworkTarget server, string name, LogBook fill)
     {
-        int Scaled(int px) => (int)(DeviceDpi / 96f * px);
+        int Scaled(int px) => (int)(this.DeviceDpi / 96f * px);
 
         // Nothing to copy, so no progress window: an empty or station-only logbook is written with
         // just the wait cursor.
@@ -898,8 +898,7 @@ public sealed class NetworkLogbookForm : Form
             NetworkLogStore.CreateDatabase(server, database);
             // A copy with the database set, so the caller's server target keeps its empty
             // Database.
-            NetworkTarget target = server with { };
-            target.Database = database;
+            NetworkTarget target = server with { Database = database };
             // A null fill still writes an empty logbook, so the tables are there for the first
             // QSO.
             new NetworkLogStore(target).Save(fill ?? LogBook.New(), progress);
@@ -921,7 +920,7 @@ public sealed class NetworkLogbookForm : Form
     /// </summary>
     internal Form BuildNewDialog()
     {
-        int Scaled(int px) => (int)(DeviceDpi / 96f * px);
+        int Scaled(int px) => (int)(this.DeviceDpi / 96f * px);
 
         var dlg = new Form
         {

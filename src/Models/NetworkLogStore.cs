@@ -25,7 +25,7 @@ public sealed record NetworkTarget(string Host, int Port, string User, string Pa
     public static bool IsUri(string s) => s.StartsWith("mysql://", StringComparison.OrdinalIgnoreCase);
 
     /// <returns>The target, or null if <paramref name="uri"/> is not one of these</returns>
-    public static NetworkTarget? Parse(string uri, string password)
+    public static NetworkTarget? Parse(string uri, string password = "")
     {
         if (!IsUri(uri)) return null;
         try
@@ -49,4 +49,26 @@ public sealed record NetworkLogbook(string Database, int Qsos, string Callsign, 
     public string StartShown => Start.Length >= 16 && Start[10] == ' ' ? Start[..16] : Start;
     public string Name => NetworkLogStore.NiceName(Database);
     public override string ToString() => Callsign.Length > 0 ? $"{Name}   ({Qsos} QSOs, {Callsign})" : $"{Name}   ({Qsos} QSOs)";
+}
+
+public sealed partial class NetworkLogStore
+{
+    /// <summary>How often a write is tried when the server fails it for a passing reason.</summary>
+    private const int Tries = 3;
+
+    /// <summary>Runs <paramref name="work"/>, and runs it again when the server failed it for a
+    /// passing reason - a deadlock, a lock wait that timed out, or the link lost on the way.
+    /// Anything else, and the last failure, goes to the caller.</summary>
+    private static void Retrying(Action work)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { work(); return; }
+            catch (MySqlConnector.MySqlException ex) when (attempt < Tries && (LostConnection(ex)
+                || ex.ErrorCode is MySqlConnector.MySqlErrorCode.LockDeadlock or MySqlConnector.MySqlErrorCode.LockWaitTimeout))
+            {
+                Thread.Sleep(200 * attempt);
+            }
+        }
+    }
 }

@@ -1,0 +1,170 @@
+using System.Reflection;
+using System.Windows.Forms;
+using MySqlConnector;
+using ShackAssistant.Forms;
+using ShackAssistant.Helpers;
+using ShackAssistant.Helpers.Net;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Tests;
+
+/// <summary>The network logbook against the MariaDB server that .ci/run starts on 127.0.0.1
+/// (account sa_test, which may make sa_* databases), and two peers talking on 127.0.0.1.</summary>
+public class NetworkTests
+{
+    private static readonly NetworkTarget Server = new("127.0.0.1", 3306, "sa_test", "sa_test", "");
+
+    private static NetworkTarget NewBook()
+    {
+        var (database, error) = NetworkLogbookForm.Create(Server, "t" + Guid.NewGuid().ToString("N").Substring(0, 10), null);
+        Assert.Null(error);
+        return Server with { Database = database };
+    }
+
+    private static QsoRecord Qso(string call) => new() { Date = "2026-12-15", Time = "01:02", Callsign = call, Band = "20m", Mode = "CW" };
+
+    private static void Pump(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    [Fact]
+    public void QsoAddedOnOneStoreReachesTheOtherByPoll()
+    {
+        var target = NewBook();
+        try
+        {
+            var one = new NetworkLogStore(target);
+            var two = new NetworkLogStore(target);
+            var bookOne = one.Load();
+            var bookTwo = two.Load();
+            var rec = Qso("DL1ABC");
+            bookOne.Records.Insert(0, rec);
+            one.Added(bookOne, rec);
+
+            LogMerge.Apply(bookTwo, two.Poll().Changes);
+            Assert.Equal("DL1ABC", Assert.Single(bookTwo.Records).Callsign);
+            Assert.Empty(one.Poll().Changes);
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    [Fact]
+    public void LogbookIsRenamedThenDeleted()
+    {
+        var target = NewBook();
+        var renamed = target.Database + "_r";
+        NetworkLogStore.RenameDatabase(Server, target.Database, renamed);
+        var names = NetworkLogStore.List(Server).Select(b => b.Database).ToList();
+        Assert.Contains(renamed, names);
+        Assert.DoesNotContain(target.Database, names);
+
+        NetworkLogStore.DropDatabase(Server, renamed);
+        Assert.False(NetworkLogStore.DatabaseExists(Server, renamed));
+    }
+
+    [Fact]
+    public void StationsWindowListsEveryStationThatBeat()
+    {
+        var target = NewBook();
+        try
+        {
+            var net = new NetworkLogStore(target);
+            net.Heartbeat("G4TST", "G4TST", "20m", "CW", "", "1.0");
+            // The other machine's beat, as its own copy writes it.
+            using (var con = new MySqlConnection(target.ConnectionString))
+            {
+                con.Open();
+                using var cmd = new MySqlCommand("INSERT INTO station_seen (machine, callsign, seen_utc) VALUES (@m, @c, UTC_TIMESTAMP())", con);
+                cmd.Parameters.AddWithValue("@m", "OTHER-PC");
+                cmd.Parameters.AddWithValue("@c", "DL1ABC");
+                cmd.ExecuteNonQuery();
+            }
+            using var window = new NetworkStationsForm(() => net.Stations(), new AppSettings(), net.Display, null, null);
+            window.Show();
+            var list = window.Controls.OfType<ListView>().Single();
+            Pump(() => list.Items.Count > 0);
+            Assert.Equal(["DL1ABC", "G4TST"], list.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text).OrderBy(c => c));
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    [Fact]
+    public void SerialIsClaimedOnceAndFreeAgainWhenReleased()
+    {
+        var target = NewBook();
+        try
+        {
+            var one = new NetworkLogStore(target);
+            var two = new NetworkLogStore(target);
+            Func<string, long?> serialOf = s => long.TryParse(s, out var n) ? n : null;
+            long first = one.ClaimSerial(serialOf), second = two.ClaimSerial(serialOf);
+            Assert.NotEqual(first, second);
+            Assert.Equal(new[] { first, second }.OrderBy(n => n), one.HeldSerials().Select(h => h.N));
+
+            one.ReleaseSerial(first);
+            Assert.Equal(first, two.ClaimSerial(serialOf));
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    private static string DialogSays(string password, out List<string> books)
+    {
+        using var dialog = new NetworkLogbookForm(new AppSettings(), new NetworkServer("test", Server.Host, Server.Port, Server.User, password));
+        dialog.Show();
+        var status = (Label)typeof(NetworkLogbookForm).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+        Pump(() => !status.Text.StartsWith("Connecting"));
+        books = dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<ListView>())
+            .SelectMany(l => l.Items.Cast<ListViewItem>()).Select(i => i.SubItems[1].Text).ToList();
+        return status.Text;
+    }
+
+    [Fact]
+    public void LogbookDialogListsTheServerOrSaysWhyNot()
+    {
+        var target = NewBook();
+        try
+        {
+            Assert.StartsWith("Connected", DialogSays(Server.Password, out var books));
+            Assert.Contains(NetworkLogStore.NiceName(target.Database), books);
+            Assert.Contains("Access denied", DialogSays("wrong", out books));
+            Assert.Empty(books);
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    [Fact]
+    public void PasswordTypedOnceServesTheSession()
+    {
+        var bare = new NetworkTarget("127.0.0.1", 3306, "sa_session", "", "");
+        Assert.True(ServerLogin.NeedsAsking(bare));
+        NetworkServers.Remember(bare.Host, bare.Port, bare.User, "typed");
+        try
+        {
+            Assert.False(ServerLogin.NeedsAsking(bare));
+            Assert.Equal("typed", ServerLogin.Ensure(null, bare)!.Password);
+        }
+        finally { NetworkServers.Forget(bare.Host, bare.Port, bare.User); }
+    }
+
+    [Fact]
+    public void TwoPeersMergeTheQsoEachLacks()
+    {
+        var (a, b) = (LogBook.New(), LogBook.New());
+        a.Records.Add(Qso("DL1ABC"));
+        b.Records.Add(Qso("JA1XYZ"));
+        LogIdentity.Stamp(a);
+        LogIdentity.Stamp(b);
+        using var syncA = new PeerSync(ask => new PeerSync.Answer(LogSync.Everything(a)));
+        using var syncB = new PeerSync(ask => new PeerSync.Answer(LogSync.Everything(b)));
+        Assert.True(syncA.Start() && syncB.Start());
+
+        var fromA = PeerSync.AskOf("127.0.0.1", syncA.Port, new PeerSync.Ask("all"), 5000);
+        var fromB = PeerSync.AskOf("127.0.0.1", syncB.Port, new PeerSync.Ask("all"), 5000);
+        LogMerge.Apply(a, fromB!.Changes!);
+        LogMerge.Apply(b, fromA!.Changes!);
+        foreach (var book in new[] { a, b })
+            Assert.Equal(["DL1ABC", "JA1XYZ"], book.Records.Select(r => r.Callsign).OrderBy(c => c));
+    }
+}
