@@ -91,7 +91,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void SerialIsClaimedOnceAndFreeAgainWhenReleased()
+    public void SerialIsClaimedOnceAndHandedOutAgainWhenReleased()
     {
         var target = NewBook();
         try
@@ -103,8 +103,8 @@ public class NetworkTests
             Assert.NotEqual(first, second);
             Assert.Equal(new[] { first, second }.OrderBy(n => n), one.HeldSerials().Select(h => h.N));
 
-            one.ReleaseSerial(first);
-            Assert.Equal(first, two.ClaimSerial(serialOf));
+            two.ReleaseSerial(second);
+            Assert.Equal(second, one.ClaimSerial(serialOf));
         }
         finally { NetworkLogStore.DropDatabase(Server, target.Database); }
     }
