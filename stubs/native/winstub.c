@@ -3,10 +3,12 @@
  * name to this library (libwinstub.so), which the build compiles with gcc.
  *
  * Window, theme and printer calls answer as a plain system without such a feature would.
- * kernel32's events are real (pthread). winmm is a sound-card stand-in: one capture device
- * that reads the WAV file named in SHACK_WAVE_IN (silence without one) and one playback
- * device that writes what it plays to the WAV file named in SHACK_WAVE_OUT, both in real time. */
+ * kernel32's events are real (pthread); the clock is not set. winmm is a sound-card stand-in:
+ * one capture device that reads the WAV file named in SHACK_WAVE_IN (silence without one) and
+ * one playback device that writes what it plays to the WAV file named in SHACK_WAVE_OUT, both
+ * in real time. */
 #define _GNU_SOURCE
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -143,6 +145,9 @@ BOOL CloseHandle(void *h)
 }
 
 BOOL SetDllDirectory(const void *path) { return 1; }
+
+/* The clock is not set from here: the answer is Windows' ERROR_ACCESS_DENIED. */
+BOOL SetSystemTime(const void *time) { errno = 5; return 0; }
 
 /* ---- winmm: one WAV-file capture device and one WAV-file playback device ---- */
 
@@ -496,6 +501,10 @@ static int close_device(void *h, int capture)
     free(d);
     return MMSYSERR_NOERROR;
 }
+
+/* Linux timers are fine-grained already. */
+int timeBeginPeriod(int ms) { return 0; }
+int timeEndPeriod(int ms) { return 0; }
 
 int waveInGetNumDevs(void) { return 1; }
 int waveInGetDevCapsW(intptr_t id, WAVEINCAPS *caps, int size)
