@@ -204,7 +204,7 @@ internal sealed class KeyingFrames
 	/// </summary>
 	private void UpdateEnabled()
 	{
-		bool hasPtt = _ptt.Method != PttMethod.None;
+		bool hasPtt = _ptt.Method != PttMode.None;
 		_usePtt.Enabled = hasPtt;
 		_usePtt.Text = hasPtt ? UsePttText : UsePttText + NoPttText;
 	}
