@@ -70,7 +70,7 @@ public sealed class NetworkStationsForm : Form
         FormClosing += (_, _) => _settings.SaveWindowBounds(BoundsName, Bounds, this.DeviceDpi);
         _timer.Tick += (_, _) => ReadStations();
         Load += (_, _) => { ReadStations(); _timer.Start(); };
-        FormClosed += (_, _) => { _timer.Dispose(); if (_notes != null) _notes.Changed -= NotesChanged; };
+        Disposed += (_, _) => { _timer.Dispose(); if (_notes != null) _notes.Changed -= NotesChanged; };
     }
 
     private void BuildUi()
