@@ -23,7 +23,11 @@ public static class HamlibUpdater
     /// <summary>
     /// Unauthenticated GitHub API call; only the latest release is looked at, never older ones.
     /// </summary>
-    private const string Api = "https://api.github.com/repos/Hamlib/Hamlib/releases/latest";
+    private const string DefaultApi = "https://api.github.com/repos/Hamlib/Hamlib/releases/latest";
+
+    /// <summary>Where the latest release is asked for: the setting hamlib_settings/release_api
+    /// points it at another server, such as a local stand-in; GitHub is the default.</summary>
+    private static string Api => new AppSettings().Get("hamlib_settings", "release_api", DefaultApi);
     private const string Dll = "libhamlib-4.dll";
 
     public const string Pending = "_pending";
