@@ -250,7 +250,7 @@ public partial class MainForm : Form
             var (result, msg) = await HrdLogService.UploadQsoAsync(adif, user.ToUpperInvariant(), code);
             AppLogger.HrdLog.Info($"Upload {call}: {result} {msg}");
             // Only a login refusal is permanent.
-            bool sent = result == HrdLogService.Result.Ok ||
+            bool sent = result == HrdLogService.Result.Added ||
                         result == HrdLogService.Result.Duplicate;
             SetStatusLeft(sent
                 ? call + ": HRDLog upload OK" + (result == HrdLogService.Result.Duplicate ? " (already there)" : "")
@@ -345,7 +345,7 @@ public partial class MainForm : Form
                 BeginInvoke(() =>
                 {
                     _hrdOnAirBusy = false;
-                    if (result == HrdLogService.Result.Ok)
+                    if (result == HrdLogService.Result.Added)
                     {
                         // Log every frequency change, not the periodic
                         // refresh that goes out every five minutes.
@@ -412,7 +412,7 @@ public partial class MainForm : Form
 
             // A password refusal or a locked account is permanent.
             // "Already on file" still counts as sent.
-            bool sent = result == EqslService.UploadResult.Ok ||
+            bool sent = result == EqslService.UploadResult.Added ||
                         result == EqslService.UploadResult.Duplicate;
             SetStatusLeft(sent
                 ? call + ": eQSL upload OK" + (result == EqslService.UploadResult.Duplicate ? " (already there)" : "")
@@ -433,9 +433,9 @@ public partial class MainForm : Form
                     return;
                 }
                 SetEqslBullet(UploadError);
-                // A locked account is treated like a wrong password, because neither goes away by
+                // A refused login is permanent: it does not go away by
                 // retrying.
-                if (result is EqslService.UploadResult.AuthFailed or EqslService.UploadResult.Locked)
+                if (result is EqslService.UploadResult.LoginRefused)
                 {
                     _eqslBlocked = true;
                     _logbook.Station["EqslUpload"] = "False";
@@ -688,7 +688,7 @@ public partial class MainForm : Form
             // then.
             if (!_settings.WsjtxFollow) return;
             var due = follower.Due(Environment.TickCount64);
-            if (due.HasValue) FillFromWsjtx(due.Value.call, due.Value.grid, due.Value.report);
+            if (due.HasValue) FillFromWsjtx(due.Value.call, due.Value.grid, due.Value.sent);
         };
         _wsjtxTimer.Start();
     }

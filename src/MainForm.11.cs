@@ -56,7 +56,7 @@ namespace ShackAssistant
                 // The previous QSO's fields go only when something was there; the frequency stays
                 // because it still belongs to the rig.
                 if (current.Length > 0)
-                    WipeFields(callsignToo: true, keepFrequency: true);
+                    WipeFields(true, true);
                 txtCallsign.Text = _wsjtxFilled = call;
                 if (_settings.UseQrzLookup)
                     QrzLookup(false);
@@ -168,11 +168,13 @@ namespace ShackAssistant
                 if (txtCallsign.Text.Trim().Equals(rec.Callsign?.Trim(),
                         StringComparison.OrdinalIgnoreCase))
                 {
-                    WipeFields(callsignToo: true, keepFrequency: true);
+                    WipeFields(true, true);
                     _wsjtxFilled = "";
                 }
             }
         }
+
+        static readonly Font UdpPopupFont = new("Arial", 14F, FontStyle.Bold);
 
         void ShowUdpQsoPopup(QsoRecord rec)
         {
@@ -232,7 +234,7 @@ namespace ShackAssistant
             if (band == null)
                 return new Transverter(_settings.TrvOn, _settings.TrvOffsetHz, 0, 0);
             var t = new Transverter(_settings.TrvOn, _settings.TrvOffsetHz,
-                (long)Math.Round(band.Value.From * 1e6), (long)Math.Round(band.Value.To * 1e6));
+                (long)Math.Round(band.Value.Min * 1e6), (long)Math.Round(band.Value.Max * 1e6));
             t.OutBand = BandFor(t.OutLowHz / 1e6);
             return t;
         }
@@ -319,7 +321,7 @@ namespace ShackAssistant
         bool SatRowWanted => _satOn && _hamlib != null && !(_hamlib.Trv.IsQo100 && _hamlib.Trv.Applies);
 
         // The satellite glyph from the emoji font
-        static Image SatIcon(int px) => Bleeps.BleepsEmoji.Picture("🛰", px);
+        static Image SatIcon(int px) => Helpers.Audio.Bleeps.BleepsEmoji.Picture("🛰", px);
 
         void ApplySatFields()
         {

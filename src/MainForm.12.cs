@@ -85,7 +85,7 @@ public partial class MainForm : Form
         // At most one of Scu and Lan is set: Yaesu models go direct, and other LAN rigs use the
         // Icom configuration.
         if (yaesuDirect)
-            _hamlib.Scu = new YaesuLan.ScuConfig(
+            _hamlib.Scu = new Helpers.YaesuLan.ScuConfig(
                 _settings.RigLanHost.Trim(), _settings.RigLanPort,
                 _settings.RigLanUser.Trim(), _settings.RigLanPassword,
                 ScuModels.RelativeMode(RigModelName()),

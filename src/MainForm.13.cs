@@ -585,5 +585,38 @@ namespace ShackAssistant
             if (disposing && components != null) components.Dispose();
             base.Dispose(disposing);
         }
+
+    // The four members of the older MainForm.13.2.cs that no other file holds.
+        private static void ShowLevel(TrackBar bar, Label val, int value)
+        {
+            if (bar == null || bar.IsDisposed) return;
+            bar.Value = Math.Clamp(value, 0, 255);
+            if (val != null) val.Text = LevelPercent(value);
+        }
+
+        /// <summary>
+        /// The radio counts as transmitting for one second after the last power reading over the floor,
+        /// via _poTxUntil.
+        /// </summary>
+        private bool RadioTransmits =>
+            _micPtt || (_lanRemote?.ExternalPtt ?? false) || Environment.TickCount64 < _poTxUntil;
+
+        private void ShowBankKey()
+        {
+            Button b = _btnBank;
+            if (b == null || b.IsDisposed) return;
+            string t = _memBank >= 0 ? "Bk " + _memBank.ToString("00", System.Globalization.CultureInfo.InvariantCulture) + " ▾" : "Bank ▾";
+            if (b.Text != t) b.Text = t;
+        }
+
+        private void ShowRxTx()
+        {
+            if (_lblRxInd == null || _lblRxInd.IsDisposed || _lblTxInd == null || _lblTxInd.IsDisposed) return;
+            bool tx = RadioTransmits;
+            _lblRxInd.BackColor = tx ? SystemColors.Control : Color.FromArgb(60, 190, 90);
+            _lblRxInd.ForeColor = tx ? Color.FromArgb(150, 150, 150) : Color.White;
+            _lblTxInd.BackColor = tx ? Color.FromArgb(210, VolumeW, VolumeW) : SystemColors.Control;
+            _lblTxInd.ForeColor = tx ? Color.White : Color.FromArgb(150, 150, 150);
+        }
     }
 }

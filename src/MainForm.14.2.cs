@@ -174,8 +174,8 @@ public partial class MainForm : Form
     private bool TryGetRigSetting(RigSetting k,out int v) => _rig.TryGetValue(k,out v);
 
 
-    /// <summary>Band names with three frequencies each in MHz, in display order.</summary>
-    private static readonly Dictionary<string,(double Last,double ContestFrequency,double InternetFrequency)> BandMap = new()
+    /// <summary>Band names with their lower and upper edge and default frequency in MHz, in display order.</summary>
+    private static readonly Dictionary<string,(double Min,double Max,double Default)> BandMap = new()
     {
         ["2200m"]=(.1357,.1358,.1356),
         ["160m"] =(1.8,  2.0,  1.85),
@@ -334,8 +334,6 @@ public partial class MainForm : Form
         catch { return null; /* corrupt file: no flag rather than an exception */ }
     }
 
-    /// <summary>The base callsign of cs.</summary>
-    internal static string BaseCall(string cs) => QsoRecord.BaseOf(cs);
     /// <summary>
     /// The width starts at 0, so no text shows until the caller sizes the caption.
     /// </summary>

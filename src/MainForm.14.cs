@@ -181,7 +181,7 @@ public partial class MainForm : Form
     };
 
     this.lblTime = MakeLabel("Time:", 266, 20, 47);
-    this.txtTime = MakeEntry(317, 16, 95, caps: true, fontSize: 12);
+    this.txtTime = MakeEntry(317, 16, 95, bold: true, fontSize: 12);
     this.txtTime.ForeColor = Color.Red;
     this.txtTime.BackColor = Color.White;
     this.txtTime.ReadOnly = true;
@@ -281,18 +281,18 @@ public partial class MainForm : Form
 
   private void BuildMyStationPanel()
   {
-    this.lblMyCallsign = this.NewLabel("Station Callsign:", 0, 18);
-    this.txtMyCallsign = this.NewEntry(0, 18, 0);
-    this.lblMyOperator = this.NewLabel("Operator Callsign:", 0, 18);
-    this.btnMyOperator = this.HamButton(0, 18, 0);
+    this.lblMyCallsign = MakeCaption("Station Callsign:", 0, 18);
+    this.txtMyCallsign = MakeValueLabel(0, 18, 0);
+    this.lblMyOperator = MakeCaption("Operator Callsign:", 0, 18);
+    this.btnMyOperator = MakeValueButton(0, 18, 0);
     this.btnMyOperator.Click += (s, e) => SwitchOperator();
 
-    this.lblMyLocator = this.NewLabel("Station Locator:", 0, 18);
-    this.btnMyLocator = this.HamButton(0, 18, 0);
+    this.lblMyLocator = MakeCaption("Station Locator:", 0, 18);
+    this.btnMyLocator = MakeValueButton(0, 18, 0);
     this.btnMyLocator.Click += (s, e) => EditMyLocator();
 
-    this.lblMyLocation = this.NewLabel("Station Location:", 0, 18);
-    this.btnMyLocation = this.HamButton(0, 18, 0);
+    this.lblMyLocation = MakeCaption("Station Location:", 0, 18);
+    this.btnMyLocation = MakeValueButton(0, 18, 0);
     this.btnMyLocation.Click += (s, e) => EditMyLocation();
 
     this.pnlMyStation.Controls.AddRange(new Control[]

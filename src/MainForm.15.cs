@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
-using ShackAssistant.Hardware;
 using ShackAssistant.Models;
 using Newtonsoft.Json.Linq;
 
@@ -214,7 +213,7 @@ namespace ShackAssistant
         {
             if (_autoCq == null) return;
             // Calls shorter than 3 characters are not looked up; country and zones then go blank.
-            var hit = call.Length >= 3 ? _dxcc?.Lookup(call, removeMaritimeMobile: true, considerPortable: true) : null;
+            var hit = call.Length >= 3 ? _dxcc?.Lookup(call, true, true) : null;
             _countryAuto = hit?.EntityCode ?? "";
             _countryAutoNote = hit == null ? "" : "DXCC " + hit.EntityCode + ", " + ContinentName(hit.Continent);
             EnsureCountryList();                        // the list fills on first use; selecting before it has items selects nothing and leaves the "" sentinel there.
@@ -252,7 +251,7 @@ namespace ShackAssistant
             _autoState?.Reset("");
             txtArrlSect.Text = "";
             _countryManual = false;                                                     // a new QSO falls back to the callsign.
-            var hit = txtCallsign.Text.Trim().Length >= 3 ? _dxcc?.Lookup(txtCallsign.Text.Trim().ToUpperInvariant(), removeMaritimeMobile: true, considerPortable: true) : null;
+            var hit = txtCallsign.Text.Trim().Length >= 3 ? _dxcc?.Lookup(txtCallsign.Text.Trim().ToUpperInvariant(), true, true) : null;
             _autoCq?.Reset(hit?.CqZone.ToString() ?? "");
             _autoItu?.Reset(hit?.ItuZone.ToString() ?? "");
             UpdateStationAuto(txtCallsign.Text.Trim().ToUpperInvariant());

@@ -2,8 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using FlashCap;
 using ShackAssistant.Forms;
-using ShackAssistant.Mapping;
-using ShackAssistant.Radio;
 using Renci.SshNet;
 namespace ShackAssistant;
 

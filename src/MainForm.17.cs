@@ -427,8 +427,8 @@ public partial class MainForm : Form
 
         var caps = RigFeatures.For(_stripRadio ?? "");
 
-        int mode = bev(RigSetting.Mode, out int mv) ? mv >> 8 : -1;
-        bool data = bev(RigSetting.Data, out int dv) && (dv >> 8) != 0;
+        int mode = TryGetRig(RigSetting.Mode, out int mv) ? mv >> 8 : -1;
+        bool data = TryGetRig(RigSetting.Data, out int dv) && (dv >> 8) != 0;
         // With data mode on, the filter comes from the Data setting's low byte instead of from
         // Mode's. An unknown mode gives filter 0, which lights no filter key.
         int filter = data ? dv & 0xFF : mv & 0xFF;
@@ -442,33 +442,33 @@ public partial class MainForm : Form
             _btnData.Enabled = mode < 0 || IcomLanControl.DataAllowed(mode);
         }
 
-        foreach (var (s, b) in _rigToggles) Lit(b, bev(s, out int v) && v != 0);
+        foreach (var (s, b) in _rigToggles) Lit(b, TryGetRig(s, out int v) && v != 0);
         foreach (var (b, v) in _vfoKeys) Lit(b, v == _vfoSel);
         // Antenna: TX antenna in the high byte, RX antenna in bit 0.
-        bool antOn = bev(RigSetting.Antenna, out int ant);
+        bool antOn = TryGetRig(RigSetting.Antenna, out int ant);
         foreach ((var b, int a) in _antKeys) Lit(b, antOn && (ant >> 8) == a);
         Lit(_btnRxAnt, antOn && (ant & 0x01) == 0x01);
-        bool dupOn = bev(RigSetting.Duplex, out int dup);
+        bool dupOn = TryGetRig(RigSetting.Duplex, out int dup);
         foreach ((var b, int v) in _dupKeys) Lit(b, dupOn && dup == v);
 
         // TSQL wins over plain tone: 2 for TSQL, 1 for tone, 0 for neither. The tone keys stay
         // dark until one of the two has been reported.
-        int toneMode = bev(RigSetting.Tsql, out int tv) && tv != 0 ? 2
-                     : bev(RigSetting.Tone, out int nv) && nv != 0 ? 1 : 0;
-        bool hasTone = bev(RigSetting.Tone, out _) || bev(RigSetting.Tsql, out _);
+        int toneMode = TryGetRig(RigSetting.Tsql, out int tv) && tv != 0 ? 2
+                     : TryGetRig(RigSetting.Tone, out int nv) && nv != 0 ? 1 : 0;
+        bool hasTone = TryGetRig(RigSetting.Tone, out _) || TryGetRig(RigSetting.Tsql, out _);
         foreach ((var b, int v) in _toneKeys) Lit(b, hasTone && toneMode == v);
         if (_btnToneFreq is not null)
-            _btnToneFreq.Text = "Tone " + (bev(RigSetting.ToneFreq, out int tg) ? IcomLanControl.ToneText(tg) : "-") + " ▾";
+            _btnToneFreq.Text = "Tone " + (TryGetRig(RigSetting.ToneFreq, out int tg) ? IcomLanControl.ToneText(tg) : "-") + " ▾";
         if (_btnTsqlFreq is not null)
-            _btnTsqlFreq.Text = "TSQL " + (bev(RigSetting.TsqlFreq, out int sg) ? IcomLanControl.ToneText(sg) : "-") + " ▾";
+            _btnTsqlFreq.Text = "TSQL " + (TryGetRig(RigSetting.TsqlFreq, out int sg) ? IcomLanControl.ToneText(sg) : "-") + " ▾";
 
         if (_btnRoof is not null)
         {
-            string r = (caps.Roofings ?? []).FirstOrDefault(r => bev(RigSetting.Roofing, out int h) && r.Hz == h).Label;
+            string r = (caps.Roofings ?? []).FirstOrDefault(r => TryGetRig(RigSetting.Roofing, out int h) && r.Hz == h).Label;
             _btnRoof.Text = "R.FIL " + (r is null ? "" : r + " ") + "▾";
         }
         if (_btnAgc is not null)
-            _btnAgc.Text = "AGC-" + (bev(RigSetting.Agc, out int a) ? (a == 1 ? "FAST" : a == 3 ? "SLOW" : "MID") : "MID");
+            _btnAgc.Text = "AGC-" + (TryGetRig(RigSetting.Agc, out int a) ? (a == 1 ? "FAST" : a == 3 ? "SLOW" : "MID") : "MID");
         var caps2 = IcomLanScope.Caps;
         if (_btnPreamp is not null)
         {
@@ -486,10 +486,10 @@ public partial class MainForm : Form
         // A scope mode value is clamped to the model's list, so it never indexes past it.
         if (_btnScopeFixed is not null)
             _btnScopeFixed.Text = caps.ScopeModes is { } sm
-                ? sm[bev(RigSetting.ScopeFixed, out int fm) ? Math.Clamp(fm, 0, sm.Length - 1) : 0]
-                : bev(RigSetting.ScopeFixed, out int fx) && fx == 1 ? "FIXED" : "CENTER";
+                ? sm[TryGetRig(RigSetting.ScopeFixed, out int fm) ? Math.Clamp(fm, 0, sm.Length - 1) : 0]
+                : TryGetRig(RigSetting.ScopeFixed, out int fx) && fx == 1 ? "FIXED" : "CENTER";
         if (_btnVbw is not null)
-            _btnVbw.Text = bev(RigSetting.ScopeVbw, out int vw) && vw == 1 ? "VBW WIDE" : "VBW NAR";
+            _btnVbw.Text = TryGetRig(RigSetting.ScopeVbw, out int vw) && vw == 1 ? "VBW WIDE" : "VBW NAR";
 
         var caps3 = RigFeatures.For(_stripRadio ?? "");
 
@@ -498,7 +498,7 @@ public partial class MainForm : Form
         try
         {
             foreach (var (s, b, l) in _rigBars)
-                if (bev(s, out int v)) ShowLevel(b, l, v);
+                if (TryGetRig(s, out int v)) ShowLevel(b, l, v);
 
             if (_tbWidth is not null && _lblWidth is not null)
             {
@@ -507,7 +507,7 @@ public partial class MainForm : Form
                 int max = IcomLanControl.WidthMax(mode < 0 ? 1 : mode);
                 _tbWidth.Enabled = max >= 0;
                 if (max >= 0) _tbWidth.Maximum = max;
-                if (max >= 0 && bev(RigSetting.Width, out int w))
+                if (max >= 0 && TryGetRig(RigSetting.Width, out int w))
                 {
                     // TrackBar.Value throws outside Minimum..Maximum, so the maximum for this mode
                     // is set first and the width is clamped to it.
@@ -517,17 +517,17 @@ public partial class MainForm : Form
                 else if (max < 0) _lblWidth.Text = "fixed";
             }
             if (_btnShape is not null)
-                _btnShape.Text = bev(RigSetting.Shape, out int sh) && sh == 1 ? "SOFT" : "SHARP";
-            if (_tbPbtIn is not null && bev(RigSetting.PbtIn, out int pi))
+                _btnShape.Text = TryGetRig(RigSetting.Shape, out int sh) && sh == 1 ? "SOFT" : "SHARP";
+            if (_tbPbtIn is not null && TryGetRig(RigSetting.PbtIn, out int pi))
             { _tbPbtIn.Value = Math.Clamp(pi, 0, 255); _lblPbtIn.Text = PbtText(pi); }
-            if (_tbPbtOut is not null && bev(RigSetting.PbtOut, out int po))
+            if (_tbPbtOut is not null && TryGetRig(RigSetting.PbtOut, out int po))
             { _tbPbtOut.Value = Math.Clamp(po, 0, 255); _lblPbtOut.Text = PbtText(po); }
 
-            foreach (var (s, b, v) in _rigChoices) Lit(b, bev(s, out int cur) && cur == v);
-            if (_nudRef is not null && bev(RigSetting.ScopeRef, out int rd))
+            foreach (var (s, b, v) in _rigChoices) Lit(b, TryGetRig(s, out int cur) && cur == v);
+            if (_nudRef is not null && TryGetRig(RigSetting.ScopeRef, out int rd))
                 _nudRef.Value = Math.Clamp(rd / 100m, -20, 20);
             // The RIT value is not overwritten while the operator is editing it.
-            if (_nudRit is not null && !_nudRit.Focused && bev(RigSetting.RitFreq, out int rit))
+            if (_nudRit is not null && !_nudRit.Focused && TryGetRig(RigSetting.RitFreq, out int rit))
                 _nudRit.Value = Math.Clamp(rit, -9990, 9990);
         }
         finally { _rxFilling = false; }

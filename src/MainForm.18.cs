@@ -117,14 +117,6 @@ namespace ShackAssistant {
 
         private bool TryGetRig(RigSetting k, out int v) => _rig.TryGetValue(k, out v);
 
-        private readonly record struct ContestCell(Label Label, Control Box, Control Key, int Fixed, int Weight)
-        {
-            public Label Label { get; init; } = Label;
-            public Control Box { get; init; } = Box;
-            public Control Key { get; init; } = Key;
-            public int Fixed { get; init; } = Fixed;
-            public int Weight { get; init; } = Weight;
-        }
 
         // What the worker read off the store this cycle — records, tombs and
         // what is held — plus the settings in force at that moment.

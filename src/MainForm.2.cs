@@ -66,7 +66,7 @@ namespace ShackAssistant
         private readonly Dictionary<System.Windows.Forms.Control, int> _dxccOrigTop = new Dictionary<System.Windows.Forms.Control, int>();
         private readonly Dictionary<System.Windows.Forms.Control, int> _entryRowOf = new Dictionary<System.Windows.Forms.Control, int>();
         private readonly Dictionary<System.Windows.Forms.Control, int> _contestWeight = new Dictionary<System.Windows.Forms.Control, int>();
-        private readonly List<(Label lbl, Control input, bool exchange, int width, string exact)> _contestFields = new();
+        private readonly List<(Label Label, Control Value, bool Dynamic, int Min, string Feeds)> _contestFields = new();
         private readonly Dictionary<System.Windows.Forms.Control, Font> _dxccOrigFont = new Dictionary<System.Windows.Forms.Control, Font>();
         private readonly List<Panel> _dxccDividers = new List<Panel>();
 

@@ -163,7 +163,7 @@ namespace ShackAssistant {
             if (peers == null || !_logbook.IsContestLog) return;
             // A join is a choice made among the stations on this network.
             var want = PeerJoin.Decide(peers.Me, peers.Peers(), _asked);
-            if (want.Move == PeerJoin.Move.None) return;
+            if (want.Move == PeerJoin.Move.Wait) return;
             if (want.Move == PeerJoin.Move.Mint) {
                 // Nobody is running this contest yet: this station opens it.
                 _logbook.LogbookId = LogIdentity.NewUid();

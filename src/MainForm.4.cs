@@ -44,7 +44,7 @@ namespace ShackAssistant
             switch (upper)
             {
                 case "<WIPE>":
-                    WipeFields(wipeDate: true);
+                    WipeFields(true);
                     lblStatusLeft.Text = "Wiped.";
                     return;
 
@@ -393,7 +393,7 @@ namespace ShackAssistant
             UpdateEventPeriodIndicator();
             PopulateSatellites();
             UpdateMyStationDisplay();
-            WipeFields(wipeDate: true);
+            WipeFields(true);
 
             if (_settings.ReloadLastLogbook && !string.IsNullOrEmpty(_settings.LastLogbookPath))
             {
@@ -415,15 +415,15 @@ namespace ShackAssistant
                         if (ServerLogin.NeedsAsking(t))
                         {
                             // Asked once the window is up.
-                            Shown += async (_, _) => await OpenServerAfterLogin(t, last);
+                            Shown += (_, _) => ReopenWithPassword(last, t);
                         }
                         else
                         {
-                            OpenStore(new NetworkLogStore(t), last, fromAutoLoad: true);
+                            OpenStore(new NetworkLogStore(t), last, quiet: true);
                         }
                     }
                 }
-                else if (System.IO.File.Exists(last)) { LoadLogbookFile(last, fromAutoLoad: true); }
+                else if (System.IO.File.Exists(last)) { LoadLogbookFile(last, quiet: true); }
                 else { NoLastLogbook(last, null); }
             }
 
@@ -650,7 +650,7 @@ namespace ShackAssistant
 
         private void RunSetupWizard()
         {
-            using var wizard = new FirstRunForm(_settings, serverOpen: _logStore != null);
+            using var wizard = new FirstRunForm(_settings, haveLogbook: _logStore != null);
             wizard.OpenSettings = (tab) => OpenSettings(tab);
             wizard.Apply = ApplyFirstRun;
 

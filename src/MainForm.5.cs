@@ -14,7 +14,6 @@ using Message = System.Windows.Forms.Message;
 using System.Threading.Tasks;
 using System.Threading;
 using ShackAssistant.Models;
-using ShackAssistant.Services;
 using Timer = System.Windows.Forms.Timer;
 using static ShackAssistant.Helpers.HamlibClient;
 
@@ -514,7 +513,7 @@ public partial class MainForm : Form
         switch (_keyBindings.Match(e.KeyData))
         {
             case "log_qso": LogQso(); e.Handled = true; break;
-            case "lookup": QrzLookup(manual: true); e.Handled = true; break;
+            case "lookup": QrzLookup(show: true); e.Handled = true; break;
             case "logbook": OpenLogbook(); e.Handled = true; break;
             case "dx_cluster": OpenDxCluster(); e.Handled = true; break;
             case "wipe": WipeFields(); txtCallsign.Focus(); e.Handled = true; break;
@@ -545,7 +544,7 @@ public partial class MainForm : Form
         if (keyData == Keys.Tab && txtCallsign.Focused && txtCallsign.Text.Trim().ToUpper().Length >= 3)
         {
             SendCallsignToDxCluster();
-            if (_settings.UseQrzLookup) QrzLookup(manual: false);
+            if (_settings.UseQrzLookup) QrzLookup(show: false);
         }
         return base.ProcessCmdKey(ref msg, keyData);
     }
@@ -602,7 +601,7 @@ public partial class MainForm : Form
 
         // A callsign: look it up (if enabled) and move on to the name.
         if (_settings.UseQrzLookup && value.Length >= 3)
-            QrzLookup(manual: false);
+            QrzLookup(show: false);
 
         // Enter on a callsign only moves on. Logging is never done here.
         txtName.Focus();
@@ -648,13 +647,13 @@ public partial class MainForm : Form
             txtSentEx.Text = _sentExAuto = sentEx;
 
         // Key Master's extra fields map onto the keyable section fields in order.
-        var fields = _contestFields.Where(f => f.Keyable).ToList();
+        var fields = _contestFields.Where(f => f.Dynamic).ToList();
         // On a count mismatch no extra field is touched, though the call and exchanges above are
         // already set.
         if (fields.Count != extra.Count) return;
 
         for (int i = 0; i < fields.Count; i++)
-            if (fields[i].Field.Text != extra[i]) fields[i].Field.Text = extra[i];
+            if (fields[i].Value.Text != extra[i]) fields[i].Value.Text = extra[i];
     }
 
     // ==================================================================== //

@@ -50,8 +50,8 @@ public partial class MainForm : Form
                                                  // There is no prefix fallback here, so a call that
                                                  // does not resolve gives null rather than a guessed
                                                  // entity.
-                                                 var k = _dxcc?.Lookup(c, fallbackToPrefix: false,
-                                                                       matchFullCall: true);
+                                                 var k = _dxcc?.Lookup(c, false,
+                                                                       true);
                                                  if (k == null) return null;
                                                  return (k.Country, k.Continent, k.MainPrefix);
                                              }), _settings.StationCallsign)
@@ -84,7 +84,7 @@ public partial class MainForm : Form
     {
         if (_dxcc == null) return;
         // There is no prefix fallback here, so an unknown call clears the display.
-        var info = _dxcc.Lookup(callsign, fallbackToPrefix: false, matchFullCall: true);
+        var info = _dxcc.Lookup(callsign, false, true);
         if (info == null) { ClearDxccDisplay(); return; }
 
         lblCountryContinent.Text = $"{info.Country}, ({ContinentName(info.Continent)})";
@@ -129,8 +129,8 @@ public partial class MainForm : Form
         else
         {
             // Fall back to calculating from the station callsign's DXCC entity
-            var myInfo = _dxcc?.Lookup(_settings.StationCallsign, fallbackToPrefix: true,
-                                       matchFullCall: true);
+            var myInfo = _dxcc?.Lookup(_settings.StationCallsign, true,
+                                       true);
             if (myInfo == null) return;
             lat1 = myInfo.Latitude;
             lon1 = myInfo.Longitude;
@@ -192,7 +192,7 @@ public partial class MainForm : Form
         string mode = cmbMode.SelectedItem?.ToString() ?? "";
         // Today is the UTC date in the same yyyy-MM-dd form as record dates.
         string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        string baseCall = Base(call);
+        string baseCall = QsoRecord.BaseOf(call);
 
         // Optionally limit to the event period.
         var source = _logbook.Records.AsEnumerable();
@@ -211,10 +211,10 @@ public partial class MainForm : Form
         // Typing part of a call lists every call, or base call, that starts with what has been
         // typed.
         foreach (var r in source.Where(r =>
-                     r.Callsign.ToUpper().StartsWith(call) || Base(r.Callsign.ToUpper()).StartsWith(call)))
+                     r.Callsign.ToUpper().StartsWith(call) || QsoRecord.BaseOf(r.Callsign.ToUpper()).StartsWith(call)))
         {
             bool exactCall = r.Callsign.ToUpper() == call;
-            bool baseMatch = Base(r.Callsign.ToUpper()) == baseCall;
+            bool baseMatch = QsoRecord.BaseOf(r.Callsign.ToUpper()) == baseCall;
             bool todayMatch = r.Date == today;
             bool bandMatch = r.Band == band;
             bool modeMatch = r.Mode == mode;
@@ -439,7 +439,7 @@ public partial class MainForm : Form
 
         chkTrackTime.Checked = true;
         // The fields are wiped only after the record has been built and committed.
-        WipeFields(keepContest: false);
+        WipeFields(true, false);
         txtCallsign.Focus();
         UpdateTitle();
         lblStatusLeft.Text = status;
@@ -546,7 +546,7 @@ public partial class MainForm : Form
         var now = DateTime.UtcNow;
         // Unlike the display lookup, this one uses prefix fallback, so the record still gets a
         // country when the full call is unknown.
-        var info = _dxcc?.Lookup(call, fallbackToPrefix: true, matchFullCall: true);
+        var info = _dxcc?.Lookup(call, true, true);
         var rec = new QsoRecord
         {
             Date = now.ToString("yyyy-MM-dd"), Time = now.ToString("HH:mm"),
@@ -587,7 +587,7 @@ public partial class MainForm : Form
         // This uses prefix fallback like the CW path, so a partial match still fills the country
         // fields.
         var dxcc = _dxcc?.Lookup(txtCallsign.Text.Trim().ToUpper(),
-                                 fallbackToPrefix: true, matchFullCall: true);
+                                 true, true);
         var rec = new QsoRecord
         {
             Date = dtpDate.Value.ToString("yyyy-MM-dd"),

@@ -1,7 +1,6 @@
 using Microsoft.VisualBasic;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
-using ShackAssistant.Integrations;
 using ShackAssistant.Models;
 using System;
 using System.Collections.Generic;
@@ -72,6 +71,13 @@ public partial class MainForm : Form
         }
     }
 
+    // The wipe key of the worked-before row: the same as the wipe hot key.
+    private void WipeEntry()
+    {
+        WipeFields();
+        txtCallsign.Focus();
+    }
+
     // Clears the single-QSO entry fields. With clearSpot the spotting fields
     // of the cluster window are cleared as well; keepPath keeps the satellite
     // tab as it is.
@@ -89,7 +95,7 @@ public partial class MainForm : Form
         _sentExAuto = txtSentEx.Text;
         RefreshSentExchange();
         foreach (var f in _contestFields)
-            if (f.IsText) ((TextBox)f.Control).Text = "";
+            if (f.Dynamic) ((TextBox)f.Value).Text = "";
         // keepPath or the retain box leaves the satellite tab as it is; the station tab is always
         // cleared.
         if (!keepPath && !chkRetainSat.Checked) WipeSatTab();

@@ -349,25 +349,25 @@ public partial class MainForm
     private Answer SpotsAsked()
     {
         if (_cluster?.IAmMaster != true)
-            return new Answer(null, reason: "that machine is not the cluster master");
+            return new Answer(null, Why: "that machine is not the cluster master");
         List<NetSpot> copy;
         // Only the copy is taken under the lock. The backlog is built outside it.
         lock (_recentLock) copy = _recentSpots.ToList();
-        return new Answer(null, backlog: NetSpot.Backlog(copy, DateTime.UtcNow));
+        return new Answer(null, Spots: NetSpot.Backlog(copy, DateTime.UtcNow));
     }
 
     private Answer SendSpotAsked(Ask ask)
     {
         if (_cluster?.IAmMaster != true)
-            return new Answer(null, reason: ShackAssistant.Models.LogIdentity.ThisMachine + " is not the cluster master.");
+            return new Answer(null, Why: ShackAssistant.Models.LogIdentity.ThisMachine + " is not the cluster master.");
         var spot = NetSpot.Unpack(ask.Body);
-        if (spot == null) return new Answer(null, reason: "That spot could not be read.");
+        if (spot == null) return new Answer(null, Why: "That spot could not be read.");
         var w = _dxClusterWindow;
         if (w == null || w.IsDisposed || !w.IsConnected)
-            return new Answer(null, reason: ShackAssistant.Models.LogIdentity.ThisMachine + " is not connected to a cluster.");
+            return new Answer(null, Why: ShackAssistant.Models.LogIdentity.ThisMachine + " is not connected to a cluster.");
         string refused = w.WriteSpot(spot.Dx, spot.Freq, spot.Comment);
         if (refused != null)
-            return new Answer(null, reason: ShackAssistant.Models.LogIdentity.ThisMachine + ": " + refused);
+            return new Answer(null, Why: ShackAssistant.Models.LogIdentity.ThisMachine + ": " + refused);
         // Freq is in MHz. For example, 14.025 is shown as 14025.0 kHz.
         Say($"Spot for {spot.Dx} on {spot.Freq * 1000:0.0} kHz sent for {ask.Who}.");
         return new Answer(null);

@@ -425,7 +425,7 @@ namespace ShackAssistant
             };
             dgvWorkedBefore.Columns.AddRange(new DataGridViewColumn[]
             {
-                Col("Callsign",18),Col("Date",14),Col("Time",10),Col("Band",8),Col("Mode",10),
+                MakeFillColumn("Callsign",18),MakeFillColumn("Date",14),MakeFillColumn("Time",10),MakeFillColumn("Band",8),MakeFillColumn("Mode",10),
             });
             foreach(DataGridViewColumn c in dgvWorkedBefore.Columns)
                 {c.SortMode=DataGridViewColumnSortMode.NotSortable;}
@@ -491,6 +491,25 @@ namespace ShackAssistant
         }
 
         // --- small UI builders ---
+
+        // The worked-before title row: the strip's height, its left margin and the gap around its keys.
+        private const int StripHeight = 40, StripGap = 6, ToolbarBtnGap = 3;
+
+        // A large emoji key of the worked-before title row, in its own colour.
+        private Button BigHeaderButton(string text, string tip, Color colour, EventHandler click)
+        {
+            var b = new Button
+            {
+                Text = text, BackColor = colour, FlatStyle = FlatStyle.Flat, TabStop = false,
+                Font = new Font("Segoe UI Emoji", 16), Cursor = Cursors.Hand
+            };
+            b.FlatAppearance.BorderSize = 0;
+            b.Click += click;
+            ToolTipExtensions.Tip(_trvTip, b, tip);
+            pnlWorkedRow.Controls.Add(b);
+            b.BringToFront();
+            return b;
+        }
 
         private static GroupBox MakeGroupBox(string text, int left, int top, int width, int height) =>
             new GroupBox

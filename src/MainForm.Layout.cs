@@ -364,6 +364,13 @@ public partial class MainForm
     // The frame and key bar below the QSO entry, one key per slot of the set in use.
     // Needs the entry already laid out, so it is placed inside LayoutQsoEntry.
 
+    // Whether a point of the macro frame lies on its caption, the name of the message set.
+    private bool IsOnMacroCaption(Point p)
+    {
+        var size = TextRenderer.MeasureText(_macroFrame.Text, _macroFrame.Font);
+        return p.Y >= 0 && p.Y < size.Height && p.X >= Px(6) && p.X < Px(6) + size.Width + Px(4);
+    }
+
     private int LayoutMacroBar()
     {
         // The remembered set is loaded on first use only.

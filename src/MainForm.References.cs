@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using ShackAssistant.Controls;
 using ShackAssistant.Helpers;
 using ShackAssistant.Models;
 

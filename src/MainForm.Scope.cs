@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using ShackAssistant.Controls;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.IcomLan;
@@ -102,7 +101,7 @@ public partial class MainForm
                 // element type.
                 _wheelStepHz = (long)((ToolStripMenuItem)sender!).Tag!;
                 ShowScopeRange();
-                _settings.SetInt("scope", "wheel_step_hz", (int)_wheelStepHz);
+                _settings.Set("scope", "wheel_step_hz", (int)_wheelStepHz);
                 _settings.Save();
             };
             _stepMenu.Items.Add(item);

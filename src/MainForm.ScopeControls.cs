@@ -3,7 +3,6 @@ using System.Linq;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.IcomLan;
-using ShackAssistant.Helpers.Radios.Icom;
 
 namespace ShackAssistant;
 

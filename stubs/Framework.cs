@@ -154,6 +154,11 @@ namespace System.Windows.Forms
             public DpiChangedEventHandler? DpiChanged { get => null; set { } }
         }
 
+        extension(Control.ControlCollection controls)
+        {
+            public void AddRange(params Control[] items) => controls.AddRange(items);
+        }
+
         extension(Control c)
         {
             /// <summary>Mono draws at 96 dpi whatever the screen.</summary>

@@ -88,7 +88,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 
     public static string WavToRead(string name) => Path.Combine(UserWavFolder(), name);
 
-    public static bool EnsureUser(string? call)
+    public static bool EnsureUser(string? call = null)
     {
         string f = UserFolder(call);
         if (!EnsureFolder(f)) return false;
@@ -816,6 +816,9 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
     public bool AutoQueueAdif { get => GetBool("qsl_handling", "auto_queue_adif", false); set => Set("qsl_handling", "auto_queue_adif", value); }
     public bool AutoQueueContests { get => GetBool("qsl_handling", "auto_queue_contests", false); set => Set("qsl_handling", "auto_queue_contests", value); }
     public bool UseQrzLookup { get => GetBool("QRZ", "use_qrz_lookup", false); set => Set("QRZ", "use_qrz_lookup", value); }
+    public bool QrzFillStation { get => GetBool("QRZ", "fill_station", false); set => Set("QRZ", "fill_station", value); }
+    public bool RefListsAuto { get => GetBool("reference_lists", "auto_update", false); set => Set("reference_lists", "auto_update", value); }
+    public string UpdateSkipVersion { get => Get("General", "update_skip_version"); set => Set("General", "update_skip_version", value); }
 
     public string TqslPath { get => Get("lotw", "tqsl_path"); set => Set("lotw", "tqsl_path", value); }
     public string LotwUsername { get => Get("lotw", "username"); set => Set("lotw", "username", value); }

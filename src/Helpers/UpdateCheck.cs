@@ -76,6 +76,14 @@ public static class UpdateCheck
         return false;
     }
 
+    /// <summary>True when the user chose not to be reminded of exactly this version.</summary>
+    public static bool IsSkipped(string skipped, string version)
+    {
+        long[] a = Numbers(skipped);
+        long[] b = Numbers(version);
+        return a != null && b != null && !IsNewer(skipped, version) && !IsNewer(version, skipped);
+    }
+
     private static long[] Numbers(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
