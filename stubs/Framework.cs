@@ -22,6 +22,15 @@ namespace System
             }
         }
 
+        extension(Security.Cryptography.MD5)
+        {
+            public static byte[] HashData(byte[] source)
+            {
+                using var md5 = Security.Cryptography.MD5.Create();
+                return md5.ComputeHash(source);
+            }
+        }
+
         extension(Environment)
         {
             public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() * 1000 / Diagnostics.Stopwatch.Frequency;
@@ -76,16 +85,20 @@ namespace System
     }
 }
 
-namespace System.Text
+namespace System
 {
+    // In System, so that a call written System.Text.Encoding.Latin1 finds it without a using of System.Text.
     public static class EncodingShims
     {
-        extension(Encoding)
+        extension(Text.Encoding)
         {
-            public static Encoding Latin1 => Encoding.GetEncoding(28591);
+            public static Text.Encoding Latin1 => Text.Encoding.GetEncoding(28591);
         }
     }
+}
 
+namespace System.Text
+{
     /// <summary>Mono carries the code pages itself; registering this provider adds nothing.</summary>
     public sealed class CodePagesEncodingProvider : EncodingProvider
     {
