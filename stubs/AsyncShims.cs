@@ -19,6 +19,8 @@ namespace System.Net.Http
                 return await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
 
+            public Task<byte[]> GetByteArrayAsync(Uri url, CancellationToken token) => http.GetByteArrayAsync(url.ToString(), token);
+
             public async Task<byte[]> GetByteArrayAsync(string url, CancellationToken token)
             {
                 using var resp = await http.GetAsync(url, token).ConfigureAwait(false);
