@@ -1,6 +1,6 @@
-// Stand-in: the CancellationToken overloads of .NET 5+ that net48 lacks (HttpContent.ReadAsStringAsync,
+// Stand-in: members of .NET 5+ that net48 lacks: the CancellationToken overloads (HttpContent.ReadAsStringAsync,
 // HttpClient.GetStringAsync/GetByteArrayAsync, StreamReader.ReadToEndAsync), as C# 14 extension
-// members, so the project's calls stay as written.
+// members, so the project's calls stay as written; and TextBox.PlaceholderText.
 namespace System.Net.Http
 {
     public static class AsyncShims
@@ -43,6 +43,24 @@ namespace System.Net.Http
                 if (await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false) != task)
                     throw new OperationCanceledException(token);
             return await task.ConfigureAwait(false);
+        }
+    }
+}
+
+namespace System.Windows.Forms
+{
+    public static class PlaceholderShims
+    {
+        private static readonly Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> Placeholders = new();
+
+        extension(TextBox box)
+        {
+            /// <summary>.NET Core's grey hint text; Mono's TextBox has none, so the text is only kept.</summary>
+            public string PlaceholderText
+            {
+                get => Placeholders.TryGetValue(box, out var t) ? t : "";
+                set { Placeholders.Remove(box); Placeholders.Add(box, value ?? ""); }
+            }
         }
     }
 }

@@ -1,9 +1,7 @@
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
-using ShackAssistant.Data;
 using ShackAssistant.Helpers;
-using ShackAssistant.Rig;
 
 namespace ShackAssistant.Forms
 {
@@ -42,10 +40,9 @@ namespace ShackAssistant.Forms
 
             const int BtnW = 46, BtnGap = 0, RowH = 26;
             int bx = 4, by = 18;
-            // The first BandList entry is dropped and "ALL" is put in front instead. The remaining
-            // bands are ordered by their lower edge, so the buttons run from low to high frequency
-            // whatever order BandList holds.
-            var bandOrder = BandList.Skip(1).OrderBy(b => b.lo).Select(b => b.name).ToArray();
+            // "ALL" is put in front of the bands, which are ordered by their lower edge, so the
+            // buttons run from low to high frequency whatever order BandList holds.
+            var bandOrder = BandList.OrderBy(b => b.Low).Select(b => b.Name).ToArray();
             var displayBands = new[] { "ALL" }.Concat(bandOrder).ToArray();
             for (int i = 0; i < displayBands.Length; i++)
             {

@@ -20,4 +20,7 @@ internal sealed record DxSpot(
 }
 
 // One cluster endpoint.
-internal sealed record ClusterEntry(string Host, int Port);
+internal sealed record ClusterEntry(string Host, int Port)
+{
+    public string DisplayName => Host + ":" + Port;
+}

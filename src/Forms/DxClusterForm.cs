@@ -203,18 +203,45 @@ public sealed partial class DxClusterForm : Form
     /// </summary>
     internal Action<string>? Warn;
 
-    internal static readonly System.Drawing.Color ClrOwn;
-    internal static readonly System.Drawing.Color ClrAlert;
-    internal static readonly System.Drawing.Color ClrMark;
-    internal static readonly System.Drawing.Color ClrTodayBand;
-    internal static readonly System.Drawing.Color ClrTodayOther;
-    internal static readonly System.Drawing.Color ClrWorkedBand;
-    internal static readonly System.Drawing.Color ClrWorkedOther;
-    internal static readonly (string, System.Drawing.Color)[] Legend = null!;
+    internal static readonly System.Drawing.Color ClrOwn         = System.Drawing.Color.FromArgb(240, 144,   0);
+    internal static readonly System.Drawing.Color ClrAlert       = System.Drawing.Color.FromArgb( 26, 107, 255);
+    internal static readonly System.Drawing.Color ClrMark        = System.Drawing.Color.FromArgb(128,  64, 192);
+    internal static readonly System.Drawing.Color ClrTodayBand   = System.Drawing.Color.FromArgb(  0, 191, 255);
+    internal static readonly System.Drawing.Color ClrTodayOther  = System.Drawing.Color.FromArgb(220, 120, 200);
+    internal static readonly System.Drawing.Color ClrWorkedBand  = System.Drawing.Color.FromArgb(220,  20,  20);
+    internal static readonly System.Drawing.Color ClrWorkedOther = System.Drawing.Color.FromArgb(139, 105,  20);
+    internal static readonly (string, System.Drawing.Color)[] Legend =
+    [
+        ("Own Calls",           ClrOwn),
+        ("New Country (alert)", ClrAlert),
+        ("Today Band",          ClrTodayBand),
+        ("Today Other Band",    ClrTodayOther),
+        ("Worked (band)",       ClrWorkedBand),
+        ("Worked (other band)", ClrWorkedOther),
+        ("My marks",            ClrMark),
+    ];
 
-    private static readonly char[] CommentSeparators = null!;
-    private static readonly System.Collections.Generic.Dictionary<string, string> CommentModes = null!;
-    private static readonly (string, int)[] OldDefaults = null!;
+    private static readonly char[] CommentSeparators = ['-', '/'];
+    /// <summary>
+    /// Keys are compared without regard to case, so a comment holding "ft8" still maps to Digital.
+    /// A key may contain a space, as in "PARIS CW".
+    /// </summary>
+    private static readonly System.Collections.Generic.Dictionary<string, string> CommentModes = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["RTTY"] = "RTTY", ["PAX"] = "Digital", ["PAC"] = "Digital", ["PSK"] = "Digital", ["PSK31"] = "Digital",
+        ["PSK63"] = "Digital", ["JT65"] = "Digital", ["JT9"] = "Digital", ["MFSK"] = "Digital", ["FT8"] = "Digital",
+        ["FT4"] = "Digital", ["FT2"] = "Digital", ["SKYPER"] = "Digital", ["PKT"] = "Digital", ["PACKET"] = "Digital",
+        ["FSK441"] = "Digital", ["HSCW"] = "CW", ["PARIS CW"] = "CW", ["SSTV"] = "Digital", ["VARA"] = "Digital",
+        ["CW"] = "CW", ["SSB"] = "SSB", ["FM"] = "FM", ["FMN"] = "FM",
+    };
+    private static readonly (string, int)[] OldDefaults =
+    [
+        ("2025-01-21", 117), ("2022-02-08", 114), ("2021-04-06", 116),
+        ("2021-11-09", 72), ("2021-07-22", 107), ("2020-06-12", 99),
+        ("2017-06-01", 61), ("2017-06-08", 62), ("2011-05-12", 51),
+        ("2009-01-01", 46), ("2009-02-24", 32), ("2006-06-18", 44),
+        ("2005-06-26", 40), ("2004-11-06", 42), ("1997-09-22", 32),
+    ];
 
     // UI
     private System.Windows.Forms.ComboBox     _cmbMode    = null!;

@@ -1,0 +1,45 @@
+namespace ShackAssistant.Helpers;
+
+/// <summary>What a spot's mode means for the rig: the rig mode to set (<see cref="ForRig"/>) and,
+/// with the AFSK tone offset, the dial that puts the signal on the receive cursor (<see cref="DialHz"/>).</summary>
+public static class SpotMode
+{
+    /// <summary>The Hamlib mode for a spot mode word (CW, SSB, FM, AM, RTTY, DATA/Digital, FT8...) at
+    /// <paramref name="mhz"/>: sideband by band (LSB below 10 MHz, but USB on 60 m), data as PKTUSB/PKTLSB
+    /// or plain USB/LSB, RTTY as the rig's RTTY mode or as AFSK data when <paramref name="rttyAfskUsb"/>.</summary>
+    public static string ForRig(string spotMode, double mhz, bool dataAsPkt, bool cwReverse, bool rttyAfskUsb, bool rttyReverse)
+    {
+        string m = (spotMode ?? "").Trim().ToUpperInvariant();
+        bool lower = mhz < 10 && !(mhz >= 5.25 && mhz <= 5.45);
+        string side = lower ? "LSB" : "USB";
+        string data = dataAsPkt ? "PKT" + (lower ? "LSB" : "USB") : side;
+        return m switch
+        {
+            "CW" => cwReverse ? "CWR" : "CW",
+            "RTTY" => rttyAfskUsb ? (dataAsPkt ? "PKTUSB" : "USB") : rttyReverse ? "RTTYR" : "RTTY",
+            "FM" => "FM",
+            "AM" => "AM",
+            "SSB" or "PHONE" or "" => side,
+            _ => data,
+        };
+    }
+
+    /// <summary>The dial for a spot at <paramref name="freqHz"/> when the rig is on a sideband mode, so
+    /// the signal sounds at the cursor tone: a CW spot at <paramref name="cwToneHz"/>, an RTTY spot (its
+    /// mark when <paramref name="spotIsMark"/>, else its centre) at <paramref name="rttyToneHz"/>.
+    /// Other spots, and rigs on CW, RTTY, FM or AM, keep the spot frequency.</summary>
+    public static long DialHz(string kind, string mode, long freqHz, double cwToneHz, double rttyToneHz,
+        double shiftHz, bool spotIsMark)
+    {
+        string m = (mode ?? "").Trim().ToUpperInvariant();
+        bool usb = m is "USB" or "PKTUSB" or "DATA-U" or "USB-D";
+        bool lsb = m is "LSB" or "PKTLSB" or "DATA-L" or "LSB-D";
+        if (!usb && !lsb) return freqHz;
+        string k = (kind ?? "").Trim().ToUpperInvariant();
+        double signal, tone;
+        if (k == "CW") { signal = freqHz; tone = cwToneHz; }
+        else if (k == "RTTY") { signal = spotIsMark ? freqHz - shiftHz / 2 : freqHz; tone = rttyToneHz; }
+        else return freqHz;
+        return (long)Math.Round(usb ? signal - tone : signal + tone);
+    }
+}
