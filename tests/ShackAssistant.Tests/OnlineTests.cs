@@ -1,0 +1,70 @@
+using System.Reflection;
+using ShackAssistant.Forms;
+using ShackAssistant.Helpers;
+using ShackAssistant.Stubs;
+
+namespace ShackAssistant.Tests;
+
+public class OnlineTests
+{
+    internal static DxccHelper SmallDxcc()
+    {
+        string cty = Path.Combine(Path.GetTempPath(), "online-cty.dat");
+        File.WriteAllText(cty,
+            "Fed. Rep. of Germany:     14:  28:  EU:   51.00:   -10.00:    -1.0:  DL:\n    DA,DB,DC,DD,DE,DF,DG,DH,DJ,DK,DL,DM,DO;\n" +
+            "Japan:                    25:  45:  AS:   36.40:  -138.38:    -9.0:  JA:\n    JA,JE,JF,JG,JH,JI,JJ,JK,JL,JM,JN,JO,JP,JQ,JR,JS;\n" +
+            "United States:            05:  08:  NA:   37.53:    91.67:     5.0:  K:\n    AA,K,N,W;\n");
+        return new DxccHelper(CtyParser.Parse(cty), Path.Combine(Path.GetTempPath(), "online-none.json"));
+    }
+
+    internal static bool Pump(Func<bool> done, int ms = 10_000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
+        return done();
+    }
+
+    internal static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+    [Fact]
+    public void ClusterSpotsFilterClickSendAndBandMap()
+    {
+        using var node = new ClusterStandIn(new[]
+        {
+            "DX de W3LPL:     14025.0  DL1ABC       CW 599 up 1                    1200Z",
+            "DX de K1TTT:      7074.0  JA1XYZ       FT8 -12 dB                     1201Z",
+        });
+        (string call, double mhz, string mode, string kind)? clicked = null;
+        var form = new DxClusterForm(SmallDxcc(), new AppSettings(), (c, f, m, k) => clicked = (c, f, m, k));
+        form.Show();
+        form.Connect(new ClusterEntry("127.0.0.1", node.Port), "G4TST");
+        var grid = All(form).OfType<DataGridView>().First(g => g.Columns.Contains("Comment"));
+        Assert.True(Pump(() => { form.FlushLiveBuffer(); return grid.Rows.Count == 2; }));
+        Assert.Equal("G4TST", node.Login);
+        Assert.True(form.IsConnected);
+        Assert.Equal("127.0.0.1:" + node.Port, form.ConnectedTo);
+        Assert.Equal("Fed. Rep. of Germany", grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Callsign"].Value == "DL1ABC").Cells["Country"].Value);
+
+        // The 20 m band button hides the 40 m spot.
+        All(form).OfType<Button>().First(b => b.Text == "20m").PerformClick();
+        Assert.Equal("DL1ABC", Assert.Single(grid.Rows.Cast<DataGridViewRow>()).Cells["Callsign"].Value);
+
+        // A clicked spot goes to the entry with its frequency and the rig mode.
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+        Assert.Equal(("DL1ABC", 14.025, "CW", "CW"), clicked);
+
+        // The band map shows the spots that pass the filter.
+        All(form).OfType<Button>().First(b => b.Text.Contains("Band Map")).PerformClick();
+        var map = Application.OpenForms.OfType<BandMapForm>().Single();
+        var panel = All(map).OfType<BandMapPanel>().Single();
+        var shown = (List<DxSpot>)typeof(BandMapPanel).GetField("_spots", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(panel);
+        Assert.Equal("DL1ABC", Assert.Single(shown).Dx);
+
+        // A spot sent reaches the node, which spots it back.
+        Assert.Null(form.WriteSpot("JA1XYZ", 14.0251, "TNX QSO"));
+        Assert.True(Pump(() => node.Received.Contains("DX 14025.1 JA1XYZ TNX QSO")));
+        Assert.True(Pump(() => { form.FlushLiveBuffer(); return grid.Rows.Count == 2; }));
+        form.Close();
+    }
+}
