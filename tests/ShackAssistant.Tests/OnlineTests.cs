@@ -34,6 +34,8 @@ public class OnlineTests
             "DX de W3LPL:     14025.0  DL1ABC       CW 599 up 1                    1200Z",
             "DX de K1TTT:      7074.0  JA1XYZ       FT8 -12 dB                     1201Z",
         });
+        // The window keeps its filters in its own INI file beside the program; start from none.
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "ShackAssistant.ini"));
         (string call, double mhz, string mode, string kind)? clicked = null;
         var form = new DxClusterForm(SmallDxcc(), new AppSettings(), (c, f, m, k) => clicked = (c, f, m, k));
         form.Show();
