@@ -258,6 +258,13 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
     {
         EnsureFolder(SettingsFolder);
         EnsureFolder(DataFolder);
+        // A fresh install gets the cty.dat and prefix table shipped with the program, so DXCC
+        // lookup works before the first download.
+        foreach (string file in new[] { CtyDatFile, PrefixDxccFile })
+        {
+            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", Path.GetFileName(file));
+            try { if (!File.Exists(file) && File.Exists(shipped)) File.Copy(shipped, file); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
         EnsureFolder(LogFolder);
         EnsureFolder(DebugFolder);
 

@@ -446,4 +446,38 @@ public class LogBook
             .ToList();
     }
 
+
+    // ---- contest look-ups (ContestState's callbacks) ----
+
+    private static bool SameText(string? a, string? b) =>
+        string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The most recent QSO with this callsign; null when it was never worked.</summary>
+    public QsoRecord? PreviousQso(string callsign) =>
+        Records.Where(r => SameText(r.Callsign, callsign))
+               .OrderByDescending(r => r.QsoDateTime ?? DateTime.MinValue).FirstOrDefault();
+
+    /// <summary>
+    /// The QSOs that count in one contest: each station once, or once per band unless the
+    /// contest allows one band only (and counts no multipliers per band).
+    /// </summary>
+    public int CountWorked(string contest, bool oneBandOnly, bool multsPerBand) =>
+        Records.Where(r => SameText(r.Contest, contest))
+               .Select(r => r.Callsign.Trim().ToUpperInvariant() + (oneBandOnly && !multsPerBand ? "" : "|" + QsoRecord.NormalizeBand(r.Band)))
+               .Distinct().Count();
+
+    /// <summary>The exchanges sent in one contest's QSOs, optionally on one band only.</summary>
+    public IReadOnlyList<string> SentExchangesFor(string contest, string? band = null) =>
+        Records.Where(r => SameText(r.Contest, contest)
+                           && (band is null || QsoRecord.NormalizeBand(r.Band) == QsoRecord.NormalizeBand(band)))
+               .Select(r => r.SentExchange).ToList();
+
+    /// <summary>The contest names the log's QSOs carry, each once.</summary>
+    public IReadOnlyList<string> NamesInUse() =>
+        Records.Select(r => r.Contest.Trim()).Where(n => n.Length > 0)
+               .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+    /// <summary>The band and mode of every QSO with this callsign.</summary>
+    public IReadOnlyList<(string Band, string Mode)> WorkedBands(string callsign) =>
+        Records.Where(r => SameText(r.Callsign, callsign)).Select(r => (r.Band, r.Mode)).ToList();
 }

@@ -1,0 +1,83 @@
+using ShackAssistant.Helpers;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Tests;
+
+public class DataTests
+{
+    private static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "sa-data-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static QsoRecord Qso(string call, string time) =>
+        new() { Date = "2026-12-01", Time = time, Callsign = call, Band = "20m", Mode = "CW", PotaRef = "K-0001" };
+
+    [Theory]
+    [InlineData("log.sak")]
+    [InlineData("log.sadb")]
+    public void SaveLoadKeepsAChangeAndADeletion(string name)
+    {
+        string path = Path.Combine(TempDir(), name);
+        var book = new LogBook();
+        book.AddRecord(Qso("DL1ABC", "10:00:00"));
+        book.AddRecord(Qso("JA1XYZ", "11:00:00"));
+        book.AddRecord(Qso("VK2AAA", "12:00:00"));
+        book.Station["MyCallsign"] = "G4TST";
+        LogStores.ForName(path).Save(book);
+
+        ILogStore store = LogStores.For(path);
+        Assert.Equal(name.EndsWith(".sadb") ? LogStoreKind.SqliteLocal : LogStoreKind.Json, store.Kind);
+        LogBook loaded = store.Load()!;
+        Assert.Equal(3, loaded.Records.Count);
+        string gone = loaded.Records.Single(r => r.Callsign == "JA1XYZ").Uid;
+        loaded.Records.Single(r => r.Callsign == "DL1ABC").Comment = "changed";
+        loaded.Records.RemoveAll(r => r.Callsign == "JA1XYZ");
+        store.Save(loaded);
+
+        LogBook again = LogStores.For(path).Load()!;
+        Assert.Equal(new[] { "VK2AAA", "DL1ABC" }, again.Records.Select(r => r.Callsign));
+        Assert.Equal("changed", again.Records[1].Comment);
+        Assert.Equal("K-0001", again.Records[1].PotaRef);
+        Assert.Equal("G4TST", again.Station["MyCallsign"]);
+        Assert.Contains(again.Gone, t => t.Uid == gone);
+    }
+
+    [Fact]
+    public void DxccLookupGivesEntityZonesAndHeading()
+    {
+        string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+        var dxcc = new DxccHelper(CtyParser.Parse(Path.Combine(data, "cty.dat")), Path.Combine(data, "prefix_to_dxcc.json"));
+
+        DxccLookupResult de = dxcc.Lookup("DL1ABC")!, ja = dxcc.Lookup("JA1XYZ/P")!;
+        Assert.Equal(("Germany", 14, 28, "230"), (de.Country, de.CqZone, de.ItuZone, de.EntityCode));
+        Assert.Equal(("Japan", 25, 45, "339", "AS"), (ja.Country, ja.CqZone, ja.ItuZone, ja.EntityCode, ja.Continent));
+        Assert.Equal("Hawaii", dxcc.Lookup("KH6AB")!.Country);   // the longest prefix wins over K
+        Assert.Equal(138.38, ja.Longitude, 2);                   // cty.dat's west-positive longitude turned round
+
+        var (toJapan, back) = DxccHelper.CalculateHeadings(de.Latitude, de.Longitude, ja.Latitude, ja.Longitude);
+        Assert.InRange(toJapan, 30, 45);
+        Assert.Equal((toJapan + 180) % 360, back);
+    }
+
+    [Fact]
+    public void BackupCleanupKeepsTheNewestPerLogbook()
+    {
+        string dir = TempDir();
+        var now = new DateTime(2026, 12, 10, 12, 0, 0);
+        for (int day = 1; day <= 6; day++)   // open backups, stamp first, and two older stamp-last ones
+            File.WriteAllText(Path.Combine(dir, $"202612{day:00}_080000_club.sak"), "{}");
+        File.WriteAllText(Path.Combine(dir, "club_20261120_080000.sak"), "{}");
+        File.WriteAllText(Path.Combine(dir, "other_20261101_080000.sak"), "{}");
+        File.WriteAllText(Path.Combine(dir, "PreCabrilloBackup.sak"), "{}");
+
+        var (deleted, _) = BackupCleanup.Run(dir, keepDays: 7, floorPerLogbook: 3, now: now);
+
+        Assert.Equal(4, deleted);
+        Assert.Equal(new[] { "20261204_080000_club.sak", "20261205_080000_club.sak", "20261206_080000_club.sak",
+                             "PreCabrilloBackup.sak", "other_20261101_080000.sak" },
+            Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+    }
+}
