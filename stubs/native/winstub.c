@@ -3,10 +3,12 @@
  * name to this library (libwinstub.so), which the build compiles with gcc.
  *
  * Window, theme and printer calls answer as a plain system without such a feature would.
- * kernel32's events are real (pthread). winmm is a sound-card stand-in: one capture device
- * that reads the WAV file named in SHACK_WAVE_IN (silence without one) and one playback
- * device that writes what it plays to the WAV file named in SHACK_WAVE_OUT, both in real time. */
+ * kernel32's events are real (pthread); the clock is not set. winmm is a sound-card stand-in:
+ * one capture device that reads the WAV file named in SHACK_WAVE_IN (silence without one) and
+ * one playback device that writes what it plays to the WAV file named in SHACK_WAVE_OUT, both
+ * in real time. */
 #define _GNU_SOURCE
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -143,6 +145,9 @@ BOOL CloseHandle(void *h)
 }
 
 BOOL SetDllDirectory(const void *path) { return 1; }
+
+/* The clock is not set from here: the answer is Windows' ERROR_ACCESS_DENIED. */
+BOOL SetSystemTime(const void *time) { errno = 5; return 0; }
 
 /* ---- winmm: one WAV-file capture device and one WAV-file playback device ---- */
 
@@ -350,6 +355,21 @@ static void *capture_loop(void *arg)
     return NULL;
 }
 
+static void write_out(Device *d, WAVEHDR *h, uint64_t frames)
+{
+    if (!d->out) return;
+    fwrite(h->lpData, 1, frames * frame_bytes(d), d->out);
+    d->outBytes += (uint32_t)(frames * frame_bytes(d));
+    wav_header(d);
+}
+
+/* Frames of the buffer now playing that have been played out. */
+static uint64_t played_into(Device *d)
+{
+    double into = seconds_since(&d->start) * d->fmt.nSamplesPerSec - (double)d->done;
+    return into <= 0 ? 0 : into < d->current ? (uint64_t)into : d->current;
+}
+
 /* Playback: buffers play back to back from the moment they are written; each is appended to
  * the WAV file and handed back once its playing time has passed. */
 static void *playback_loop(void *arg)
@@ -376,12 +396,7 @@ static void *playback_loop(void *arg)
         struct timespec due = d->start;
         add_seconds(&due, (double)(d->done + d->current) / d->fmt.nSamplesPerSec);
         if (pthread_cond_timedwait(&d->cond, &d->lock, &due) == 0) continue;
-        if (d->out)
-        {
-            fwrite(h->lpData, 1, d->current * frame_bytes(d), d->out);
-            d->outBytes += (uint32_t)(d->current * frame_bytes(d));
-            wav_header(d);
-        }
+        write_out(d, h, d->current);
         d->done += d->current;
         d->current = 0;
         finish_first(d);
@@ -452,12 +467,14 @@ static int enqueue(void *h, int capture, WAVEHDR *hdr, int size)
     return rc;
 }
 
-/* Stops the device and hands every queued buffer back as done. */
+/* Stops the device and hands every queued buffer back as done; what was played of the
+ * buffer now playing goes to the WAV file. */
 static int reset(void *h, int capture)
 {
     Device *d = device(h, capture);
     if (!d) return MMSYSERR_INVALHANDLE;
     pthread_mutex_lock(&d->lock);
+    if (!capture && d->current > 0) write_out(d, d->queue[0], played_into(d));
     while (d->count > 0) finish_first(d);
     d->running = 0; d->done = 0; d->current = 0;
     clock_gettime(CLOCK_MONOTONIC, &d->start);
@@ -484,6 +501,10 @@ static int close_device(void *h, int capture)
     free(d);
     return MMSYSERR_NOERROR;
 }
+
+/* Linux timers are fine-grained already. */
+int timeBeginPeriod(int ms) { return 0; }
+int timeEndPeriod(int ms) { return 0; }
 
 int waveInGetNumDevs(void) { return 1; }
 int waveInGetDevCapsW(intptr_t id, WAVEINCAPS *caps, int size)
@@ -558,12 +579,7 @@ int waveOutGetPosition(void *h, MMTIME *t, int size)
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!t || size < (int)sizeof *t) return MMSYSERR_INVALPARAM;
     pthread_mutex_lock(&d->lock);
-    uint64_t frames = d->done;
-    if (d->current > 0)
-    {
-        double into = seconds_since(&d->start) * d->fmt.nSamplesPerSec - (double)d->done;
-        if (into > 0) frames += into < d->current ? (uint64_t)into : d->current;
-    }
+    uint64_t frames = d->done + played_into(d);
     pthread_mutex_unlock(&d->lock);
     if (t->wType == TIME_SAMPLES) t->u = (uint32_t)frames;
     else { t->wType = TIME_BYTES; t->u = (uint32_t)(frames * frame_bytes(d)); }
