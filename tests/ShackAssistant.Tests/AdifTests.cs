@@ -10,7 +10,7 @@ public class AdifTests
     {
         var qsos = new List<QsoRecord>
         {
-            new() { Date = "2026-12-01", Time = "12:34", Callsign = "DL1ABC", Band = "20m", Mode = "SSB", Frequency = "14.250", Sent = "59", Received = "57", Locator = "JO62QM" },
+            new() { Date = "2026-12-01", Time = "12:34", Callsign = "DL1ABC", Band = "20m", Mode = "SSB", Frequency = "14.250", Sent = "59", Received = "57", Locator = "JO62QM", PotaRef = "DA-0123", MySotaRef = "G/LD-001", EqslReceived = "Y" },
             new() { Date = "2026-12-02", Time = "08:05", Callsign = "JA1XYZ", Band = "40m", Mode = "CW", Frequency = "7.012", Sent = "599", Received = "579" },
         };
         string adif = AdifHelper.Export(qsos, "G4TST");
@@ -20,6 +20,7 @@ public class AdifTests
         Assert.Equal("DL1ABC", back[0].Callsign);
         Assert.Equal("JO62QM", back[0].Locator);
         Assert.Equal("57", back[0].Received);
+        Assert.Equal(("DA-0123", "G/LD-001", "Y"), (back[0].PotaRef, back[0].MySotaRef, back[0].EqslReceived));
         Assert.Equal("CW", back[1].Mode);
         Assert.Equal("7.012", back[1].Frequency);
     }

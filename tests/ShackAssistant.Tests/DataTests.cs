@@ -21,7 +21,7 @@ public class DataTests
     public void SaveLoadKeepsAChangeAndADeletion(string name)
     {
         string path = Path.Combine(TempDir(), name);
-        var book = new LogBook();
+        var book = new LogBook { LogbookId = "club-log" };   // a shared book keeps tombstones in both forms
         book.AddRecord(Qso("DL1ABC", "10:00:00"));
         book.AddRecord(Qso("JA1XYZ", "11:00:00"));
         book.AddRecord(Qso("VK2AAA", "12:00:00"));
