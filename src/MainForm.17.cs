@@ -464,7 +464,7 @@ public partial class MainForm : Form
 
         if (_btnRoof is not null)
         {
-            string r = (caps.Roofings ?? []).FirstOrDefault(r => TryGetRig(RigSetting.Roofing, out int h) && r.Hz == h).Label;
+            string r = (caps.Roofings ?? []).FirstOrDefault(r => TryGetRig(RigSetting.Roofing, out int h) && r.Value == h).Name;
             _btnRoof.Text = "R.FIL " + (r is null ? "" : r + " ") + "▾";
         }
         if (_btnAgc is not null)

@@ -231,6 +231,31 @@ namespace ShackAssistant
             }
         }
 
+        // The logbook queries that ContestState asks for. Records are kept newest first.
+        private IEnumerable<QsoRecord> InContest(string contest) =>
+            _logbook?.Records.Where(r => string.Equals(r.Contest, contest, StringComparison.OrdinalIgnoreCase)) ?? [];
+
+        private QsoRecord? PreviousQsoFor(string call) =>
+            (Contest.Current is { } c ? InContest(c.Name) : _logbook?.Records ?? [])
+                .FirstOrDefault(r => string.Equals(r.Callsign, call, StringComparison.OrdinalIgnoreCase));
+
+        private int CountInLogFor(string contest) => InContest(contest).Count();
+
+        private IReadOnlyList<string> SentExchangesFor(string contest) =>
+            InContest(contest).Select(r => r.SentExchange).ToList();
+
+        private IReadOnlyList<string> SentExchangesOnBandFor(string contest, string band) =>
+            InContest(contest).Where(r => string.Equals(r.Band, band, StringComparison.OrdinalIgnoreCase))
+                .Select(r => r.SentExchange).ToList();
+
+        private IReadOnlyList<string> NamesInLogbook() =>
+            _logbook?.Records.Select(r => r.Name.Trim()).Where(n => n.Length > 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList() ?? [];
+
+        private IReadOnlyList<(string Band, string Mode)> WorkedBandsFor(string call) =>
+            _logbook?.Records.Where(r => string.Equals(r.Callsign, call, StringComparison.OrdinalIgnoreCase))
+                .Select(r => (r.Band, r.Mode)).ToList() ?? [];
+
         private ContestState NewContestState()
         {
             var state = new ContestState(_settings)

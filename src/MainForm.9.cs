@@ -117,7 +117,7 @@ namespace ShackAssistant
             // While a callsign is typed or a reservation is held, the contest may not be reset
             // under the operator. Follow then only keeps or postpones the change.
             var editingAnEntry = txtCallsign.Text.Trim().Length > 0 || Contest.HasReservation;
-            var kept = Contest.Follow(contest, allowReset: !editingAnEntry);
+            var kept = Contest.Follow(contest, now: !editingAnEntry);
             PushUdpStatus();
             UpdateTitle();
             var detail = !kept ? "Station details changed on another station."

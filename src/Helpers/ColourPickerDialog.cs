@@ -1,4 +1,4 @@
-namespace ShackAssistant.Forms;
+namespace ShackAssistant.Helpers;
 
 /// <summary>The colour picker's DPI helper, which the main window's layout shares.</summary>
 internal static class ColourPickerDialog
