@@ -55,6 +55,9 @@ public static class AdifHelper
     }
 
     /// <summary>Export single logbook entry ADIF string.</summary>
+    /// <summary>The sent report as the ADIF export writes it (RST_SENT): the report as logged.</summary>
+    public static string RstForExport(string? rst) => rst ?? "";
+
     public static string ExportSingle(QsoRecord record, string myCallsign)
         => RecordToAdif(record, myCallsign, ExportFormat.Normal);
 

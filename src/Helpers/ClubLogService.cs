@@ -62,7 +62,7 @@ public static class ClubLogService
         }
         using var req = new HttpRequestMessage(HttpMethod.Get, url + "?" + string.Join("&", qs));
         // A "v2.1" version goes out as "2.1", with the spaces taken out of the name.
-        req.Headers.UserAgent.ParseAdd($"{AppBrand.Name.Replace(" ", "")}/{AppBrand.Version.TrimStart('v')}");
+        req.Headers.UserAgent.ParseAdd($"{Branding.AppName.Replace(" ", "")}/{AppVersion.Current.TrimStart('v')}");
         using var resp = await http.SendAsync(req, ct).ConfigureAwait(false);
         var body = (await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false)).Trim();
 

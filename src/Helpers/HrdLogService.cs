@@ -25,7 +25,7 @@ namespace ShackAssistant.Helpers
         public const string OnAirUrlHttp = "http://robot.hrdlog.net/OnAir.aspx";
 
         /// <summary>Application name sent with every request.</summary>
-        public static string App => "ShackAssistant " + ShackVersion.Current;
+        public static string App => "ShackAssistant " + AppVersion.Current;
 
         public enum Result
         {

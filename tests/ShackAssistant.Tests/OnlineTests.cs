@@ -69,4 +69,53 @@ public class OnlineTests
         Assert.True(Pump(() => { form.FlushLiveBuffer(); return grid.Rows.Count == 2; }));
         form.Close();
     }
+
+    internal static int FreeUdpPort()
+    {
+        using var u = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)u.Client.LocalEndPoint).Port;
+    }
+
+    [Fact]
+    public void UdpAdifDatagramIsLoggedWithItsCountry()
+    {
+        using var owner = new Form();
+        owner.CreateControl();
+        _ = owner.Handle;
+        var settings = new AppSettings { StationCallsign = "G4TST" };
+        using var udp = new UdpAdifListener(SmallDxcc(), settings, owner);
+        var got = new List<Models.QsoRecord>();
+        udp.QsoReceived += got.Add;
+        int port = FreeUdpPort();
+        udp.Start(port);
+        using var wsjtx = new WsjtxStandIn();
+        // WSJT-X's status is not a QSO; its Logged ADIF is.
+        wsjtx.Send(wsjtx.Status("G4TST", "IO91", "DL1ABC", "JO62", 14_074_000, "FT8", false, ""), port);
+        wsjtx.Send(wsjtx.LoggedAdif("<adif_ver:5>3.1.0<eoh><call:6>DL1ABC <gridsquare:4>JO62 <mode:3>FT8 <qso_date:8>20261215 " +
+                                    "<time_on:6>120000 <band:3>20m <freq:9>14.074512 <rst_sent:3>-10 <rst_rcvd:3>-12 <eor>"), port);
+        Assert.True(Pump(() => got.Count > 0));
+        var rec = Assert.Single(got);
+        Assert.Equal("DL1ABC", rec.Callsign);
+        Assert.Equal("JO62", rec.Locator);
+        Assert.Equal("Fed. Rep. of Germany", rec.Country);
+        Assert.Equal("14", rec.CqZone);
+        Assert.Equal("G4TST", rec.MyCallsign);
+    }
+
+    [Fact]
+    public void WsjtxFollowGivesTheCalledStationAndItsGrid()
+    {
+        using var listener = new WsjtxListener();
+        var follower = new WsjtxFollower();
+        WsjtxStatus? last = null;
+        listener.StatusReceived += s => { last = s; follower.Update(s, 1000); };
+        int port = FreeUdpPort();
+        listener.Start(port);
+        using var wsjtx = new WsjtxStandIn();
+        wsjtx.Send(wsjtx.Status("G4TST", "IO91", "DL1ABC", "JO62", 14_074_000, "FT8", true, "DL1ABC G4TST IO91"), port);
+        Assert.True(Pump(() => last != null));
+        Assert.Equal(14_074_000, last!.Frequency);
+        Assert.Null(follower.Due(1500));   // still settling
+        Assert.Equal(("DL1ABC", "JO62", ""), follower.Due(1900));
+    }
 }
