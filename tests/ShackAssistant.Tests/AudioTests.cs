@@ -1,0 +1,91 @@
+using System.Drawing;
+using ShackAssistant.Helpers.Audio;
+using ShackAssistant.Helpers.Audio.Sstv;
+using ShackAssistant.Helpers.Audio.Sstv.KgStv;
+
+namespace ShackAssistant.Tests;
+
+public class AudioTests
+{
+    /// <summary>Four colour bars over a grey ramp, easy to compare after a trip through the air.</summary>
+    private static Bitmap TestPicture(int w, int h)
+    {
+        var bmp = new Bitmap(w, h);
+        Color[] bars = [Color.Red, Color.Lime, Color.Blue, Color.White];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+                bmp.SetPixel(x, y, y < h / 2 ? bars[x * 4 / w] : Color.FromArgb(x * 255 / w, x * 255 / w, x * 255 / w));
+        return bmp;
+    }
+
+    /// <summary>Mean absolute difference per channel, 0–255, after scaling <paramref name="b"/> to <paramref name="a"/>'s size.</summary>
+    private static double Difference(Bitmap a, Bitmap b)
+    {
+        using var s = new Bitmap(b, a.Width, a.Height);
+        double sum = 0;
+        for (int y = 2; y < a.Height - 2; y += 3)
+            for (int x = 2; x < a.Width - 2; x += 3)
+            {
+                Color p = a.GetPixel(x, y), q = s.GetPixel(x, y);
+                sum += Math.Abs(p.R - q.R) + Math.Abs(p.G - q.G) + Math.Abs(p.B - q.B);
+            }
+        return sum / (3.0 * ((a.Height - 4 + 2) / 3) * ((a.Width - 4 + 2) / 3));
+    }
+
+    private static float[] Floats(short[] s) => s.Select(v => v / 32768f).ToArray();
+
+    private static void Feed(Action<float[]> process, float[] audio, int block = 4800)
+    {
+        for (int i = 0; i < audio.Length; i += block)
+            process(audio.Skip(i).Take(block).ToArray());
+    }
+
+    [Theory]
+    [InlineData("Martin M2")]
+    [InlineData("PD50")]
+    public void SstvPictureSurvivesEncodeAndDecode(string name)
+    {
+        var mode = SstvModes.ByName(name);
+        using var picture = TestPicture(mode.Width, mode.Lines);
+        var audio = Floats(SstvEncoder.Encode(mode, picture));
+        var decoder = new SstvDecoder();
+        Bitmap? got = null;
+        SstvMode? heard = null;
+        decoder.Finished += (bmp, m, partial) => { got = bmp; heard = m; };
+        Feed(decoder.Process, audio.Concat(new float[48000]).ToArray(), 48000);
+        decoder.EndNow();
+
+        Assert.Equal(mode, heard);
+        Assert.NotNull(got);
+        Assert.True(Difference(picture, got!) < 20, $"picture differs by {Difference(picture, got!):0.0}");
+    }
+
+    [Fact]
+    public void KgStvPictureAndCallSurviveEncodeAndDecode()
+    {
+        using var picture = TestPicture(320, 240);
+        var sent = KgStvEncoder.Encode(picture, "N0CALL", conv: true);
+        var decoder = new KgStvDecoder();
+        Bitmap? got = null;
+        decoder.Finished += (bmp, complete, call) => got = bmp;
+        Feed(decoder.Process, Floats(sent.Samples).Concat(new float[48000 * 2]).ToArray());
+        decoder.Flush();
+
+        Assert.NotNull(got);
+        Assert.Equal("N0CALL", decoder.Call);
+        Assert.Equal(300, decoder.BlocksIn);
+        Assert.True(Difference(picture, got!) < 20, $"picture differs by {Difference(picture, got!):0.0}");
+    }
+
+    [Fact]
+    public void VoiceClipIsTrimmedAndNormalised()
+    {
+        // half a second of quiet, one second of a 440 Hz tone at −20 dBFS, half a second of quiet
+        var clip = new float[96000];
+        for (int i = 24000; i < 72000; i++) clip[i] = (float)(0.1 * Math.Sin(2 * Math.PI * 440 * i / 48000));
+        var r = ClipProcessor.Process(clip, 48000);
+
+        Assert.InRange(r.Samples.Length, 48000, 48000 + 2 * 48 * 80 + 4800);
+        Assert.InRange(ClipProcessor.ToDb(ClipProcessor.Peak(r.Samples)), -1.5, -0.5);
+    }
+}
