@@ -46,10 +46,6 @@ public static class AdifHelper
         }
     }
 
-    /// <summary>A signal report as ADIF's RST_SENT: its first word, trimmed ("599 001" gives "599").</summary>
-    public static string RstForExport(string? rst) =>
-        (rst ?? "").Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
-
     /// <summary>ADIF export flavor.</summary>
     public enum ExportFormat
     {
