@@ -474,7 +474,7 @@ public partial class MainForm
         _rxFilling = true;
         try
         {
-            if (kind == RxLevel.Rf) { ShowLevel(_tbRfGain, _lblRfGain, value); ShowLevel(_tbRfGainX, _lblRfGainX, value); }
+            if (kind == RxLevel.RfGain) { ShowLevel(_tbRfGain, _lblRfGain, value); ShowLevel(_tbRfGainX, _lblRfGainX, value); }
             if (kind == RxLevel.Squelch) { ShowLevel(_tbSquelch, _lblSquelch, value); ShowLevel(_tbSquelchX, _lblSquelchX, value); }
         }
         finally { _rxFilling = false; }
