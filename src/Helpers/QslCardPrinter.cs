@@ -45,7 +45,19 @@ public static class QslCardPrinter
         var size = g.MeasureString(text, font);
         float x = f.Align switch { CardHAlign.Center => f.Xmm - size.Width / 2, CardHAlign.Right => f.Xmm - size.Width, _ => f.Xmm };
         float y = f.VAlign switch { CardVAlign.Middle => f.Ymm - size.Height / 2, CardVAlign.Bottom => f.Ymm - size.Height, _ => f.Ymm } + dy;
-        g.DrawString(text, font, Brushes.Black, x, y);
+        DrawAt(g, text, font, x, y);
+    }
+
+    /// <summary>
+    /// Text at a place in mm, reached by moving the origin there: Mono's GDI+ takes a DrawString
+    /// position in pixels whatever the page unit, but follows the transform.
+    /// </summary>
+    internal static void DrawAt(Graphics g, string text, Font font, float xMm, float yMm)
+    {
+        var state = g.Save();
+        g.TranslateTransform(xMm, yMm);
+        g.DrawString(text, font, Brushes.Black, 0, 0);
+        g.Restore(state);
     }
 
     /// <summary>
