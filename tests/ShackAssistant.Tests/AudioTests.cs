@@ -1,5 +1,6 @@
 using System.Drawing;
 using ShackAssistant.Helpers.Audio;
+using ShackAssistant.Helpers.Audio.Bleeps;
 using ShackAssistant.Helpers.Audio.Sstv;
 using ShackAssistant.Helpers.Audio.Sstv.KgStv;
 
@@ -87,5 +88,24 @@ public class AudioTests
 
         Assert.InRange(r.Samples.Length, 48000, 48000 + 2 * 48 * 80 + 4800);
         Assert.InRange(ClipProcessor.ToDb(ClipProcessor.Peak(r.Samples)), -1.5, -0.5);
+    }
+
+    [Fact]
+    public void BleepsMessageArrivesWithTheSendersCall()
+    {
+        var wave = BleepsModem.Modulate(BleepsCode.Encode("n0call", "hello from the test bench 73", BleepsSpeed.Normal), 1000, 0.5, BleepsSpeed.Normal);
+        var rnd = new Random(7);
+        var air = new float[48000 + wave.Length + 48000 * 3];
+        for (int i = 0; i < air.Length; i++)
+            air[i] = (float)(0.05 * (rnd.NextDouble() - 0.5)) + (i >= 48000 && i < 48000 + wave.Length ? wave[i - 48000] : 0);
+        var rx = new BleepsReceiver(30) { Threads = 1, Speeds = [BleepsSpeed.Normal] };
+        Feed(rx.Feed, air);
+        rx.Flush();
+
+        var m = Assert.Single(rx.Messages, x => x.Call != null);
+        Assert.Equal("N0CALL", m.Call);
+        Assert.Equal("hello from the test bench 73", m.Text);
+        Assert.True(m.Complete);
+        Assert.InRange(m.CenterHz, 1000 + BleepsSpeed.Normal.CenterOffset - 3, 1000 + BleepsSpeed.Normal.CenterOffset + 3);
     }
 }
