@@ -357,8 +357,15 @@ namespace ShackAssistant.Helpers
             }
         }
 
-        /// <summary>True if libhamlib-4.dll is present in <see cref="HamlibFolder"/>.</summary>
-        public static bool IsAvailable => File.Exists(Path.Combine(HamlibFolder, "libhamlib-4.dll"));
+        /// <summary>True if libhamlib-4.dll is present in <see cref="HamlibFolder"/>, or the
+        /// library the program's dllmap names for it (Mono) loads.</summary>
+        public static bool IsAvailable => File.Exists(Path.Combine(HamlibFolder, "libhamlib-4.dll")) || MappedLoads.Value;
+
+        private static readonly Lazy<bool> MappedLoads = new(() =>
+        {
+            try { return rig_version() != IntPtr.Zero; }
+            catch { return false; }
+        });
 
         /// <summary>Locate the hamlib folder: the exe's own hamlib folder when it holds
         /// the DLL, otherwise the newer of the common and the per-user folder.</summary>
