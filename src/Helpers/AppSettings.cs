@@ -811,6 +811,45 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 
     public int UdpStatusInterval { get => GetInt("udp_status", "interval_seconds", 1); set => Set("udp_status", "interval_seconds", value); }
 
+    /// <summary>One WSJT-X the program can listen to: a name and its UDP Server port.</summary>
+    public sealed record WsjtxInstance(string Name, int Port)
+    {
+        public override string ToString() => $"{Name} ({Port})";
+    }
+
+    public bool WsjtxFollow { get => GetBool("wsjtx", "follow", false); set => Set("wsjtx", "follow", value); }
+    public bool WsjtxLogQrz { get => GetBool("wsjtx", "log_qrz", false); set => Set("wsjtx", "log_qrz", value); }
+    public int WsjtxFollowPort { get => GetInt("wsjtx", "follow_port", 2237); set => Set("wsjtx", "follow_port", value); }
+
+    /// <summary>
+    /// Stored as "name|port;name|port". WSJT-X's own default port 2237 is always in the list, first
+    /// when it had to be added.
+    /// </summary>
+    public List<WsjtxInstance> WsjtxInstances
+    {
+        get
+        {
+            var list = new List<WsjtxInstance>();
+            foreach (var part in Get("wsjtx", "instances").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int bar = part.LastIndexOf('|');
+                if (bar > 0 && int.TryParse(part[(bar + 1)..].Trim(), out int port) && port is > 0 and < 65536
+                    && !list.Any(i => i.Port == port))
+                    list.Add(new WsjtxInstance(part[..bar].Trim(), port));
+            }
+            if (!list.Any(i => i.Port == 2237)) list.Insert(0, new WsjtxInstance("Default", 2237));
+            return list;
+        }
+        set => Set("wsjtx", "instances", string.Join(";", value.Select(i => $"{StripSeparators(i.Name)}|{i.Port}")));
+    }
+
+    // Yaesu SCU-LAN10: per-channel ports (0 = the control port + channel) and the audio buffers.
+    public int ScuCatPort { get => GetInt("hamlib_settings", "scu_cat_port", 0); set => Set("hamlib_settings", "scu_cat_port", value); }
+    public int ScuAudioPort { get => GetInt("hamlib_settings", "scu_audio_port", 0); set => Set("hamlib_settings", "scu_audio_port", value); }
+    public int ScuScopePort { get => GetInt("hamlib_settings", "scu_scope_port", 0); set => Set("hamlib_settings", "scu_scope_port", value); }
+    public int ScuSendBufferMs { get => GetInt("hamlib_settings", "scu_send_buffer_ms", 200); set => Set("hamlib_settings", "scu_send_buffer_ms", value); }
+    public int ScuReceiveBufferMs { get => GetInt("hamlib_settings", "scu_receive_buffer_ms", 100); set => Set("hamlib_settings", "scu_receive_buffer_ms", value); }
+
     // rigctld server (compatibility)
     public bool RigctldServerEnabled { get => GetBool("rigctld_server", "enabled", false); set => Set("rigctld_server", "enabled", value); }
     public int RigctldServerPort { get => GetInt("rigctld_server", "port", 4532); set => Set("rigctld_server", "port", value); }
