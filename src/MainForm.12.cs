@@ -462,9 +462,9 @@ public partial class MainForm : Form
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
             // QRZ is still QRZ-speak on the wire: these tags are the service's.
-            var login = await http.GetStringAsync(
+            var login = await http.GetStringAsync(WebBase.Of(
                 $"https://xmldata.qrz.com/xml/current/?username={Uri.EscapeDataString(username)}" +
-                $"&password={Uri.EscapeDataString(password)}&agent=ShackAssistant");
+                $"&password={Uri.EscapeDataString(password)}&agent=ShackAssistant"));
 
             // A missing session key means the login failed. The reply's Error text is shown
             // instead, with "login failed" as the fallback.
@@ -479,8 +479,8 @@ public partial class MainForm : Form
 
             // Prefix and suffix affixes are stripped so the bare callsign is queried.
             var queried = StripCallsignAffixes(callsign);
-            string result = await http.GetStringAsync(
-                $"https://xmldata.qrz.com/xml/current/?s={sessionKey}&callsign={Uri.EscapeDataString(queried)}");
+            string result = await http.GetStringAsync(WebBase.Of(
+                $"https://xmldata.qrz.com/xml/current/?s={sessionKey}&callsign={Uri.EscapeDataString(queried)}"));
 
             // Tag matching ignores case. The returned "lookedUp" is true only here and on a found
             // callsign. Missing credentials, a failed login or an exception return false, and

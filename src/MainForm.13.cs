@@ -540,7 +540,7 @@ namespace ShackAssistant
                 try
                 {
                     using var http = new System.Net.Http.HttpClient();
-                    var data = await http.GetByteArrayAsync("https://www.country-files.com/bigcty/cty.dat");
+                    var data = await http.GetByteArrayAsync(WebBase.Of("https://www.country-files.com/bigcty/cty.dat"));
                     Directory.CreateDirectory(Path.GetDirectoryName(AppSettings.CtyDatFile)!);
                     // The whole file is downloaded before anything is written, so a failed
                     // download leaves the old cty.dat in place.

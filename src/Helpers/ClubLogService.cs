@@ -26,7 +26,7 @@ public static class ClubLogService
             });
             // The realtime endpoint reports success or failure in the status code and body, so
             // both go back to the caller unchanged.
-            var resp = await _http.PostAsync("https://clublog.org/realtime.php", form);
+            var resp = await _http.PostAsync(WebBase.Of("https://clublog.org/realtime.php"), form);
             var body = (await resp.Content.ReadAsStringAsync()).Trim();
             return ((int)resp.StatusCode, body);
         }
@@ -169,7 +169,7 @@ public static class ClubLogService
             fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
             // The log goes up as a file part named "file", not as a text field.
             form.Add(fileContent, "file", "logbook.adi");
-            var resp = await _http.PostAsync("https://clublog.org/putlogs.php", form);
+            var resp = await _http.PostAsync(WebBase.Of("https://clublog.org/putlogs.php"), form);
             var body = (await resp.Content.ReadAsStringAsync()).Trim();
             return resp.IsSuccessStatusCode ? (true, body.Length > 0 ? body : "Upload queued")
                                             : (false, body.Length > 0 ? body : $"HTTP {(int)resp.StatusCode}");

@@ -22,7 +22,7 @@ public static class EqslService
   /// </summary>
   public static string InboxRequest(string user, string password, string nickname, string since, bool light = false)
   {
-    StringBuilder sb = new StringBuilder(InboxUrl);
+    StringBuilder sb = new StringBuilder(WebBase.Of(InboxUrl));
     sb.Append("?UserName=").Append(Uri.EscapeDataString(user.Trim()));
     sb.Append("&Password=").Append(light ? LightEscape(password) : Uri.EscapeDataString(password));
     if (nickname.Trim().Length > 0)
@@ -258,7 +258,7 @@ public static class EqslService
     try
     {
       // The login and the nickname travel inside the ADIF itself.
-      string url = UploadUrl + "?ADIFData=" + Uri.EscapeDataString(UploadAdif(r, user, password, nickname));
+      string url = WebBase.Of(UploadUrl) + "?ADIFData=" + Uri.EscapeDataString(UploadAdif(r, user, password, nickname));
       using HttpResponseMessage resp = await http.GetAsync(url, ct);
       // Only these gateway and server errors skip reading the body; any other status still has its
       // reply parsed.
@@ -284,7 +284,7 @@ public static class EqslService
         var file = new ByteArrayContent(Encoding.UTF8.GetBytes(adif));
         file.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
         form.Add(file, "Filename", "upload.adi");
-        using HttpResponseMessage resp2 = await http.PostAsync(UploadUrl, form, ct);
+        using HttpResponseMessage resp2 = await http.PostAsync(WebBase.Of(UploadUrl), form, ct);
         string html2 = await resp2.Content.ReadAsStringAsync(ct);
         var (result2, message2) = ReadUploadReply(html2);
         AppLogger.Eqsl.Info($"Upload {r.Callsign}: second try as a form POST (password has symbols) - {result2}");

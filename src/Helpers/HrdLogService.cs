@@ -80,7 +80,7 @@ namespace ShackAssistant.Helpers
             string? url, string https, string http,
             Func<string, (Result, string)> classify, CancellationToken token)
         {
-            string target = url ?? https;
+            string target = url ?? WebBase.Of(https);
             string last   = "";
 
             for (int attempt = 0; attempt < 3; attempt++)

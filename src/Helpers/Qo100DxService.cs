@@ -33,7 +33,7 @@ public static class Qo100DxService
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
             // A null url falls back to the global endpoint; an empty string is not treated as
             // missing.
-            using var req = new HttpRequestMessage(HttpMethod.Post, url ?? Url) { Content = content };
+            using var req = new HttpRequestMessage(HttpMethod.Post, url ?? WebBase.Of(Url)) { Content = content };
             req.Headers.Add("X-API-Key", apiKey);
             // ConfigureAwait(false) keeps the await off the UI thread's context, so a caller
             // blocking on the task does not deadlock.

@@ -46,7 +46,7 @@ public static class QrzService
             // Uppercased before stripping, so "dl/ea8za" becomes "EA8ZA".
             var c = StripAffixes(callsign.Trim().ToUpper());
             var resp = await http.GetStringAsync(
-                $"https://xmldata.qrz.com/xml/current/?s={_sessionKey}&callsign={Uri.EscapeDataString(c)}");
+                WebBase.Of($"https://xmldata.qrz.com/xml/current/?s={_sessionKey}&callsign={Uri.EscapeDataString(c)}"));
             // "John" and "Smith" give "John Smith". Only one of them gives that one, trimmed.
             // Neither gives "", which becomes null below.
             var name = ((ExtractXml(resp, "fname") ?? "") + " " + (ExtractXml(resp, "name") ?? "")).Trim();
@@ -83,7 +83,7 @@ public static class QrzService
                 return (null, false, "QRZ login failed");
 
             var call = StripAffixes(callsign.Trim().ToUpper());
-            var resp = await http.GetStringAsync($"https://xmldata.qrz.com/xml/current/?s={_sessionKey}&callsign={Uri.EscapeDataString(call)}");
+            var resp = await http.GetStringAsync(WebBase.Of($"https://xmldata.qrz.com/xml/current/?s={_sessionKey}&callsign={Uri.EscapeDataString(call)}"));
             var fname = ExtractXml(resp, "fname") ?? "";
             var name = ExtractXml(resp, "name") ?? "";
             return ((fname + " " + name).Trim(), true, "");
@@ -107,7 +107,7 @@ public static class QrzService
         // Reuse the session while the credentials stay the same.
         if (_sessionKey != null && _lastUser == user && _lastPass == pass) return;
 
-        var loginUrl = $"https://xmldata.qrz.com/xml/current/?username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(pass)}&agent=ShackAssistant";
+        var loginUrl = WebBase.Of($"https://xmldata.qrz.com/xml/current/?username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(pass)}&agent=ShackAssistant");
         var loginResp = await http.GetStringAsync(loginUrl);
         // The tag is matched without regard to case, so "<key>" works as well.
         _sessionKey = ExtractXml(loginResp, "Key");
@@ -143,7 +143,7 @@ public static class QrzService
             });
 
             // PostAsync does not throw on a 4xx/5xx answer, so the status is checked below.
-            var resp = await http.PostAsync(LogbookApi, content);
+            var resp = await http.PostAsync(WebBase.Of(LogbookApi), content);
             var result = await resp.Content.ReadAsStringAsync();
 
             // The server header and the elapsed time separate "QRZ never answered" from
@@ -239,7 +239,7 @@ public static class QrzService
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             // STATUS with the same key tells a key problem apart from a path problem without
             // inserting a QSO.
-            var resp = await http.PostAsync(LogbookApi, new FormUrlEncodedContent(new[]
+            var resp = await http.PostAsync(WebBase.Of(LogbookApi), new FormUrlEncodedContent(new[]
             {
                 new KeyValuePair<string, string>("KEY", apiKey),
                 new KeyValuePair<string, string>("ACTION", "STATUS"),

@@ -15,7 +15,7 @@ public static class UpdateCheck
     public const string Host = "https://www.app-updates.example";
 
     /// <summary>The endpoint that returns the release record.</summary>
-    public static string ApiUrl => Host + "/api/latest.php";
+    public static string ApiUrl => WebBase.Of(Host + "/api/latest.php");
 
     /// <summary>The download page for a newer build.</summary>
     public static string PageUrl => Host + "/download.php";

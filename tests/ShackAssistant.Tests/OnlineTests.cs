@@ -118,4 +118,73 @@ public class OnlineTests
         Assert.Null(follower.Due(1500));   // still settling
         Assert.Equal(("DL1ABC", "JO62", ""), follower.Due(1900));
     }
+
+    internal static WebStandIn Web()
+    {
+        var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"));
+        WebBase.Address = web.Address;
+        return web;
+    }
+
+    internal static Models.QsoRecord Qso(string call = "DL1ABC") => new()
+    {
+        Date = "2026-12-15", Time = "12:00", Callsign = call, Band = "20m", Mode = "SSB", Frequency = "14.250", Sent = "59", Received = "57",
+    };
+
+    [Fact]
+    public async Task QrzLookupFillsNameAndGridAndReportsAnUnknownCall()
+    {
+        using var web = Web();
+        QrzService.InvalidateSession();
+        var (a, okA, _) = await QrzService.LookupStationAsync("dl1abc", "G4TST", "secret");
+        var (b, okB, _) = await QrzService.LookupStationAsync("JA1XYZ/P", "G4TST", "secret");
+        Assert.True(okA && okB);
+        Assert.Equal(("Hans Mueller", "JO62QM"), (a!.Name, a.Locator));
+        Assert.Equal(("Taro Yamada", "PM95VQ"), (b!.Name, b.Locator));
+        var (none, okNone, _) = await QrzService.LookupStationAsync("ZZ9ZZZ", "G4TST", "secret");
+        Assert.True(okNone);
+        Assert.Null(none!.Name);
+        Assert.Null(none.Locator);
+    }
+
+    [Fact]
+    public async Task OneQsoUploadsToQrzEqslAndQo100Dx()
+    {
+        using var web = Web();
+        var rec = Qso();
+        string adif = AdifHelper.ExportSingle(rec, "G4TST");
+        Assert.Equal("QRZ upload OK", await QrzService.UploadQsoAsync(adif, "KEY-1"));
+        using var http = new HttpClient();
+        Assert.Equal(EqslService.UploadResult.Added, (await EqslService.UploadAsync(http, rec, "G4TST", "pw", "")).Result);
+        var sat = Qso("JA1XYZ");
+        sat.Propagation = "SAT"; sat.Satellite = Qo100.Name;
+        Assert.Equal(200, (await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(sat, "G4TST"), "K")).status);
+        Assert.Equal(new[] { "logbook.qrz.com", "www.eqsl.cc", "qo100dx.club" }, web.Uploads.Select(u => u.Host));
+        Assert.All(web.Uploads.Take(2), u => Assert.Contains("DL1ABC", u.Body));
+    }
+
+    [Fact]
+    public async Task EqslInboxMarksTheMatchingQsoConfirmed()
+    {
+        using var web = Web();
+        web.EqslInbox.Enqueue("<CALL:6>DL1ABC<QSO_DATE:8>20261215<TIME_ON:4>1205<BAND:3>20m<MODE:3>SSB<QSL_RCVD:1>Y<EOR>");
+        var log = new List<Models.QsoRecord> { Qso(), Qso("JA1XYZ") };
+        using var http = new HttpClient();
+        var (down, error) = await EqslService.FetchInboxAsync(http, "G4TST", "pw", "", "", CancellationToken.None);
+        Assert.Null(error);
+        var applied = EqslService.Apply(log, down);
+        Assert.Equal(1, applied.NewlyConfirmed);
+        Assert.Equal("Y", log[0].EqslReceived);
+        Assert.Equal("", log[1].EqslReceived);
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsANewerVersion()
+    {
+        using var web = Web();
+        web.LatestVersion = "99.1.0";
+        var (release, error) = await UpdateCheck.FetchAsync();
+        Assert.Equal("", error);
+        Assert.True(UpdateCheck.IsNewer("1.0.807", release.Version));
+    }
 }
