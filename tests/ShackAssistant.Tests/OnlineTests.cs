@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Reflection;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
