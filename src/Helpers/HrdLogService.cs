@@ -25,7 +25,7 @@ namespace ShackAssistant.Helpers
         public const string OnAirUrlHttp = "http://robot.hrdlog.net/OnAir.aspx";
 
         /// <summary>Application name sent with every request.</summary>
-        public static string App => "ShackAssistant " + ShackVersion.Current;
+        public static string App => "ShackAssistant " + AppVersion.Current;
 
         public enum Result
         {
@@ -80,7 +80,7 @@ namespace ShackAssistant.Helpers
             string? url, string https, string http,
             Func<string, (Result, string)> classify, CancellationToken token)
         {
-            string target = url ?? https;
+            string target = url ?? WebBase.Of(https);
             string last   = "";
 
             for (int attempt = 0; attempt < 3; attempt++)
