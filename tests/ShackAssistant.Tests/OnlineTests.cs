@@ -188,4 +188,26 @@ public class OnlineTests
         Assert.Equal("", error);
         Assert.True(UpdateCheck.IsNewer("1.0.807", release.Version));
     }
+
+    [Fact]
+    public async Task LotwUploadThroughTqslThenTheCheckMarksTheQsoConfirmed()
+    {
+        using var web = Web();
+        Environment.SetEnvironmentVariable("TQSL_STANDIN_UPLOAD", web.Address + "/lotw.arrl.org/upload");
+        var log = new List<Models.QsoRecord> { Qso(), Qso("JA1XYZ") };
+        var (ok, said) = await LotwService.UploadAdifBulkAsync(AdifHelper.Export(log.Take(1), "G4TST"), "G4TST",
+            Path.Combine(AppContext.BaseDirectory, "standin-tqsl"));
+        Assert.True(ok, said);
+        Assert.Contains("Attempting to upload 1 QSOs", said);
+
+        string adif = await LotwQslService.DownloadQsl("G4TST", "pw", "1900-01-01", null, CancellationToken.None);
+        var confirmation = Assert.Single(AdifHelper.Import(adif));
+        var hit = LotwQslService.Match(log, confirmation);
+        Assert.Same(log[0], hit!.Value.Record);
+        Assert.True(hit.Value.Exact);
+        Assert.True(LotwQslService.MarkConfirmed(log[0], confirmation));
+        Assert.Equal("Y", log[0].LotwReceived);
+        Assert.False(LotwQslService.MarkConfirmed(log[0], confirmation));
+        await Assert.ThrowsAsync<HttpRequestException>(() => LotwQslService.DownloadQsl("G4TST", "", null, null, CancellationToken.None));
+    }
 }
