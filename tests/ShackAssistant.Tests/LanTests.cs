@@ -1,5 +1,9 @@
 using System.Net.Sockets;
+using System.Drawing;
+using System.Text;
+using ShackAssistant.Forms;
 using ShackAssistant.Helpers.IcomLan;
+using ShackAssistant.Helpers.YaesuLan;
 using ShackAssistant.Stubs;
 
 namespace ShackAssistant.Tests;
@@ -42,5 +46,110 @@ public class LanTests
         var err = await link.OpenAsync("127.0.0.1", radio.ControlPort, "op", "guess", null, radio.CivPort);
         Assert.Contains("refused the user name or password", err);
         Assert.False(link.IsOpen);
+    }
+
+    /// <summary>One CAT exchange through the SCU bridge's loopback port; a set gets no answer.</summary>
+    private static string Cat(NetworkStream s, string cmd, bool answered = true)
+    {
+        var b = Encoding.ASCII.GetBytes(cmd);
+        s.Write(b, 0, b.Length);
+        if (!answered) return "";
+        var got = new StringBuilder();
+        s.ReadTimeout = 5000;
+        while (got.Length == 0 || got[got.Length - 1] != ';') got.Append((char)s.ReadByte());
+        return got.ToString();
+    }
+
+    [Fact]
+    public void ScuBridgeReadsAndSetsTheFrequency()
+    {
+        using var radio = new ScuRadioStandIn("op", "secret");
+        using var bridge = new YaesuLanBridge(new ScuConfig("127.0.0.1", radio.BasePort, "op", "secret",
+            CatPort: radio.CatPort, AudioPort: radio.AudioPort, ScopePort: radio.ScopePort));
+        Assert.True(bridge.WaitUp(TimeSpan.FromSeconds(10)), bridge.LastError);
+        using var hamlib = new TcpClient("127.0.0.1", bridge.Port);
+        var s = hamlib.GetStream();
+        Assert.Equal("FA014074000;", Cat(s, "FA;"));
+        Cat(s, "FA007074000;", answered: false);
+        Assert.Equal("FA007074000;", Cat(s, "FA;"));
+        Assert.Equal(7_074_000, bridge.OperatingHz);
+    }
+
+    /// <summary>The first sweep the scope hub hands on while <paramref name="start"/> runs.</summary>
+    private static ScopeSweep FirstSweep(Action start)
+    {
+        var got = new TaskCompletionSource<ScopeSweep>();
+        Action<ScopeSweep> take = sw => got.TrySetResult(sw);
+        IcomLanScope.Sweep += take;
+        try
+        {
+            start();
+            Assert.True(got.Task.Wait(5000), "no sweep");
+            return got.Task.Result;
+        }
+        finally { IcomLanScope.Sweep -= take; }
+    }
+
+    [Fact]
+    public void IcomScopeSweepIsAssembledAndShownInTheScopeWindow()
+    {
+        using var radio = new IcomRadioStandIn("op", "secret", frequencyHz: 7_074_000);
+        using var bridge = new IcomLanBridge(new IcomLanConfig("127.0.0.1", radio.ControlPort, "op", "secret", radio.CivPort, radio.AudioPort));
+        Assert.True(bridge.WaitUp(TimeSpan.FromSeconds(10)), bridge.LastError);
+        ScopeSweep sweep;
+        try { sweep = FirstSweep(() => IcomLanScope.Wanted = true); }
+        finally { IcomLanScope.Wanted = false; }
+        // Three divisions, centred on the dial: ±25 kHz and all 150 points.
+        Assert.True(sweep.Centre);
+        Assert.Equal((7_049_000, 7_099_000, 150), (sweep.LoHz, sweep.HiHz, sweep.Amp.Length));
+        Assert.Equal(7_074_000, IcomLanScope.RigHz);
+
+        using var window = new ScopeWindow();
+        var panel = new ScopePanel { Dock = System.Windows.Forms.DockStyle.Fill, RigHz = () => IcomLanScope.RigHz };
+        window.Body.Controls.Add(panel);
+        panel.LoadSweep(sweep);
+        Assert.InRange(panel.HzAt(panel.Width / 2), 7_073_900, 7_074_100);
+        using var bmp = new Bitmap(panel.Width, panel.Height);
+        panel.DrawToBitmap(bmp, new Rectangle(0, 0, panel.Width, panel.Height));
+        // The carrier at the dial is the highest point of the spectrum line.
+        int top = int.MaxValue, topX = -1;
+        for (int x = 0; x < bmp.Width; x++)
+            for (int y = 0; y < top; y++)
+                if (bmp.GetPixel(x, y).ToArgb() == panel.ForeColor.ToArgb()) { top = y; topX = x; break; }
+        Assert.InRange(topX, bmp.Width / 2 - bmp.Width / 20, bmp.Width / 2 + bmp.Width / 20);
+    }
+
+    [Fact]
+    public void ScopeDemoSweepsWithNoRadio()
+    {
+        try
+        {
+            IcomLanScope.Wanted = true;
+            var sweep = FirstSweep(() => Assert.Null(IcomLanDemo.Start(() => 0)));
+            Assert.True(IcomLanScope.IsAvailable);
+            Assert.Equal(IcomLanDemo.Points, sweep.Amp.Length);
+            Assert.True(sweep.HiHz > sweep.LoHz);
+        }
+        finally { IcomLanDemo.Stop(); IcomLanScope.Wanted = false; }
+        Assert.False(IcomLanScope.IsAvailable);
+    }
+
+    [Fact]
+    public void RigStripAgcButtonSendsItsCivCommand()
+    {
+        using var radio = new IcomRadioStandIn("op", "secret");
+        using var bridge = new IcomLanBridge(new IcomLanConfig("127.0.0.1", radio.ControlPort, "op", "secret", radio.CivPort, radio.AudioPort));
+        Assert.True(bridge.WaitUp(TimeSpan.FromSeconds(10)), bridge.LastError);
+        var taken = new TaskCompletionSource<int>();
+        Action<RigSetting, int> read = (s, v) => { if (s == RigSetting.Agc) taken.TrySetResult(v); };
+        IcomLanControl.Read += read;
+        try
+        {
+            IcomLanControl.Request(RigSetting.Agc, 3);
+            Assert.True(taken.Task.Wait(5000), "the radio did not take AGC");
+        }
+        finally { IcomLanControl.Read -= read; }
+        Assert.Equal(3, taken.Task.Result);
+        Assert.Equal(new byte[] { 3 }, radio.Value("1612"));   // CI-V 16 12 03: AGC slow
     }
 }
