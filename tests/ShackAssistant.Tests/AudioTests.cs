@@ -108,4 +108,72 @@ public class AudioTests
         Assert.True(m.Complete);
         Assert.InRange(m.CenterHz, 1000 + BleepsSpeed.Normal.CenterOffset - 3, 1000 + BleepsSpeed.Normal.CenterOffset + 3);
     }
+
+    private static string DecodeCw(float[] audio)
+    {
+        var decoder = new CwDecoder { ToneHz = 700, BandwidthHz = 100 };
+        var text = new System.Text.StringBuilder();
+        decoder.TextDecoded += t => text.Append(t);
+        Feed(a => decoder.Process(a, 48000), audio);
+        return text.ToString().Trim();
+    }
+
+    [Theory]
+    [InlineData(15)]
+    [InlineData(32)]
+    public void CwKeyedTextDecodesBack(int wpm)
+    {
+        using var keyer = new CwKeyer { Wpm = wpm, ToneHz = 700, PttLeadMs = 300 };
+        Assert.Equal("CQ TEST DE N0CALL K", DecodeCw(Floats(keyer.RenderSamples("CQ TEST DE N0CALL K"))));
+    }
+
+    [Fact]
+    public void CwDecoderPrintsNothingFromNoise()
+    {
+        var rnd = new Random(3);
+        var noise = new float[48000 * 8];
+        for (int i = 0; i < noise.Length; i++) noise[i] = (float)(0.3 * Math.Sqrt(-2 * Math.Log(1 - rnd.NextDouble())) * Math.Cos(2 * Math.PI * rnd.NextDouble()));
+        Assert.Equal("", DecodeCw(noise));
+    }
+
+    [Fact]
+    public void RttyKeyedTextIsReceivedBack()
+    {
+        using var keyer = new RttyKeyer();
+        var audio = Floats(keyer.RenderSamples("RYRY CQ DE N0CALL 599 TU\r\n"));
+        var rx = new RttyReceiver();
+        rx.Apply(new RttySettings(), keyer.MarkHz);
+        var text = new System.Text.StringBuilder();
+        rx.TextDecoded += t => text.Append(t);
+        Feed(a => rx.Process(a, 48000), audio.Concat(new float[24000]).ToArray());
+        Assert.Contains("CQ DE N0CALL 599 TU", text.ToString());
+    }
+
+    [Fact]
+    public void WavPlayerPlaysAFileToThePlaybackCard()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "shack-wavplayer-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string clip = Path.Combine(dir, "cq.wav"), played = Path.Combine(dir, "out.wav");
+        var tone = Enumerable.Range(0, 12000).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 1000 * i / 48000))).ToArray();
+        WavFile.Write(clip, tone, 48000);
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", played);
+        var keyed = new List<bool>();
+        using (var player = new WavPlayer())
+        {
+            Assert.Null(player.Play(clip, 0, on => keyed.Add(on)));
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (!player.Finished && DateTime.UtcNow < until) Thread.Sleep(20);
+            Assert.True(player.Finished);
+            player.Stop();
+        }
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null);
+
+        Assert.Equal([true, false], keyed);
+        var (heard, rate) = WavFile.Read(played);
+        Assert.Equal(48000, rate);
+        Assert.True(heard.Length >= tone.Length);
+        Assert.InRange(heard.Max(), 0.45f, 0.55f);
+        Directory.Delete(dir, true);
+    }
 }
