@@ -43,7 +43,7 @@ namespace ShackAssistant.Helpers
             // written by a later build with more colours, or a negative one typed by hand, still
             // shows a button.
             int i = m.Colour;
-            return (i > 0 && i < Palette.Length) ? Palette[i].Color : Palette[0].Color;
+            return (i > 0 && i < Palette.Length) ? Palette[i].Colour : Palette[0].Colour;
         }
 
         // What a macro button shows. A backslash followed by a character that names one of
@@ -92,7 +92,7 @@ namespace ShackAssistant.Helpers
         // What is NOT a command goes through untouched, and on purpose: a stray < with no
         // closing > has none in it, and "3<5>4" on the air is numbers, not an instruction
         // the keyer should obey.
-        public static (string Text, List<(int Index, string Tag)> Commands) SplitControls(string text)
+        public static (string Text, List<(int Index, string what)> Commands) SplitControls(string text)
         {
             var commands = new List<(int, string)>();
             if (string.IsNullOrEmpty(text) || text.IndexOf('<') < 0) return (text ?? "", commands);
@@ -178,7 +178,9 @@ namespace ShackAssistant.Helpers
 
         // Expands {TAGS}. Unknown {…} runs are left alone, found by walking to the next }
         // rather than a regex so a stray brace in operator text cannot swallow a tag.
-        public static string Expand(string text, CwMacroContext c)
+        // For the keyer the result is folded and in capitals; text that goes out as it is typed
+        // (Bleeps chat, SSTV captions) keeps its letters.
+        public static string Expand(string text, CwMacroContext c, bool keyer = true)
         {
             if (string.IsNullOrEmpty(text)) return "";
             // Read once, so {DATE}, {TIME} and the greetings in one macro all agree, even if the
@@ -240,7 +242,7 @@ namespace ShackAssistant.Helpers
             }
             // Folding comes before upper-casing. So "ß" becomes "ss" and then "SS", and every
             // value leaves in capitals whatever case the log holds.
-            return Fold(sb.ToString()).ToUpperInvariant();
+            return keyer ? Fold(sb.ToString()).ToUpperInvariant() : sb.ToString();
         }
 
         // ---------------- Storage ----------------
@@ -529,7 +531,7 @@ namespace ShackAssistant.Helpers
 
         // Stored as the index, so an update that adds a colour does not rewrite what was
         // already chosen.
-        public static readonly (string Name, Color Color)[] Palette = {
+        public static readonly (string Name, Color Colour)[] Palette = {
             ("Default", SystemColors.Control),
             ("Blue",    Color.FromArgb(203, 224, 248)),
             ("Green",   Color.FromArgb(205, 236, 205)),
@@ -544,7 +546,7 @@ namespace ShackAssistant.Helpers
         /// Codes are looked up as the backslash together with exactly one character, so each code
         /// must stay two characters long.
         /// </summary>
-        public static readonly (string Code, string Glyph, string Name)[] ButtonSymbols = {
+        public static readonly (string Code, string Glyph, string Meaning)[] ButtonSymbols = {
             // What a button label shows for each code.
             (@"\>",  "▶", "play"),
             (@"\<",  "◀", "back"),

@@ -277,7 +277,7 @@ public sealed class EntryMacros
 		}
 	}
 	/// <summary>One key: its label, what it does, and its colour.</summary>
-	public readonly record struct Macro(string Label, string Content, int Colour = 0)
+	public record struct Macro(string Label, string Content, int Colour = 0)
 	{
 		public bool IsEmpty => string.IsNullOrWhiteSpace(Label) && string.IsNullOrWhiteSpace(Content);
 	}
