@@ -181,8 +181,7 @@ public static class QslLabelPrinter
         {
             // Average digit width from 20 zeros measured together. Columns are laid out by
             // character count times this width, which assumes near-monospaced digits.
-            float cw = g.MeasureString(new string('0', 20), normalFont,
-                                       int.MaxValue, Sf).Width / 20f;
+            float cw = WidthMm(g, new string('0', 20), normalFont) / 20f;
             // Column widths plus one separator space between each pair. Three columns of 5 each
             // give 15 + 2 = 17 characters.
             int totalChars = t.Columns.Sum(c => c.Width) + Math.Max(0, t.Columns.Count - 1);
@@ -194,7 +193,7 @@ public static class QslLabelPrinter
             float tableTop = y;
 
             string header = string.Join(" ", t.Columns.Select(c => Pad(c.Header, c.Width)));
-            g.DrawString(header, boldFont, brush, textX, y, Sf);
+            DrawAt(g, header, boldFont, brush, textX, y);
             y += lh;
             float headerBottom = y;
 
@@ -203,7 +202,7 @@ public static class QslLabelPrinter
             {
                 string line2 = string.Join(" ",
                     t.Columns.Select(c => Pad(Substitute(c.Token, q, s), c.Width)));
-                g.DrawString(line2, normalFont, brush, textX, y, Sf);
+                DrawAt(g, line2, normalFont, brush, textX, y);
                 y += lh;
                 rowBottoms.Add(y);
             }
@@ -234,7 +233,7 @@ public static class QslLabelPrinter
 
         if (unit.Continued)
         {
-            g.DrawString("(continued)", normalFont, brush, mx, y, Sf);
+            DrawAt(g, "(continued)", normalFont, brush, mx, y);
             y += lh;
         }
 
@@ -257,6 +256,25 @@ public static class QslLabelPrinter
         }
 
         QslCardPrinter.DrawMaskMarks(g, t.MaskMarks, token, s, t.FontFamily, t.BaseSize);
+    }
+
+    // Mono's GDI+ places and measures text in pixels whatever the page unit. Placed through the
+    // transform and measured in pixels, text lands on the millimetre page the same on both.
+    static void DrawAt(Graphics g, string text, Font font, Brush brush, float xMm, float yMm)
+    {
+        var state = g.Save();
+        g.TranslateTransform(xMm, yMm);
+        g.DrawString(text, font, brush, 0, 0, Sf);
+        g.Restore(state);
+    }
+
+    static float WidthMm(Graphics g, string text, Font font)
+    {
+        var unit = g.PageUnit;
+        g.PageUnit = GraphicsUnit.Pixel;
+        float px = g.MeasureString(text, font, int.MaxValue, Sf).Width;
+        g.PageUnit = unit;
+        return px * 25.4f / g.DpiX;
     }
 
     static Font LineFont(QslLabelTemplate t, QslLine line)
@@ -428,8 +446,8 @@ public static class QslLabelPrinter
             // Otherwise, cap tops are aligned, so mixed sizes start at the same visual top.
             float drawY = baseline ? blockMax - asc[ri]
                                    : y + (maxCap - caps[ri]);
-            g.DrawString(runs[ri].Text, fonts[ri], brush, cx, drawY, Sf);
-            cx += g.MeasureString(runs[ri].Text, fonts[ri], int.MaxValue, Sf).Width;
+            DrawAt(g, runs[ri].Text, fonts[ri], brush, cx, drawY);
+            cx += WidthMm(g, runs[ri].Text, fonts[ri]);
         }
         foreach (var font in fonts) font.Dispose();
 
