@@ -42,4 +42,18 @@ public static class SpotMode
         else return freqHz;
         return (long)Math.Round(usb ? signal - tone : signal + tone);
     }
+
+    /// <summary>The other way round: where a CW or RTTY signal heard at the cursor tone sits when the
+    /// rig's dial is <paramref name="dialHz"/> on a sideband mode (the RTTY centre). Anything else is
+    /// the dial.</summary>
+    public static long SignalHz(string kind, string mode, long dialHz, double cwToneHz, double rttyToneHz)
+    {
+        string m = (mode ?? "").Trim().ToUpperInvariant();
+        bool usb = m is "USB" or "PKTUSB" or "DATA-U" or "USB-D";
+        bool lsb = m is "LSB" or "PKTLSB" or "DATA-L" or "LSB-D";
+        string k = (kind ?? "").Trim().ToUpperInvariant();
+        double tone = k == "CW" ? cwToneHz : k == "RTTY" ? rttyToneHz : 0;
+        if ((!usb && !lsb) || tone == 0) return dialHz;
+        return (long)Math.Round(usb ? dialHz + tone : dialHz - tone);
+    }
 }
