@@ -77,14 +77,14 @@ public partial class SettingsForm : Form
         _grpRigConn.Controls.Add(new Label { Text = "Rig Model:", Left = u(6), Top = u(50), AutoSize = true });
         _cmbRigModel = new ComboBox { Left = u(78), Top = u(47), Width = u(340), DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Arial", 9f) };
         _chkRigLan = new CheckBox { Text = "Network (Icom LAN)", Left = u(428), Top = u(49), AutoSize = true, Font = new Font("Arial", 9f), Visible = false };
-        _chkRigLan.CheckedChanged += delegate { LayoutForConnection(); };
+        _chkRigLan.CheckedChanged += delegate { UpdateRigControlMode(); };
         _grpRigConn.Controls.Add(_chkRigLan);
         _tips.Tip(_chkRigLan, "Reach the radio over its own network server instead of the COM port - IC-7610, IC-9700, IC-705, IC-905, IC-7760, IC-7300MK2, IC-R8600. On the radio: Network Control on, and a network user with a password (MENU > SET > Network). The radio lets ONE program in, so close RS-BA1 and wfview. WSJT-X keeps working through ShackAssistant's rigctld server.");
 
         // The items are the RigEntry objects themselves, so SelectedItem gives the entry back and
         // the list shows its ToString.
         foreach (RigEntry e in HamlibNative.RigModels) _cmbRigModel.Items.Add(e);
-        _cmbRigModel.SelectedIndexChanged += delegate { ApplyRigModelSelection(); LayoutForConnection(); };
+        _cmbRigModel.SelectedIndexChanged += delegate { FollowLanAudioName(); UpdateRigControlMode(); };
         _grpRigConn.Controls.Add(_cmbRigModel);
 
         _pnlRigSerial = new Panel { Left = u(6), Top = u(74), Width = u(590), Height = u(154) };
@@ -207,7 +207,7 @@ public partial class SettingsForm : Form
         _cmbTrvMode = new ComboBox { Width = u(190), DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Arial", 9f) };
         _cmbTrvMode.Items.AddRange(new object[] { "Off", "Transverter", "QO-100 (Es'hail-2)" });
         // Set before the SelectedIndexChanged handlers are attached at the end of this block.
-        // ApplyTrvMode and UpdateTrvLine therefore do not run while the tab is still being built.
+        // LayoutTransverterRow and UpdateTransverterLine therefore do not run while the tab is still being built.
         _cmbTrvMode.SelectedIndex = 0;
         _grpTrv.Controls.AddRange(new Control[] { _lblTrvModeCap, _cmbTrvMode });
         _lblTrvIfCap = new Label { Text = "IF band:", AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
@@ -228,11 +228,11 @@ public partial class SettingsForm : Form
         // of them, so it runs after every one is in the group.
         LayoutTransverterRow(_grpTrv);
         // Attached only after layout and the initial selection. Changing mode or IF band redraws
-        // the summary line; choosing an IF band first fills the offset from it.
-        _cmbTrvMode.SelectedIndexChanged += delegate { ApplyTrvMode(); UpdateTrvLine(); };
-        _cmbTrvIf.SelectedIndexChanged += delegate { FillOffsetFromIf(); UpdateTrvLine(); };
-        _txtTrvOffset.TextChanged += delegate { UpdateTrvLine(); };
-        _txtTrvStart.TextChanged += delegate { UpdateTrvLine(); };
+        // the summary line.
+        _cmbTrvMode.SelectedIndexChanged += delegate { LayoutTransverterRow(_grpTrv); UpdateTransverterLine(); };
+        _cmbTrvIf.SelectedIndexChanged += delegate { UpdateTransverterLine(); };
+        _txtTrvOffset.TextChanged += delegate { UpdateTransverterLine(); };
+        _txtTrvStart.TextChanged += delegate { UpdateTransverterLine(); };
         _tips.Tip(_cmbTrvMode, "This is the only thing that decides whether a layer is applied - the numbers below are kept either way, so taking the transverter out of the line does not cost you the figures. With it on, everything you see and log is the REAL frequency (the entry frame, the logbook, a clicked DX spot, the UDP output and WSJT-X) and the radio gets the IF. QO-100 is the same translation with the transponder filled in: 2400.000 - 2400.500 uplink, and the downlink logged alongside it.");
         _tips.Tip(_txtTrvStart, "The IF frequency that 2400.000 comes out on - that is all QO-100 needs. The uplink window is fixed at 2400.000 - 2400.500 and the downlink follows it exactly 8089.500 MHz higher, so 2400.360 (the emergency frequency) is 10489.860. With a 70 cm IF and the usual 1968 MHz converter that is 432.000.");
         _tips.Tip(_cmbTrvIf, "The band the RADIO itself works on - the IF. With a 2 m IF and an offset of 2156 MHz the radio covers 144-148 and the antenna 2300-2304.");
@@ -279,11 +279,11 @@ public partial class SettingsForm : Form
         _btnHamlibFile = new Button { Text = "Install from file…", Left = u(154), Top = u(70), Width = u(130), Height = u(26) };
         // Awaited inside the handler, so the click returns at once and the form stays responsive
         // while the check runs.
-        _btnHamlibCheck.Click += async delegate { await CheckHamlibForUpdates(); };
-        _btnHamlibFile.Click += delegate { InstallHamlibFromFile(); };
+        _btnHamlibCheck.Click += async delegate { await HamlibCheckAsync(); };
+        _btnHamlibFile.Click += delegate { HamlibInstallFromFile(); };
         _lblHamlibStatus = new Label { Left = u(428), Top = u(74), Width = u(168), Height = u(20), AutoSize = false, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
         _btnHamlibRestore = new Button { Text = "Restore previous", Left = u(290), Top = u(70), Width = u(130), Height = u(26) };
-        _btnHamlibRestore.Click += delegate { RestoreHamlibBackup(); };
+        _btnHamlibRestore.Click += delegate { HamlibRestore(); };
         _grpHamlib.Controls.AddRange(new Control[] { _btnHamlibCheck, _btnHamlibFile, _btnHamlibRestore, _lblHamlibStatus });
         opt.Controls.Add(_grpHamlib);
         RefreshHamlibInfo();

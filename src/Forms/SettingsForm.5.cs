@@ -78,7 +78,7 @@ namespace ShackAssistant.Forms
 			};
 			_lvKeys.Columns.Add("Action", u(330));
 			_lvKeys.Columns.Add("Shortcut", u(210));
-			UITheme.ApplyListHeader(_lvKeys, dark: false);
+			UITheme.ApplyListHeader(_lvKeys, false);
 			shortcuts.Controls.Add(_lvKeys);
 
 			shortcuts.Controls.Add(new Label
@@ -363,7 +363,7 @@ namespace ShackAssistant.Forms
 			// FindIndex gives -1 for an unknown saved theme, and Max turns that into the first
 			// choice.
 			_cboTheme.SelectedIndex = Math.Max(0,
-				Array.FindIndex(ThemeChoices, c => c.Value == _settings.Theme));
+				Array.FindIndex(ThemeChoices, c => c.Key == _settings.Theme));
 			_chkCheckUpdates.Checked = _settings.CheckUpdates;
 			_chkAutoStartDxCluster.Checked = _settings.AutoStartDxCluster;
 			_chkAutoStartLogbook.Checked = _settings.AutoStartLogbook;
