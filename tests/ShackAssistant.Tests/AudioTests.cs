@@ -1,5 +1,6 @@
 using System.Drawing;
 using ShackAssistant.Helpers.Audio;
+using ShackAssistant.Helpers.Audio.Bleeps;
 using ShackAssistant.Helpers.Audio.Sstv;
 using ShackAssistant.Helpers.Audio.Sstv.KgStv;
 
@@ -87,5 +88,92 @@ public class AudioTests
 
         Assert.InRange(r.Samples.Length, 48000, 48000 + 2 * 48 * 80 + 4800);
         Assert.InRange(ClipProcessor.ToDb(ClipProcessor.Peak(r.Samples)), -1.5, -0.5);
+    }
+
+    [Fact]
+    public void BleepsMessageArrivesWithTheSendersCall()
+    {
+        var wave = BleepsModem.Modulate(BleepsCode.Encode("n0call", "hello from the test bench 73", BleepsSpeed.Normal), 1000, 0.5, BleepsSpeed.Normal);
+        var rnd = new Random(7);
+        var air = new float[48000 + wave.Length + 48000 * 3];
+        for (int i = 0; i < air.Length; i++)
+            air[i] = (float)(0.05 * (rnd.NextDouble() - 0.5)) + (i >= 48000 && i < 48000 + wave.Length ? wave[i - 48000] : 0);
+        var rx = new BleepsReceiver(30) { Threads = 1, Speeds = [BleepsSpeed.Normal] };
+        Feed(rx.Feed, air);
+        rx.Flush();
+
+        var m = Assert.Single(rx.Messages, x => x.Call != null);
+        Assert.Equal("N0CALL", m.Call);
+        Assert.Equal("hello from the test bench 73", m.Text);
+        Assert.True(m.Complete);
+        Assert.InRange(m.CenterHz, 1000 + BleepsSpeed.Normal.CenterOffset - 3, 1000 + BleepsSpeed.Normal.CenterOffset + 3);
+    }
+
+    private static string DecodeCw(float[] audio)
+    {
+        var decoder = new CwDecoder { ToneHz = 700, BandwidthHz = 100 };
+        var text = new System.Text.StringBuilder();
+        decoder.TextDecoded += t => text.Append(t);
+        Feed(a => decoder.Process(a, 48000), audio);
+        return text.ToString().Trim();
+    }
+
+    [Theory]
+    [InlineData(15)]
+    [InlineData(32)]
+    public void CwKeyedTextDecodesBack(int wpm)
+    {
+        using var keyer = new CwKeyer { Wpm = wpm, ToneHz = 700, PttLeadMs = 300 };
+        Assert.Equal("CQ TEST DE N0CALL K", DecodeCw(Floats(keyer.RenderSamples("CQ TEST DE N0CALL K"))));
+    }
+
+    [Fact]
+    public void CwDecoderPrintsNothingFromNoise()
+    {
+        var rnd = new Random(3);
+        var noise = new float[48000 * 8];
+        for (int i = 0; i < noise.Length; i++) noise[i] = (float)(0.3 * Math.Sqrt(-2 * Math.Log(1 - rnd.NextDouble())) * Math.Cos(2 * Math.PI * rnd.NextDouble()));
+        Assert.Equal("", DecodeCw(noise));
+    }
+
+    [Fact]
+    public void RttyKeyedTextIsReceivedBack()
+    {
+        using var keyer = new RttyKeyer();
+        var audio = Floats(keyer.RenderSamples("RYRY CQ DE N0CALL 599 TU\r\n"));
+        var rx = new RttyReceiver();
+        rx.Apply(new RttySettings(), keyer.MarkHz);
+        var text = new System.Text.StringBuilder();
+        rx.TextDecoded += t => text.Append(t);
+        Feed(a => rx.Process(a, 48000), audio.Concat(new float[24000]).ToArray());
+        Assert.Contains("CQ DE N0CALL 599 TU", text.ToString());
+    }
+
+    [Fact]
+    public void WavPlayerPlaysAFileToThePlaybackCard()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "shack-wavplayer-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string clip = Path.Combine(dir, "cq.wav"), played = Path.Combine(dir, "out.wav");
+        var tone = Enumerable.Range(0, 12000).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 1000 * i / 48000))).ToArray();
+        WavFile.Write(clip, tone, 48000);
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", played);
+        var keyed = new List<bool>();
+        using (var player = new WavPlayer())
+        {
+            Assert.Null(player.Play(clip, 0, on => keyed.Add(on)));
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (!player.Finished && DateTime.UtcNow < until) Thread.Sleep(20);
+            Assert.True(player.Finished);
+            player.Stop();
+        }
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null);
+
+        Assert.Equal([true, false], keyed);
+        var (heard, rate) = WavFile.Read(played);
+        Assert.Equal(48000, rate);
+        Assert.True(heard.Length >= tone.Length);
+        Assert.InRange(heard.Max(), 0.45f, 0.55f);
+        Directory.Delete(dir, true);
     }
 }
