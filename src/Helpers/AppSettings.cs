@@ -847,6 +847,11 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
     public int ScuCatPort { get => GetInt("hamlib_settings", "scu_cat_port", 0); set => Set("hamlib_settings", "scu_cat_port", value); }
     public int ScuAudioPort { get => GetInt("hamlib_settings", "scu_audio_port", 0); set => Set("hamlib_settings", "scu_audio_port", value); }
     public int ScuScopePort { get => GetInt("hamlib_settings", "scu_scope_port", 0); set => Set("hamlib_settings", "scu_scope_port", value); }
+    public YaesuLan.ScuAudioFormat ScuAudioFormat
+    {
+        get => Enum.TryParse(Get("hamlib_settings", "scu_audio_format"), out YaesuLan.ScuAudioFormat f) ? f : YaesuLan.ScuAudioFormat.Pcm16k;
+        set => Set("hamlib_settings", "scu_audio_format", value.ToString());
+    }
     public int ScuSendBufferMs { get => GetInt("hamlib_settings", "scu_send_buffer_ms", 200); set => Set("hamlib_settings", "scu_send_buffer_ms", value); }
     public int ScuReceiveBufferMs { get => GetInt("hamlib_settings", "scu_receive_buffer_ms", 100); set => Set("hamlib_settings", "scu_receive_buffer_ms", value); }
 
