@@ -162,4 +162,28 @@ public class ContestTests
         var long_ = ContestCompliance.Check(contest, [Qso("DL1ABC", "20m", "10:00"), Qso("G4XYZ", "20m", "11:15")]);
         Assert.Equal(["Off time: 1 break(s), 1h15m in total (a break counts from 60 min)."], long_);
     }
+
+    [Fact]
+    public void SharedSerialsGiveWayAndTransmitterClashesAreNamed()
+    {
+        var b = new SerialPeers();                   // the ledger of station B-PC
+        Assert.Equal(8, b.Take([5, 7]));
+        b.Heard("A-PC", 8);                          // A took the same number: A sorts first and keeps it
+        Assert.True(b.MustGiveWay("B-PC"));
+        Assert.False(b.MustGiveWay("0-PC"));
+        Assert.Equal(["A-PC"], b.Holders(8));
+        Assert.Equal(9, b.TakeAnother([5, 7]));
+        b.HeardTop("C-PC", 20);
+        Assert.Equal(21, b.Next([5, 7]));
+        b.OnlyThese(["A-PC"]);
+        Assert.Equal(10, b.Next([5, 7]));
+        b.ResetTo(7);
+        Assert.Equal(8, b.Next([5, 7]));
+
+        var clash = TransmitterRule.Clash([("A-PC", "0"), ("B-PC", "1"), ("C-PC", "0")]);
+        Assert.StartsWith("transmitter 0 is set on A-PC and C-PC", TransmitterRule.ClashNote(clash));
+        Assert.Equal("", TransmitterRule.ClashNote(TransmitterRule.Clash([("A-PC", "0"), ("B-PC", "1")])));
+        Assert.True(TransmitterRule.Applies(new ContestProfile { CatOperator = "MULTI-OP", CatTransmitter = "TWO" }));
+        Assert.False(TransmitterRule.Applies(new ContestProfile()));
+    }
 }
