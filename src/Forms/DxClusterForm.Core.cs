@@ -497,7 +497,6 @@ public sealed partial class DxClusterForm
         }
         ApplyFilter();
         if (_bandMapForm is { IsDisposed: false } map) map.UpdateSpots(MapSpots());
-        else if (_chkBandMapAuto.Checked && Visible) OpenBandMap();
     }
 
     private void CheckWorkedToday()

@@ -209,7 +209,7 @@ public static class RefLists {
   public static async Task<string> UpdateAsync(RefProgram p, CancellationToken ct = default) {
     var src = SourceOf(p);
     try {
-      var bytes = await Http.GetByteArrayAsync(src.Url, ct).ConfigureAwait(false);
+      var bytes = await Http.GetByteArrayAsync(WebBase.Of(src.Url), ct).ConfigureAwait(false);
       return Store(p, Decode(bytes), src.Url);
     } catch (Exception e) {
       AppLogger.App.Warn($"Reference list {src.Name}: download failed ({e.Message})");

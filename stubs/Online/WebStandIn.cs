@@ -49,6 +49,9 @@ public sealed class WebStandIn : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         Address = $"http://127.0.0.1:{port}";
+        // The country file the program ships is the one the stand-in hands out.
+        string cty = Path.Combine(AppContext.BaseDirectory, "data", "cty.dat");
+        if (File.Exists(cty)) Files["www.country-files.com/bigcty/cty.dat"] = File.ReadAllBytes(cty);
         _http.Prefixes.Add(Address + "/");
         _http.Start();
         new Thread(Serve) { IsBackground = true, Name = "web stand-in" }.Start();
