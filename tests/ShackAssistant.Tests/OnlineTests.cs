@@ -40,6 +40,7 @@ public class OnlineTests
         (string call, double mhz, string mode, string kind)? clicked = null;
         var form = new DxClusterForm(SmallDxcc(), new AppSettings(), (c, f, m, k) => clicked = (c, f, m, k));
         form.Show();
+        Assert.Equal("Not connected to a DX cluster.", form.WriteSpot("DL1ABC", 14.025, ""));
         form.Connect(new ClusterEntry("127.0.0.1", node.Port), "G4TST");
         var grid = All(form).OfType<DataGridView>().First(g => g.Columns.Contains("Comment"));
         Assert.True(Pump(() => { form.FlushLiveBuffer(); return grid.Rows.Count == 2; }));
@@ -146,6 +147,9 @@ public class OnlineTests
         Assert.True(okNone);
         Assert.Null(none!.Name);
         Assert.Null(none.Locator);
+        QrzService.InvalidateSession();
+        var refused = await QrzService.LookupStationAsync("DL1ABC", "G4TST", "");
+        Assert.Equal((false, "QRZ login failed"), (refused.Success, refused.Error));
     }
 
     [Fact]
@@ -209,5 +213,42 @@ public class OnlineTests
         Assert.Equal("Y", log[0].LotwReceived);
         Assert.False(LotwQslService.MarkConfirmed(log[0], confirmation));
         await Assert.ThrowsAsync<HttpRequestException>(() => LotwQslService.DownloadQsl("G4TST", "", null, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task UploadsRefusedWithoutTheirKeysOrLogin()
+    {
+        using var web = Web();
+        var rec = Qso();
+        string adif = AdifHelper.ExportSingle(rec, "G4TST");
+        Assert.Equal("QRZ upload skipped: no API key configured.", await QrzService.UploadQsoAsync(adif, ""));
+        Assert.Equal(401, (await Qo100DxService.UploadQsoAsync(adif, "")).status);
+        using var http = new HttpClient();
+        Assert.Equal(EqslService.UploadResult.LoginRefused, (await EqslService.UploadAsync(http, rec, "G4TST", "", "")).Result);
+        Assert.Empty(web.Uploads);
+    }
+
+    [Fact]
+    public void SpotLinesAndTheRigModeAndDialTheyGive()
+    {
+        var dxcc = SmallDxcc();
+        var s = DxClusterForm.ParseSpot("DX de W3LPL-#:   7025.5  dl1abc       CW 23 dB 25 WPM CQ             2358Z", dxcc)!;
+        Assert.Equal((7.0255, "DL1ABC", "W3LPL-#", "CW 23 dB 25 WPM CQ", "2358Z"), (s.Freq, s.Dx, s.Spotter, s.Comment, s.Time));
+        Assert.Equal(("EU", "NA"), (s.DxContinent, s.SpotterContinent));
+        Assert.True(s.Dt <= DateTime.UtcNow.AddHours(1));
+        Assert.Null(DxClusterForm.ParseSpot("G4TST de STANDIN >", dxcc));
+        Assert.Null(DxClusterForm.ParseSpot("WWV de VE7CC <18>:   SFI=150, A=5, K=1", dxcc));
+
+        Assert.Equal("LSB", SpotMode.ForRig("SSB", 7.1, true, false, false, false));
+        Assert.Equal("USB", SpotMode.ForRig("SSB", 5.36, true, false, false, false));
+        Assert.Equal("PKTUSB", SpotMode.ForRig("DATA", 14.074, true, false, false, false));
+        Assert.Equal("RTTY", SpotMode.ForRig("RTTY", 14.085, true, false, false, false));
+        // A CW spot heard at a 700 Hz cursor: the dial sits below it on USB, above it on LSB.
+        Assert.Equal(14_024_300, SpotMode.DialHz("CW", "USB", 14_025_000, 700, 2125, 170, false));
+        Assert.Equal(7_025_700, SpotMode.DialHz("CW", "LSB", 7_025_000, 700, 2125, 170, false));
+        // An RTTY spot on its mark is 85 Hz above the centre that goes on the 2125 Hz cursor.
+        Assert.Equal(14_082_790, SpotMode.DialHz("RTTY", "USB", 14_085_000, 700, 2125, 170, true));
+        Assert.Equal(14_085_000, SpotMode.DialHz("RTTY", "RTTY", 14_085_000, 700, 2125, 170, true));
+        Assert.Equal(14_085_000 - 85, SpotMode.SignalHz("RTTY", "USB", 14_082_790, 700, 2125));
     }
 }
