@@ -1,0 +1,57 @@
+using System.Windows.Forms;
+using ShackAssistant.Forms;
+using ShackAssistant.Helpers;
+
+namespace ShackAssistant.Tests;
+
+/// <summary>The settings and station screens, driven through their own controls.</summary>
+public class SettingsTests
+{
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+    private static Button ButtonOf(Control form, string text) => All(form).OfType<Button>().First(b => b.Text == text);
+
+    [Fact]
+    public void OperatorSwitchMakesTheFolderAndHandsOnTheCall()
+    {
+        string call = "T" + Guid.NewGuid().ToString("N").Substring(0, 4).ToUpperInvariant().Replace('0', 'A') + "9X";
+        using var form = new OperatorForm("");
+        form.Show();
+        All(form).OfType<ComboBox>().Single().Text = call.ToLowerInvariant();
+        ButtonOf(form, "OK").PerformClick();
+
+        Assert.Equal(DialogResult.OK, form.DialogResult);
+        Assert.Equal(call, form.Callsign);
+        Assert.True(Directory.Exists(Path.Combine(AppSettings.UserFolder(call), "wav")));
+        Directory.Delete(AppSettings.UserFolder(call), true);
+    }
+
+    [Fact]
+    public void RstSelectorOpensOnTheEntryAndHandsBackThePick()
+    {
+        using var dialog = new RstSelectorDialog(new[] { "55", "57", "59", "59+10dB" }, "59");
+        dialog.Show();
+        var list = All(dialog).OfType<ListBox>().Single();
+        Assert.Equal("59", list.SelectedItem);
+        list.SelectedItem = "57";
+        Assert.Equal("57", dialog.SelectedValue);
+    }
+
+    [Fact]
+    public void StationFieldKeepsTheDialogOpenWhileTheCheckRefuses()
+    {
+        using var dialog = new StationFieldForm("Station Location", "", 80, false,
+            v => v.Length == 0 ? "A QSO location is required." : null);
+        dialog.Show();
+        var box = All(dialog).OfType<TextBox>().Single();
+        box.Text = "   ";
+        ButtonOf(dialog, "OK").PerformClick();
+        Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+        Assert.Contains(All(dialog).OfType<Label>(), l => l.Text == "A QSO location is required.");
+
+        box.Text = " Mount Kemmel ";
+        ButtonOf(dialog, "OK").PerformClick();
+        Assert.Equal(DialogResult.OK, dialog.DialogResult);
+        Assert.Equal("Mount Kemmel", dialog.Value);
+    }
+}
