@@ -1,10 +1,9 @@
 namespace ShackAssistant;
 
-/// <summary>The program's version, as the main window states it.</summary>
+/// <summary>The program's version, which the main window states as MainForm.VERSION.</summary>
 internal static class AppVersion
 {
-    /// <summary>"v1.0.807".</summary>
-    public static string Current => MainForm.VERSION;
+    public const string Current = "v1.0.807";
 
     /// <summary>For logs and title lines.</summary>
     public static string Display => Current;

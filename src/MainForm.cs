@@ -67,7 +67,7 @@ public partial class MainForm : Form
     /// A const is copied into every caller when it is compiled, so code built against an older
     /// value keeps that value until it is rebuilt.
     /// </summary>
-    internal const string VERSION = "v1.0.807";
+    internal const string VERSION = AppVersion.Current;
 
     /// <summary>
     /// Readonly, so it can only be set in a constructor or initializer. It stays null when there
