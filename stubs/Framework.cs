@@ -67,7 +67,9 @@ namespace System
 
         extension(StringSplitOptions)
         {
-            public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+            // Mono's Split refuses a flag it does not know, so TrimEntries is a type of its own and
+            // the Split that takes it trims the parts itself.
+            public static TrimEntriesOption TrimEntries => default;
         }
 
         extension(Random)
@@ -81,7 +83,20 @@ namespace System
         {
             public string ReplaceLineEndings(string replacement) =>
                 s.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", replacement);
+
+            public string[] Split(char separator, TrimEntriesOption options) =>
+                Linq.Enumerable.ToArray(Linq.Enumerable.Where(Linq.Enumerable.Select(s.Split(separator), p => p.Trim()),
+                    p => !options.RemoveEmpty || p.Length > 0));
         }
+    }
+
+    /// <summary>StringSplitOptions.TrimEntries, alone or joined with RemoveEmptyEntries.</summary>
+    public readonly struct TrimEntriesOption
+    {
+        public bool RemoveEmpty { get; init; }
+        public static TrimEntriesOption operator |(StringSplitOptions a, TrimEntriesOption b) =>
+            new() { RemoveEmpty = b.RemoveEmpty || (a & StringSplitOptions.RemoveEmptyEntries) != 0 };
+        public static TrimEntriesOption operator |(TrimEntriesOption a, StringSplitOptions b) => b | a;
     }
 }
 

@@ -54,4 +54,14 @@ public class SettingsTests
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Equal("Mount Kemmel", dialog.Value);
     }
+
+    [Fact]
+    public void HotKeyIsReadBackAsWritten()
+    {
+        var settings = new AppSettings();
+        var keys = KeyBindings.Load(settings);
+        keys.Set("wipe", Keys.Control | Keys.Alt | Keys.W);
+        keys.Save(settings);
+        Assert.Equal(Keys.Control | Keys.Alt | Keys.W, KeyBindings.Load(settings).For("wipe"));
+    }
 }
