@@ -6,7 +6,8 @@
  * kernel32's events are real (pthread); the clock is not set. winmm is a sound-card stand-in:
  * one capture device that reads the WAV file named in SHACK_WAVE_IN (silence without one) and
  * one playback device that writes what it plays to the WAV file named in SHACK_WAVE_OUT, both
- * in real time. */
+ * in real time; the mixer calls read and set the capture device's recording level, which scales
+ * what it reads. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <pthread.h>
@@ -319,6 +320,9 @@ static void finish_first(Device *d)
     if (d->event) SetEvent(d->event);
 }
 
+/* The capture device's recording level, 0-65535, which the mixer calls below read and set. */
+static volatile uint32_t capture_volume = 65535;
+
 /* Capture: each queued buffer is filled from the source and handed back when the last of its
  * frames would have been recorded. With no buffer queued the clock runs on and frames are lost. */
 static void *capture_loop(void *arg)
@@ -346,7 +350,8 @@ static void *capture_loop(void *arg)
         if (pthread_cond_timedwait(&d->cond, &d->lock, &due) == 0) continue;   /* woken: look again */
         int16_t *p = (int16_t *)h->lpData;
         for (uint32_t f = 0; f < frames; f++)
-            for (int c = 0; c < d->fmt.nChannels; c++) p[f * d->fmt.nChannels + c] = source_sample(d, d->done + f, c);
+            for (int c = 0; c < d->fmt.nChannels; c++)
+                p[f * d->fmt.nChannels + c] = (int16_t)(source_sample(d, d->done + f, c) * (int32_t)capture_volume / 65535);
         h->dwBytesRecorded = frames * frame_bytes(d);
         d->done += frames;
         finish_first(d);
@@ -583,5 +588,66 @@ int waveOutGetPosition(void *h, MMTIME *t, int size)
     pthread_mutex_unlock(&d->lock);
     if (t->wType == TIME_SAMPLES) t->u = (uint32_t)frames;
     else { t->wType = TIME_BYTES; t->u = (uint32_t)(frames * frame_bytes(d)); }
+    return MMSYSERR_NOERROR;
+}
+
+/* ---- winmm mixer: the capture device's wave-in line with one control, its recording level ---- */
+
+#define MIXER_LINE_ID 0xFFFF0000u
+#define MIXER_VOLUME_ID 1u
+#define MIXERCONTROL_CONTROLTYPE_VOLUME 0x50030001u
+#define MIXERLINE_COMPONENTTYPE_DST_WAVEIN 7u
+#define MIXERR_INVALLINE 1024
+#define MIXERR_INVALCONTROL 1025
+
+typedef struct { uint32_t cbStruct, dwDestination, dwSource, dwLineID, fdwLine; uintptr_t dwUser;
+                 uint32_t dwComponentType, cChannels, cConnections, cControls; WCHAR szShortName[16], szName[64];
+                 uint32_t dwType, dwDeviceID; uint16_t wMid, wPid; uint32_t vDriverVersion; WCHAR szPname[32]; } MIXERLINEW;
+typedef struct { uint32_t cbStruct, dwControlID, dwControlType, fdwControl, cMultipleItems;
+                 WCHAR szShortName[16], szName[64]; uint32_t bounds[6], metrics[6]; } MIXERCONTROLW;
+typedef struct { uint32_t cbStruct, dwLineID, dwControlType, cControls, cbmxctrl; MIXERCONTROLW *pamxctrl; } MIXERLINECONTROLSW;
+typedef struct { uint32_t cbStruct, dwControlID, cChannels; uintptr_t owner; uint32_t cbDetails; uint32_t *paDetails; } MIXERCONTROLDETAILS;
+
+int mixerOpen(void **h, intptr_t id, void *callback, void *instance, int flags)
+{
+    if (id != 0) return MMSYSERR_BADDEVICEID;
+    *h = (void *)(intptr_t)1;
+    return MMSYSERR_NOERROR;
+}
+int mixerClose(void *h) { return MMSYSERR_NOERROR; }
+int mixerGetLineInfoW(void *h, MIXERLINEW *line, int flags)
+{
+    if (!line || line->cbStruct < sizeof *line) return MMSYSERR_INVALPARAM;
+    if (line->dwComponentType != MIXERLINE_COMPONENTTYPE_DST_WAVEIN) return MIXERR_INVALLINE;
+    line->dwLineID = MIXER_LINE_ID;
+    line->cChannels = 1;
+    line->cControls = 1;
+    set_name(line->szName, "Recording");
+    return MMSYSERR_NOERROR;
+}
+int mixerGetLineControlsW(void *h, MIXERLINECONTROLSW *lc, int flags)
+{
+    if (!lc || !lc->pamxctrl || lc->dwLineID != MIXER_LINE_ID || lc->dwControlType != MIXERCONTROL_CONTROLTYPE_VOLUME)
+        return MIXERR_INVALCONTROL;
+    MIXERCONTROLW *c = lc->pamxctrl;
+    memset(c, 0, sizeof *c);
+    c->cbStruct = sizeof *c;
+    c->dwControlID = MIXER_VOLUME_ID;
+    c->dwControlType = MIXERCONTROL_CONTROLTYPE_VOLUME;
+    c->bounds[1] = 65535;
+    c->metrics[0] = 65536;
+    set_name(c->szName, "Recording level");
+    return MMSYSERR_NOERROR;
+}
+int mixerGetControlDetailsW(void *h, MIXERCONTROLDETAILS *d, int flags)
+{
+    if (!d || d->dwControlID != MIXER_VOLUME_ID || !d->paDetails) return MIXERR_INVALCONTROL;
+    *d->paDetails = capture_volume;
+    return MMSYSERR_NOERROR;
+}
+int mixerSetControlDetails(void *h, MIXERCONTROLDETAILS *d, int flags)
+{
+    if (!d || d->dwControlID != MIXER_VOLUME_ID || !d->paDetails) return MIXERR_INVALCONTROL;
+    capture_volume = *d->paDetails > 65535 ? 65535 : *d->paDetails;
     return MMSYSERR_NOERROR;
 }
