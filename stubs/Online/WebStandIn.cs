@@ -113,7 +113,8 @@ public sealed class WebStandIn : IDisposable
                 Reply(ctx, 200, $"RESULT=OK&LOGID={Uploads.Count}&COUNT=1");
                 return;
             case "clublog.org":
-                Uploads.Enqueue((host, body));
+                if (form.Count > 0 && (!form.TryGetValue("password", out var clp) || clp.Length == 0)) { Reply(ctx, 403, "Invalid login"); return; }
+                Uploads.Enqueue((host, form.TryGetValue("adif", out var cla) ? cla : body));
                 Reply(ctx, 200, "OK");
                 return;
             case "www.eqsl.cc":
