@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using ShackAssistant.Forms;
@@ -250,5 +251,45 @@ public class OnlineTests
         Assert.Equal(14_082_790, SpotMode.DialHz("RTTY", "USB", 14_085_000, 700, 2125, 170, true));
         Assert.Equal(14_085_000, SpotMode.DialHz("RTTY", "RTTY", 14_085_000, 700, 2125, 170, true));
         Assert.Equal(14_085_000 - 85, SpotMode.SignalHz("RTTY", "USB", 14_082_790, 700, 2125));
+    }
+
+    [Fact]
+    public async Task OneQsoUploadsToClubLogAndHrdLog()
+    {
+        using var web = Web();
+        string adif = AdifHelper.ExportSingle(Qso(), "G4TST");
+        Assert.Equal(200, (await ClubLogService.UploadQsoAsync(adif, "me@example.org", "app-pw", "G4TST")).code);
+        var (result, _) = await HrdLogService.UploadQsoAsync(adif, "G4TST", "CODE");
+        Assert.Equal(HrdLogService.Result.Added, result);
+        Assert.Equal(new[] { "clublog.org", "robot.hrdlog.net" }, web.Uploads.Select(u => u.Host));
+    }
+
+    [Fact]
+    public void DecodeAlertFlagsANewDxccAndNotAWorkedOne()
+    {
+        var log = new List<Models.QsoRecord> { Qso("DL1ABC") };
+        string data = Path.Combine(AppContext.BaseDirectory, "data");
+        var dxcc = new DxccHelper(CtyParser.Parse(Path.Combine(data, "cty.dat")), Path.Combine(data, "prefix_to_dxcc.json"));
+        using var form = new DecodeAlertForm(new AppSettings(), dxcc, () => log,
+            () => new HashSet<string> { "G4TST" }, () => "IO91", (_, _) => { }, (_, _) => false, _ => false, _ => true);
+        form.OnStatus(new WsjtxStatus("G4TST", "", "", false, "", 14_074_000, "FT8", "WSJT-X", "IO91"));
+        var from = new IPEndPoint(IPAddress.Loopback, 2237);
+        var ja = form.OnDecode(new WsjtxDecode("WSJT-X", true, 0, -10, 0.1, 1200, "~", "CQ JA1XYZ PM95", false, false), from)!;
+        Assert.Contains(ja.Matched, r => r.Id == "NEWDXCC");
+        var dl = form.OnDecode(new WsjtxDecode("WSJT-X", true, 0, -10, 0.1, 1300, "~", "CQ DL2XYZ JO62", false, false), from)!;
+        Assert.DoesNotContain(dl.Matched, r => r.Id == "NEWDXCC");
+    }
+
+    [Fact]
+    public async Task ReferenceListDownloads()
+    {
+        using var web = Web();
+        RefLists.Folder = Path.Combine(Path.GetTempPath(), "online-refs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(RefLists.Folder);
+        var csv = "\"reference\",\"name\",\"active\",\"entityId\",\"locationDesc\",\"latitude\",\"longitude\",\"grid\"\n"
+            + string.Concat(Enumerable.Range(1, 120).Select(i => $"\"DE-{i:0000}\",\"Park {i}\",\"1\",\"230\",\"DE-BY\",\"48.1\",\"11.5\",\"JN58\"\n"));
+        web.Files["pota.app/all_parks_ext.csv"] = System.Text.Encoding.UTF8.GetBytes(csv);
+        await RefLists.UpdateAsync(RefProgram.Pota);
+        Assert.Equal(120, RefLists.Get(RefProgram.Pota)!.Count);
     }
 }
