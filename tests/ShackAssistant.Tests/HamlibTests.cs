@@ -90,7 +90,7 @@ public class HamlibTests(RigctldFixture rigctld) : IClassFixture<RigctldFixture>
         Until(() => RigctldSays(rigctld.Port, "t") == "1");
         rig.SetPtt(false);
         Until(() => RigctldSays(rigctld.Port, "t") == "0");
-        Assert.False(rig.GetPtt());
+        Until(() => !rig.GetPtt());
     }
 
     [Fact]
@@ -140,8 +140,9 @@ public class RigctldServerTests(RigctldFixture rigctld) : IClassFixture<RigctldF
     {
         using var rig = new HamlibClient(2, new HamlibSerialConfig("", 9600), "127.0.0.1", rigctld.Port, 50);
         rig.Start();
+        HamlibTests.Until(() => rig.IsConnected);
         Assert.True(rig.SetFrequency(7_074_000));
-        HamlibTests.Until(() => rig.IsConnected && rig.LastFrequencyHz == 7_074_000);
+        HamlibTests.Until(() => rig.LastFrequencyHz == 7_074_000);
 
         int port = RigctldFixture.FreePort();
         using var server = new RigctldServer(port);
