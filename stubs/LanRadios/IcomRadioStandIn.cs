@@ -28,14 +28,15 @@ public sealed class IcomRadioStandIn : IDisposable
     public int CivPort => _civ.Port;
     public int AudioPort => _audio.Port;
 
-    public IcomRadioStandIn(string user, string password, string radioName = "IC-7300", long frequencyHz = 14_074_000)
+    /// <param name="controlPort">0 for free ports; else the CI-V and audio streams take the next two, as a radio's 50001-50003.</param>
+    public IcomRadioStandIn(string user, string password, string radioName = "IC-7300", long frequencyHz = 14_074_000, int controlPort = 0)
     {
         _user = user; _password = password; RadioName = radioName; FrequencyHz = frequencyHz;
         Address = IcomModel.For(radioName).Address;
         _values["04"] = [0x01, 0x01];   // USB, filter 1
-        _control = new Stream(this, "control", OnControl);
-        _civ = new Stream(this, "civ", OnCiv);
-        _audio = new Stream(this, "audio", _ => { });
+        _control = new Stream(this, "control", controlPort, OnControl);
+        _civ = new Stream(this, "civ", controlPort > 0 ? controlPort + 1 : 0, OnCiv);
+        _audio = new Stream(this, "audio", controlPort > 0 ? controlPort + 2 : 0, _ => { });
         new Thread(SweepLoop) { IsBackground = true, Name = "Icom stand-in scope" }.Start();
     }
 
@@ -46,7 +47,7 @@ public sealed class IcomRadioStandIn : IDisposable
     private sealed class Stream
     {
         private readonly IcomRadioStandIn _radio;
-        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+        private readonly UdpClient _udp;
         private readonly Action<byte[]> _packet;
         private IPEndPoint? _peer;
         private uint _peerSid;
@@ -54,9 +55,10 @@ public sealed class IcomRadioStandIn : IDisposable
         private ushort _seq = 1;
         public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
 
-        public Stream(IcomRadioStandIn radio, string name, Action<byte[]> packet)
+        public Stream(IcomRadioStandIn radio, string name, int port, Action<byte[]> packet)
         {
             _radio = radio; _packet = packet;
+            _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
             new Thread(Receive) { IsBackground = true, Name = "Icom stand-in " + name }.Start();
         }
 

@@ -37,12 +37,13 @@ public sealed class ScuRadioStandIn : IDisposable
 
     private int Port(int i) => ((IPEndPoint)_sock[i].Client.LocalEndPoint!).Port;
 
-    public ScuRadioStandIn(string user, string password)
+    /// <param name="basePort">0 for free ports; else the four channels take it and the next three.</param>
+    public ScuRadioStandIn(string user, string password, int basePort = 0)
     {
         _user = user; _password = password;
         for (var i = 0; i < 4; i++)
         {
-            _sock[i] = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            _sock[i] = new UdpClient(new IPEndPoint(IPAddress.Loopback, basePort > 0 ? basePort + i : 0));
             var port = i;
             new Thread(() => Receive(port)) { IsBackground = true, Name = $"SCU stand-in {port}" }.Start();
         }
