@@ -1,6 +1,8 @@
 using System.Windows.Forms;
 using ShackAssistant.Forms;
+using System.Reflection;
 using ShackAssistant.Helpers;
+using ShackAssistant.Models;
 
 namespace ShackAssistant.Tests;
 
@@ -10,6 +12,9 @@ public class SettingsTests
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
     private static Button ButtonOf(Control form, string text) => All(form).OfType<Button>().First(b => b.Text == text);
+
+    private static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
     [Fact]
     public void OperatorSwitchMakesTheFolderAndHandsOnTheCall()
@@ -63,5 +68,40 @@ public class SettingsTests
         keys.Set("wipe", Keys.Control | Keys.Alt | Keys.W);
         keys.Save(settings);
         Assert.Equal(Keys.Control | Keys.Alt | Keys.W, KeyBindings.Load(settings).For("wipe"));
+    }
+
+    [Fact]
+    public void StationSetupSavesCallLocatorAndZone()
+    {
+        var station = new Dictionary<string, string>();
+        using var form = new StationSetupForm(station);
+        form.Show();
+        Field<TextBox>(form, "_txtCallsign").Text = "pa3tst";
+        Field<TextBox>(form, "_txtOperator").Text = "pa3tst";
+        Field<TextBox>(form, "_txtLocator").Text = "jo22tc";
+        Field<TextBox>(form, "_txtLocation").Text = "Delft";
+        Field<TextBox>(form, "_txtCqZone").Text = "14";
+        All(form).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+
+        Assert.Equal(DialogResult.OK, form.DialogResult);
+        Assert.Equal(("PA3TST", "JO22TC", "14"), (station["Callsign"], station["Locator"], station["CQ Zone"]));
+        Assert.Equal("Operator", StationSetupForm.FormatProblem("PA3TST", "1234")?.Field);
+    }
+
+    [Fact]
+    public void MyRefsStampsThePotaReference()
+    {
+        using var form = new MyRefsForm(MyRefs.Active(new Dictionary<string, string>()), "PA3TST", 263, "Netherlands", true, "JO22");
+        form.Show();
+        var pota = All(form).OfType<TextBox>().First();
+        pota.Text = "K1234X";
+        Assert.False(form.Accept());
+        pota.Text = "k-1234";
+        Assert.True(form.Accept());
+
+        var station = new Dictionary<string, string> { [MyRefs.KeyOf(RefProgram.Pota)] = form.Result[RefProgram.Pota] };
+        var qso = new QsoRecord { Callsign = "DL1ABC" };
+        MyRefs.Stamp(qso, station);
+        Assert.Equal("K-1234", qso.MyPotaRef);
     }
 }
