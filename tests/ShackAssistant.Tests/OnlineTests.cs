@@ -291,5 +291,8 @@ public class OnlineTests
         web.Files["pota.app/all_parks_ext.csv"] = System.Text.Encoding.UTF8.GetBytes(csv);
         await RefLists.UpdateAsync(RefProgram.Pota);
         Assert.Equal(120, RefLists.Get(RefProgram.Pota)!.Count);
+        // Leaves no POTA list behind for the tests that run later.
+        Directory.Delete(RefLists.Folder, true);
+        ((Dictionary<RefProgram, DateTime>)typeof(RefLists).GetField("LastLook", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
     }
 }
