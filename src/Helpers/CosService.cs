@@ -20,7 +20,7 @@ public static class CosService
     public static string CleanUrl(string? url)
     {
         var u = (url ?? "").Trim();
-        if (u.Length == 0) u = DefaultUrl;
+        if (u.Length == 0) u = WebBase.Of(DefaultUrl);
         return u.EndsWith('/') ? u : u + "/";
     }
 

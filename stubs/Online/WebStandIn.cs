@@ -9,9 +9,9 @@
 //   qo100dx.club         /api/qso upload (X-API-Key)
 //   contestonlinescore.com  score posts
 //   lotw.arrl.org        lotwreport.adi (the QSOs TQSL uploaded, as confirmed) and the TQSL upload
-//   www.app-updates.example  the release record; www.country-files.com  cty.dat
-//   api.github.com       Hamlib's latest release; pota.app, wwff.co, storage.sota.org.uk,
-//                        www.iota-world.org  the reference lists
+//   www.app-updates.example  the release record
+//   www.country-files.com    the program's own data/cty.dat
+//   and any file put in Files by host/path (reference lists, Hamlib's release feed...).
 // Every upload is kept in Uploads (host, body), so a test can read what was sent.
 using System.Collections.Concurrent;
 using System.Net;
@@ -151,8 +151,9 @@ public sealed class WebStandIn : IDisposable
                 Reply(ctx, 200, "{\"status\":\"ok\"}", "application/json");
                 return;
             case "contestonlinescore.com":
+                if (!(req.Headers["Authorization"] ?? "").StartsWith("Basic ")) { Reply(ctx, 401, "{\"status\":401,\"status_message\":\"login required\"}", "application/json"); return; }
                 Uploads.Enqueue((host, body));
-                Reply(ctx, 200, "OK", "text/xml");
+                Reply(ctx, 200, "{\"status\":200,\"status_message\":\"score received\"}", "application/json");
                 return;
             case "lotw.arrl.org":
                 if (rest.Contains("upload"))
