@@ -80,4 +80,19 @@ public class DataTests
                              "PreCabrilloBackup.sak", "other_20261101_080000.sak" },
             Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
     }
+
+    [Fact]
+    public void MyRefsStampsTheHeldParkOnANewQso()
+    {
+        var station = new Dictionary<string, string> { ["MyRefPota"] = "DA-0123, da-0456", ["MyRefWwff"] = "" };
+        var fresh = new QsoRecord { Date = "2026-12-01", Callsign = "DL1ABC", Band = "20m", Mode = "CW" };
+        var carried = new QsoRecord { Date = "2026-12-01", Callsign = "G4AAA", Band = "20m", Mode = "CW", MyWwffRef = "DAFF-0001" };
+
+        MyRefs.Stamp(fresh, station);
+        MyRefs.Stamp(carried, station);
+
+        Assert.Equal("DA-0123,DA-0456", fresh.MyPotaRef);
+        Assert.Equal("", carried.MyPotaRef);   // a row with its own reference keeps it alone
+        Assert.Equal(1, MyRefs.Count(new[] { fresh, carried }, RefProgram.Pota, "DA-0456", "2026-12-01"));
+    }
 }
