@@ -152,4 +152,35 @@ public class LanTests
         Assert.Equal(3, taken.Task.Result);
         Assert.Equal(new byte[] { 3 }, radio.Value("1612"));   // CI-V 16 12 03: AGC slow
     }
+
+    [Fact]
+    public void ScopeAssemblerDropsDivisionsWithoutTheirFirstAndReadsFixedEdges()
+    {
+        var asm = new ScopeAssembler();
+        byte[] Div(byte seq, params byte[] rest) => [0xFE, 0xFE, 0xE1, 0x94, 0x27, 0x00, 0x00, seq, 0x02, .. rest, 0xFD];
+        byte[] first = [0x01, .. ScopeAssembler.FreqBcd(14_000_000), .. ScopeAssembler.FreqBcd(14_100_000), 0x00, 10, 20];
+        // A last division with no first one before it, and a first one cut short, give nothing.
+        Assert.Null(asm.Take(Div(0x02, 30, 40), 160));
+        Assert.Null(asm.Take(Div(0x01, 0x01, 0x00), 160));
+        Assert.Null(asm.Take(Div(0x02, 30, 40), 160));
+        Assert.Null(asm.Take(Div(0x01, first), 160));
+        var sweep = asm.Take(Div(0x02, 30, 40), 160);
+        Assert.NotNull(sweep);
+        Assert.False(sweep!.Centre);
+        Assert.Equal((14_000_000L, 14_100_000L), (sweep.LoHz, sweep.HiHz));
+        Assert.Equal(new byte[] { 10, 20, 30, 40 }, sweep.Amp);
+    }
+
+    [Fact]
+    public void ScuFrameOpensToWhatWasFramedAndRefusesADamagedOne()
+    {
+        var body = ScuCodec.CatBody(0x21, 7, "FA;");
+        var frame = ScuCodec.Frame(9, ScuCodec.Cat, ScuCodec.Data, body, 0x5C);
+        Assert.True(ScuCodec.TryOpen(frame, out var seq, out var channel, out var type, out var opened));
+        Assert.Equal((9, ScuCodec.Cat, ScuCodec.Data), (seq, channel, type));
+        Assert.Equal(body, opened);
+        frame[9] ^= 1;
+        Assert.False(ScuCodec.TryOpen(frame, out _, out _, out _, out _));
+        Assert.False(ScuCodec.TryOpen(frame.AsSpan(0, frame.Length - 1).ToArray(), out _, out _, out _, out _));
+    }
 }

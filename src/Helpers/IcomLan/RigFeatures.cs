@@ -44,6 +44,10 @@ public sealed record RigFeatures(string Name, byte[] ModOff, byte[] ModData,
     /// </summary>
     public static readonly RigFeatures Common = new("", null, null, [], null, null, null, "LAN", false, false, HfModes, false, false, 100, "%", 1, false, false, true, true, true);
 
+    /// <summary>The preamp steps and the attenuator steps (as text) of this radio's receiver.</summary>
+    public string[] Preamps => RxCaps.For(Name).Preamps;
+    public string[] Attenuators => RxCaps.For(Name).AttDb.Select(RxCaps.AttText).ToArray();
+
     public static RigFeatures For(string radioName)
     {
         // A null radio name is passed on as an empty string.
