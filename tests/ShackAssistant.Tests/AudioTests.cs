@@ -176,4 +176,33 @@ public class AudioTests
         Assert.InRange(heard.Max(), 0.45f, 0.55f);
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void BleepsMendsAWrongToneInAWord()
+    {
+        var tones = BleepsCode.Encode("N0CALL", "mended", BleepsSpeed.Fast).ToArray();
+        // the first data symbol one tone off: one wrong bit in its Hamming word
+        tones[12] = tones[12] ^ 1;
+        var wave = BleepsModem.Modulate(tones, 1200, 0.5, BleepsSpeed.Fast);
+        var audio = new float[24000].Concat(wave).Concat(new float[24000]).ToArray();
+        var found = BleepsModem.Receive(audio, 24000 + BleepsSpeed.Fast.SamplesPerSymbol / 2, 1200, speed: BleepsSpeed.Fast);
+
+        Assert.Equal("N0CALL", found!.Message.Call);
+        Assert.Equal("mended", found.Message.Text);
+        Assert.True(found.Message.Complete);
+        Assert.True(found.EndSeen);
+    }
+
+    [Fact]
+    public void WavPlayerRefusesAFileThatIsNoWavAndLeavesPttAlone()
+    {
+        string bad = Path.GetTempFileName();
+        File.WriteAllText(bad, "not audio");
+        var keyed = new List<bool>();
+        using var player = new WavPlayer();
+        Assert.NotNull(player.Play(bad, 0, on => keyed.Add(on)));
+        Assert.False(player.IsPlaying);
+        Assert.Empty(keyed);
+        File.Delete(bad);
+    }
 }
