@@ -564,4 +564,73 @@ public partial class MainForm
         BuildScopeExtras(w);
         return w;
     }
+
+    /// <summary>A key of the scope's header row: header-high, flat, the width given in logical pixels.</summary>
+    private Button ScopeButton(string text, int width, string tip)
+    {
+        var b = new Button
+        {
+            Text = text, Top = 0, Height = LogicalToDeviceUnits(ScopeHeaderH), Width = LogicalToDeviceUnits(width),
+            TabStop = false, FlatStyle = FlatStyle.Flat, Font = new Font("Arial", 9f),
+        };
+        b.FlatAppearance.BorderSize = 0;
+        _scopeTips.SetToolTip(b, tip);
+        return b;
+    }
+
+    /// <summary>The next memory channel up or down that is in use; the radio steps past empty ones.</summary>
+    private void StepMemory(int step) => IcomLanScope.RequestMemory(_memChannel, step);
+
+    /// <summary>Radio events come from other threads: the work runs on the UI thread, and is dropped
+    /// once the window is gone.</summary>
+    private void RunUi(Action work)
+    {
+        if (IsDisposed || !IsHandleCreated) return;
+        if (!InvokeRequired) { work(); return; }
+        try { BeginInvoke(work); }
+        catch (InvalidOperationException) { }   // the handle went while posting
+    }
+
+    /// <summary>A sweep from the radio (or the demo) onto the scope.</summary>
+    private void OnSweep(ScopeSweep sweep)
+    {
+        if (_scope is null || _scope.IsDisposed) return;
+        // A drawing fault stays with the scope.
+        try { _scope.LoadSweep(sweep); }
+        catch (Exception ex) { AppLogger.Hamlib.Warn("Scope sweep: " + ex.Message); }
+    }
+
+    /// <summary>The undocked scope's window to the front, restored if it was minimised.</summary>
+    private void FocusScopeWindow()
+    {
+        var w = _scopeWindow;
+        if (w is null || w.IsDisposed) return;
+        if (w.WindowState == FormWindowState.Minimized) w.WindowState = FormWindowState.Normal;
+        if (!w.Visible) w.Show();
+        w.Activate();
+    }
+
+    private void ShowInfo(string title, string text)
+        => MessageBox.Show(this, text, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+    /// <summary>Asks for the frequency to centre the radio on, starting from the one given; null when
+    /// cancelled or when the entry is no frequency (ParseFreqEntry's forms: 14.074, 14074, 14.074.250).</summary>
+    private static class CenterView
+    {
+        internal static long? Ask(IWin32Window owner, long hz)
+        {
+            using var f = new Form
+            {
+                Text = "Centre here", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+                MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, ClientSize = new Size(260, 84),
+            };
+            var box = new TextBox { Text = hz > 0 ? FreqText(hz) : "", Left = 12, Top = 12, Width = 236 };
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Left = 92, Top = 48, Width = 75 };
+            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Left = 173, Top = 48, Width = 75 };
+            f.Controls.AddRange(new Control[] { box, ok, cancel });
+            f.AcceptButton = ok;
+            f.CancelButton = cancel;
+            return f.ShowDialog(owner) == DialogResult.OK ? ParseFreqEntry(box.Text) : null;
+        }
+    }
 }

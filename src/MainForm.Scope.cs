@@ -158,16 +158,16 @@ public partial class MainForm
                 it.Click += (_, _) => pick();
                 menu.Items.Add(it);
             }
-            Item("Squelch →", () => VolumeMenu(VolumeDial.Squelch));
-            Item("Attenuator →", () => VolumeMenu(VolumeDial.Attenuator));
-            Item("Preamp →", () => VolumeMenu(VolumeDial.Preamp));
+            Item("Squelch →", OpenRxMenu);
+            Item("Attenuator →", () => { BuildStepMenus(); ShowDropInside(_attMenu, _btnRx); });
+            Item("Preamp →", () => { BuildStepMenus(); ShowDropInside(_preampMenu, _btnRx); });
             // ask for a centre frequency, starting from the middle of the scope; the dialog
             // sits over the scope's own window when it is undocked
             Item("Centre here …", () =>
             {
-                var at = _scopeUndocked && _scopeWindow != null && !_scopeWindow.IsDisposed ? _scopeWindow : this;
+                Form at = _scopeUndocked && _scopeWindow != null && !_scopeWindow.IsDisposed ? _scopeWindow : this;
                 // The dialog starts from the frequency under the centre point of the scope panel.
-                var hz = CenterView.Ask(at, ScopePointHzAt(new Point(_scope!.Width / 2, _scope.Height / 2)));
+                var hz = CenterView.Ask(at, _scope!.HzAt(_scope.Width / 2));
                 // A null result means the dialog gave no frequency, and the radio is left as it
                 // is.
                 if (hz != null) IcomLanScope.RequestFrequency(hz.Value);
@@ -208,31 +208,15 @@ public partial class MainForm
         // this same delegate instance.
         _onSweep = sweep => RunUi(() => OnSweep(sweep));
         _onScopeAvail = _ => RunUi(ShowScopeBlock);
-        _onMemory = (mem, ch, name) => RunUi(() =>
-        {
-            _inMemory = mem;
-            _memName = name;
-            _memChannel = IcomLanScope.WrapChannel(ch);
-            ShowMemoryState();
-            ShowScopeRange();
-        });
+        _onMemory = (mem, ch, name) => RunUi(() => TakeMemoryState(mem, ch, name));
         IcomLanScope.Sweep += _onSweep;
         IcomLanScope.AvailabilityChanged += _onScopeAvail;
         IcomLanScope.MemoryStateChanged += _onMemory;
-        // the radio reporting a memory channel: the header follows it
-        _onBank = ch =>
-        {
-            _memChannel = IcomLanScope.WrapChannel(ch);
-            _inMemory = true;
-            // A bank report carries no name, so an old name is cleared and the range label goes
-            // empty.
-            _memName = "";
-            ShowMemoryState();
-            ShowScopeRange();
-        };
+        // the radio reporting its memory bank: the bank key follows it
+        _onBank = bank => RunUi(() => TakeBank(bank));
         IcomLanScope.BankChanged += _onBank;
         // the receive level read back from the radio
-        _onLevel = (lvl, _) => RunUi(() => ShowLevel(lvl));
+        _onLevel = (lvl, value) => RunUi(() => TakeLevel(lvl, value));
         IcomLanScope.LevelRead += _onLevel;
         ShowMemoryState();
         ShowScopeBlock();
