@@ -176,6 +176,18 @@ namespace System.Windows.Forms
             public static MessageBoxButtons CancelTryContinue => (MessageBoxButtons)6;
         }
 
+        extension(FolderBrowserDialog d)
+        {
+            /// <summary>Mono's folder dialog shows the description inside it; the title stays its own.</summary>
+            public bool UseDescriptionForTitle { get => false; set { } }
+        }
+
+        extension(Control c)
+        {
+            /// <summary>Mono never moves a control to another DPI, so the event never fires.</summary>
+            public EventHandler? DpiChangedAfterParent { get => null; set { } }
+        }
+
         extension(Form f)
         {
             /// <summary>Mono never moves a window to another DPI, so the event never fires.</summary>

@@ -93,9 +93,9 @@ internal sealed class ChatView : Control
         oldBold?.Dispose();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    // Mono's controls never change DPI, so nothing calls this there.
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         MakeFonts();
         // This is read before Relayout for the same reason: the new fonts change every height.
         bool atEnd = AtEnd;

@@ -318,9 +318,9 @@ public CwWindow(AppSettings settings, PttController pttCw, PttController pttRtty
 
 /// <summary>DPI changes of our own: the readback needs the new window
 /// size first, hence the deferred passes.</summary>
-protected override void OnDpiChanged(DpiChangedEventArgs e)
+// Mono's forms never change DPI, so nothing calls this there.
+protected void OnDpiChanged(DpiChangedEventArgs e)
 {
-    base.OnDpiChanged(e);
     BeginInvoke(new Action(LayoutSkimmerBar));
     BeginInvoke(new Action(ApplyWaterfallHeight));
 }

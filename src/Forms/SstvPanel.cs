@@ -2113,9 +2113,9 @@ namespace ShackAssistant.Forms
             BeginInvoke(new Action(() => LogDpi("shown")));
         }
 
-        protected override void OnDpiChangedAfterParent(EventArgs e)
+        // Mono's controls never change DPI, so nothing calls this there.
+        protected void OnDpiChangedAfterParent(EventArgs e)
         {
-            base.OnDpiChangedAfterParent(e);
             int dpi = DeviceDpi;
             // A DPI of zero, or the same DPI as before, leaves everything as it is.
             if (dpi <= 0 || dpi == _builtDpi) return;

@@ -102,9 +102,9 @@ internal sealed class VoiceRecorderForm : Form
     /// </summary>
     private int U(int px) { return (int)(Dpi / 96f * px); }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    // Mono's controls never change DPI, so nothing calls this there.
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         LayoutRows();
     }
 
@@ -670,8 +670,8 @@ internal sealed class VoiceRecorderForm : Form
         // The waveform is not redrawn while its own cut points are being dragged.
         if (redraw)
             _wave.SetData(Display(_raw, _done), _done.TrimStart, _done.TrimEnd,
-                peakTargetDb: opts.PeakTargetDb,
-                loudnessTargetDb: opts.NormalizeMode == NormalizeMode.Loudness ? opts.LoudnessTargetDb : (double?)null);
+                peakDb: opts.PeakTargetDb,
+                loudDb: opts.NormalizeMode == NormalizeMode.Loudness ? opts.LoudnessTargetDb : (double?)null);
 
         double srcSecs = _raw.Length / (double)_rawRate;
         if (!_done.SoundDetected)

@@ -63,6 +63,9 @@ namespace ShackAssistant.Helpers
         /// <summary>The theme key that Install was given (SettingsForm's ThemeChoices).</summary>
         private static string _theme = Light;
 
+        /// <summary>The background of a field the user types or reads text in.</summary>
+        public static Color Field => Pick(SystemColors.Window, Color.FromArgb(30, 30, 30));
+
         public static bool IsSlate => _theme == "slate";
         public static bool IsGrey => _theme == "grey";
 
