@@ -122,18 +122,20 @@ public sealed class CwDecoder
     {
         if (samples == null || samples.Length == 0 || rate <= 0) return;
         if (rate != _rate || BandwidthHz != _filterHz || WindowedFilter != _filterWindowed) Build(rate);
-        double step = 2 * Math.PI * ToneHz / rate;
+        // the oscillator turns by one step a sample; its phase is taken afresh each block
+        double step = 2 * Math.PI * ToneHz / rate, c = Math.Cos(_phase), sn = Math.Sin(_phase);
+        double dc = Math.Cos(step), ds = Math.Sin(step);
         foreach (float s in samples)
         {
-            _accI += s * Math.Cos(_phase);
-            _accQ -= s * Math.Sin(_phase);
-            _phase += step;
-            if (_phase > 2 * Math.PI) _phase -= 2 * Math.PI;
+            _accI += s * c;
+            _accQ -= s * sn;
+            (c, sn) = (c * dc - sn * ds, sn * dc + c * ds);
             if (++_accN < _perStep) continue;
             Step(_accI / _accN, _accQ / _accN);
             _accI = _accQ = 0;
             _accN = 0;
         }
+        _phase = (_phase + step * samples.Length) % (2 * Math.PI);
     }
 
     /// <summary>The filter at the step rate (about 1 kHz) for the current bandwidth.</summary>
