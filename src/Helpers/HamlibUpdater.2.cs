@@ -23,11 +23,7 @@ public static class HamlibUpdater
     /// <summary>
     /// Unauthenticated GitHub API call; only the latest release is looked at, never older ones.
     /// </summary>
-    private const string DefaultApi = "https://api.github.com/repos/Hamlib/Hamlib/releases/latest";
-
-    /// <summary>Where the latest release is asked for: the setting hamlib_settings/release_api
-    /// points it at another server, such as a local stand-in; GitHub is the default.</summary>
-    private static string Api => new AppSettings().Get("hamlib_settings", "release_api", DefaultApi);
+    private const string Api = "https://api.github.com/repos/Hamlib/Hamlib/releases/latest";
     private const string Dll = "libhamlib-4.dll";
 
     public const string Pending = "_pending";
@@ -88,7 +84,7 @@ public static class HamlibUpdater
     public static async Task<HamlibRelease?> CheckLatestAsync(CancellationToken ct = default)
     {
         using var http = NewClient();
-        var json = JObject.Parse(await http.GetStringAsync(Api, ct));
+        var json = JObject.Parse(await http.GetStringAsync(WebBase.Of(Api), ct));
 
         // Falls back to the release name, then to an empty tag, which CleanVersion then replaces
         // from the asset name.
@@ -140,7 +136,7 @@ public static class HamlibUpdater
         using var http = NewClient();
         // ResponseHeadersRead lets the body stream in chunks for progress instead of being
         // buffered whole.
-        using var resp = await http.GetAsync(rel.Url, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var resp = await http.GetAsync(WebBase.Of(rel.Url), HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
 
         // The advertised size from the release is the fallback when the server sends no length;

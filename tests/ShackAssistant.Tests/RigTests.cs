@@ -1,5 +1,7 @@
 using ShackAssistant.Forms;
+using System.Text;
 using ShackAssistant.Helpers;
+using ShackAssistant.Stubs;
 
 namespace ShackAssistant.Tests;
 
@@ -87,5 +89,25 @@ public class RigTests
         take.PerformClick();
         Assert.NotNull(form.Picture);
         Assert.Equal(1280, form.Picture!.Width);
+    }
+
+    [Fact]
+    public async Task HamlibUpdaterFetchesTheReleaseWhereWebBasePoints()
+    {
+        using var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"));
+        WebBase.Address = web.Address;
+        const string zip = "https://github.com/Hamlib/Hamlib/releases/download/4.6.2/hamlib-w64-4.6.2.zip";
+        web.Files["api.github.com/repos/Hamlib/Hamlib/releases/latest"] = Encoding.UTF8.GetBytes(
+            "{\"tag_name\":\"Hamlib-4.6.2\",\"assets\":[{\"name\":\"hamlib-w32-4.6.2.zip\"}," +
+            "{\"name\":\"hamlib-w64-4.6.2.zip\",\"browser_download_url\":\"" + zip + "\",\"size\":4}]}");
+        web.Files["github.com/Hamlib/Hamlib/releases/download/4.6.2/hamlib-w64-4.6.2.zip"] = [1, 2, 3, 4];
+
+        var release = await HamlibUpdater.CheckLatestAsync();
+        Assert.Equal("4.6.2", release!.Version);
+        Assert.Equal(zip, release.Url);
+        string file = await HamlibUpdater.DownloadAsync(release);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(file));
+        File.Delete(file);
+        WebBase.Address = "";
     }
 }
