@@ -96,12 +96,13 @@ public class SettingsTests
         var pota = All(form).OfType<TextBox>().First();
         pota.Text = "K1234X";
         Assert.False(form.Accept());
-        pota.Text = "k-1234";
+        // Shaped like a reference, and in the POTA list when one is loaded.
+        pota.Text = "de-0007";
         Assert.True(form.Accept());
 
         var station = new Dictionary<string, string> { [MyRefs.KeyOf(RefProgram.Pota)] = form.Result[RefProgram.Pota] };
         var qso = new QsoRecord { Callsign = "DL1ABC" };
         MyRefs.Stamp(qso, station);
-        Assert.Equal("K-1234", qso.MyPotaRef);
+        Assert.Equal("DE-0007", qso.MyPotaRef);
     }
 }
