@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using ShackAssistant.Audio;
-using ShackAssistant.Cw;
 using ShackAssistant.Helpers;
 
 namespace ShackAssistant.Forms;

@@ -418,7 +418,7 @@ protected override void WndProc(ref Message m)
         KeepAspect(ref r, m.WParam.ToInt32(), 65.0 / 43.0);
         Marshal.StructureToPtr(r, m.LParam, false);
         // A nonzero result tells Windows the rectangle was changed.
-        m.Result = 1;
+        m.Result = (IntPtr)1;
         return;
     }
     base.WndProc(ref m);

@@ -48,7 +48,7 @@ public sealed partial class CwWindow : Form
         int viewTab = Math.Clamp(_settings.GetInt("cw", "view_tab", 0), 0, _view.TabCount - 1);
         _view.SelectedIndex = viewTab;
         WireAnalysis();
-        StartCapture(connect: false);
+        StartCapture(false);
         _txtSend.Focus();
     }
 }

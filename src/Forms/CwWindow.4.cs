@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ShackAssistant.Controls;
 using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.Audio;
 using ShackAssistant.Models;
@@ -10,10 +9,10 @@ public sealed partial class CwWindow : Form
 {
     private void BuildAudioTab(TabPage tab)
     {
-        var capRx = Caption("RX level", true);
-        var capTx = Caption("TX drive", true);
-        _lblRxLevel = Caption("", false);
-        _lblDrive = Caption("", false);
+        var capRx = MakeCenteredLabel("RX level", true);
+        var capTx = MakeCenteredLabel("TX drive", true);
+        _lblRxLevel = MakeCenteredLabel("", false);
+        _lblDrive = MakeCenteredLabel("", false);
 
         _tbRxLevel = new TrackBar
         {
@@ -282,7 +281,7 @@ public sealed partial class CwWindow : Form
         {
             Dock = DockStyle.Fill,
             QrzLookup = _qrzLookup,
-            LogQso = _logQso == null ? null : LogQuickEntry,
+            LogQso = _logQso == null ? null : LogEntry,
             BandInfo = _bandInfo,
             Status = SetStatus,
             DefaultMode = CwHeader,
@@ -407,7 +406,7 @@ public sealed partial class CwWindow : Form
         _ = ctx.Items.Add("Add to DX Cluster alerts", null, (_, _) =>
         {
             if (_clickedWord.Length > 0)
-                _ = GetApp().AlertSpotCall(_clickedWord);
+                _addAlert?.Invoke(_clickedWord);
         });
         _ = ctx.Items.Add(new ToolStripSeparator());
         _ = ctx.Items.Add("Open QRZ page", null, (_, _) =>

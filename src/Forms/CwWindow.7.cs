@@ -631,14 +631,6 @@ public sealed partial class CwWindow : Form
         ApplyContestExchange();
     }
 
-    /// <summary>
-    /// Per-box what is currently sitting in each filled field, and the value it was given.
-    /// A single string for the whole set was enough while there were four fields and they
-    /// all came together - once a running log copies the RST of the previous QSO, a
-    /// callsign with nothing in the call history to give back would still have cleared
-    /// them, because only one value was ever stored.
-    /// </summary>
-    private readonly Dictionary<TextBox, string> _histFilled = new();
 
     private void ApplyCallHistory()
     {
@@ -654,7 +646,7 @@ public sealed partial class CwWindow : Form
         // already been cleared above.
         if (call.Length < 3) return;
 
-        var (name, loc, exch) = _callHistory(call);
+        var (name, loc, exch) = _callHistory(call) ?? ("", "", "");
 
         // The previous QSO in this contest, when a contest is on: only that one has this
         // contest's exchange. Name and locator do not belong to a contest, so they follow

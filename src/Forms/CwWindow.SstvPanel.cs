@@ -136,7 +136,7 @@ namespace ShackAssistant.Forms
                 return again is null ? null : Denoised(again);
             };
             _sstvPanel.RecToggle = ToggleSstvRec;
-            _sstvPanel.RecSeconds = SstvRecordedSeconds;
+            _sstvPanel.RecSeconds = RecordedSeconds;
             _sstvPanel.WavRequested = DecodeSstvWav;
             _sstvPanel.TuneRequested = TuneSstv;
             // The centre marker draws the DIAL frequency of the SSB

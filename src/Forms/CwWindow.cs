@@ -77,8 +77,8 @@ namespace ShackAssistant.Forms
         private string _pingNotePending;
         internal Action<string> BleepsPingSendOverride;
         internal Action<string> BleepsPingNoteOverride;
-        private readonly ToolStripStatusLabel _pingSign;
-        private readonly List<(DateTime At, string Call)> _pingLog = new List<(DateTime, string)>();
+        private readonly ToolStripStatusLabel _pingSign = new ToolStripStatusLabel();
+        private readonly List<(DateTime Utc, string Text)> _pingLog = new List<(DateTime, string)>();
         private bool _pingUnseen;
         private DateTime _pingBlinkAt;
         private Form _pingLogForm;
@@ -116,8 +116,8 @@ namespace ShackAssistant.Forms
         private Label _qInfo;
         private RichTextBox _txtDecoded;
         private int _charWidth;
-        private readonly ToolTip _wordTip;
-        private readonly System.Windows.Forms.Timer _wordTipWait;
+        private readonly ToolTip _wordTip = new ToolTip { ShowAlways = true, UseAnimation = false, UseFading = false };
+        private readonly System.Windows.Forms.Timer _wordTipWait = new System.Windows.Forms.Timer { Interval = 250 };
         private string _wordTipText;
         private Point _wordTipAt;
         private int _hoverIdx;
@@ -154,7 +154,7 @@ namespace ShackAssistant.Forms
         private TrackBar _tbSkimFloor;
         private Label _lblSkimFloor;
 
-        private readonly RttySettings _rtty;
+        private readonly RttySettings _rtty = new RttySettings();
         private RttyReceiver _rttyRx;
         private KeyMode _mode;
         private bool _switchingMode;
@@ -202,11 +202,11 @@ namespace ShackAssistant.Forms
         private int _wfTick;
         private SpectrumTap _hTap;
         private int _hColsPerSec;
-        private readonly ColumnShaper _hShape;
+        private readonly ColumnShaper _hShape = new ColumnShaper();
         private ColumnPacer _hPace;
-        private readonly List<long> _hEnds;
-        private readonly Stopwatch _hClock;
-        private readonly System.Windows.Forms.Timer _wfClock;
+        private readonly List<long> _hEnds = new List<long>();
+        private readonly Stopwatch _hClock = Stopwatch.StartNew();
+        private readonly System.Windows.Forms.Timer _wfClock = new System.Windows.Forms.Timer { Interval = 15 };
         private float _ceilDb;
         private Label _lblRxLevel;
         private Label _lblRxNote;
@@ -223,11 +223,11 @@ namespace ShackAssistant.Forms
         private WaveInCapture _capture;
         private SpectrumAnalyzer _spectrum;
         private CwDecoder _decoder;
-        private readonly System.Windows.Forms.Timer _ui;
-        private readonly ToolTip _tips;
+        private readonly System.Windows.Forms.Timer _ui = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly ToolTip _tips = new ToolTip { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 200 };
         private string _clickedWord;
         private DateTime _lastDecodeAt;
-        private readonly RxTextLog _rxLog;
+        private readonly RxTextLog _rxLog = new RxTextLog(AppSettings.DefaultReceivedFolder);
         private DateTime _clipUntil;
         private const double NewLineAfterSeconds = 6;
         private int _qlogChrome;
@@ -248,16 +248,16 @@ namespace ShackAssistant.Forms
         private Panel _qlHost;
         private const int QuickLogWidth = 252;
         private List<string> _callCandidates;
-        private readonly List<ToolStripMenuItem> _callItems;
-        private readonly List<ToolStripMenuItem> _fieldItems;
-        private readonly CwWordMemory _words;
+        private readonly List<ToolStripMenuItem> _callItems = new List<ToolStripMenuItem>();
+        private readonly List<ToolStripMenuItem> _fieldItems = new List<ToolStripMenuItem>();
+        private readonly CwWordMemory _words = new CwWordMemory();
         private Font _paneFont;
         /// <summary>Opens the main app's rig settings - settings live there, not here.</summary>
         internal Action OpenRigSettings;
         private string _cardBeforeRig;
-        private readonly List<Button> _macroButtons;
+        private readonly List<Button> _macroButtons = new List<Button>();
         private readonly Func<string, double?> _hisUtcOffset;
-        private readonly List<(int Key, string Command)> _txActions;
+        private readonly List<(int pos, string tag)> _txActions = new List<(int pos, string tag)>();
         private const double AfcDeadHz = 6;
         private const string CwHeader = "CW";
         private const string RttyHeader = "RTTY";
@@ -265,9 +265,9 @@ namespace ShackAssistant.Forms
         private const string BleepsHeader = "Chat";
         private readonly ContestState _contest;
         private string _qExSAuto;
-        private Func<string, (string Name, string Locator, string ExS)> _callHistory;
+        private Func<string, (string Name, string Grid, string Comment)?> _callHistory;
         private readonly Dictionary<TextBox, string> _histFilled = new Dictionary<TextBox, string>();
-        private Func<(bool Known, long FrequencyHz, string Mode)> _rigState;
+        private Func<(bool Connected, long FreqHz, string Mode)> _rigState;
         internal Func<Helpers.Transverter> RigLayer;
         private Action<long> _tuneRig;
         private Action<string> _setRigMode;
@@ -292,7 +292,7 @@ namespace ShackAssistant.Forms
         private volatile string _cwIdPicture;
         private int _idStep;
         private volatile bool _idBusy;
-        private readonly float[] _recent;
+        private readonly float[] _recent = new float[48000 * 3];
         private int _recentPos;
         private List<float> _midBuf;
         private volatile bool _midReading;
@@ -326,7 +326,7 @@ namespace ShackAssistant.Forms
         private DateTime _captureWarmUntil;
         private const int DriveSteps = 450;
         private double _txToneHz;
-        private readonly CwHeard _heard;
+        private readonly CwHeard _heard = new CwHeard();
         private CwLanes _lanes;
         private CwRxExtraPanel _rxExtra;
         private Button _rxExtraToggle;
@@ -486,7 +486,7 @@ namespace ShackAssistant.Forms
             // Retuning while transmitting is refused.
             if (TransmitBusy()) { SetStatus("Not while sending."); return; }
             var st = _rigState?.Invoke();
-            if (st == null || !st.Value.Known) { SetStatus("No radio connected - connect it in the main window."); return; }
+            if (st == null || !st.Value.Connected) { SetStatus("No radio connected - connect it in the main window."); return; }
             // MHz is turned into whole hertz by rounding, not truncating, so a value like 14.080
             // gives 14080000 even when the double falls just below it.
             _tuneRig?.Invoke((long)Math.Round(f.MHz * 1e6));
@@ -505,8 +505,8 @@ namespace ShackAssistant.Forms
             if (_bleepsDial == null || !_bleepsMode) return;
             var st = _rigState?.Invoke();
             // A known state with a frequency of zero or less shows as "no radio".
-            var on = st is { Known: true, FrequencyHz: > 0 };
-            var text = on ? BleepsFrequencies.FormatDial(st.Value.FrequencyHz) : "no radio";
+            var on = st is { Connected: true, FreqHz: > 0 };
+            var text = on ? BleepsFrequencies.FormatDial(st.Value.FreqHz) : "no radio";
             // Text and mode are joined into one key, so the labels and buttons are redrawn only
             // when either one changes. This also limits the new Font made per button.
             var key = text + "|" + (on ? st.Value.Mode : "");
@@ -515,7 +515,7 @@ namespace ShackAssistant.Forms
             _bleepsDial.Text = text;
             _bleepsRigMode.Text = on ? st.Value.Mode : "";
             // With no radio, the band is empty, so no button is highlighted.
-            var band = on ? BleepsFrequencies.BandOf(st.Value.FrequencyHz) : "";
+            var band = on ? BleepsFrequencies.BandOf(st.Value.FreqHz) : "";
             foreach (var b in _bleepsBandButtons)
             {
                 var e = (BleepsFrequencies.Entry)b.Tag;
