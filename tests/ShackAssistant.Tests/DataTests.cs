@@ -46,6 +46,32 @@ public class DataTests
     }
 
     [Fact]
+    public void OpenGoesByContentNotByName()
+    {
+        string dir = TempDir(), db = Path.Combine(dir, "renamed.sak"), json = Path.Combine(dir, "renamed.sadb");
+        var book = new LogBook();
+        book.AddRecord(Qso("DL1ABC", "10:00:00"));
+        new SqliteLogStore(db).Save(book);
+        new JsonLogStore(json).Save(book);
+
+        Assert.Equal(LogStoreKind.SqliteLocal, LogStores.For(db).Kind);
+        Assert.Equal(LogStoreKind.Json, LogStores.For(json).Kind);
+        Assert.Equal("DL1ABC", LogStores.For(db).Load()!.Records.Single().Callsign);
+        Assert.Equal(LogStoreKind.SqliteLocal, LogStores.For(Path.Combine(dir, "new.sadb")).Kind);   // a new file goes by its name
+    }
+
+    [Fact]
+    public void OlderDatabaseLayoutIsRefusedAndLeftAlone()
+    {
+        string path = Path.Combine(TempDir(), "old.sadb");
+        using (var db = new Sqlite.Db(path)) db.Exec("CREATE TABLE qso (id INTEGER PRIMARY KEY, rec TEXT); INSERT INTO qso (rec) VALUES ('{}');");
+
+        var store = new SqliteLogStore(path);
+        Assert.Throws<InvalidOperationException>(() => store.Load());
+        Assert.Equal(new[] { "id", "rec" }, store.ColumnNames());
+    }
+
+    [Fact]
     public void DxccLookupGivesEntityZonesAndHeading()
     {
         string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
