@@ -46,6 +46,32 @@ public class DataTests
     }
 
     [Fact]
+    public void OpenGoesByContentNotByName()
+    {
+        string dir = TempDir(), db = Path.Combine(dir, "renamed.sak"), json = Path.Combine(dir, "renamed.sadb");
+        var book = new LogBook();
+        book.AddRecord(Qso("DL1ABC", "10:00:00"));
+        new SqliteLogStore(db).Save(book);
+        new JsonLogStore(json).Save(book);
+
+        Assert.Equal(LogStoreKind.SqliteLocal, LogStores.For(db).Kind);
+        Assert.Equal(LogStoreKind.Json, LogStores.For(json).Kind);
+        Assert.Equal("DL1ABC", LogStores.For(db).Load()!.Records.Single().Callsign);
+        Assert.Equal(LogStoreKind.SqliteLocal, LogStores.For(Path.Combine(dir, "new.sadb")).Kind);   // a new file goes by its name
+    }
+
+    [Fact]
+    public void OlderDatabaseLayoutIsRefusedAndLeftAlone()
+    {
+        string path = Path.Combine(TempDir(), "old.sadb");
+        using (var db = new Sqlite.Db(path)) db.Exec("CREATE TABLE qso (id INTEGER PRIMARY KEY, rec TEXT); INSERT INTO qso (rec) VALUES ('{}');");
+
+        var store = new SqliteLogStore(path);
+        Assert.Throws<InvalidOperationException>(() => store.Load());
+        Assert.Equal(new[] { "id", "rec" }, store.ColumnNames());
+    }
+
+    [Fact]
     public void DxccLookupGivesEntityZonesAndHeading()
     {
         string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
@@ -79,5 +105,20 @@ public class DataTests
         Assert.Equal(new[] { "20261204_080000_club.sak", "20261205_080000_club.sak", "20261206_080000_club.sak",
                              "PreCabrilloBackup.sak", "other_20261101_080000.sak" },
             Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void MyRefsStampsTheHeldParkOnANewQso()
+    {
+        var station = new Dictionary<string, string> { ["MyRefPota"] = "DA-0123, da-0456", ["MyRefWwff"] = "" };
+        var fresh = new QsoRecord { Date = "2026-12-01", Callsign = "DL1ABC", Band = "20m", Mode = "CW" };
+        var carried = new QsoRecord { Date = "2026-12-01", Callsign = "G4AAA", Band = "20m", Mode = "CW", MyWwffRef = "DAFF-0001" };
+
+        MyRefs.Stamp(fresh, station);
+        MyRefs.Stamp(carried, station);
+
+        Assert.Equal("DA-0123,DA-0456", fresh.MyPotaRef);
+        Assert.Equal("", carried.MyPotaRef);   // a row with its own reference keeps it alone
+        Assert.Equal(1, MyRefs.Count(new[] { fresh, carried }, RefProgram.Pota, "DA-0456", "2026-12-01"));
     }
 }
