@@ -24,7 +24,7 @@ public sealed class ScuRadioStandIn : IDisposable
     /// <summary>What each CAT command reads back, without the command and the semicolon.</summary>
     private readonly Dictionary<string, string> _cat = new()
     {
-        ["FA"] = "014074000", ["FB"] = "007074000", ["MD0"] = "2", ["VS"] = "0",
+        ["ID"] = "0761", ["AI"] = "0", ["PS"] = "1", ["FT"] = "0", ["SH0"] = "00", ["FA"] = "014074000", ["FB"] = "007074000", ["MD0"] = "2", ["VS"] = "0",
         ["SS05"] = "70000", ["SS06"] = "00000", ["RG0"] = "255", ["SQ0"] = "000", ["RA0"] = "0", ["PA0"] = "0",
         ["SM0"] = "000", ["RF0"] = "0",
     };
