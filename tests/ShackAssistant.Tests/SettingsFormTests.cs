@@ -54,6 +54,7 @@ public class SettingsFormTests
         finally
         {
             if (before != null) File.WriteAllBytes(AppSettings.ConfigFile, before);
+            else File.Delete(AppSettings.ConfigFile);
         }
     }
 
