@@ -36,4 +36,42 @@ public class LogbookTests
         Assert.Equal((51.5, 1.0), map.Home);
         Assert.NotEmpty(WorldMapData.Shared.Land);
     }
+
+    [Fact]
+    public void CabrilloExportWritesTheContestLog()
+    {
+        var log = new LogBook { Contest = new ContestProfile { Name = "Test Contest", ContestId = "TEST-CW" } };
+        log.Station["Callsign"] = "PA3TST";
+        var a = Qso("DL1ABC", "2024-03-02", "20m", "CW");
+        a.Frequency = "14.025"; a.Sent = "599"; a.SentExchange = "001"; a.Received = "599"; a.ReceivedExchange = "123";
+        var b = Qso("G4XYZ", "2024-03-02", "40m", "FT8");
+        b.Time = "";
+        log.Records.AddRange([a, b]);
+
+        var result = CabrilloWriter.Write(log.Records, CabrilloWriter.HeaderFor(log, log.Contest, "42"));
+
+        Assert.Contains("CONTEST: TEST-CW\r\n", result.Text);
+        Assert.Contains("CLAIMED-SCORE: 42\r\n", result.Text);
+        Assert.Contains("QSO: 14025 CW 2024-03-02 1200 PA3TST        599 001    DL1ABC        599 123\r\n", result.Text);
+        Assert.Equal((1, 1), (result.Qsos, result.SkippedNoDateTime));
+        Assert.EndsWith("END-OF-LOG:\r\n", result.Text);
+    }
+
+    [Fact]
+    public void PotaActivationIsExportedToItsOwnFile()
+    {
+        var qsos = Enumerable.Range(0, 10).Select(i => Qso("DL" + i + "ABC", "2024-05-01", "20m", "SSB")).ToList();
+        qsos.ForEach(q => { q.MyPotaRef = "DE-0001"; q.MyCallsign = "PA3TST/P"; });
+        qsos.Add(Qso("G4XYZ", "2024-05-01", "20m", "SSB"));
+        using var form = new ExportActivationForm(qsos, new AppSettings());
+        form.Show();
+
+        string status = form.Export();
+        var file = Path.Combine(ExportFolders.For(ExportTopic.Activations), "PA3TST-P@DE-0001-20240501.adi");
+        Assert.Contains("1 file(s) written", status);
+        var written = AdifHelper.Import(File.ReadAllText(file));
+        File.Delete(file);
+        Assert.Equal(10, written.Count);
+        Assert.All(written, q => Assert.Equal("DE-0001", q.MyPotaRef));
+    }
 }
