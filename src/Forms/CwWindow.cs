@@ -247,7 +247,7 @@ namespace ShackAssistant.Forms
         private int _colourRowNeed;
         private Panel _qlHost;
         private const int QuickLogWidth = 252;
-        private List<string> _callCandidates;
+        private List<string> _callCandidates = new List<string>();
         private readonly List<ToolStripMenuItem> _callItems = new List<ToolStripMenuItem>();
         private readonly List<ToolStripMenuItem> _fieldItems = new List<ToolStripMenuItem>();
         private readonly CwWordMemory _words = new CwWordMemory();
@@ -318,9 +318,9 @@ namespace ShackAssistant.Forms
         private const int SB_BOTTOM = 7;
         private const int EM_GETFIRSTVISIBLELINE = 0xCE;
         private const int EM_LINESCROLL = 0xB6;
-        private float[] _profDb;
-        private int[] _profAt;
-        private float[] _chunkBuf;
+        private float[] _profDb = new float[32];
+        private int[] _profAt = new int[32];
+        private float[] _chunkBuf = new float[256];
         private float _lastSnrDb;
         private const int CaptureWarmupMs = 500;
         private DateTime _captureWarmUntil;

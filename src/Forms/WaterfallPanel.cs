@@ -109,7 +109,7 @@ public sealed class WaterfallPanel : Control
 
     private Bitmap? Picture()
     {
-        if (ClientSize.Width < 2 || ClientSize.Height < 2) return null;
+        if (IsDisposed || ClientSize.Width < 2 || ClientSize.Height < 2) return null;
         if (_img is null || _img.Size != ClientSize)
         {
             var fresh = new Bitmap(ClientSize.Width, ClientSize.Height, PixelFormat.Format32bppArgb);
@@ -245,7 +245,7 @@ public sealed class WaterfallPanel : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _img?.Dispose();
+        if (disposing) { _img?.Dispose(); _img = null; }
         base.Dispose(disposing);
     }
 }
