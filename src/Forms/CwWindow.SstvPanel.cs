@@ -385,6 +385,8 @@ namespace ShackAssistant.Forms
                 // one taken by the other on screen
                 SaveCursorForMode();
                 _lastClickHz = double.NaN;
+                // The new mode's cursor is a new AFC anchor; zero lets the first AFC pass pin it.
+                _afcAnchorHz = 0;
                 _mode = mode;
                 bool rtty = _rttyMode;
                 // The log names a call-less transmission by the mode

@@ -104,9 +104,17 @@ public class ModeMasterTests
         try
         {
             Field<RichTextBox>(w, "_txtSend").Text = text;
-            typeof(CwWindow).GetMethod("StartSending", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, null);
+            var send = Field<Button>(w, "_btnTxSend");
+            send.PerformClick();
             Assert.True(Field<bool>(w, "_txActive"));
-            Assert.True(Until(() => !Field<bool>(w, "_txActive"), 30000), "still sending");
+            var keyer = mode == KeyMode.RttyAfsk ? (ITextKeyer)Field<RttyKeyer>(w, "_rttyKeyer") : Field<CwKeyer>(w, "_keyer");
+            // CW lets go by itself once the box has gone out; RTTY stays keyed until RX is pressed.
+            if (mode == KeyMode.RttyAfsk)
+            {
+                Assert.True(Until(() => Field<int>(w, "_txSentCount") >= text.Length && keyer.PendingCount == 0, 30000), "not all sent");
+                send.PerformClick();
+            }
+            Assert.True(Until(() => !Field<bool>(w, "_txActive") && !keyer.IsSending, 30000), "still sending");
         }
         finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
         Until(() => false, 500);
@@ -124,5 +132,43 @@ public class ModeMasterTests
         decoder.TextDecoded += t => text.Append(t);
         for (int i = 0; i < audio.Length; i += 4800) decoder.Process(audio.Skip(i).Take(4800).ToArray(), 48000);
         Assert.Equal("TEST DE N0CALL", text.ToString().Trim());
+    }
+
+    [Fact]
+    public void RttyFromTheCaptureCardShowsInTheReceivePane()
+    {
+        using var keyer = new RttyKeyer();
+        string path = Wav(OnAir(keyer.RenderSamples("RYRY CQ DE N0CALL K\r\n")));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", path);
+        var s = new AppSettings();
+        s.Set("rtty", "centre_hz", (keyer.MarkHz + 85).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var w = Open(s, KeyMode.Rtty);
+        try
+        {
+            var rx = Field<RichTextBox>(w, "_txtDecoded");
+            Assert.True(Until(() => rx.Text.Contains("CQ DE N0CALL K"), 15000), "received: " + rx.Text);
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void RttyTypedAndSentComesOutOnThePlaybackCard()
+    {
+        var audio = SendThroughPlayback(KeyMode.RttyAfsk, "CQ DE N0CALL K", s =>
+        {
+            s.Set("rtty", "centre_hz", "2210");
+            s.RttyAfskUsb = false;
+        });
+        var rx = new RttyReceiver();
+        rx.Apply(new RttySettings(), 2125, false);
+        var text = new System.Text.StringBuilder();
+        rx.TextDecoded += t => text.Append(t);
+        for (int i = 0; i < audio.Length; i += 4800) rx.Process(audio.Skip(i).Take(4800).ToArray(), 48000);
+        Assert.Contains("CQ DE N0CALL K", text.ToString());
     }
 }
