@@ -1,9 +1,12 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.Audio;
+using ShackAssistant.Helpers.Audio.Bleeps;
+using ShackAssistant.Helpers.Audio.Sstv;
 using ShackAssistant.Models;
 
 namespace ShackAssistant.Tests;
@@ -170,5 +173,110 @@ public class ModeMasterTests
         rx.TextDecoded += t => text.Append(t);
         for (int i = 0; i < audio.Length; i += 4800) rx.Process(audio.Skip(i).Take(4800).ToArray(), 48000);
         Assert.Contains("CQ DE N0CALL K", text.ToString());
+    }
+
+    /// <summary>Colour bars over a grey ramp.</summary>
+    private static Bitmap Bars(int w, int h)
+    {
+        var bmp = new Bitmap(w, h);
+        Color[] bars = [Color.Red, Color.Lime, Color.Blue, Color.White];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+                bmp.SetPixel(x, y, y < h / 2 ? bars[x * 4 / w] : Color.FromArgb(x * 255 / w, x * 255 / w, x * 255 / w));
+        return bmp;
+    }
+
+    /// <summary>Red, green and blue of the top bars' middles, which a picture that came through keeps.</summary>
+    private static void AssertBars(Bitmap got)
+    {
+        int y = got.Height / 4;
+        Assert.True(got.GetPixel(got.Width / 8, y).R > 150, "red bar");
+        Assert.True(got.GetPixel(got.Width * 3 / 8, y).G > 150, "green bar");
+        Assert.True(got.GetPixel(got.Width * 5 / 8, y).B > 150, "blue bar");
+    }
+
+    [Fact]
+    public void SstvPictureSentLandsInThePlaybackWav()
+    {
+        var mode = SstvModes.ByName("Robot 36");
+        string path = Path.Combine(Path.GetTempPath(), $"mm-sstv-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", path);
+        var w = Open(new AppSettings(), KeyMode.Sstv);
+        try
+        {
+            using var picture = Bars(mode.Width, mode.Lines);
+            Field<SstvPanel>(w, "_sstvPanel").SendRequested(mode, picture);
+            var tx = Field<SstvTransmitter>(w, "_sstvTx");
+            Assert.True(tx.IsRunning);
+            Assert.True(Until(() => !tx.IsRunning, 60000), "still sending");
+        }
+        finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
+        var (audio, _) = WavFile.Read(path);
+        File.Delete(path);
+        var decoder = new SstvDecoder();
+        Bitmap? got = null;
+        decoder.Finished += (bmp, m, partial) => got = bmp;
+        for (int i = 0; i < audio.Length; i += 48000) decoder.Process(audio.Skip(i).Take(48000).ToArray());
+        decoder.EndNow();
+        Assert.NotNull(got);
+        AssertBars(got!);
+    }
+
+    [Fact]
+    public void SstvWavDecodesIntoTheGallery()
+    {
+        var mode = SstvModes.ByName("Robot 36");
+        using var picture = Bars(mode.Width, mode.Lines);
+        string path = Wav(OnAir(SstvEncoder.Encode(mode, picture)));
+        string gallery = CwWindow.SstvFolder("rx");
+        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png") : [];
+        var w = Open(new AppSettings(), KeyMode.Sstv);
+        try
+        {
+            typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
+            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png").Except(before).ToArray() : [];
+            Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
+            using var got = new Bitmap(Added()[0]);
+            AssertBars(got);
+            foreach (var f in Added()) File.Delete(f);
+        }
+        finally { w.Close(); File.Delete(path); }
+    }
+
+    [Fact]
+    public void BleepsSendsAMessageAndReceivesOne()
+    {
+        var s = new AppSettings { StationCallsign = "N0CALL" };
+        string sent = Path.Combine(Path.GetTempPath(), $"mm-bleeps-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", sent);
+        var w = Open(s, KeyMode.Bleeps);
+        try
+        {
+            Field<BleepsPanel>(w, "_bleepsPanel").SendRequested!("hello from the bench");
+            var tx = Field<SstvTransmitter>(w, "_bleepsTx");
+            Assert.True(tx.IsRunning);
+            Assert.True(Until(() => !tx.IsRunning, 60000), "still sending");
+        }
+        finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
+
+        // What went out comes back in through the capture card, after a second of band noise.
+        var (audio, _) = WavFile.Read(sent);
+        File.Delete(sent);
+        string heard = Wav(OnAir(audio.Select(v => (short)(v * 32767)).ToArray()));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", heard);
+        w = Open(s, KeyMode.Bleeps);
+        try
+        {
+            var seen = Field<Dictionary<BleepsReceiver.Message, (long, DateTime, string, bool)>>(w, "_bleepsSeen");
+            Assert.True(Until(() => seen.Keys.Any(m => m.Complete && m.Text == "hello from the bench"), 60000),
+                "heard: " + string.Join(" | ", seen.Keys.Select(m => m.Text)));
+            Assert.Equal("N0CALL", seen.Keys.First(m => m.Complete).Call);
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(heard);
+        }
     }
 }
