@@ -279,4 +279,24 @@ public class ModeMasterTests
             File.Delete(heard);
         }
     }
+
+    [Fact]
+    public void QuickLogHandsTheQsoToTheLogbook()
+    {
+        var logged = new List<CwLogEntry>();
+        var w = Open(new AppSettings(), KeyMode.Cw, e => { logged.Add(e); return null; });
+        try
+        {
+            Field<TextBox>(w, "_qCall").Text = "DL1ABC";
+            Field<TextBox>(w, "_qName").Text = "Hans";
+            Field<ComboBox>(w, "_qRstS").Text = "599";
+            Field<ComboBox>(w, "_qRstR").Text = "579";
+            Field<ComboBox>(w, "_qBand").Text = "20m";
+            Field<Button>(w, "_qLog").PerformClick();
+            Application.DoEvents();
+        }
+        finally { w.Close(); }
+        var e = Assert.Single(logged);
+        Assert.Equal(("DL1ABC", "Hans", "599", "579", "20m", "CW"), (e.Callsign, e.Name, e.RstSent, e.RstReceived, e.Band, e.Mode));
+    }
 }
