@@ -4,181 +4,7 @@ namespace ShackAssistant.Forms;
 
 public partial class LogbookForm : Form
 {
-    private sealed partial class akx
-    {
-        internal void OnDeleteSelectedClick(object? s, EventArgs e)
-        {
-            // Grid row positions are translated to logbook record indices through rowToIdx and
-            // ordered highest first, the same order the duplicate deletion passes to
-            // DeleteRecords.
-            var checkedIdx = g2.SelectedRows.Cast<DataGridViewRow>()
-                .Select(jeh ?? (jeh = (DataGridViewRow row) => 
-rowToIdx[row.Index])).OrderByDescending(x => x).ToList();
-            // An empty selection returns without a prompt.
-            if (checkedIdx.Count == 0) return;
-            if (MessageBox.Show(jeg,
-                    $"Delete {checkedIdx.Count} selected QSO(s)?", "Confirm",
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) !=
-                DialogResult.Yes) return;
-            using (jeg.ShowWait("Deleting, please wait..."))
-            {
-                jeg._logbook.DeleteRecords(checkedIdx);
-                jeg.Save();
-                jeg.RefreshGrid();
-                jeg.LogbookChanged?.Invoke();
-            }
-            // Only runs after the wait scope has been disposed, so the wait indicator is gone
-            // before the dialog closes and the result box appears.
-            dlg.Close();
-            MessageBox.Show(jeg, $"{checkedIdx.Count} QSO(s) deleted.", "Done",
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-        internal int RecordIndexOf(DataGridViewRow row) => rowToIdx[row.Index];
-        internal void OnDeleteDuplicatesClick(object? s, EventArgs e)
-        {
-            var toDelete = new List<int>();
-            foreach (var (_, idxs) in groups)
-            {
-                // MaxBy keeps the first of equally complete records, so ties keep the earliest
-                // index in the group. A group with no indices makes MaxBy throw, so each group
-                // needs at least one member.
-                int bestIdx = idxs.MaxBy(jei ?? (jei = CompletenessOf));
-                // Every other member of the group is deleted; a group of one adds nothing.
-                toDelete.AddRange(idxs.Where(i => i != bestIdx));
-            }
-            if (toDelete.Count == 0) return;
-            if (MessageBox.Show(jeg,
-                    $"Delete {toDelete.Count} duplicate(s), keeping the most complete record per group?", "Confirm",
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) !=
-                DialogResult.Yes) return;
-            using (jeg.ShowWait("Deleting duplicates, please wait..."))
-            {
-                jeg._logbook.DeleteRecords(toDelete.OrderByDescending(x => x).ToList());
-                jeg.Save();
-                jeg.RefreshGrid();
-                jeg.LogbookChanged?.Invoke();
-            }
-            dlg.Close();
-            MessageBox.Show(jeg, $"{toDelete.Count} duplicate(s) deleted.", "Done",
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-        /// <summary>
-        /// Counts how many of five optional fields are filled, giving 0 to 5. For example, Name and
-        /// Locator set with the rest empty or null gives 2.
-        /// </summary>
-        internal int CompletenessOf(int i)
-        {
-            QsoRecord q = jeg._logbook.Records[i];
-            return (string.IsNullOrEmpty(q.Name) ? 0 : 1) +
-                   (string.IsNullOrEmpty(q.Locator) ? 0 : 1) +
-                   (string.IsNullOrEmpty(q.Country) ? 0 : 1) +
-                   (string.IsNullOrEmpty(q.Frequency) ? 0 : 1) +
-                   (string.IsNullOrEmpty(q.Comment) ? 0 : 1);
-        }
-    }
-
-    private sealed class BestRecordFilter
-    {
-        public int bestIdx;
-        internal bool IsNotBest(int i) => i != bestIdx;
-    }
-
-    private sealed class ColumnChooserState
-    {
-        public float sc;
-        public Form dlg;
-        public ListBox lstAvail;
-        public ListBox lstVis;
-        public Dictionary<string, string> headerToName;
-        public List<DataGridViewColumn> orderedCols;
-        /// <summary>
-        /// Truncates toward zero; with sc = 1.5, 88 becomes 132.
-        /// </summary>
-        internal int Scale(int px) => (int)(px * sc);
-        internal Button AddButton(string t, int y)
-        {
-            var b = new Button { Text = t, Location = new Point(Scale(204), Scale(y)), Size = new Size(Scale(88), Scale(26)) };
-            dlg.Controls.Add(b);
-            return b;
-        }
-        internal void OnAddClick(object? s, EventArgs e)
-        {
-            var sel = lstAvail.SelectedItems.Cast<string>().ToList();
-            foreach (var h in sel)
-            {
-                lstAvail.Items.Remove(h);
-                lstVis.Items.Add(h);
-            }
-            // Selecting the last moved header lets the user keep working on it in the visible
-            // list.
-            if (sel.Count > 0) lstVis.SelectedItem = sel.Last();
-        }
-        internal void OnRemoveClick(object? s, EventArgs e)
-        {
-            var sel = lstVis.SelectedItems.Cast<string>().ToList();
-            foreach (var h in sel)
-            {
-                lstVis.Items.Remove(h);
-                lstAvail.Items.Add(h);
-            }
-            if (sel.Count > 0) lstAvail.SelectedItem = sel.Last();
-        }
-        internal void OnAddAllClick(object? s, EventArgs e)
-        {
-            // Always taking item 0 moves the headers across in their current order.
-            while (lstAvail.Items.Count > 0)
-            {
-                var h = (string)lstAvail.Items[0]!;
-                lstAvail.Items.RemoveAt(0);
-                lstVis.Items.Add(h);
-            }
-        }
-        internal void OnRemoveAllClick(object? s, EventArgs e)
-        {
-            while (lstVis.Items.Count > 0)
-            {
-                var h = (string)lstVis.Items[0]!;
-                lstVis.Items.RemoveAt(0);
-                lstAvail.Items.Add(h);
-            }
-        }
-        internal void OnMoveUpClick(object? s, EventArgs e)
-        {
-            int i = lstVis.SelectedIndex;
-            // Also covers no selection (-1); the top item cannot move up.
-            if (i <= 0) return;
-            var it = lstVis.Items[i];
-            lstVis.Items.RemoveAt(i);
-            lstVis.Items.Insert(i - 1, it);
-            // Reselecting the moved item lets repeated clicks keep moving the same header.
-            lstVis.SelectedIndex = i - 1;
-        }
-        internal void OnMoveDownClick(object? s, EventArgs e)
-        {
-            int i = lstVis.SelectedIndex;
-            // Returns on no selection or when the last item is selected.
-            if (i < 0 || i >= lstVis.Items.Count - 1) return;
-            var it = lstVis.Items[i];
-            lstVis.Items.RemoveAt(i);
-            lstVis.Items.Insert(i + 1, it);
-            lstVis.SelectedIndex = i + 1;
-        }
-        internal void OnDefaultsClick(object? s, EventArgs e)
-        {
-            lstVis.Items.Clear();
-            lstAvail.Items.Clear();
-            // Visible headers follow the default list's order, skipping any default not among the
-            // grid's columns. The rest go to the available list in column order.
-            foreach (var h in _defaultVisibleHeaders)
-                if (headerToName.ContainsKey(h))
-                    lstVis.Items.Add(h);
-            foreach (var c in orderedCols)
-                if (!_defaultVisibleHeaders.Contains(c.HeaderText))
-                    lstAvail.Items.Add(c.HeaderText);
-        }
-    }
-
-    private sealed class WindowState
+    private sealed class WindowEvents
     {
         public (Rectangle Bounds, int Dpi)? savedBounds;
         public LogbookForm owner;
@@ -270,7 +96,7 @@ rowToIdx[row.Index])).OrderByDescending(x => x).ToList();
         internal void OnDisplayFilterClick(object? s, EventArgs e) => owner.OpenDisplayFilter();
         internal void OnCustomizeLayoutClick(object? s, EventArgs e) => owner.CustomizeLayout();
         internal void OnAutoWidthClick(object? s, EventArgs e) => owner.AutoColumnWidth();
-        internal void OnLotwClick(object? s, EventArgs e) => owner.CheckLotwConfirmations();
+        internal void OnLotwClick(object? s, EventArgs e) => owner.CheckLotwConfirmations((ModifierKeys & Keys.Shift) != 0);
         /// <summary>
         /// Holding Shift while clicking passes true.
         /// </summary>
@@ -346,7 +172,7 @@ rowToIdx[row.Index])).OrderByDescending(x => x).ToList();
         internal void OnCloseClick(object? s, EventArgs e) => owner.Close();
     }
 
-    private sealed partial class alg
+    private sealed partial class BulkEditState
     {
         public float sc;
         public int col;

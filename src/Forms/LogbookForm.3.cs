@@ -20,7 +20,7 @@ public partial class LogbookForm : Form
             int count = fields.Count(BulkFieldSelected);
             if (count == 0)
             {
-                MessageBox.Show(jhp, "No fields selected.", "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(owner, "No fields selected.", "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -31,19 +31,19 @@ public partial class LogbookForm : Form
                     string? problem = QsoFormat.Problem(kind, check.Text, input.Text);
                     if (problem != null)
                     {
-                        MessageBox.Show(jhp, problem, "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        MessageBox.Show(owner, problem, "Bulk Edit", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         input.Focus();
                         return;
                     }
                 }
             }
 
-            if (MessageBox.Show(jhp, $"Apply {count} field change(s) to {selected.Count} QSO(s)?\n\nThis cannot be undone.",
+            if (MessageBox.Show(owner, $"Apply {count} field change(s) to {selected.Count} QSO(s)?\n\nThis cannot be undone.",
                     "Bulk Edit — Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;
 
             string today = DateTime.Now.ToString("yyyy-MM-dd");
-            jhp._bulkNewlyIn = fields.Any(BulkFieldMarksNew)
+            owner._bulkNewlyIn = fields.Any(BulkFieldMarksNew)
                 ? selected.Select(RecordAt).Where(BulkRecordIsNew).ToList()
                 : new List<QsoRecord>();
 
@@ -57,7 +57,7 @@ public partial class LogbookForm : Form
 
                 foreach (int index in selected)
                 {
-                    QsoRecord rec = jhp._logbook.Records[index];
+                    QsoRecord rec = owner._logbook.Records[index];
                     switch (key)
                     {
                         case "band": rec.Band = value; break;
@@ -167,304 +167,7 @@ public partial class LogbookForm : Form
 
         internal QsoRecord RecordAt(int i)
         {
-            return jhp._logbook.Records[i];
-        }
-    }
-
-    // QRZ name lookup for the selected QSOs.
-    private sealed class NameLookupJob
-    {
-        public List<int> sel = null!;
-        public LogbookForm form = null!;
-        public string user = null!;
-        public string password = null!;
-        public int updated;
-        public IDisposable wait = null!;
-
-        internal async Task RunAsync()
-        {
-            foreach (int index in sel)
-            {
-                QsoRecord rec = form._logbook.Records[index];
-                var (name, ok, _) = await QrzService.LookupNameAsync(rec.Callsign, user, password);
-                if (ok && !string.IsNullOrEmpty(name))
-                {
-                    rec.Name = name;
-                    updated++;
-                }
-            }
-            form.Invoke(new Action(Finish));
-        }
-
-        internal void Finish()
-        {
-            wait.Dispose();
-            form.Save();
-            form.RefreshGrid();
-            form.LogbookChanged?.Invoke();
-            MessageBox.Show(form, $"Updated name for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-    }
-
-    // QRZ station info lookup (name, country, locator, DXCC) for the selected QSOs.
-    private sealed class StationLookupJob
-    {
-        public List<int> sel = null!;
-        public LogbookForm form = null!;
-        public string user = null!;
-        public string password = null!;
-        public int updated;
-        public IDisposable wait = null!;
-
-        internal async Task RunAsync()
-        {
-            foreach (int index in sel)
-            {
-                QsoRecord rec = form._logbook.Records[index];
-                var (info, ok, _) = await QrzService.LookupStationAsync(rec.Callsign, user, password);
-                if (ok && info != null)
-                {
-                    if (!string.IsNullOrEmpty(info.Name))
-                        rec.Name = info.Name;
-                    if (!string.IsNullOrEmpty(info.Country))
-                        rec.Country = info.Country;
-                    if (!string.IsNullOrEmpty(info.Locator))
-                        rec.Locator = info.Locator;
-                    if (!string.IsNullOrEmpty(info.Dxcc))
-                        rec.Dxcc = info.Dxcc;
-                    updated++;
-                }
-            }
-            form.Invoke(new Action(Finish));
-        }
-
-        internal void Finish()
-        {
-            wait.Dispose();
-            form.Save();
-            form.RefreshGrid();
-            form.LogbookChanged?.Invoke();
-            MessageBox.Show(form, $"Updated station info for {updated} QSO(s).", "QRZ Lookup", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-    }
-
-    // Uploads QSOs one by one to the QRZ logbook.
-    private sealed class QrzUploadJob
-    {
-        public LogbookForm form = null!;
-        public float sc;
-        public List<QsoRecord> recs = null!;
-        public string myCall = null!;
-        public string apiKey = null!;
-        public int ok;
-        public int fail;
-        public List<string> failures = null!;
-        public ProgressBar pgBar = null!;
-        public Label lblProg = null!;
-
-        internal QsoRecord RecordAt(int i)
-        {
-            return form._logbook.Records[i];
-        }
-
-        internal int Scale(int px)
-        {
-            return (int)(px * sc);
-        }
-
-        internal async Task UploadAllAsync()
-        {
-            for (int i = 0; i < recs.Count; i++)
-            {
-                QsoRecord rec = recs[i];
-                string adif = AdifHelper.ExportSingle(rec, myCall);
-                AppLogger.QrzUpload.Info($"Bulk upload {i + 1}/{recs.Count}: {rec.Callsign}");
-                string result = await QrzService.UploadQsoAsync(adif, apiKey);
-                if (result.StartsWith("QRZ upload OK"))
-                {
-                    ok++;
-                }
-                else
-                {
-                    fail++;
-                    failures.Add(rec.Callsign + ": " + result);
-                }
-                int prog = i + 1;
-                pgBar.Invoke(new Action(() =>
-                {
-                    pgBar.Value = prog;
-                    lblProg.Text = $"Uploading {prog} / {recs.Count}...";
-                }));
-            }
-        }
-    }
-
-    // Uploads QSOs one by one to the QO-100 DX service; stops when the key is refused.
-    private sealed class Qo100UploadJob
-    {
-        public LogbookForm form = null!;
-        public float sc;
-        public List<QsoRecord> recs = null!;
-        public string myCall = null!;
-        public string apiKey = null!;
-        public int ok;
-        public int fail;
-        public List<string> failures = null!;
-        public bool keyRefused;
-        public ProgressBar pgBar = null!;
-        public Label lblProg = null!;
-
-        internal QsoRecord RecordAt(int i)
-        {
-            return form._logbook.Records[i];
-        }
-
-        internal int Scale(int px)
-        {
-            return (int)(px * sc);
-        }
-
-        internal async Task UploadAllAsync()
-        {
-            for (int i = 0; i < recs.Count && !keyRefused; i++)
-            {
-                QsoRecord rec = recs[i];
-                var (status, body) = await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(rec, myCall), apiKey, null);
-                if (status == 200)
-                {
-                    ok++;
-                }
-                else
-                {
-                    fail++;
-                    failures.Add($"{rec.Callsign} {rec.Date}: {Qo100DxService.Explain(status, body)}");
-                    keyRefused = status == 401;
-                }
-                int prog = i + 1;
-                pgBar.Invoke(new Action(() =>
-                {
-                    pgBar.Value = prog;
-                    lblProg.Text = $"Uploading {prog} / {recs.Count}...";
-                }));
-            }
-        }
-    }
-
-    // Club Log bulk upload window.
-    private sealed class ClubLogUploadJob
-    {
-        public LogbookForm form = null!;
-        public float sc;
-        public Form wnd = null!;
-        public Button btnUpload = null!;
-        public Button btnCancel = null!;
-        public Label lblStatus = null!;
-        public TextBox txtOutput = null!;
-        public List<QsoRecord> recs = null!;
-        public string myCall = null!;
-        public string email = null!;
-        public string password = null!;
-
-        internal QsoRecord RecordAt(int i)
-        {
-            return form._logbook.Records[i];
-        }
-
-        internal int Scale(int px)
-        {
-            return (int)(px * sc);
-        }
-
-        internal void CancelClick(object? s, EventArgs e)
-        {
-            wnd.Close();
-        }
-
-        internal async void UploadClick(object? s, EventArgs e)
-        {
-            btnUpload.Enabled = false;
-            btnCancel.Enabled = false;
-            lblStatus.Text = "Building ADIF...";
-            txtOutput.AppendText($"Preparing {recs.Count} QSO(s) for upload...{Environment.NewLine}");
-            string adif = AdifHelper.Export(recs, myCall, AdifHelper.ExportFormat.Normal);
-            lblStatus.Text = "Uploading to Club Log...";
-            txtOutput.AppendText("Sending to https://clublog.org/putlogs.php ..." + Environment.NewLine);
-            var (success, message) = await Task.Run(() => ClubLogService.UploadAdifBulkAsync(adif, email, password, myCall));
-            txtOutput.AppendText(message + Environment.NewLine);
-            txtOutput.ScrollToCaret();
-            if (success)
-            {
-                lblStatus.ForeColor = Color.DarkGreen;
-                lblStatus.Text = "Submitted — processing may take up to 60 seconds.";
-            }
-            else
-            {
-                lblStatus.ForeColor = Color.OrangeRed;
-                lblStatus.Text = "Upload failed.";
-            }
-            btnCancel.Text = "Close";
-            btnCancel.Enabled = true;
-        }
-    }
-
-    // LoTW upload window; keeps the ten most recent station locations.
-    private sealed partial class LotwUploadJob
-    {
-        public LogbookForm form = null!;
-        public float sc;
-        public string defaultLocation = null!;
-        public Form wnd = null!;
-        public ComboBox cmbLocation = null!;
-        public Button btnUpload = null!;
-        public Button btnCancel = null!;
-        public Label lblStatus = null!;
-        public List<QsoRecord> recs = null!;
-        public string tqslPath = null!;
-        public TextBox txtOutput = null!;
-
-        internal QsoRecord RecordAt(int i)
-        {
-            return form._logbook.Records[i];
-        }
-
-        internal int Scale(int px)
-        {
-            return (int)(px * sc);
-        }
-
-        internal string LocationAt(string key)
-        {
-            return form._settings.Get("lotw_locations", key, "");
-        }
-
-        internal bool IsNotDefault(string location)
-        {
-            return location != defaultLocation;
-        }
-
-        internal void CancelClick(object? s, EventArgs e)
-        {
-            wnd.Close();
-        }
-
-        internal void RememberLocation(string location)
-        {
-            if (string.IsNullOrWhiteSpace(location))
-                return;
-
-            List<string> recent = form._settings.GetSectionKeys("lotw_locations")
-                .OrderBy(k => k)
-                .Select(k => form._settings.Get("lotw_locations", k, ""))
-                .Where(v => !string.IsNullOrWhiteSpace(v) && v != location)
-                .Take(9)
-                .ToList();
-            recent.Insert(0, location);
-
-            foreach (string key in form._settings.GetSectionKeys("lotw_locations").ToList())
-                form._settings.RemoveKey("lotw_locations", key);
-            for (int i = 0; i < recent.Count; i++)
-                form._settings.Set("lotw_locations", $"loc_{i:D2}", recent[i]);
-            form._settings.Save();
+            return owner._logbook.Records[i];
         }
     }
 }

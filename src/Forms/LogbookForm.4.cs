@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ShackAssistant.Controls;
 using ShackAssistant.Helpers;
 using ShackAssistant.Models;
 
@@ -20,163 +19,6 @@ namespace ShackAssistant.Forms;
 
 public partial class LogbookForm : Form
 {
-    // ── LoTW upload ──────────────────────────────────────────────────
-
-    private async void UploadToLoTW()
-    {
-        string stationLocation = cmbLocation.Text.Trim();
-        if (string.IsNullOrEmpty(stationLocation))
-        {
-            MessageBox.Show(this, "Please enter or select a Station Location.",
-                "Upload to LoTW", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
-
-        btnUpload.Enabled = false;
-        btnCancel.Enabled = false;
-        lblStatus.Text = "Writing ADIF file...";
-
-        string tempAdif = Path.Combine(Path.GetTempPath(),
-            $"shackassistant_lotw_{DateTime.Now:yyyyMMddHHmmss}.adif");
-
-        try
-        {
-            string myCall = _logbook.StationGet("Callsign", "");
-            string adifContent = AdifHelper.Export(_records, myCall);
-            await File.WriteAllTextAsync(tempAdif, adifContent);
-
-            lblStatus.Text = "TQSL is running...";
-
-            var psi = new System.Diagnostics.ProcessStartInfo
-            {
-                FileName               = _tqslPath,
-                UseShellExecute        = false,
-                CreateNoWindow         = true,
-                RedirectStandardError  = true
-            };
-            // ArgumentList passes each item as its own argument, so a station location containing
-            // spaces arrives at TQSL as a single value.
-            foreach (var arg in new[] { "-x", "-d", "-a", "compliant", "-l", stationLocation, "-u", tempAdif })
-                psi.ArgumentList.Add(arg);
-
-            // Filled from the process's stderr callback and read only after the process has
-            // exited.
-            var stderrLines = new List<string>();
-            using var proc = System.Diagnostics.Process.Start(psi)!;
-
-            proc.ErrorDataReceived += (_, e) =>
-            {
-                // A null Data marks the end of the redirected stream and carries no line.
-                if (e.Data == null) return;
-                stderrLines.Add(e.Data);
-                // BeginInvoke needs a window handle. Without this check, output arriving after the
-                // form's handle is gone would throw on the reader thread.
-                if (IsHandleCreated)
-                    BeginInvoke(new Action(() =>
-                    {
-                        txtOutput.AppendText(e.Data + Environment.NewLine);
-                        txtOutput.ScrollToCaret();
-                    }));
-            };
-
-            proc.BeginErrorReadLine();
-            // Waiting on a worker thread keeps the form responsive while TQSL runs. The
-            // parameterless WaitForExit also waits for the redirected stderr to finish, so
-            // stderrLines is complete afterwards.
-            await Task.Run(() => proc.WaitForExit());
-
-            int exitCode   = proc.ExitCode;
-            int accepted   = 0;
-            int duplicates = 0;
-            foreach (var err in stderrLines)
-            {
-                if (err.StartsWith("Attempting to upload", StringComparison.OrdinalIgnoreCase))
-                {
-                    var parts = err.Split(' ');
-                    // The fourth space-separated word is taken as the count. For example,
-                    // "Attempting to upload 12 QSOs" gives 12. A line without a number there
-                    // leaves the count unchanged.
-                    if (parts.Length >= 4 && int.TryParse(parts[3], out int n)) accepted = n;
-                }
-                if (err.StartsWith("Previously Signed QSO", StringComparison.OrdinalIgnoreCase))
-                    duplicates++;
-            }
-
-            // The temp file is removed once TQSL has exited. If the delete fails, the file is left
-            // in the temp folder and the upload result still stands.
-            try { File.Delete(tempAdif); } catch { /* best-effort */ }
-
-            // Exit code 9 is handled as a success, but with a warning colour and log level.
-            if (exitCode == 0 || exitCode == 9)
-            {
-                // Persist station location for future uploads
-                AddStationLocation(stationLocation);
-
-                string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-                // Every record in _records is marked as sent, whichever of them TQSL actually
-                // accepted or reported as a duplicate.
-                foreach (var r in _records)
-                {
-                    r.LotwSent     = "Y";
-                    r.LotwSentDate = today;
-                }
-                Save();
-                RefreshGrid();
-                LogbookChanged?.Invoke();
-                // With no count parsed from TQSL's output, the message falls back to the number of
-                // records handed to it.
-                string msg = accepted > 0 || duplicates > 0
-                    ? $"Uploaded: {accepted}" + (duplicates > 0 ? $", Duplicates: {duplicates}" : "")
-                    : $"{_records.Count} QSO(s) processed";
-
-                if (exitCode == 9)
-                {
-                    AppLogger.Lotw.Warn($"Upload partial: {msg} (location: {stationLocation}).");
-                    lblStatus.ForeColor = Color.OrangeRed;
-                    lblStatus.Text = $"Done — {msg}. All marked as sent.";
-                }
-                else
-                {
-                    AppLogger.Lotw.Info($"Upload successful: {msg} (location: {stationLocation}).");
-                    lblStatus.ForeColor = Color.DarkGreen;
-                    lblStatus.Text = $"Done — {msg}.";
-                }
-
-                btnCancel.Text    = "Close";
-                btnCancel.Enabled = true;
-            }
-            else
-            {
-                string errMsg = exitCode switch
-                {
-                    1 => "User cancelled.",
-                    2 => "LoTW rejected the submission.",
-                    4 => "TQSL error.",
-                    6 => "Cannot open input file.",
-                    7 => "Cannot open output file.",
-                    8 => "All QSOs were duplicates or out of range.",
-                    11 => "Network or LoTW connection failure.",
-                    _ => $"Unknown error (code {exitCode})."
-                };
-                AppLogger.Lotw.Warn($"Upload failed (exit {exitCode}): {errMsg}");
-                // Code 8, where everything was a duplicate or out of range, is shown in orange
-                // rather than red.
-                lblStatus.ForeColor = exitCode == 8 ? Color.OrangeRed : Color.Red;
-                lblStatus.Text      = "Upload failed: " + errMsg;
-                btnCancel.Enabled   = true;
-                btnUpload.Enabled   = true;
-            }
-        }
-        catch (Exception ex)
-        {
-            try { File.Delete(tempAdif); } catch { /* best-effort */ }
-            lblStatus.ForeColor = Color.Red;
-            lblStatus.Text      = "Error: " + ex.Message;
-            btnCancel.Enabled   = true;
-            btnUpload.Enabled   = true;
-        }
-    }
-
     private async void CheckLotwConfirmations(bool all)
     {
         var cs = GetCert();
@@ -210,9 +52,9 @@ public partial class LogbookForm : Form
             pass = passTyped;
             if (pass.Length == 0) return;
 
-            _logbook.StationSet("LotwUsername", user);
-            _logbook.StationSet("LotwPassword", pass);
-            _logbook.Save();
+            _logbook.Station["LotwUsername"] = user;
+            _logbook.Station["LotwPassword"] = pass;
+            Save();
         }
 
         var prog = new LotwProgressForm($"Checking LoTW confirmations{(all ? " (whole log)" : "")}...", StopLotwCheck);
@@ -258,7 +100,7 @@ public partial class LogbookForm : Form
 
                 foreach (var record in AdifHelper.Import(adif))
                 {
-                    var hit = LotwQslService.Match(_records, record);
+                    var hit = LotwQslService.Match(_logbook.Records, record);
                     if (hit == null) continue;
                     var r = hit.Value.Record;
                     if (LotwQslService.MarkConfirmed(r, record)) matched++;
@@ -266,14 +108,14 @@ public partial class LogbookForm : Form
                     // an exact match.
                     if (hit.Value.Exact)
                         detailed += LotwQslService.FillDetailsInto(r, record,
-                            IsoTime(r.QsoDateOff ?? r.Date, r.TimeOff ?? r.Time) ?? "");
+                            IsoTime(r.Date, r.Time) ?? "");
                 }
 
                 // The last-check time is stored only after a slice with a since date has been
                 // fully applied. A stopped or failed slice exits before reaching here, so it is
                 // requested again next time.
                 if (since is not null)
-                    _lastLotwCheck[LotwQslService.StationKey(_logbook)] = DateTime.UtcNow;
+                    _logbook.Station["LotwLastCheck"] = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 slicesDone++;
             }
         }

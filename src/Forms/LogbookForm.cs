@@ -40,7 +40,7 @@ public partial class LogbookForm : Form
     private (double Lat, double Lon, string Name)? CountryPoint(string call)
     {
         // Null when _dxcc is null or the call resolves to no country.
-        var r = _dxcc?.Lookup(call, want: true, returnLocation: true);
+        var r = _dxcc?.Lookup(call, true, true);
         if (r == null || string.IsNullOrEmpty(r.Country)) return null;
         return (r.Latitude, r.Longitude, r.Country);
     }
