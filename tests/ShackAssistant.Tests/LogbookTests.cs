@@ -74,4 +74,20 @@ public class LogbookTests
         Assert.Equal(10, written.Count);
         Assert.All(written, q => Assert.Equal("DE-0001", q.MyPotaRef));
     }
+
+    [Fact]
+    public void StatisticsCountByBandAndMarkTheConfirmedBands()
+    {
+        var log = new LogBook();
+        log.Records.AddRange([Qso("DL1ABC", "2024-01-01", "20m", "CW"), Qso("DL2ABC", "2024-01-02", "20m", "SSB"), Qso("DL3ABC", "2024-01-02", "40m", "FT8")]);
+        log.Records.ForEach(q => q.Dxcc = "230");
+        log.Records[0].QslReceived = "Y";
+        using var form = new StatisticsForm(log, "Test", new AppSettings(), null);
+        form.Show();
+
+        var lists = All(form).OfType<ListBox>().ToList();
+        Assert.Contains(lists, l => l.Items.Cast<string>().SequenceEqual(["40m:         1", "20m:         2"]));
+        var grid = All(form).OfType<DataGridView>().Single();
+        Assert.Equal(("3", "CFM", "WKD"), (grid["Total", 0].Value?.ToString(), grid["Band_20m", 0].Value, grid["Band_40m", 0].Value));
+    }
 }
