@@ -510,7 +510,10 @@ public partial class LogbookForm : Form
     {
         if (_logbook.Contest is not { } contest) return;
         string score = ScoreOf?.Invoke(_logbook.Records) is { } s ? s.Total.ToString() : "";
-        var result = CabrilloWriter.Write(_logbook.Records, CabrilloWriter.HeaderFor(_logbook, contest, score));
+        // The station's section goes on the LOCATION: line and behind the sent exchange.
+        string section = _logbook.StationGet("ARRL Section", "").Trim();
+        var location = section.Length > 0 ? new LocationColumn("LOCATION", [], [], section, PrefixOf) : null;
+        var result = CabrilloWriter.Write(_logbook.Records, CabrilloWriter.HeaderFor(_logbook, contest, score), location);
         using var sfd = new SaveFileDialog
         {
             Filter = "Cabrillo files (*.log;*.cbr)|*.log;*.cbr|All files (*.*)|*.*", Title = "Export Cabrillo",
