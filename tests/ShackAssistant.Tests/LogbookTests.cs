@@ -90,4 +90,19 @@ public class LogbookTests
         var grid = All(form).OfType<DataGridView>().Single();
         Assert.Equal(("3", "CFM", "WKD"), (grid["Total", 0].Value?.ToString(), grid["Band_20m", 0].Value, grid["Band_40m", 0].Value));
     }
+
+    [Fact]
+    public void CabrilloCountsWhatItCannotWriteAsLogged()
+    {
+        var vhf = Qso("OK1XYZ", "2024-03-02", "2m", "FM");
+        var sstv = Qso("OK2XYZ", "2024-03-02", "20m", "SSTV");
+        sstv.ReceivedExchange = "012";
+        var header = new CabrilloHeader { Callsign = "PA3TST", CategoryTransmitter = "TWO" };
+
+        var result = CabrilloWriter.Write([vhf, sstv], header, new LocationColumn("LOCATION", [], [], "NH"));
+
+        Assert.Contains("QSO:   144 FM 2024-03-02 1200 PA3TST        59 NH      OK1XYZ        59 0\r\n", result.Text);
+        Assert.Contains("LOCATION: NH\r\n", result.Text);
+        Assert.Equal((2, 1, 1, 0, 2), (result.Qsos, result.UnknownMode, result.EmptyExchange, result.NoFrequency, result.NoTransmitter));
+    }
 }
