@@ -492,8 +492,9 @@ namespace ShackAssistant
 
         // --- small UI builders ---
 
-        // The worked-before title row: the strip's height, its left margin and the gap around its keys.
-        private const int StripHeight = 40, StripGap = 6, ToolbarBtnGap = 3;
+        // The worked-before row: the height of its key strip (with the 44-pixel keys it keeps the row at
+        // its built 120 pixels), the strip's left margin and the gap around its keys.
+        private const int StripHeight = 72, StripGap = 6, ToolbarBtnGap = 3;
 
         // A large emoji key of the worked-before title row, in its own colour.
         private Button BigHeaderButton(string text, string tip, Color colour, EventHandler click)
