@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers;
+using ShackAssistant.Helpers.Audio;
 using ShackAssistant.Helpers.Audio.Sstv;
 
 namespace ShackAssistant.Tests;
@@ -66,5 +68,46 @@ public class ModeMasterFormsTests
         File.Delete(Path.Combine(SstvTemplate.Folder, name + ".json"));
         Assert.NotNull(saved);
         Assert.Equal("CQ de N0CALL", Assert.Single(saved!.Layers).Text);
+    }
+
+    [Fact]
+    public void VoiceRecorderRecordsTrimsAndSavesAWav()
+    {
+        // Half a second of silence, a second of tone, then silence: the trim keeps about the tone.
+        var input = new short[48000 * 5];
+        for (int i = 24000; i < 72000; i++) input[i] = (short)(12000 * Math.Sin(i * 2 * Math.PI * 600 / 48000));
+        string inPath = Path.Combine(Path.GetTempPath(), $"mm-mic-{Guid.NewGuid():N}.wav");
+        WavFile.Write(inPath, input.Select(v => v / 32768f).ToArray(), 48000);
+        string outPath = Path.Combine(Path.GetTempPath(), $"mm-voice-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", inPath);
+        var s = new AppSettings();
+        using var form = new VoiceRecorderForm(s);
+        try
+        {
+            form.Show();
+            Press(form, "Record");
+            var clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 2500) { Application.DoEvents(); Thread.Sleep(10); }
+            Press(form, "Stop");
+            // The save dialog is modal: a timer types the name and presses Save.
+            var answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && All(f).OfType<ComboBox>().Any()) is not { } dlg) return;
+                answer.Stop();
+                All(dlg).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = outPath;
+                All(dlg).OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+            };
+            answer.Start();
+            Press(form, "Save...");
+            answer.Dispose();
+            form.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null); File.Delete(inPath); }
+
+        Assert.Equal(outPath, form.Saved);
+        var (saved, rate) = WavFile.Read(outPath);
+        File.Delete(outPath);
+        Assert.InRange(saved.Length / (double)rate, 0.9, 1.6);
     }
 }

@@ -299,4 +299,26 @@ public class ModeMasterTests
         var e = Assert.Single(logged);
         Assert.Equal(("DL1ABC", "Hans", "599", "579", "20m", "CW"), (e.Callsign, e.Name, e.RstSent, e.RstReceived, e.Band, e.Mode));
     }
+
+    [Fact]
+    public void MacroEditorSavesTheMacroItWasOpenedOn()
+    {
+        var w = Open(new AppSettings(), KeyMode.Cw);
+        // The editor is modal: a timer answers it the way an operator would, and presses Save.
+        var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<CwMacroForm>().FirstOrDefault() is not { } f) return;
+            answer.Stop();
+            Field<TextBox>(f, "_text").Text = "CQ MM TEST {MYCALL} K";
+            f.Controls.Cast<Control>().OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        };
+        try
+        {
+            answer.Start();
+            typeof(CwWindow).GetMethod("EditMacros", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [3]);
+        }
+        finally { answer.Dispose(); w.Close(); }
+        Assert.Equal("CQ MM TEST {MYCALL} K", CwMacros.Load().ActiveSet.Macros[3].Text);
+    }
 }
