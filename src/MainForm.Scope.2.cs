@@ -26,7 +26,7 @@ public partial class MainForm
         var pad = LogicalToDeviceUnits(14);
         int Fit(Control c, params IEnumerable<string> captions)
             => captions.Max(t => TextRenderer.MeasureText(t, c.Font).Width) + pad;
-        int FitText(Control c) => Fit(c, c.Text);
+        int FitText(Control c) => c is NumericUpDown ? c.Width : Fit(c, c.Text);   // a spin box keeps its own width
         _btnScope.Width = Fit(_btnScope, "▾  Scope", "▸  Scope", "Scope off");
         _btnSpan.Width = Fit(_btnSpan,
             IcomLanScope.Spans.Select(h => $"Span {IcomLanScope.SpanText(h)} ▾").Append("Span fixed ▾").ToArray());
