@@ -112,7 +112,7 @@ public partial class LogbookForm : Form
         Button Btn(string text, EventHandler click) { var b = new Button { Text = text, AutoSize = true }; b.Click += click; return b; }
         GroupBox Group(string title, params Control[] items)
         {
-            var inner = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+            var inner = new FlowLayoutPanel { Location = new Point(6, 18), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
             inner.Controls.AddRange(items);
             var g = new GroupBox { Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             g.Controls.Add(inner);
@@ -510,7 +510,10 @@ public partial class LogbookForm : Form
     {
         if (_logbook.Contest is not { } contest) return;
         string score = ScoreOf?.Invoke(_logbook.Records) is { } s ? s.Total.ToString() : "";
-        var result = CabrilloWriter.Write(_logbook.Records, CabrilloWriter.HeaderFor(_logbook, contest, score));
+        // The station's section goes on the LOCATION: line and behind the sent exchange.
+        string section = _logbook.StationGet("ARRL Section", "").Trim();
+        var location = section.Length > 0 ? new LocationColumn("LOCATION", [], [], section, PrefixOf) : null;
+        var result = CabrilloWriter.Write(_logbook.Records, CabrilloWriter.HeaderFor(_logbook, contest, score), location);
         using var sfd = new SaveFileDialog
         {
             Filter = "Cabrillo files (*.log;*.cbr)|*.log;*.cbr|All files (*.*)|*.*", Title = "Export Cabrillo",
