@@ -1,0 +1,302 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using ShackAssistant.Forms;
+using ShackAssistant.Helpers;
+using ShackAssistant.Helpers.Audio;
+using ShackAssistant.Helpers.Audio.Bleeps;
+using ShackAssistant.Helpers.Audio.Sstv;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Tests;
+
+/// <summary>Mode Master's jobs, through its window and the sound-card stand-in's WAV devices.</summary>
+public class ModeMasterTests
+{
+    private static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
+
+    private static CwWindow Open(AppSettings s, KeyMode mode, Func<CwLogEntry, string?>? logQso = null)
+    {
+        s.Set("cw", "key_mode", mode.ToString());
+        s.Set("cw", "afsk_alc_seen", true);
+        var w = new CwWindow(s, new PttController(s, () => null, "ptt_cw"), new PttController(s, () => null, "ptt_rtty"), logQso);
+        w.Show();
+        Application.DoEvents();
+        return w;
+    }
+
+    /// <summary>Pumps the window's timers until the condition holds or the time is up.</summary>
+    private static bool Until(Func<bool> done, int ms)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        return done();
+    }
+
+    private static string Wav(short[] samples)
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"mm-{Guid.NewGuid():N}.wav");
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF".ToCharArray()); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt ".ToCharArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000);
+        w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(samples.Length * 2);
+        foreach (var v in samples) w.Write(v);
+        return path;
+    }
+
+    [Fact]
+    public void WindowOpensInEachOfItsSevenModes()
+    {
+        var s = new AppSettings();
+        foreach (KeyMode mode in Enum.GetValues(typeof(KeyMode)))
+        {
+            var w = Open(s, mode);
+            try
+            {
+                Assert.Equal(mode, Field<KeyMode>(w, "_mode"));
+                Assert.Contains("Mode Master", w.Text);
+            }
+            finally { w.Close(); }
+        }
+    }
+
+    /// <summary>A second of quiet band noise, then the signal: the window skips the first half
+    /// second of a device and measures the noise after that.</summary>
+    private static short[] OnAir(short[] signal)
+    {
+        var rnd = new Random(5);
+        var air = new short[48000 + signal.Length + 48000];
+        for (int i = 0; i < air.Length; i++)
+            air[i] = (short)Math.Clamp(rnd.Next(-60, 61) + (i >= 48000 && i < 48000 + signal.Length ? signal[i - 48000] : 0), -32768, 32767);
+        return air;
+    }
+
+    [Fact]
+    public void CwFromTheCaptureCardShowsInTheReceivePane()
+    {
+        using var keyer = new CwKeyer { Wpm = 20, ToneHz = 700, PttLeadMs = 300 };
+        string path = Wav(OnAir(keyer.RenderSamples("CQ CQ DE N0CALL K")));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", path);
+        var s = new AppSettings();
+        s.Set("cw", "cursor_hz", "700");
+        var w = Open(s, KeyMode.Cw);
+        try
+        {
+            var rx = Field<RichTextBox>(w, "_txtDecoded");
+            Assert.True(Until(() => rx.Text.Contains("CQ CQ DE N0CALL K"), 15000), "received: " + rx.Text);
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>Types the text into the send box, presses RX/TX and waits until it has all gone
+    /// out; returns what the playback card wrote.</summary>
+    private static float[] SendThroughPlayback(KeyMode mode, string text, Action<AppSettings>? setup = null)
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"mm-out-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", path);
+        var s = new AppSettings();
+        setup?.Invoke(s);
+        var w = Open(s, mode);
+        try
+        {
+            Field<RichTextBox>(w, "_txtSend").Text = text;
+            var send = Field<Button>(w, "_btnTxSend");
+            send.PerformClick();
+            Assert.True(Field<bool>(w, "_txActive"));
+            var keyer = mode == KeyMode.RttyAfsk ? (ITextKeyer)Field<RttyKeyer>(w, "_rttyKeyer") : Field<CwKeyer>(w, "_keyer");
+            // CW lets go by itself once the box has gone out; RTTY stays keyed until RX is pressed.
+            if (mode == KeyMode.RttyAfsk)
+            {
+                Assert.True(Until(() => Field<int>(w, "_txSentCount") >= text.Length && keyer.PendingCount == 0, 30000), "not all sent");
+                send.PerformClick();
+            }
+            Assert.True(Until(() => !Field<bool>(w, "_txActive") && !keyer.IsSending, 30000), "still sending");
+        }
+        finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
+        Until(() => false, 500);
+        var (audio, _) = WavFile.Read(path);
+        File.Delete(path);
+        return audio;
+    }
+
+    [Fact]
+    public void CwTypedAndSentComesOutAsCwOnThePlaybackCard()
+    {
+        var audio = SendThroughPlayback(KeyMode.CwAfsk, "TEST DE N0CALL", s => { s.Set("cw", "cursor_hz", "700"); s.Set("cw", "tx_wpm", 18); });
+        var decoder = new CwDecoder { ToneHz = 700, BandwidthHz = 100 };
+        var text = new System.Text.StringBuilder();
+        decoder.TextDecoded += t => text.Append(t);
+        for (int i = 0; i < audio.Length; i += 4800) decoder.Process(audio.Skip(i).Take(4800).ToArray(), 48000);
+        Assert.Equal("TEST DE N0CALL", text.ToString().Trim());
+    }
+
+    [Fact]
+    public void RttyFromTheCaptureCardShowsInTheReceivePane()
+    {
+        using var keyer = new RttyKeyer();
+        string path = Wav(OnAir(keyer.RenderSamples("RYRY CQ DE N0CALL K\r\n")));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", path);
+        var s = new AppSettings();
+        s.Set("rtty", "centre_hz", (keyer.MarkHz + 85).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var w = Open(s, KeyMode.Rtty);
+        try
+        {
+            var rx = Field<RichTextBox>(w, "_txtDecoded");
+            Assert.True(Until(() => rx.Text.Contains("CQ DE N0CALL K"), 15000), "received: " + rx.Text);
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void RttyTypedAndSentComesOutOnThePlaybackCard()
+    {
+        var audio = SendThroughPlayback(KeyMode.RttyAfsk, "CQ DE N0CALL K", s =>
+        {
+            s.Set("rtty", "centre_hz", "2210");
+            s.RttyAfskUsb = false;
+        });
+        var rx = new RttyReceiver();
+        rx.Apply(new RttySettings(), 2125, false);
+        var text = new System.Text.StringBuilder();
+        rx.TextDecoded += t => text.Append(t);
+        for (int i = 0; i < audio.Length; i += 4800) rx.Process(audio.Skip(i).Take(4800).ToArray(), 48000);
+        Assert.Contains("CQ DE N0CALL K", text.ToString());
+    }
+
+    /// <summary>Colour bars over a grey ramp.</summary>
+    private static Bitmap Bars(int w, int h)
+    {
+        var bmp = new Bitmap(w, h);
+        Color[] bars = [Color.Red, Color.Lime, Color.Blue, Color.White];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+                bmp.SetPixel(x, y, y < h / 2 ? bars[x * 4 / w] : Color.FromArgb(x * 255 / w, x * 255 / w, x * 255 / w));
+        return bmp;
+    }
+
+    /// <summary>Red, green and blue of the top bars' middles, which a picture that came through keeps.</summary>
+    private static void AssertBars(Bitmap got)
+    {
+        int y = got.Height / 4;
+        Assert.True(got.GetPixel(got.Width / 8, y).R > 150, "red bar");
+        Assert.True(got.GetPixel(got.Width * 3 / 8, y).G > 150, "green bar");
+        Assert.True(got.GetPixel(got.Width * 5 / 8, y).B > 150, "blue bar");
+    }
+
+    [Fact]
+    public void SstvPictureSentLandsInThePlaybackWav()
+    {
+        var mode = SstvModes.ByName("Robot 36");
+        string path = Path.Combine(Path.GetTempPath(), $"mm-sstv-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", path);
+        var w = Open(new AppSettings(), KeyMode.Sstv);
+        try
+        {
+            using var picture = Bars(mode.Width, mode.Lines);
+            Field<SstvPanel>(w, "_sstvPanel").SendRequested(mode, picture);
+            var tx = Field<SstvTransmitter>(w, "_sstvTx");
+            Assert.True(tx.IsRunning);
+            Assert.True(Until(() => !tx.IsRunning, 60000), "still sending");
+        }
+        finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
+        var (audio, _) = WavFile.Read(path);
+        File.Delete(path);
+        var decoder = new SstvDecoder();
+        Bitmap? got = null;
+        decoder.Finished += (bmp, m, partial) => got = bmp;
+        for (int i = 0; i < audio.Length; i += 48000) decoder.Process(audio.Skip(i).Take(48000).ToArray());
+        decoder.EndNow();
+        Assert.NotNull(got);
+        AssertBars(got!);
+    }
+
+    [Fact]
+    public void SstvWavDecodesIntoTheGallery()
+    {
+        var mode = SstvModes.ByName("Robot 36");
+        using var picture = Bars(mode.Width, mode.Lines);
+        string path = Wav(OnAir(SstvEncoder.Encode(mode, picture)));
+        string gallery = CwWindow.SstvFolder("rx");
+        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png") : [];
+        var w = Open(new AppSettings(), KeyMode.Sstv);
+        try
+        {
+            typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
+            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png").Except(before).ToArray() : [];
+            Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
+            using var got = new Bitmap(Added()[0]);
+            AssertBars(got);
+            foreach (var f in Added()) File.Delete(f);
+        }
+        finally { w.Close(); File.Delete(path); }
+    }
+
+    [Fact]
+    public void BleepsSendsAMessageAndReceivesOne()
+    {
+        var s = new AppSettings { StationCallsign = "N0CALL" };
+        string sent = Path.Combine(Path.GetTempPath(), $"mm-bleeps-{Guid.NewGuid():N}.wav");
+        Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", sent);
+        var w = Open(s, KeyMode.Bleeps);
+        try
+        {
+            Field<BleepsPanel>(w, "_bleepsPanel").SendRequested!("hello from the bench");
+            var tx = Field<SstvTransmitter>(w, "_bleepsTx");
+            Assert.True(tx.IsRunning);
+            Assert.True(Until(() => !tx.IsRunning, 60000), "still sending");
+        }
+        finally { w.Close(); Environment.SetEnvironmentVariable("SHACK_WAVE_OUT", null); }
+
+        // What went out comes back in through the capture card, after a second of band noise.
+        var (audio, _) = WavFile.Read(sent);
+        File.Delete(sent);
+        string heard = Wav(OnAir(audio.Select(v => (short)(v * 32767)).ToArray()));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", heard);
+        w = Open(s, KeyMode.Bleeps);
+        try
+        {
+            var seen = Field<Dictionary<BleepsReceiver.Message, (long, DateTime, string, bool)>>(w, "_bleepsSeen");
+            Assert.True(Until(() => seen.Keys.Any(m => m.Complete && m.Text == "hello from the bench"), 60000),
+                "heard: " + string.Join(" | ", seen.Keys.Select(m => m.Text)));
+            Assert.Equal("N0CALL", seen.Keys.First(m => m.Complete).Call);
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(heard);
+        }
+    }
+
+    [Fact]
+    public void QuickLogHandsTheQsoToTheLogbook()
+    {
+        var logged = new List<CwLogEntry>();
+        var w = Open(new AppSettings(), KeyMode.Cw, e => { logged.Add(e); return null; });
+        try
+        {
+            Field<TextBox>(w, "_qCall").Text = "DL1ABC";
+            Field<TextBox>(w, "_qName").Text = "Hans";
+            Field<ComboBox>(w, "_qRstS").Text = "599";
+            Field<ComboBox>(w, "_qRstR").Text = "579";
+            Field<ComboBox>(w, "_qBand").Text = "20m";
+            Field<Button>(w, "_qLog").PerformClick();
+            Application.DoEvents();
+        }
+        finally { w.Close(); }
+        var e = Assert.Single(logged);
+        Assert.Equal(("DL1ABC", "Hans", "599", "579", "20m", "CW"), (e.Callsign, e.Name, e.RstSent, e.RstReceived, e.Band, e.Mode));
+    }
+}
