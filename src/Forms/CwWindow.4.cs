@@ -389,8 +389,8 @@ public sealed partial class CwWindow : Form
         _ = Plain("Name", w => _qName.Text = w);
         _ = Plain("Locator", w => _qLocator.Text = w);
         _ = ctx.Items.Add(new ToolStripSeparator());
-        _ = Plain("Received (RST)", w => _qRstR.Text = w);
-        _ = Plain("Sent (RST)", w => _qRstS.Text = w);
+        _ = Plain("Received (RST)", w => _qRstR.Text = ReportOf(w));
+        _ = Plain("Sent (RST)", w => _qRstS.Text = ReportOf(w));
         var miRcvdExch = Plain("Rcvd Exch", w => _qExR.Text = ContestField(w));
         var miSentExch = Plain("Sent Exch", w => AdoptOwnExchange(ContestField(w)));
         _ = ctx.Items.Add(new ToolStripSeparator());
