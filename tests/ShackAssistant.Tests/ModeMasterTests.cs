@@ -47,19 +47,32 @@ public class ModeMasterTests
     }
 
     [Fact]
-    public void WindowOpensInEachOfItsSevenModes()
+    public void OpensFromTheMainWindowAndShowsEachOfItsSevenModes()
     {
         var s = new AppSettings();
-        foreach (KeyMode mode in Enum.GetValues(typeof(KeyMode)))
+        s.Set("cw", "afsk_alc_seen", true);
+        s.Save();
+        var main = new MainForm();
+        try
         {
-            var w = Open(s, mode);
-            try
+            main.Show();
+            Application.DoEvents();
+            Field<ToolStripMenuItem>(main, "mnuCwMaster").PerformClick();
+            var w = Field<CwWindow>(main, "_cwWindow");
+            Assert.True(w.Visible);
+            var box = Field<ComboBox>(w, "_cboMode");
+            foreach (KeyMode mode in Enum.GetValues(typeof(KeyMode)))
             {
+                box.SelectedItem = box.Items.Cast<object>().First(i => i.GetType().GetProperty("Mode")?.GetValue(i) is KeyMode m && m == mode);
+                Application.DoEvents();
                 Assert.Equal(mode, Field<KeyMode>(w, "_mode"));
-                Assert.Contains("Mode Master", w.Text);
+                Assert.Equal(mode is KeyMode.Sstv or KeyMode.KgStv, Field<SstvPanel>(w, "_sstvPanel").Visible);
+                Assert.Equal(mode == KeyMode.Bleeps, Field<BleepsPanel>(w, "_bleepsPanel").Visible);
+                Assert.Equal(mode <= KeyMode.RttyAfsk, Field<SplitContainer>(w, "_split").Visible);
             }
-            finally { w.Close(); }
+            w.Close();
         }
+        finally { main.Dispose(); }
     }
 
     /// <summary>A second of quiet band noise, then the signal: the window skips the first half
