@@ -12,7 +12,7 @@ namespace ShackAssistant.Forms;
 /// </summary>
 public sealed class WaterfallPanel : Control
 {
-    public static readonly string[] PaletteNames = ["Classic", "Grey", "Fire", "Ocean"];
+    public static readonly string[] PaletteNames = ["Classic", "Skimmer cyan", "Grey", "Fire", "Ocean"];
 
     private Bitmap? _img;
     private double _cursorHz = 700, _minHz = 100, _maxHz = 3000;
@@ -140,6 +140,7 @@ public sealed class WaterfallPanel : Control
     {
         Color[] stops = name switch
         {
+            "Skimmer cyan" => [Color.Black, Color.FromArgb(0, 60, 80), Color.DarkCyan, Color.Cyan, Color.White],
             "Grey" => [Color.Black, Color.White],
             "Fire" => [Color.Black, Color.DarkRed, Color.OrangeRed, Color.Yellow, Color.White],
             "Ocean" => [Color.Black, Color.Navy, Color.Teal, Color.Aquamarine, Color.White],

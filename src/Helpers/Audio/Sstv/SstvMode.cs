@@ -28,4 +28,7 @@ public sealed record SstvMode(string Name, int Vis, SstvLayout Layout, int Width
 
     /// <summary>Width the picture is shown, edited and sent at.</summary>
     public int ShowWidth => Width;
+
+    /// <summary>The mode pickers list a mode by its name.</summary>
+    public override string ToString() => Name;
 }
