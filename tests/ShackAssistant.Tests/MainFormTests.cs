@@ -1,0 +1,157 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using ShackAssistant.Forms;
+using ShackAssistant.Helpers;
+using ShackAssistant.Models;
+
+namespace ShackAssistant.Tests;
+
+/// <summary>The main window's jobs, driven through its own handlers as its keys and menus call them.</summary>
+public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixture>
+{
+    private static MainForm Open(Action<AppSettings>? setUp = null)
+    {
+        var s = new AppSettings();
+        s.Set("General", "setup_done", true);
+        s.Set("General", "exit_without_confirm", true);
+        s.CheckUpdates = false;
+        s.Set("hamlib_settings", "enable_radio", false);
+        setUp?.Invoke(s);
+        s.Save();
+        var mf = new MainForm();
+        mf.Show();
+        Pump(300);
+        return mf;
+    }
+
+    private static void Pump(int ms)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+    }
+
+    private static bool Until(Func<bool> done, int ms)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+        return done();
+    }
+
+    private static T F<T>(object o, string name) =>
+        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
+
+    private static object? Call(object o, string name, params object?[] args) =>
+        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(o, args);
+
+    // Answers the next message box the way a user would click.
+    private static void Answer(DialogResult result)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+            if (box == null) return;
+            t.Stop();
+            box.DialogResult = result;
+        };
+        t.Start();
+    }
+
+    private static string NewLogbookFile()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"mf-{Guid.NewGuid():N}{Branding.LogbookExtension}");
+        LogBook.New().Save(path);
+        return path;
+    }
+
+    [Fact]
+    public void LogsAQsoShowsItWorkedBeforeWipesDeletesAndSavesOnExit()
+    {
+        string path = NewLogbookFile();
+        var mf = Open();
+        try
+        {
+            Call(mf, "LoadLogbookFile", path, true);
+            var call = F<TextBox>(mf, "txtCallsign");
+            call.Text = "DL1ABC";
+            Pump(300);
+            Assert.Contains("Germany", F<Label>(mf, "lblCountryContinent").Text);
+
+            Call(mf, "LogQso");
+            var book = F<LogBook>(mf, "_logbook");
+            Assert.Single(book.Records);
+            Assert.Equal("DL1ABC", book.Records[0].Callsign);
+            Assert.Equal("", call.Text);
+
+            call.Text = "DL1ABC";
+            Pump(300);
+            Assert.True(F<DataGridView>(mf, "dgvWorkedBefore").Rows.Count >= 1);
+
+            // F12 of the default set is <WIPE>.
+            Call(mf, "RunEntryMacro", 11);
+            Assert.Equal("", call.Text);
+
+            Answer(DialogResult.Yes);
+            Call(mf, "DeleteLastQso");
+            Assert.Empty(book.Records);
+
+            call.Text = "JA1XYZ";
+            Call(mf, "LogQso");
+            mf.Close();
+            Assert.True(Until(() => File.ReadAllText(path).Contains("JA1XYZ"), 5000));
+        }
+        finally { mf.Dispose(); }
+    }
+
+    [Fact]
+    public void KilohertzAndModeWordsTypedAsACallReachTheRig()
+    {
+        var mf = Open(s =>
+        {
+            s.RigModel = 2;
+            s.RigHost = "127.0.0.1";
+            s.RigNetPort = rigctld.Port;
+        });
+        try
+        {
+            Call(mf, "ConnectHamlib");
+            Assert.True(Until(() => F<HamlibClient?>(mf, "_hamlib")?.IsConnected == true, 10000));
+
+            var call = F<TextBox>(mf, "txtCallsign");
+            call.Text = "7074";
+            Call(mf, "HandleCallsignInput");
+            Assert.Equal("", call.Text);
+            call.Text = "CW";
+            Call(mf, "HandleCallsignInput");
+
+            Assert.True(Until(() => Rigctld("f") == "7074000" && Rigctld("m").StartsWith("CW"), 5000));
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
+    private string Rigctld(string cmd)
+    {
+        using var c = new TcpClient("127.0.0.1", rigctld.Port);
+        var s = c.GetStream();
+        var w = new StreamWriter(s) { AutoFlush = true };
+        w.Write(cmd + "\n");
+        return new StreamReader(s).ReadLine() ?? "";
+    }
+
+    [Fact]
+    public void StatusMessagesWindowListsTheStatusLines()
+    {
+        var mf = Open();
+        try
+        {
+            F<ToolStripStatusLabel>(mf, "lblStatusLeft").Text = "Test line for the status window";
+            Call(mf, "OpenStatusLog");
+            var log = F<StatusLogForm>(mf, "_statusLogWindow");
+            var list = log.Controls.OfType<ListBox>().Single();
+            Assert.Contains(list.Items.Cast<string>(), l => l.EndsWith("Test line for the status window"));
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+}
