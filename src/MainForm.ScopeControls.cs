@@ -480,7 +480,7 @@ public partial class MainForm
             var panel = new Panel { Font = font };
             foreach (var c in lines.SelectMany(r => r)) panel.Controls.Add(c);
             var host = new ToolStripControlHost(panel) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
-            var drop = new ToolStripDropDown { Padding = Padding.Empty };
+            var drop = new ContextMenuStrip { Padding = Padding.Empty, ShowImageMargin = false };
             drop.Items.Add(host);
             _stripPops.Add(drop);
             pops.Add((panel, host, lines));
