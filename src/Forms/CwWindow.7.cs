@@ -362,6 +362,11 @@ public sealed partial class CwWindow : Form
         // the colours: it is harmless left showing there, but it should not be seen.
         void PlaceSpeed()
         {
+            // The orientation keys stand right of the Contrast group; the speed group follows
+            // them, its divider behind the label and the box.
+            _chkVertical.Left = _chkAutoContrast.Right + 16;
+            _chkHorizontal.Left = _chkVertical.Right + 2;
+            divWfSpeed.SendToBack();
             int orientEnd = _chkHorizontal.Right + 2;
             divOrient.Visible = divOrient.Left > orientEnd;
 
