@@ -20,8 +20,9 @@ internal sealed class MenuHeaderItem : ToolStripMenuItem
         var g = e.Graphics;
 
         // Draw the whole row ourselves rather than calling base, so the disabled
-        // item gets none of the theme's disabled rendering.
-        g.Clear(SystemColors.Menu);
+        // item gets none of the theme's disabled rendering. Only the row is filled: Mono hands
+        // a menu item the whole drop-down's graphics, unclipped.
+        using (var back = new SolidBrush(SystemColors.Menu)) g.FillRectangle(back, 0, 0, Width, Height);
 
         // Falls back to the system menu font, and then to a fixed font, when the item has no
         // owning strip.
