@@ -334,4 +334,23 @@ public class ModeMasterTests
         finally { answer.Dispose(); w.Close(); }
         Assert.Equal("CQ MM TEST {MYCALL} K", CwMacros.Load().ActiveSet.Macros[3].Text);
     }
+
+    [Fact]
+    public void DriveSliderIsOffAtTheBottomFullAtTheTopAndATenthOfADecibelAStep()
+    {
+        var w = Open(new AppSettings(), KeyMode.CwAfsk);
+        try
+        {
+            var drive = Field<TrackBar>(w, "_tbDrive");
+            double Gain() => (double)typeof(CwWindow).GetProperty("DriveGain", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(w)!;
+            drive.Value = 0;
+            Assert.Equal(0, Gain());
+            drive.Value = drive.Maximum;
+            Assert.Equal(1, Gain(), 6);
+            drive.Value = drive.Maximum - 60;
+            Assert.Equal(Math.Pow(10, -6 / 20.0), Gain(), 6);
+            Assert.Equal("-6.0 dB", Field<Label>(w, "_lblDrive").Text);
+        }
+        finally { w.Close(); }
+    }
 }
