@@ -5,6 +5,176 @@ namespace ShackAssistant.Forms
 {
     public partial class LogbookForm : Form
     {
+        private sealed partial class LotwUploadJob
+        {
+            internal async void OnUploadClick(object? s, EventArgs e)
+            {
+                // The location is trimmed before the empty check, so whitespace alone counts as
+                // missing.
+                var location = cmbLocation.Text.Trim();
+                if (string.IsNullOrEmpty(location))
+                {
+                    MessageBox.Show(wnd,
+                        "Please enter or select a Station Location.",
+                        "Upload to LoTW",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Warning);
+                    return;
+                }
+
+                // Both buttons stay disabled while the upload runs. This stops a second upload or
+                // closing the dialog mid-run, and each outcome branch re-enables them.
+                btnUpload.Enabled = false;
+                btnCancel.Enabled = false;
+                lblStatus.Text    = "Writing ADIF file...";
+
+                // Write ADIF to temp file
+                var tempPath = Path.Combine(Path.GetTempPath(),
+                    $"shackassistant_lotw_{DateTime.Now:yyyyMMddHHmmss}.adif");
+
+                try
+                {
+                    // An empty callsign is passed through if the station has none set.
+                    var callsign = form._logbook.StationGet("Callsign", "");
+                    var adif = AdifHelper.Export(recs, callsign, AdifHelper.ExportFormat.Normal);
+                    File.WriteAllText(tempPath, adif);
+
+                    lblStatus.Text = "TQSL is running...";
+
+                    var psi = new System.Diagnostics.ProcessStartInfo
+                    {
+                        FileName               = tqslPath,
+                        UseShellExecute        = false,
+                        CreateNoWindow         = true,
+                        RedirectStandardError  = true
+                    };
+                    // Mono's Process.Start reads Arguments only and ignores ArgumentList, so each
+                    // argument is added there, quoted where it needs it.
+                    foreach (var arg in new[] { "-x", "-d", "-a", "compliant", "-l", location, "-u", tempPath })
+                        new System.Diagnostics.ProcessArgumentList(psi).Add(arg);
+
+                    var stderrLines = new System.Collections.Generic.List<string>();
+
+                    // The error handler is attached before BeginErrorReadLine so that no line is
+                    // missed.
+                    using var proc = System.Diagnostics.Process.Start(psi)!;
+                    proc.ErrorDataReceived += (ps, pe) =>
+                    {
+                        // A null Data value marks the end of the error stream and carries no text.
+                        if (pe.Data == null) return;
+                        stderrLines.Add(pe.Data);
+                        // The handler runs on a thread-pool thread, so the text box is updated
+                        // through BeginInvoke. The handle check skips the update once the window
+                        // is gone.
+                        if (wnd.IsHandleCreated)
+                            wnd.BeginInvoke(() =>
+                            {
+                                txtOutput.AppendText(pe.Data + Environment.NewLine);
+                                txtOutput.ScrollToCaret();
+                            });
+                    };
+                    proc.BeginErrorReadLine();
+                    // Waiting is done on a worker thread so the UI stays responsive. WaitForExit
+                    // with no timeout also waits for the redirected error stream to finish, so
+                    // stderrLines is complete before it is parsed.
+                    await Task.Run(() => proc.WaitForExit());
+
+                    var exitCode = proc.ExitCode;
+
+                    // Parse TQSL summary
+                    var attempted   = 0;
+                    var duplicates  = 0;
+                    foreach (var line in stderrLines)
+                    {
+                        if (line.StartsWith("Attempting to upload", StringComparison.OrdinalIgnoreCase))
+                        {
+                            var parts = line.Split(' ');
+                            // The count is the fourth word of the line, so "Attempting to upload
+                            // 12 QSOs" gives 12. A line that cannot be parsed leaves the previous
+                            // value in place.
+                            if (parts.Length >= 4 && int.TryParse(parts[3], out var n)) attempted = n;
+                        }
+                        if (line.StartsWith("Previously Signed QSO", StringComparison.OrdinalIgnoreCase))
+                            duplicates++;
+                    }
+
+                    // Delete temp file
+                    try { File.Delete(tempPath); } catch { }
+
+                    // On both of these codes every record sent is marked as uploaded. No
+                    // per-record result is read.
+                    if (exitCode == 0 || exitCode == 9) // 9 = partial success, all marked uploaded
+                    {
+                        RememberLocation(location);
+
+                        // Mark all records as uploaded
+                        var sentDate = DateTime.UtcNow.ToString("yyyy-MM-dd");
+                        foreach (var rec in recs)
+                        {
+                            rec.LotwSent     = "Y";
+                            rec.LotwSentDate = sentDate;
+                        }
+                        form.Save();
+                        form.RefreshGrid();
+                        form.LogbookChanged?.Invoke();
+
+                        // If the output reported neither an attempt count nor duplicates, the
+                        // summary falls back to the record count. Example: "Uploaded: 12,
+                        // Duplicates: 3" or "5 QSO(s) processed".
+                        var summary = (duplicates > 0 || attempted > 0)
+                            ? $"Uploaded: {attempted}" +
+                              (duplicates > 0 ? $", Duplicates: {duplicates}" : "")
+                            : $"{recs.Count} QSO(s) processed";
+
+                        if (exitCode == 9)
+                        {
+                            AppLogger.Lotw.Warn($"Upload partial: {summary} (location: {location}).");
+                            lblStatus.ForeColor = Color.OrangeRed;
+                            lblStatus.Text = $"Done — {summary}. All marked as sent.";
+                        }
+                        else
+                        {
+                            AppLogger.Lotw.Info($"Upload successful: {summary} (location: {location}).");
+                            lblStatus.ForeColor = Color.DarkGreen;
+                            lblStatus.Text = $"Done — {summary}.";
+                        }
+                        btnCancel.Text    = "Close";
+                        btnCancel.Enabled = true;
+                    }
+                    else
+                    {
+                        var msg = exitCode switch
+                        {
+                            1  => "User cancelled.",
+                            2  => "LoTW rejected the submission.",
+                            4  => "TQSL error.",
+                            6  => "Cannot open input file.",
+                            7  => "Cannot open output file.",
+                            8  => "All QSOs were duplicates or out of range.",
+                            11 => "Network or LoTW connection failure.",
+                            _  => $"Unknown error (code {exitCode})."
+                        };
+                        AppLogger.Lotw.Warn($"Upload failed (exit {exitCode}): {msg}");
+                        // Code 8 is shown in a warning colour rather than as a hard error.
+                        lblStatus.ForeColor = exitCode == 8 ? Color.OrangeRed : Color.Red;
+                        lblStatus.Text      = $"Upload failed: {msg}";
+                        btnCancel.Enabled   = true;
+                        btnUpload.Enabled   = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The temp file is also removed when an exception occurs, because the normal
+                    // cleanup above may not have run.
+                    try { File.Delete(tempPath); } catch { }
+                    lblStatus.ForeColor = Color.Red;
+                    lblStatus.Text      = $"Error: {ex.Message}";
+                    btnCancel.Enabled   = true;
+                    btnUpload.Enabled   = true;
+                }
+            }
+        }
+
         private sealed class ImportScanState
         {
             public float sc;

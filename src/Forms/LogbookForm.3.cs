@@ -170,4 +170,65 @@ public partial class LogbookForm : Form
             return owner._logbook.Records[i];
         }
     }
+
+    // LoTW upload window; keeps the ten most recent station locations.
+    private sealed partial class LotwUploadJob
+    {
+        public LogbookForm form = null!;
+        public float sc;
+        public string defaultLocation = null!;
+        public Form wnd = null!;
+        public ComboBox cmbLocation = null!;
+        public Button btnUpload = null!;
+        public Button btnCancel = null!;
+        public Label lblStatus = null!;
+        public List<QsoRecord> recs = null!;
+        public string tqslPath = null!;
+        public TextBox txtOutput = null!;
+
+        internal QsoRecord RecordAt(int i)
+        {
+            return form._logbook.Records[i];
+        }
+
+        internal int Scale(int px)
+        {
+            return (int)(px * sc);
+        }
+
+        internal string LocationAt(string key)
+        {
+            return form._settings.Get("lotw_locations", key, "");
+        }
+
+        internal bool IsNotDefault(string location)
+        {
+            return location != defaultLocation;
+        }
+
+        internal void CancelClick(object? s, EventArgs e)
+        {
+            wnd.Close();
+        }
+
+        internal void RememberLocation(string location)
+        {
+            if (string.IsNullOrWhiteSpace(location))
+                return;
+
+            List<string> recent = form._settings.GetSectionKeys("lotw_locations")
+                .OrderBy(k => k)
+                .Select(k => form._settings.Get("lotw_locations", k, ""))
+                .Where(v => !string.IsNullOrWhiteSpace(v) && v != location)
+                .Take(9)
+                .ToList();
+            recent.Insert(0, location);
+
+            foreach (string key in form._settings.GetSectionKeys("lotw_locations").ToList())
+                form._settings.RemoveKey("lotw_locations", key);
+            for (int i = 0; i < recent.Count; i++)
+                form._settings.Set("lotw_locations", $"loc_{i:D2}", recent[i]);
+            form._settings.Save();
+        }
+    }
 }

@@ -280,13 +280,6 @@ public partial class LogbookForm : Form
         _btnQueue.Text = n > 0 ? $"QSL Queue ({n})" : "QSL Queue";
     }
 
-    /// <summary>Shows the QSL and LoTW state again after an upload changed it.</summary>
-    private void RefreshQslSummary()
-    {
-        RefreshGrid();
-        UpdateLotwButton();
-    }
-
     public void UpdateLotwButton()
     {
         string last = _logbook.StationGet("LotwLastCheck", "");

@@ -296,79 +296,15 @@ public partial class LogbookForm
         wnd.Controls.AddRange([lblLoc, cmbLocation, lblStatus, txtOutput, btnUpload, btnCancel]);
         wnd.CancelButton = btnCancel;
 
-        btnCancel.Click += (_, _) => wnd.Close();
+        var job = new LotwUploadJob
+        {
+            form = this, sc = DeviceDpi / 96f, defaultLocation = defaultLocation, wnd = wnd, cmbLocation = cmbLocation, btnUpload = btnUpload,
+            btnCancel = btnCancel, lblStatus = lblStatus, recs = recs, tqslPath = tqslPath, txtOutput = txtOutput,
+        };
+        btnCancel.Click += job.CancelClick;
         new ToolTip().SetToolTip(txtOutput, "TQSL's response to the upload — success or signing error detail.");
         new ToolTip().SetToolTip(cmbLocation, "TQSL Station Location to sign with — must match the selected callsign.");
-        btnUpload.Click += async (_, _) =>
-        {
-            string location = cmbLocation.Text.Trim();
-
-            if (string.IsNullOrWhiteSpace(location))
-            {
-                _ = MessageBox.Show(wnd, $"Please enter the TQSL Station Location name for {myCall}.\nEnsure it is selected in the main window.", "LoTW Upload", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
-            btnUpload.Enabled = false;
-            btnCancel.Enabled = false;
-            lblStatus.Text = "Building ADIF...";
-            txtOutput.AppendText($"Preparing {recs.Count} QSO(s) for upload...{Environment.NewLine}");
-
-            string adif = AdifHelper.Export(recs, myCall, AdifHelper.ExportFormat.Normal);
-
-            lblStatus.Text = "Uploading to LoTW...";
-            txtOutput.AppendText("Invoking TQSL..." + Environment.NewLine);
-
-            (bool success, string message) = await Task.Run(() => LotwService.UploadAdifBulkAsync(adif, myCall, tqslPath));
-
-            txtOutput.AppendText(message + Environment.NewLine);
-            txtOutput.ScrollToCaret();
-
-            if (success)
-            {
-                lblStatus.ForeColor = Color.DarkGreen;
-                lblStatus.Text = "Upload complete.";
-                PersistLotwLocation(location);
-                RefreshQslSummary();
-            }
-            else
-            {
-                lblStatus.ForeColor = Color.OrangeRed;
-                lblStatus.Text = "Upload failed or TQSL returned an error.";
-            }
-
-            btnCancel.Text = "Close";
-            btnCancel.Enabled = true;
-        };
+        btnUpload.Click += job.OnUploadClick;
         _ = wnd.ShowDialog(this);
-    }
-
-    private void PersistLotwLocation(string location)
-    {
-        if (string.IsNullOrWhiteSpace(location))
-        {
-            return;
-        }
-
-        var history = _settings.GetSectionKeys("lotw_locations")
-            .OrderBy(k => k)
-            .Select(k => _settings.Get("lotw_locations", k, ""))
-            .Where(v => !string.IsNullOrWhiteSpace(v) && v != location)
-            .Take(9)
-            .ToList();
-
-        history.Insert(0, location);
-
-        // Rebuild the section so the list order matches the displayed order.
-        foreach (string key in _settings.GetSectionKeys("lotw_locations").ToList())
-        {
-            _settings.RemoveKey("lotw_locations", key);
-        }
-
-        for (int i = 0; i < history.Count; i++)
-        {
-            _settings.Set("lotw_locations", $"loc_{i:D2}", history[i]);
-        }
-
-        _settings.Save();
     }
 }
