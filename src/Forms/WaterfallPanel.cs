@@ -12,7 +12,7 @@ namespace ShackAssistant.Forms;
 /// </summary>
 public sealed class WaterfallPanel : Control
 {
-    public static readonly string[] PaletteNames = ["Classic", "Grey", "Fire", "Ocean"];
+    public static readonly string[] PaletteNames = ["Classic", "Skimmer cyan", "Grey", "Fire", "Ocean"];
 
     private Bitmap? _img;
     private double _cursorHz = 700, _minHz = 100, _maxHz = 3000;
@@ -109,7 +109,7 @@ public sealed class WaterfallPanel : Control
 
     private Bitmap? Picture()
     {
-        if (ClientSize.Width < 2 || ClientSize.Height < 2) return null;
+        if (IsDisposed || ClientSize.Width < 2 || ClientSize.Height < 2) return null;
         if (_img is null || _img.Size != ClientSize)
         {
             var fresh = new Bitmap(ClientSize.Width, ClientSize.Height, PixelFormat.Format32bppArgb);
@@ -140,6 +140,7 @@ public sealed class WaterfallPanel : Control
     {
         Color[] stops = name switch
         {
+            "Skimmer cyan" => [Color.Black, Color.FromArgb(0, 60, 80), Color.DarkCyan, Color.Cyan, Color.White],
             "Grey" => [Color.Black, Color.White],
             "Fire" => [Color.Black, Color.DarkRed, Color.OrangeRed, Color.Yellow, Color.White],
             "Ocean" => [Color.Black, Color.Navy, Color.Teal, Color.Aquamarine, Color.White],
@@ -245,7 +246,7 @@ public sealed class WaterfallPanel : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _img?.Dispose();
+        if (disposing) { _img?.Dispose(); _img = null; }
         base.Dispose(disposing);
     }
 }
