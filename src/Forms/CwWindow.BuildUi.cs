@@ -425,14 +425,17 @@ public sealed partial class CwWindow : Form
                 popup.ShowOver(this);
             }));
         };
-        dec.Finished += (pic, complete, mode) =>
+        dec.Finished += (pic, complete, call) =>
         {
+            string mode = dec.ModeName;
             if (Gone()) { pic.Dispose(); return; }
             BeginInvoke(new Action(() =>
             {
+                // The picture carries its sender's call: the file is named with it.
                 string path = SaveSstvPicture(pic, "rx", mode, (complete ? "" : "_partial") + (live ? "" : "_wav"));
-                if (live) _kgLastPath = path; else _kgWavPath = path;
                 if (path != null) WriteSstvInfo(path, true, mode, !complete, live, null);
+                if (path != null && call.Length > 0) path = WithCall(path, call);
+                if (live) _kgLastPath = path; else _kgWavPath = path;
                 AppLogger.App.Info($"SSTV: received {mode}{(complete ? "" : " (incomplete)")}, {path ?? "NOT saved"}");
                 if (live)
                 {

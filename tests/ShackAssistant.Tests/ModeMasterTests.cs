@@ -7,6 +7,7 @@ using ShackAssistant.Helpers;
 using ShackAssistant.Helpers.Audio;
 using ShackAssistant.Helpers.Audio.Bleeps;
 using ShackAssistant.Helpers.Audio.Sstv;
+using ShackAssistant.Helpers.Audio.Sstv.KgStv;
 using ShackAssistant.Models;
 
 namespace ShackAssistant.Tests;
@@ -251,6 +252,26 @@ public class ModeMasterTests
             Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
             using var got = new Bitmap(Added()[0]);
             AssertBars(got);
+            foreach (var f in Added()) File.Delete(f);
+        }
+        finally { w.Close(); File.Delete(path); }
+    }
+
+    [Fact]
+    public void KgStvWavDecodesIntoTheGalleryNamedWithTheSendersCall()
+    {
+        using var picture = Bars(320, 240);
+        string path = Wav(OnAir(KgStvEncoder.Encode(picture, "N0CALL", conv: true).Samples));
+        string gallery = CwWindow.SstvFolder("rx");
+        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_N0CALL.png") : [];
+        var w = Open(new AppSettings(), KeyMode.KgStv);
+        try
+        {
+            typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
+            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_N0CALL.png").Except(before).ToArray() : [];
+            Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
+            Assert.Contains("_wav_N0CALL", Added()[0]);
+            using (var got = new Bitmap(Added()[0])) AssertBars(got);
             foreach (var f in Added()) File.Delete(f);
         }
         finally { w.Close(); File.Delete(path); }
