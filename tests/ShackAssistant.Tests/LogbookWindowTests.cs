@@ -155,4 +155,28 @@ public class LogbookWindowTests : IDisposable
         Assert.Equal(("Jan", "12:30"), (added.Name, added.Time.Substring(0, 5)));
         Assert.Equal(4, AdifHelper.Import(AdifHelper.Export(log.Records, "PA3TST")).Count);
     }
+
+    [Fact]
+    public void TheMainWindowsLogbookMenuOpensTheWindowOnItsLogbook()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"lb-{Guid.NewGuid():N}{Branding.LogbookExtension}");
+        ThreeQsos().Save(path);
+        var s = new AppSettings();
+        s.Set("General", "setup_done", true);
+        s.Set("General", "exit_without_confirm", true);
+        s.CheckUpdates = false;
+        s.Set("hamlib_settings", "enable_radio", false);
+        s.Save();
+        using var main = new MainForm();
+        main.Show();
+        typeof(MainForm).GetMethod("LoadLogbookFile", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, [path, true]);
+
+        ((ToolStripMenuItem)typeof(MainForm).GetField("mnuLogbook", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!).PerformClick();
+
+        var window = Application.OpenForms.OfType<LogbookForm>().Last();
+        Assert.Equal(3, All(window).OfType<DataGridView>().Single().RowCount);
+        window.Close();
+        main.Close();
+        File.Delete(path);
+    }
 }
