@@ -374,4 +374,38 @@ public class ModeMasterTests
         }
         finally { w.Close(); }
     }
+
+    [Fact]
+    public void CameraPictureBecomesThePictureToSendAlone()
+    {
+        var w = Open(new AppSettings(), KeyMode.Sstv);
+        var panel = Field<SstvPanel>(w, "_sstvPanel");
+        // Both dialogs are modal: a timer takes the picture once the camera gives one, then
+        // answers that the photo goes alone.
+        var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<CameraForm>().FirstOrDefault() is { } cam)
+            {
+                var take = Field<Button>(cam, "_btnTake");
+                if (take.Enabled) take.PerformClick();
+                return;
+            }
+            var ask = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.Contains("Camera"));
+            var alone = ask?.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>().Prepend(c))
+                .OfType<Button>().FirstOrDefault(b => b.Text == "Only the photo");
+            alone?.PerformClick();
+        };
+        try
+        {
+            Field<SstvTemplate>(panel, "_template").Layers.Add(new SstvLayer { Text = "CQ" });
+            answer.Start();
+            typeof(SstvPanel).GetMethod("TakeCameraPicture", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(panel, null);
+            var now = Field<SstvTemplate>(panel, "_template");
+            Assert.EndsWith("_camera.png", now.Background);
+            Assert.True(File.Exists(now.Background));
+            Assert.Empty(now.Layers);
+        }
+        finally { answer.Dispose(); w.Close(); }
+    }
 }
