@@ -203,7 +203,7 @@ public sealed partial class CwWindow : Form
         };
         _divSplit = AddDivider(ctrl, 644, 4);
         _chkSplitTx = ToggleButton("Hold TX", 652, CtlY, 70, CtlH);
-        _chkSplitTx.CheckedChanged += (_, _) => { _settings.Set("cw", "afsk_split", _chkSplitTx.Checked); _settings.Save(); ShowTxTone(); };
+        _chkSplitTx.CheckedChanged += (_, _) => { if (_switchingMode) return; _settings.Set("cw", "afsk_split", _chkSplitTx.Checked); _settings.Save(); ShowTxTone(); };
         ctrl.Controls.AddRange(new Control[] { lblSquelch, _meter, _lblThreshold, _chkAfc, lblFilter, _tbBandwidth, _lblBandwidth, _chkCatTune, _chkSplitTx });
         _textCtrlOnly = [lblSquelch, _meter, _lblThreshold, _chkAfc];
         _cwCtrlOnly = [divFilter, lblFilter, _tbBandwidth, _lblBandwidth];

@@ -93,12 +93,12 @@ namespace ShackAssistant.Forms
         private readonly Func<CwStationInfo> _stationInfo;
         private readonly Func<string, bool> _knownPrefix;
         private readonly Func<(string Locator, string Band)> _bandInfo;
-        private CwMacroBook _book;
-        private List<CwMacro> _macros;
+        private CwMacroBook _book = new CwMacroBook();
+        private List<CwMacro> _macros = new List<CwMacro>();
         private ComboBox _cboMacroSet;
         private Label _lblMacroSet;
         private bool _loadingSet;
-        private CwColours _colours;
+        private CwColours _colours = CwColours.Defaults();
         private Panel _macroBar;
         private const int MacroCols = 6, MacroRows = 2, MacroSlots = MacroCols * MacroRows;
         private const int MacroBtnW = 88, MacroBtnH = 20, MacroGap = 2, MacroPad = 2;
@@ -118,9 +118,9 @@ namespace ShackAssistant.Forms
         private int _charWidth;
         private readonly ToolTip _wordTip = new ToolTip { ShowAlways = true, UseAnimation = false, UseFading = false };
         private readonly System.Windows.Forms.Timer _wordTipWait = new System.Windows.Forms.Timer { Interval = 250 };
-        private string _wordTipText;
+        private string _wordTipText = "";
         private Point _wordTipAt;
-        private int _hoverIdx;
+        private int _hoverIdx = -1;
         private WaterfallPanel _waterfall;
         /// <summary>The CW view: waterfall and decode text, hidden together when another
         /// mode's panel is on.</summary>
@@ -163,7 +163,7 @@ namespace ShackAssistant.Forms
         private CheckBox _chkReverse;
         private const int RowH = 26, CtlY = 2, CtlH = 22, LabY = 4, LabH = 18;
         private const int WfHostHeight = 234, WfMinHeight = 150, TextMinHeight = 180;
-        private int _wfWant;
+        private int _wfWant = WfHostHeight;
         private Panel _wfGrip;
         private Panel _ctrlBar;
         private Panel _qlogHost;
@@ -198,16 +198,16 @@ namespace ShackAssistant.Forms
         private LevelBar _barRx, _barTx;
         private float[] _wfSmooth;
         private int _wfSmoothing;
-        private int _wfEveryNth;
+        private int _wfEveryNth = 1;
         private int _wfTick;
         private SpectrumTap _hTap;
-        private int _hColsPerSec;
+        private int _hColsPerSec = 100;
         private readonly ColumnShaper _hShape = new ColumnShaper();
         private ColumnPacer _hPace;
         private readonly List<long> _hEnds = new List<long>();
         private readonly Stopwatch _hClock = Stopwatch.StartNew();
         private readonly System.Windows.Forms.Timer _wfClock = new System.Windows.Forms.Timer { Interval = 15 };
-        private float _ceilDb;
+        private float _ceilDb = float.NaN;
         private Label _lblRxLevel;
         private Label _lblRxNote;
         private bool _loadingRx;
@@ -225,7 +225,7 @@ namespace ShackAssistant.Forms
         private CwDecoder _decoder;
         private readonly System.Windows.Forms.Timer _ui = new System.Windows.Forms.Timer { Interval = 50 };
         private readonly ToolTip _tips = new ToolTip { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 200 };
-        private string _clickedWord;
+        private string _clickedWord = "";
         private DateTime _lastDecodeAt;
         private readonly RxTextLog _rxLog = new RxTextLog(AppSettings.DefaultReceivedFolder);
         private DateTime _clipUntil;
@@ -237,7 +237,7 @@ namespace ShackAssistant.Forms
         private volatile float _rxGain = 1f;
         /// <summary>The gain slider's unity position.</summary>
         private const int RxGainUnity = 50;
-        private float _rxPeakDb, _rxLevelNow;
+        private float _rxPeakDb = -99f, _rxLevelNow = -1f;
         private float _rxProbeDb;
         private float _rxProbeLevel;
         private DateTime _rxProbeDue;
@@ -264,16 +264,16 @@ namespace ShackAssistant.Forms
         private const string SstvHeader = "SSTV";
         private const string BleepsHeader = "Chat";
         private readonly ContestState _contest;
-        private string _qExSAuto;
+        private string _qExSAuto = "";
         private Func<string, (string Name, string Grid, string Comment)?> _callHistory;
         private readonly Dictionary<TextBox, string> _histFilled = new Dictionary<TextBox, string>();
         private Func<(bool Connected, long FreqHz, string Mode)> _rigState;
         internal Func<Helpers.Transverter> RigLayer;
         private Action<long> _tuneRig;
         private Action<string> _setRigMode;
-        private bool _starting;
+        private bool _starting = true;
         private Color _qCallNormalBack;
-        private double _lastClickHz;
+        private double _lastClickHz = double.NaN;
         internal const double SameSignalFloorHz = 50;
 
         private readonly SstvTransmitter _sstvTx = new SstvTransmitter();
@@ -321,11 +321,11 @@ namespace ShackAssistant.Forms
         private float[] _profDb = new float[32];
         private int[] _profAt = new int[32];
         private float[] _chunkBuf = new float[256];
-        private float _lastSnrDb;
+        private float _lastSnrDb = -99f;
         private const int CaptureWarmupMs = 500;
         private DateTime _captureWarmUntil;
         private const int DriveSteps = 450;
-        private double _txToneHz;
+        private double _txToneHz = double.NaN;
         private readonly CwHeard _heard = new CwHeard();
         private CwLanes _lanes;
         private CwRxExtraPanel _rxExtra;
