@@ -236,6 +236,13 @@ public class ModeMasterTests
         AssertBars(got!);
     }
 
+    // The gallery file is there before the decoder has finished writing it.
+    private static bool Written(string png)
+    {
+        try { using var b = new Bitmap(png); return true; }
+        catch (ArgumentException) { return false; }
+    }
+
     [Fact]
     public void SstvWavDecodesIntoTheGallery()
     {
@@ -249,7 +256,7 @@ public class ModeMasterTests
         {
             typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
             string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png").Except(before).ToArray() : [];
-            Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
+            Assert.True(Until(() => Added() is { Length: > 0 } a && Written(a[0]), 30000), "nothing in the gallery");
             using var got = new Bitmap(Added()[0]);
             AssertBars(got);
             foreach (var f in Added()) File.Delete(f);
@@ -269,7 +276,7 @@ public class ModeMasterTests
         {
             typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
             string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_N0CALL.png").Except(before).ToArray() : [];
-            Assert.True(Until(() => Added().Length > 0, 30000), "nothing in the gallery");
+            Assert.True(Until(() => Added() is { Length: > 0 } a && Written(a[0]), 30000), "nothing in the gallery");
             Assert.Contains("_wav_N0CALL", Added()[0]);
             using (var got = new Bitmap(Added()[0])) AssertBars(got);
             foreach (var f in Added()) File.Delete(f);
