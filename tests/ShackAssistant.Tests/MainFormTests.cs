@@ -141,6 +141,22 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
     }
 
     [Fact]
+    public void CountryFileDownloadsAndReloads()
+    {
+        using var web = OnlineTests.Web();
+        var before = File.Exists(AppSettings.CtyDatFile) ? File.GetLastWriteTimeUtc(AppSettings.CtyDatFile) : DateTime.MinValue;
+        var mf = Open();
+        try
+        {
+            Answer(DialogResult.OK);
+            Call(mf, "DownloadCtyDat");
+            Assert.True(Until(() => File.Exists(AppSettings.CtyDatFile) && File.GetLastWriteTimeUtc(AppSettings.CtyDatFile) > before, 10000));
+            Assert.Contains("Germany:", File.ReadAllText(AppSettings.CtyDatFile));
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
+    [Fact]
     public void StatusMessagesWindowListsTheStatusLines()
     {
         var mf = Open();
