@@ -272,7 +272,7 @@ public class LogBook
     /// <summary>
     /// Saves off the caller's thread. Callers may keep editing the book
     /// while the stream drains — the save works from an immediate snapshot.
-    /// At most one save runs at a time; the next edit saves again.
+    /// At most one save runs at a time; a save asked for meanwhile writes its snapshot after it.
     /// </summary>
     public void SaveAsync(string path)
     {
@@ -287,19 +287,35 @@ public class LogBook
         string id = LogbookId;                                 // stamped on the UI thread
         var gone = Gone.ToList();
 
-        // When a save is already running, this call returns without saving. The snapshot just
-        // taken is discarded, and the running save writes its earlier one. The flag is cleared in
-        // the finally block, so a failed save never blocks later ones.
-        if (Interlocked.Exchange(ref _savePending, 1) == 1) return;
+        // When a save is already running, this snapshot waits as the next one and the running
+        // save writes it when it is done; a newer snapshot replaces a waiting one. A failed save
+        // is logged and the next one still runs.
+        lock (_saveLock)
+        {
+            _nextSave = () => DoSave(path, station, records, CurrentVersion, contest, id, gone);
+            if (_saving) return;
+            _saving = true;
+        }
         Task.Run(() =>
         {
-            try { DoSave(path, station, records, CurrentVersion, contest, id, gone); }
-            catch (Exception ex) { AppLogger.App.Exception("Background logbook save", ex); }
-            finally { Interlocked.Exchange(ref _savePending, 0); }
+            while (true)
+            {
+                Action save;
+                lock (_saveLock)
+                {
+                    if (_nextSave == null) { _saving = false; return; }
+                    save = _nextSave;
+                    _nextSave = null;
+                }
+                try { save(); }
+                catch (Exception ex) { AppLogger.App.Exception("Background logbook save", ex); }
+            }
         });
     }
 
-    private int _savePending;
+    private readonly object _saveLock = new();
+    private Action? _nextSave;
+    private bool _saving;
 
     public void Save(string path)
     {

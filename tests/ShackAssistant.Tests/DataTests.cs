@@ -46,6 +46,21 @@ public class DataTests
     }
 
     [Fact]
+    public void BackgroundSavesAskedWhileOneRunsEndWithTheLastEdit()
+    {
+        string path = Path.Combine(TempDir(), "quick.sak");
+        var book = new LogBook();
+        for (int i = 0; i < 2000; i++) book.AddRecord(Qso("DL" + i, "10:00:00"));
+        book.SaveAsync(path);
+        book.AddRecord(Qso("JA1XYZ", "11:00:00"));
+        book.SaveAsync(path);
+
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!(File.Exists(path) && File.ReadAllText(path).Contains("JA1XYZ")) && DateTime.UtcNow < until) Thread.Sleep(50);
+        Assert.Equal("JA1XYZ", LogStores.For(path).Load()!.Records[0].Callsign);
+    }
+
+    [Fact]
     public void OpenGoesByContentNotByName()
     {
         string dir = TempDir(), db = Path.Combine(dir, "renamed.sak"), json = Path.Combine(dir, "renamed.sadb");

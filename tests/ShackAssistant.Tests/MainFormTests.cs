@@ -45,18 +45,27 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
     private static object? Call(object o, string name, params object?[] args) =>
         typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(o, args);
 
-    // Answers the next message box the way a user would click.
-    private static void Answer(DialogResult result)
+    // Answers the next message box the way a user would click; disposing it stops waiting, so a
+    // box that never came does not get answered in another test.
+    private sealed class Answer : IDisposable
     {
-        var t = new System.Windows.Forms.Timer { Interval = 200 };
-        t.Tick += (_, _) =>
+        private readonly System.Windows.Forms.Timer _timer = new() { Interval = 200 };
+        public bool Given { get; private set; }
+
+        public Answer(DialogResult result)
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
-            if (box == null) return;
-            t.Stop();
-            box.DialogResult = result;
-        };
-        t.Start();
+            _timer.Tick += (_, _) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (box == null) return;
+                _timer.Stop();
+                box.DialogResult = result;
+                Given = true;
+            };
+            _timer.Start();
+        }
+
+        public void Dispose() => _timer.Dispose();
     }
 
     private static string NewLogbookFile()
@@ -93,14 +102,14 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
             Call(mf, "RunEntryMacro", 11);
             Assert.Equal("", call.Text);
 
-            Answer(DialogResult.Yes);
-            Call(mf, "DeleteLastQso");
+            using (new Answer(DialogResult.Yes)) Call(mf, "DeleteLastQso");
             Assert.Empty(book.Records);
 
             call.Text = "JA1XYZ";
             Call(mf, "LogQso");
+            Assert.Equal("JA1XYZ", book.Records.Single().Callsign);
             mf.Close();
-            Assert.True(Until(() => File.ReadAllText(path).Contains("JA1XYZ"), 5000));
+            Assert.True(Until(() => File.ReadAllText(path).Contains("JA1XYZ"), 5000), F<ToolStripStatusLabel>(mf, "lblStatusLeft").Text + " | " + File.ReadAllText(path));
         }
         finally { mf.Dispose(); }
     }
@@ -148,9 +157,10 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
         var mf = Open();
         try
         {
-            Answer(DialogResult.OK);
+            using var done = new Answer(DialogResult.OK);
             Call(mf, "DownloadCtyDat");
-            Assert.True(Until(() => File.Exists(AppSettings.CtyDatFile) && File.GetLastWriteTimeUtc(AppSettings.CtyDatFile) > before, 10000));
+            Assert.True(Until(() => done.Given, 10000));
+            Assert.True(File.GetLastWriteTimeUtc(AppSettings.CtyDatFile) > before);
             Assert.Contains("Germany:", File.ReadAllText(AppSettings.CtyDatFile));
         }
         finally { mf.Close(); mf.Dispose(); }
