@@ -26,7 +26,7 @@ namespace ShackAssistant.Forms
             var pnlTop = new Panel
             {
                 Dock    = DockStyle.Top,
-                Height  = 200,
+                Height  = 222,
                 Padding = new Padding(6, 4, 6, 2)
             };
 
@@ -124,10 +124,10 @@ namespace ShackAssistant.Forms
             grpMode.Controls.Add(btnHelp);
 
             // ── RIGHT COLUMN within top panel ──────────────────────────────
-            // Spotting + Callsign Alert + Spotter filter all in one right panel
+            // Spotting + Callsign Alert in one panel right of the band and mode filters
             var pnlRight = new Panel
             {
-                Left = 4, Top = 2, Width = 226, Height = 200,
+                Left = 480, Top = 2, Width = 226, Height = 220,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left
             };
             pnlTop.Controls.Add(pnlRight);
@@ -173,17 +173,18 @@ namespace ShackAssistant.Forms
             // ── Callsign Alert ────────────────────────────────────────────
             var grpAlert = new GroupBox
             {
-                Text = "Callsign Alert", Font = new Font("Arial", 9f, FontStyle.Bold)
+                Text = "Callsign Alert", Font = new Font("Arial", 9f, FontStyle.Bold),
+                Left = 0, Top = 134, Width = 222, Height = 84
             };
             pnlRight.Controls.Add(grpAlert);
 
             // Layout: [Edit Filter] [Clear Alerts] [Play sound on alert]
-            var btnEditFilter  = new Button { Text = "✏️ Edit Filter",  FlatStyle = FlatStyle.Flat};
+            var btnEditFilter  = new Button { Text = "✏️ Edit Filter",  Left = 6, Top = 20, Width = 104, Height = 24, FlatStyle = FlatStyle.Flat};
             btnEditFilter.FlatAppearance.BorderSize = 1;
             btnEditFilter.Click += (_, _) => OpenAlertConfig();
             grpAlert.Controls.Add(btnEditFilter);
 
-            var btnClearAlerts = new Button { Text = "🗑️ Clear Alerts", FlatStyle = FlatStyle.Flat};
+            var btnClearAlerts = new Button { Text = "🗑️ Clear Alerts", Left = 112, Top = 20, Width = 104, Height = 24, FlatStyle = FlatStyle.Flat};
             btnClearAlerts.FlatAppearance.BorderSize = 1;
             // This empties the alert list, then UpdateAlerts redraws the grid from it, so both
             // stay in step.
@@ -195,14 +196,14 @@ namespace ShackAssistant.Forms
             _chkAlertSound = new CheckBox
             {
                 Text    = "Play sound on alert",
-                AutoSize = true,
+                Left = 8, Top = 52, AutoSize = true,
                 Checked  = LoadAlertSoundSetting()
             };
             // Every toggle is persisted at once; there is no separate save step.
             _chkAlertSound.CheckedChanged += (_, _) => SaveAlertSoundIni();
             grpAlert.Controls.Add(_chkAlertSound);
 
-            // ── Spotter filter (narrow column below Spotting) ──────────────
+            // ── Spotter filter (below the band and mode filters) ──────────
             var grpSpotter = new GroupBox
             {
                 Text = "Spotter Filter", Font = new Font("Arial", 9f, FontStyle.Bold),
@@ -249,7 +250,7 @@ namespace ShackAssistant.Forms
             var grpDx = new GroupBox
             {
                 Text = "DX Filter", Font = new Font("Arial", 9f, FontStyle.Bold),
-                Left = 4, Top = 152, Width = 220, Height = 66
+                Left = 228, Top = 152, Width = 220, Height = 66
             };
             pnlTop.Controls.Add(grpDx);
             var dxItems = new[] { ("ALL", true) }
@@ -300,10 +301,6 @@ namespace ShackAssistant.Forms
             _tabClusters  = new TabPage("Clusters");
             _tabConsole    = new TabPage("Console");
             _tab.TabPages.AddRange(new[] { tabSpots, tabAlerts, _tabConsole, _tabClusters });
-            // The index refers to the order given to AddRange above, so 3 is the Clusters page.
-            // Header clicks on it are cancelled. Reordering the pages silently moves this block to
-            // another tab.
-            _tab.Selecting += (_, e) => { if (e.TabPageIndex == 3) e.Cancel = true; };
 
             // Spots tab content
             var spotsPanel = new Panel { Dock = DockStyle.Fill };
@@ -498,7 +495,7 @@ namespace ShackAssistant.Forms
             _chkAutoReconnect = new CheckBox
             {
                 Text     = "Auto reconnect",
-                Left     = 360, Top = 15,
+                Left     = 150, Top = 39,
                 AutoSize = true,
                 Checked  = LoadIniValue("Settings", "AutoReconnect", "0") == "1"
             };
@@ -521,9 +518,8 @@ namespace ShackAssistant.Forms
                 int w = grpConn.ClientSize.Width;
                 // 42 px is the left offset of the field, and 108 px leaves room for the connect
                 // button on the right. The width never drops below 40. For example, a 400 px group
-                // gives 250 px.
+                // gives 250 px. The login box keeps its width, so "Auto reconnect" stays beside it.
                 _lblHost.Width  = Math.Max(40, w - 42 - 108);
-                _txtLogin.Width = Math.Max(40, w - 42 - 108);
                 // The button follows the right edge, 3 px in, but never moves left of 268 (42 +
                 // 220 + 6), so it cannot overlap the host label at its designed width.
                 _btnConnect.Left = Math.Max(42 + 220 + 6, w - 3 - 82);
