@@ -405,8 +405,9 @@ public sealed partial class CwWindow : Form
         });
         _ = ctx.Items.Add("Add to DX Cluster alerts", null, (_, _) =>
         {
-            if (_clickedWord.Length > 0)
-                _addAlert?.Invoke(_clickedWord);
+            if (_clickedWord.Length == 0) return;
+            _addAlert?.Invoke(_clickedWord);
+            SetStatus($"Alert added for {_clickedWord}");
         });
         _ = ctx.Items.Add(new ToolStripSeparator());
         _ = ctx.Items.Add("Open QRZ page", null, (_, _) =>
