@@ -91,6 +91,8 @@ public partial class MainForm
                     e.SuppressKeyPress = true;
                 }
             };
+            // Mono's text box shows its own menu before a ContextMenuStrip; without it, this one shows.
+            box.ContextMenu = null;
             box.ContextMenuStrip = BuildRefMenu(box, prog);
         }
         // Nothing here moves the popup with the form, so it is hidden when the form moves or loses
