@@ -12,7 +12,9 @@
 //   www.app-updates.example  the release record
 //   www.country-files.com    the program's own data/cty.dat
 //   and any file put in Files by host/path (reference lists, Hamlib's release feed...).
-// Every upload is kept in Uploads (host, body), so a test can read what was sent.
+// Every upload is kept in Uploads (host, body), so a test can read what was sent, and answered
+// with the number of ADIF records it held. Each service takes the one password or key the
+// stand-in was given and refuses any other.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -26,6 +28,7 @@ public sealed class WebStandIn : IDisposable
     private readonly HttpListener _http = new();
     private readonly Dictionary<string, string[]> _calls = new(StringComparer.OrdinalIgnoreCase);
     private readonly string _key = Guid.NewGuid().ToString("N");
+    private readonly string _secret;
 
     public string Address { get; }
     public ConcurrentQueue<(string Host, string Body)> Uploads { get; } = new();
@@ -37,8 +40,10 @@ public sealed class WebStandIn : IDisposable
     public ConcurrentDictionary<string, byte[]> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <param name="callsignFile">One station a line: CALL|first name|last name|country|grid|dxcc.</param>
-    public WebStandIn(string callsignFile)
+    /// <param name="secret">The password or API key every service accepts.</param>
+    public WebStandIn(string callsignFile, string secret)
     {
+        _secret = secret;
         foreach (var line in File.ReadAllLines(callsignFile))
         {
             var f = line.Split('|');
@@ -92,6 +97,8 @@ public sealed class WebStandIn : IDisposable
         return d;
     }
 
+    private static int Records(string adif) => Regex.Matches(adif, "<EOR>", RegexOptions.IgnoreCase).Count;
+
     private void Answer(HttpListenerContext ctx)
     {
         var req = ctx.Request;
@@ -108,12 +115,12 @@ public sealed class WebStandIn : IDisposable
         {
             case "xmldata.qrz.com": Reply(ctx, 200, Qrz(q), "text/xml"); return;
             case "logbook.qrz.com":
-                if (!form.TryGetValue("KEY", out var key) || key.Length == 0) { Reply(ctx, 200, "RESULT=AUTH&REASON=invalid api key"); return; }
+                if (!form.TryGetValue("KEY", out var key) || key != _secret) { Reply(ctx, 200, "RESULT=AUTH&REASON=invalid api key"); return; }
                 Uploads.Enqueue((host, form.TryGetValue("ADIF", out var adif) ? adif : ""));
-                Reply(ctx, 200, $"RESULT=OK&LOGID={Uploads.Count}&COUNT=1");
+                Reply(ctx, 200, $"RESULT=OK&LOGID={Uploads.Count}&COUNT={Records(adif ?? "")}");
                 return;
             case "clublog.org":
-                if (form.Count > 0 && (!form.TryGetValue("password", out var clp) || clp.Length == 0)) { Reply(ctx, 403, "Invalid login"); return; }
+                if (form.Count > 0 && (!form.TryGetValue("password", out var clp) || clp != _secret)) { Reply(ctx, 403, "Invalid login"); return; }
                 Uploads.Enqueue((host, form.TryGetValue("adif", out var cla) ? cla : body));
                 Reply(ctx, 200, "OK");
                 return;
@@ -121,15 +128,17 @@ public sealed class WebStandIn : IDisposable
                 if (rest.EndsWith("ImportADIF.cfm", StringComparison.OrdinalIgnoreCase))
                 {
                     string data = q.TryGetValue("ADIFData", out var a) ? a : body;
-                    if (!Regex.IsMatch(data, @"<EQSL_PSWD:[1-9]", RegexOptions.IgnoreCase) && !body.Contains("EQSL_PSWD"))
+                    // The password is an ADIF field of the data, or a form field when it comes as a POST.
+                    var pswd = Regex.Match(data, "<EQSL_PSWD:\\d+>([^<\r\n]*)|name=\"?EQSL_PSWD\"?[^\r\n]*\r\n(?:[^\r\n]+\r\n)*\r\n([^\r\n]*)", RegexOptions.IgnoreCase);
+                    if (pswd.Groups[1].Value + pswd.Groups[2].Value != _secret)
                     { Reply(ctx, 200, "<HTML>Error: No match on eQSL_User/eQSL_Pswd</HTML>", "text/html"); return; }
                     Uploads.Enqueue((host, data));
-                    Reply(ctx, 200, "<HTML>Result: 1 out of 1 records added<BR></HTML>", "text/html");
+                    Reply(ctx, 200, $"<HTML>Result: {Records(data)} out of {Records(data)} records added<BR></HTML>", "text/html");
                     return;
                 }
                 if (rest.EndsWith("DownloadInBox.cfm", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!q.TryGetValue("Password", out var pw) || pw.Length == 0)
+                    if (!q.TryGetValue("Password", out var pw) || pw != _secret)
                     { Reply(ctx, 200, "<HTML>Error: No such Username/Password found</HTML>", "text/html"); return; }
                     Reply(ctx, 200, EqslInbox.IsEmpty ? "<HTML>You have no log entries</HTML>"
                         : "<HTML>Your ADIF log file has been built.<BR><A HREF=\"inbox.adi\">.ADI file</A></HTML>", "text/html");
@@ -139,19 +148,21 @@ public sealed class WebStandIn : IDisposable
                 { Reply(ctx, 200, "<EOH>\r\n" + string.Join("\r\n", EqslInbox), "text/plain"); return; }
                 break;
             case "robot.hrdlog.net":
-                if (!form.TryGetValue("Code", out var code) || code.Length == 0) { Reply(ctx, 200, "<error>Invalid token</error>", "text/xml"); return; }
+                if (!form.TryGetValue("Code", out var code) || code != _secret) { Reply(ctx, 200, "<error>Invalid token</error>", "text/xml"); return; }
+                string entry = form.TryGetValue("ADIFData", out var h) ? h : body;
                 if (rest.StartsWith("NewEntry", StringComparison.OrdinalIgnoreCase))
-                    Uploads.Enqueue((host, form.TryGetValue("ADIFData", out var h) ? h : body));
-                Reply(ctx, 200, "<?xml version=\"1.0\"?><RHRDLogResponse><insert>1</insert></RHRDLogResponse>", "text/xml");
+                    Uploads.Enqueue((host, entry));
+                Reply(ctx, 200, $"<?xml version=\"1.0\"?><RHRDLogResponse><insert>{Records(entry)}</insert></RHRDLogResponse>", "text/xml");
                 return;
             case "qo100dx.club":
-                if ((req.Headers["X-API-Key"] ?? "").Length == 0) { Reply(ctx, 401, "{\"error\":\"api_key missing\"}", "application/json"); return; }
+                if (req.Headers["X-API-Key"] != _secret) { Reply(ctx, 401, "{\"error\":\"api_key missing\"}", "application/json"); return; }
                 if (!body.Contains("<CALL:", StringComparison.OrdinalIgnoreCase)) { Reply(ctx, 400, "{\"error\":\"no CALL\"}", "application/json"); return; }
                 Uploads.Enqueue((host, body));
                 Reply(ctx, 200, "{\"status\":\"ok\"}", "application/json");
                 return;
             case "contestonlinescore.com":
-                if (!(req.Headers["Authorization"] ?? "").StartsWith("Basic ")) { Reply(ctx, 401, "{\"status\":401,\"status_message\":\"login required\"}", "application/json"); return; }
+                var basic = (req.Headers["Authorization"] ?? "").Split(' ');
+                if (basic[0] != "Basic" || !Encoding.UTF8.GetString(Convert.FromBase64String(basic.Last())).EndsWith(":" + _secret)) { Reply(ctx, 401, "{\"status\":401,\"status_message\":\"login required\"}", "application/json"); return; }
                 Uploads.Enqueue((host, body));
                 Reply(ctx, 200, "{\"status\":200,\"status_message\":\"score received\"}", "application/json");
                 return;
@@ -162,7 +173,7 @@ public sealed class WebStandIn : IDisposable
                     Reply(ctx, 200, "<!-- .UPL. accepted -->");
                     return;
                 }
-                if (!q.TryGetValue("password", out var lp) || lp.Length == 0) { Reply(ctx, 200, "Username/password incorrect"); return; }
+                if (!q.TryGetValue("password", out var lp) || lp != _secret) { Reply(ctx, 200, "Username/password incorrect"); return; }
                 var confirmed = Uploads.Where(u => u.Host == "lotw.arrl.org")
                     .SelectMany(u => Regex.Split(u.Body, "<EOR>", RegexOptions.IgnoreCase))
                     .Where(r => r.IndexOf("<CALL:", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -181,7 +192,7 @@ public sealed class WebStandIn : IDisposable
     {
         const string head = "<?xml version=\"1.0\" ?><QRZDatabase version=\"1.34\">";
         if (q.TryGetValue("username", out var user))
-            return head + (q.TryGetValue("password", out var pass) && pass.Length > 0 && user.Length > 0
+            return head + (q.TryGetValue("password", out var pass) && pass == _secret && user.Length > 0
                 ? $"<Session><Key>{_key}</Key><Count>1</Count></Session>"
                 : "<Session><Error>Username/password incorrect</Error></Session>") + "</QRZDatabase>";
         if (!q.TryGetValue("s", out var s) || s != _key)

@@ -42,6 +42,11 @@ public class OnlineTests
         var form = new DxClusterForm(SmallDxcc(), new AppSettings(), (c, f, m, k) => clicked = (c, f, m, k));
         form.Show();
         Assert.Equal("Not connected to a DX cluster.", form.WriteSpot("DL1ABC", 14.025, ""));
+        // The Clusters page, where a cluster is added and connected, opens.
+        var tabs = All(form).OfType<TabControl>().Single();
+        tabs.SelectedIndex = 3;
+        Assert.Equal("Clusters", tabs.SelectedTab.Text);
+        tabs.SelectedIndex = 0;
         form.Connect(new ClusterEntry("127.0.0.1", node.Port), "G4TST");
         var grid = All(form).OfType<DataGridView>().First(g => g.Columns.Contains("Comment"));
         Assert.True(Pump(() => { form.FlushLiveBuffer(); return grid.Rows.Count == 2; }));
@@ -124,7 +129,7 @@ public class OnlineTests
 
     internal static WebStandIn Web()
     {
-        var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"));
+        var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"), "secret");
         WebBase.Address = web.Address;
         return web;
     }
@@ -159,12 +164,12 @@ public class OnlineTests
         using var web = Web();
         var rec = Qso();
         string adif = AdifHelper.ExportSingle(rec, "G4TST");
-        Assert.Equal("QRZ upload OK", await QrzService.UploadQsoAsync(adif, "KEY-1"));
+        Assert.Equal("QRZ upload OK", await QrzService.UploadQsoAsync(adif, "secret"));
         using var http = new HttpClient();
-        Assert.Equal(EqslService.UploadResult.Added, (await EqslService.UploadAsync(http, rec, "G4TST", "pw", "")).Result);
+        Assert.Equal(EqslService.UploadResult.Added, (await EqslService.UploadAsync(http, rec, "G4TST", "secret", "")).Result);
         var sat = Qso("JA1XYZ");
         sat.Propagation = "SAT"; sat.Satellite = Qo100.Name;
-        Assert.Equal(200, (await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(sat, "G4TST"), "K")).status);
+        Assert.Equal(200, (await Qo100DxService.UploadQsoAsync(AdifHelper.ExportSingle(sat, "G4TST"), "secret")).status);
         Assert.Equal(new[] { "logbook.qrz.com", "www.eqsl.cc", "qo100dx.club" }, web.Uploads.Select(u => u.Host));
         Assert.All(web.Uploads.Take(2), u => Assert.Contains("DL1ABC", u.Body));
     }
@@ -176,7 +181,7 @@ public class OnlineTests
         web.EqslInbox.Enqueue("<CALL:6>DL1ABC<QSO_DATE:8>20261215<TIME_ON:4>1205<BAND:3>20m<MODE:3>SSB<QSL_RCVD:1>Y<EOR>");
         var log = new List<Models.QsoRecord> { Qso(), Qso("JA1XYZ") };
         using var http = new HttpClient();
-        var (down, error) = await EqslService.FetchInboxAsync(http, "G4TST", "pw", "", "", CancellationToken.None);
+        var (down, error) = await EqslService.FetchInboxAsync(http, "G4TST", "secret", "", "", CancellationToken.None);
         Assert.Null(error);
         var applied = EqslService.Apply(log, down);
         Assert.Equal(1, applied.NewlyConfirmed);
@@ -205,7 +210,7 @@ public class OnlineTests
         Assert.True(ok, said);
         Assert.Contains("Attempting to upload 1 QSOs", said);
 
-        string adif = await LotwQslService.DownloadQsl("G4TST", "pw", "1900-01-01", null, CancellationToken.None);
+        string adif = await LotwQslService.DownloadQsl("G4TST", "secret", "1900-01-01", null, CancellationToken.None);
         var confirmation = Assert.Single(AdifHelper.Import(adif));
         var hit = LotwQslService.Match(log, confirmation);
         Assert.Same(log[0], hit!.Value.Record);
@@ -225,7 +230,7 @@ public class OnlineTests
         Assert.Equal("QRZ upload skipped: no API key configured.", await QrzService.UploadQsoAsync(adif, ""));
         Assert.Equal(401, (await Qo100DxService.UploadQsoAsync(adif, "")).status);
         using var http = new HttpClient();
-        Assert.Equal(EqslService.UploadResult.LoginRefused, (await EqslService.UploadAsync(http, rec, "G4TST", "", "")).Result);
+        Assert.Equal(EqslService.UploadResult.LoginRefused, (await EqslService.UploadAsync(http, rec, "G4TST", "wrong", "")).Result);
         Assert.Empty(web.Uploads);
     }
 
@@ -258,8 +263,8 @@ public class OnlineTests
     {
         using var web = Web();
         string adif = AdifHelper.ExportSingle(Qso(), "G4TST");
-        Assert.Equal(200, (await ClubLogService.UploadQsoAsync(adif, "me@example.org", "app-pw", "G4TST")).code);
-        var (result, _) = await HrdLogService.UploadQsoAsync(adif, "G4TST", "CODE");
+        Assert.Equal(200, (await ClubLogService.UploadQsoAsync(adif, "me@example.org", "secret", "G4TST")).code);
+        var (result, _) = await HrdLogService.UploadQsoAsync(adif, "G4TST", "secret");
         Assert.Equal(HrdLogService.Result.Added, result);
         Assert.Equal(new[] { "clublog.org", "robot.hrdlog.net" }, web.Uploads.Select(u => u.Host));
     }

@@ -94,7 +94,7 @@ public class RigTests
     [Fact]
     public async Task HamlibUpdaterFetchesTheReleaseWhereWebBasePoints()
     {
-        using var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"));
+        using var web = new WebStandIn(Path.Combine(AppContext.BaseDirectory, "standin-callsigns.txt"), "secret");
         WebBase.Address = web.Address;
         const string zip = "https://github.com/Hamlib/Hamlib/releases/download/4.6.2/hamlib-w64-4.6.2.zip";
         web.Files["api.github.com/repos/Hamlib/Hamlib/releases/latest"] = Encoding.UTF8.GetBytes(
