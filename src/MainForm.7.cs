@@ -130,7 +130,8 @@ public partial class MainForm : Form
         {
             // A missing last path, or one with no folder part, falls back to the default log
             // folder, as does a folder that no longer exists.
-            var fromLast = Path.GetDirectoryName(_settings.LastLogbookPath ?? "");
+            var last = _settings.LastLogbookPath;
+            var fromLast = string.IsNullOrEmpty(last) ? null : Path.GetDirectoryName(last);
             return !string.IsNullOrEmpty(fromLast) && Directory.Exists(fromLast) ? fromLast : AppSettings.LogFolder;
         }
     }
