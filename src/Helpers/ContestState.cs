@@ -58,7 +58,7 @@ public sealed class ContestState
     /// <summary>Whether the selected log is one whose serials are shared with another station.</summary>
     public System.Func<bool>? SharesSerials;
 
-    /// <summary>Fires when a logged contact lets go of its reserved shared serial.</summary>
+    /// <summary>Fires when a logged or wiped contact lets go of its reserved shared serial.</summary>
     public System.Action? ReservationDropped;
 
     /// <summary>Saves the logbook with the contest in it.</summary>
@@ -530,7 +530,10 @@ public sealed class ContestState
 
     public void DropReservation()
     {
+        bool held = _reserved is not null;
         _reserved = null;
+        // A wiped entry gives its held serial back to the shared count.
+        if (held) ReservationDropped?.Invoke();
         ApplyPendingRules();
     }
 
@@ -674,9 +677,9 @@ public sealed class ContestState
                 _serialNote = Name + ": the serial is handed out by the shared logbook, so it cannot be put back by hand.";
                 return false;
             }
-            // Stepping forward on a shared log drops the held number and takes a fresh one from
-            // the shared counter.
-            DropReservation();
+            // Stepping forward on a shared log lets go of the held number without giving it back
+            // and takes a fresh one from the shared counter.
+            _reserved = null;
             Reserve();
             return true;
         }

@@ -115,6 +115,30 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
     }
 
     [Fact]
+    public void AWipedContestEntryGivesItsSerialBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"mf-{Guid.NewGuid():N}{Branding.LogbookExtension}");
+        var contestBook = LogBook.New();
+        contestBook.Contest = new ContestProfile { Name = "SERIAL", SourceFile = "Serial.ctd" };
+        contestBook.Save(path);
+        var mf = Open();
+        try
+        {
+            Call(mf, "LoadLogbookFile", path, true);
+            var sent = new List<string>();
+            foreach (var call in new[] { "DL1ABC", "G4XYZ" })
+            {
+                F<TextBox>(mf, "txtCallsign").Text = call;
+                Call(mf, "ReserveSerial");      // leaving the call box holds a serial
+                sent.Add(mf.Contest.Rendered);
+                Call(mf, "RunEntryMacro", 11);  // F12: <WIPE>
+            }
+            Assert.Equal(["001", "001"], sent);
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
+    [Fact]
     public void KilohertzAndModeWordsTypedAsACallReachTheRig()
     {
         var mf = Open(s =>
