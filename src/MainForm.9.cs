@@ -291,6 +291,7 @@ namespace ShackAssistant
             }
             catch (Exception ex)
             {
+                if (store is NetworkLogStore refused) NetworkServers.Refused(refused.Target, ex);
                 // A quiet open, such as reopening the last logbook at start-up, reports failures
                 // on the status line instead of in a dialog.
                 if (quiet) { NoLastLogbook(remembered, ex.Message); return; }

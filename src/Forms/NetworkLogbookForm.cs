@@ -342,6 +342,12 @@ public sealed class NetworkLogbookForm : Form
             Say("No server set yet - fill it in under Settings -> Network Logbook.", true);
             return;
         }
+        server = ServerLogin.Ensure(this, server);
+        if (server == null)
+        {
+            Say("No password given.", true);
+            return;
+        }
         _connecting = true;
         _connect.Enabled = false;
         Say("Connecting to " + server.Host + "...", false);
@@ -355,6 +361,7 @@ public sealed class NetworkLogbookForm : Form
             }
             catch (Exception ex)
             {
+                NetworkServers.Refused(server, ex);
                 why = ex.Message;
             }
             // The dialog may have been closed while the server was being asked; BeginInvoke needs
@@ -907,6 +914,7 @@ public sealed class NetworkLogbookForm : Form
         catch (Exception ex)
         {
             AppLogger.App.Exception("New logbook on the server", ex);
+            NetworkServers.Refused(server, ex);
             return (database, ex.Message);
         }
     }

@@ -6,7 +6,8 @@ namespace ShackAssistant.Forms;
 /// <summary>
 /// The password of a logbook server, asked for before anything connects when neither the
 /// settings nor this session hold one. What is typed is kept for this session only
-/// (<see cref="NetworkServers.Remember"/>), never written anywhere.
+/// (<see cref="NetworkServers.Remember"/>), never written anywhere, until the server refuses it
+/// (<see cref="NetworkServers.Refused"/>).
 /// </summary>
 public static class ServerLogin
 {

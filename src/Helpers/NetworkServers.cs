@@ -142,6 +142,12 @@ public static class NetworkServers
 
     public static void Forget(string host, int port, string user) { lock (_sessionLock) _session.Remove(Key(host, port, user)); }
 
+    /// <summary>A password the server refused (MySQL error 1045, access denied) is forgotten, so the next try asks again.</summary>
+    public static void Refused(Models.NetworkTarget t, Exception ex)
+    {
+        if (ex is MySqlConnector.MySqlException { ErrorCode: MySqlConnector.MySqlErrorCode.AccessDenied }) Forget(t.Host, t.Port, t.User);
+    }
+
     /// <summary>The stored password, else the one remembered this session for host:port:user, else empty.</summary>
     public static string PasswordFor(string host, int port, string user, string stored)
     {

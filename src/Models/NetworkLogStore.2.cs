@@ -1318,6 +1318,6 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
             // when a database belongs to another program - which MUST NOT be touched.
             return null;
         }
-        catch (Exception ex) { return ex.Message; }
+        catch (Exception ex) { NetworkServers.Refused(target, ex); return ex.Message; }
     }
 }

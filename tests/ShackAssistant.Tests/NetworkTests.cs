@@ -109,14 +109,27 @@ public class NetworkTests
         finally { NetworkLogStore.DropDatabase(Server, target.Database); }
     }
 
-    private static string DialogSays(string password, out List<string> books)
+    // Opens the dialog on a server saved without a password; the password prompt, when it comes,
+    // is answered with the one typed.
+    private static string DialogSays(string typed, out List<string> books, out bool asked)
     {
-        using var dialog = new NetworkLogbookForm(new AppSettings(), new NetworkServer("test", Server.Host, Server.Port, Server.User, password));
+        using var dialog = new NetworkLogbookForm(new AppSettings(), new NetworkServer("test", Server.Host, Server.Port, Server.User, ""));
+        bool prompted = false;
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } prompt) return;
+            prompt.Controls.OfType<TextBox>().Single().Text = typed;
+            prompt.DialogResult = DialogResult.OK;
+            prompted = true;
+        };
+        answer.Start();
         dialog.Show();
         var status = (Label)typeof(NetworkLogbookForm).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
         Pump(() => !status.Text.StartsWith("Connecting"));
         books = dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<ListView>())
             .SelectMany(l => l.Items.Cast<ListViewItem>()).Select(i => i.SubItems[1].Text).ToList();
+        asked = prompted;
         return status.Text;
     }
 
@@ -126,12 +139,19 @@ public class NetworkTests
         var target = NewBook();
         try
         {
-            Assert.StartsWith("Connected", DialogSays(Server.Password, out var books));
-            Assert.Contains(NetworkLogStore.NiceName(target.Database), books);
-            Assert.Contains("Access denied", DialogSays("wrong", out books));
+            Assert.Contains("Access denied", DialogSays("wrong", out var books, out var asked));
+            Assert.True(asked);
             Assert.Empty(books);
+            // The refused password is not kept: the next try asks again.
+            Assert.StartsWith("Connected", DialogSays(Server.Password, out books, out asked));
+            Assert.True(asked);
+            Assert.Contains(NetworkLogStore.NiceName(target.Database), books);
         }
-        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+        finally
+        {
+            NetworkServers.Forget(Server.Host, Server.Port, Server.User);
+            NetworkLogStore.DropDatabase(Server, target.Database);
+        }
     }
 
     [Fact]
