@@ -253,7 +253,7 @@ public partial class MainForm : Form
     }
 
     // Writes the wizard's answers into settings and the freshly started logbook.
-    // Keep current leaves the logbook as it is.
+    // Keep current writes the station into the logbook that is open.
     private string? ApplyFirstRun(FirstRunChoice c)
     {
         try
@@ -288,6 +288,11 @@ public partial class MainForm : Form
                     if (!string.Equals(s.Name, SessionServer?.Name, StringComparison.OrdinalIgnoreCase))
                     { _sessionServer = s; _sessionServerRead = true; _settings.ActiveServerName = s.Name; }
                     OpenStore(net, nt.Uri, false);
+                    break;
+                case LogbookHome.Keep:
+                    foreach (var kv in c.Station)
+                        _logbook.Station[kv.Key] = kv.Value;
+                    ApplyStationSetup();
                     break;
             }
             _settings.RigctldServerEnabled = c.RigctldEnabled;

@@ -139,6 +139,21 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
     }
 
     [Fact]
+    public void SetupWizardKeepingTheOpenLogbookSavesTheStationInIt()
+    {
+        string path = NewLogbookFile();
+        var mf = Open();
+        try
+        {
+            Call(mf, "LoadLogbookFile", path, true);
+            var station = new Dictionary<string, string> { ["Callsign"] = "PA3TST", ["Operator"] = "PA3OP", ["Locator"] = "JO33", ["Location"] = "Leiden" };
+            Assert.Null(Call(mf, "ApplyFirstRun", new FirstRunChoice(station, LogbookHome.Keep, "", "", "", false, false, 4532)));
+            Assert.Equal("JO33", LogStores.ForName(path).Load()!.Station["Locator"]);
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
+    [Fact]
     public void KilohertzAndModeWordsTypedAsACallReachTheRig()
     {
         var mf = Open(s =>
