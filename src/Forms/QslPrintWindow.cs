@@ -53,22 +53,20 @@ public abstract class QslPrintWindow : Form
             y += 32;
         }
         try { foreach (string p in PrinterSettings.InstalledPrinters) _cboPrinter.Items.Add(p); } catch { }
-        var fallback = new PrinterSettings().PrinterName;
-        var chosen = settings.Get("qsl_print", "printer");
-        _cboPrinter.SelectedItem = _cboPrinter.Items.Contains(chosen) ? chosen : fallback;
+        _cboPrinter.SelectedItem = new PrinterSettings().PrinterName;
         if (_cboPrinter.SelectedIndex < 0 && _cboPrinter.Items.Count > 0) _cboPrinter.SelectedIndex = 0;
         Row("Printer", _cboPrinter);
         Row("Page", _numPage);
         _lblPages.Location = new Point(180, y - 29);
         print.Controls.Add(_lblPages);
         _chkMark.Location = new Point(10, y);
-        _chkMark.Checked = settings.GetBool("qsl_print", "mark_sent", true);
+        _chkMark.Checked = true;
         print.Controls.Add(_chkMark);
         y += 30;
         _txtDate.Text = DateTime.Now.ToString("yyyy-MM-dd");
         Row("Sent date", _txtDate);
         _cboVia.Items.AddRange(["", "Bureau", "Direct", "Electronic", "Manager"]);
-        _cboVia.SelectedItem = settings.Get("qsl_print", "sent_via", "Bureau");
+        _cboVia.SelectedItem = "Bureau";
         Row("Sent via", _cboVia);
 
         var tabs = new TabControl { Dock = DockStyle.Left, Width = 350 };
@@ -83,13 +81,6 @@ public abstract class QslPrintWindow : Form
         _cboPrinter.SelectedIndexChanged += (_, _) => ShowPage();
         _numPage.ValueChanged += (_, _) => ShowPage();
         btnPrint.Click += (_, _) => PrintNow();
-        FormClosed += (_, _) =>
-        {
-            settings.Set("qsl_print", "printer", PrinterName);
-            settings.Set("qsl_print", "mark_sent", MarkQslSent);
-            settings.Set("qsl_print", "sent_via", QslSentVia);
-            settings.Save();
-        };
         Load += (_, _) => ShowPage();
     }
 

@@ -54,7 +54,7 @@ public class QslTests
         using var ja = QslLabelPrinter.RenderPreview(template, new QslLabelUnit { Callsign = "JA1XYZ", Qsos = [bureau[1]] }, settings, labels.PrinterName, 300, true);
         Assert.True(Same(first, dl));
         Assert.False(Same(first, ja));
-        Assert.True(labels.MarkQslSent || !settings.GetBool("qsl_print", "mark_sent", true));
+        Assert.True(labels.MarkQslSent);
     }
 
     [Fact]
