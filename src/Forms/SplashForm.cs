@@ -36,9 +36,10 @@ internal sealed class SplashForm : Form
 
     public static void Begin(AppSettings settings)
     {
-        if (_current != null) return;
+        if (_current != null || !settings.ShowSplash) return;
         _current = new SplashForm();
         _current.Show();
+        Application.DoEvents();
         _current.Refresh();
     }
 
