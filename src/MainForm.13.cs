@@ -498,17 +498,21 @@ namespace ShackAssistant
         }
 
 
+        // Hands a folder to the system's opener: Explorer on Windows, xdg-open under Mono on Linux.
+        private static void OpenFolder(string folder) =>
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : "explorer.exe", "\"" + folder + "\"");
+
         private void OpenLogbookLocation()
         {
             if (_logbookPath is not null && Directory.Exists(Path.GetDirectoryName(_logbookPath)!))
-                Process.Start("explorer.exe", Path.GetDirectoryName(_logbookPath)!);
+                OpenFolder(Path.GetDirectoryName(_logbookPath)!);
             else MessageBox.Show(this, "Logbook folder not found.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void OpenLogFolder()
         {
             var logDir = AppSettings.DebugFolder;
-            if (Directory.Exists(logDir)) Process.Start("explorer.exe", logDir);
+            if (Directory.Exists(logDir)) OpenFolder(logDir);
             else MessageBox.Show(this, "Debug log folder not found.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
@@ -523,13 +527,13 @@ namespace ShackAssistant
                 MessageBox.Show(this, "That folder could not be made:\n" + folder, "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            Process.Start("explorer.exe", folder);
+            OpenFolder(folder);
         }
 
         private void OpenBackupFolder()
         {
             var folder = _settings.BackupFolder;
-            if (Directory.Exists(folder)) Process.Start("explorer.exe", folder);
+            if (Directory.Exists(folder)) OpenFolder(folder);
             else MessageBox.Show(this, "Backup folder not found:\n" + folder, "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

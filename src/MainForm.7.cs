@@ -130,7 +130,7 @@ public partial class MainForm : Form
         {
             // A missing last path, or one with no folder part, falls back to the default log
             // folder, as does a folder that no longer exists.
-            var fromLast = Path.GetDirectoryName(_settings.LastLogbookPath ?? "");
+            var fromLast = string.IsNullOrEmpty(_settings.LastLogbookPath) ? null : Path.GetDirectoryName(_settings.LastLogbookPath);
             return !string.IsNullOrEmpty(fromLast) && Directory.Exists(fromLast) ? fromLast : AppSettings.LogFolder;
         }
     }
