@@ -306,6 +306,24 @@ public sealed class HamlibClient : IDisposable
         }
     }
 
+    /// Split as the rig reports it, with the transmit VFO in rigctld's words; null where the
+    /// rig does not answer.
+    public (bool On, string TxVfo)? GetSplit()
+    {
+        if (_rigModel == 2)
+            return TcpCommand2("s") is ({ } on and ("0" or "1"), { } tx) ? (on == "1", tx) : null;
+        lock (_lock)
+        {
+            if (_rig == IntPtr.Zero) return null;
+            try
+            {
+                return HamlibNative.rig_get_split_vfo(_rig, HamlibNative.RIG_VFO_CURRENT, out int on, out int tx) == 0
+                    ? (on != 0, tx == HamlibNative.RIG_VFO_B ? "VFOB" : "VFOA") : null;
+            }
+            catch (EntryPointNotFoundException) { return null; }
+        }
+    }
+
     /// Whether the rig is reached through rigctld.
     public bool IsNetworkRig => _rigModel == 2;
 

@@ -178,6 +178,9 @@ namespace ShackAssistant.Helpers
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int rig_set_split_vfo(nint rig, int rxVfo, int split, int txVfo);
 
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int rig_get_split_vfo(nint rig, int rxVfo, out int split, out int txVfo);
+
         /// <summary>
         /// Sets the transmit frequency used while split is active. Split itself is switched with
         /// rig_set_split_vfo.

@@ -121,6 +121,7 @@ public sealed class RigctldServer : IDisposable
             case "\\dump_state": return DumpState();
             case "\\get_powerstat": return "1\n";
             case "\\set_cache": return Rprt(Ok);
+            case "\\get_lock_mode": return "0\n"; // mode changes from clients are never locked
         }
         var rig = Hamlib;
         if (rig is not { IsConnected: true }) return Rprt(EIo);
@@ -150,7 +151,7 @@ public sealed class RigctldServer : IDisposable
             case "V" or "\\set_vfo":
                 return Rprt(Ok);
             case "s" or "\\get_split_vfo":
-                return "0\nVFOA\n";
+                return rig.GetSplit() is { } split ? (split.On ? "1\n" : "0\n") + split.TxVfo + "\n" : Rprt(EIo);
             case "S" or "\\set_split_vfo":
                 return Rprt(rig.SetSplit(Arg(1) == "1", 0) == null ? Ok : ERejected);
             case "I" or "\\set_split_freq":

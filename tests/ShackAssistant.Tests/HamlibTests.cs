@@ -153,6 +153,11 @@ public class RigctldServerTests(RigctldFixture rigctld) : IClassFixture<RigctldF
         Assert.Equal("7074000", Rigctl(port, "f"));
         Rigctl(port, "F 14074000");
         Assert.Equal("14074000", HamlibTests.RigctldSays(rigctld.Port, "f"));
+        // Hamlib 4.5 asks \get_lock_mode before a mode change; split is read from the rig.
+        Rigctl(port, "M CW 500");
+        Assert.Equal("CW", HamlibTests.RigctldSays(rigctld.Port, "m"));
+        Assert.Null(rig.SetSplit(true, 14_076_000));
+        Assert.Equal("1\nVFOB", Rigctl(port, "s"));
         HamlibTests.Until(() => { lock (counts) return counts.Count >= 4 && counts[^1] == 0; });
     }
 }
