@@ -485,6 +485,9 @@ public partial class MainForm
         _scopePaused = false;
         _scopeBlock.Dock = DockStyle.None;
         _scopeBlock.Parent = pnlOuter;
+        // Mono puts a window that changes parent at 0,0 and keeps its old bounds; stating 0,0
+        // makes PlaceScopeBlock's placement move it.
+        _scopeBlock.Location = Point.Empty;
         _scopeBlock.Width = pnlWorkedRow.Width;
         _scope.Height = LogicalToDeviceUnits(ScopeBodyH);
         _settings.Set("scope", "undocked", false);

@@ -175,11 +175,11 @@ public partial class MainForm
             menu.Items.Add(new ToolStripSeparator());
             // undocked by setting: offer to put it back under the logbook
             if (_settings.GetBool("scope", "undocked", false))
-                Item("Put it back under the logbook", () => UndockScope(false));
+                Item("Put it back under the logbook", DockScope);
             menu.Show(_btnRx, new Point(0, _btnRx.Height));
         };
         _btnDock = ScopeButton("Undock", 60, "The scope in a window of its own, with RF gain, squelch and PTT always there. Dock, or the window's X, puts it back.");
-        _btnDock.Click += (_, _) => UndockScope(!_scopeUndocked);
+        _btnDock.Click += (_, _) => ToggleScopeDock();
         _btnDock.BackColor = Color.FromArgb(0x00, 0x6E, 0x8C);
         _btnDock.ForeColor = Color.White;
         _btnDock.Font = new Font("Arial", 9f, FontStyle.Bold);

@@ -30,7 +30,8 @@ public class ScopeTests
             Application.DoEvents();
             // Help → Radio scope demo (no radio), then the scope in its own window
             ((ToolStripMenuItem)Field(main, "mnuScopeDemo")).PerformClick();
-            main.GetType().GetMethod("UndockScope", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, [false]);
+            var dock = (Button)Field(main, "_btnDock");
+            dock.PerformClick();
             var w = (ScopeWindow)Field(main, "_scopeWindow");
             Pump(2000, () => w.Visible);
             Assert.True(w.Visible);
@@ -43,6 +44,11 @@ public class ScopeTests
             cw.PerformClick();
             Pump(3000, () => cw.BackColor != SystemColors.Control);
             Assert.NotEqual(SystemColors.Control, cw.BackColor);
+
+            // The same key, now Dock, puts the scope back under the logbook.
+            dock.PerformClick();
+            Assert.False(w.Visible);
+            Assert.Same(Field(main, "pnlOuter"), ((Control)Field(main, "_scopeBlock")).Parent);
         }
         finally
         {
