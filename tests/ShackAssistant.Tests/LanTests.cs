@@ -73,6 +73,10 @@ public class LanTests
         Cat(s, "FA007074000;", answered: false);
         Assert.Equal("FA007074000;", Cat(s, "FA;"));
         Assert.Equal(7_074_000, bridge.OperatingHz);
+        // The ATT menu offers the FTDX10's own steps, and a step reaches the radio.
+        HamlibTests.Until(() => IcomLanScope.Caps.AttDb.SequenceEqual([0, 6, 12, 18]));
+        IcomLanScope.RequestLevel(RxLevel.Att, 12);
+        HamlibTests.Until(() => Cat(s, "RA0;") == "RA02;");
     }
 
     /// <summary>The first sweep the scope hub hands on while <paramref name="start"/> runs.</summary>

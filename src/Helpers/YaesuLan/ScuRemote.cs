@@ -48,7 +48,7 @@ internal sealed class ScuRemote : IDisposable
         _b = bridge;
         // The shared scope settings are set before the handlers are hooked and the scope is marked
         // available.
-        IcomLanScope.Caps = RxCaps.For("FTDX10");
+        IcomLanScope.Caps = RxCaps.For("FTDX10") with { AttDb = AttDb };  // the FTDX10's own RA0 steps
         IcomLanScope.FullSpanNames = true;
         IcomLanScope.SetSpans(HalfSpans);
         IcomLanScope.SpanRequested += OnSpan;
