@@ -170,6 +170,10 @@ public sealed class IcomRadioStandIn : IDisposable
                 case 0x25 when c.Length == 2 && c[1] == 0: return [0x25, 0x00, .. ScopeAssembler.FreqBcd(FrequencyHz)];
                 case 0x25 when c.Length == 7 && c[1] == 0: FrequencyHz = ScopeAssembler.BcdFreq(c.AsSpan(2, 5)); return Ok;
                 case 0x06 when c.Length >= 2: _values["04"] = [c[1], c.Length > 2 ? c[2] : (byte)1]; return Ok;
+                // Mode, data mode and filter of a VFO in one (Hamlib's read and set for this radio).
+                case 0x26 when c.Length == 2:
+                    return [0x26, c[1], _values["04"][0], _values.TryGetValue("1A06", out var d) ? d[0] : (byte)0, _values["04"][1]];
+                case 0x26 when c.Length == 5: _values["04"] = [c[2], c[4]]; _values["1A06"] = [c[3], c[3] != 0 ? c[4] : (byte)0]; return Ok;
                 case 0x07 or 0x08 when c.Length <= 2: return Ok;
                 case 0x1C when c.Length == 3 && c[1] == 0: Transmitting = c[2] != 0; return Ok;
                 case 0x1C when c.Length == 2 && c[1] == 0: return [0x1C, 0x00, (byte)(Transmitting ? 1 : 0)];

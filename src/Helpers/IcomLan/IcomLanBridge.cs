@@ -5,8 +5,8 @@ namespace ShackAssistant.Helpers.IcomLan;
 
 /// <summary>
 /// Puts an Icom radio that is on the network where a serial cable would be. The bridge logs in
-/// to the radio over its LAN control link and listens on a loopback TCP port that rigctld
-/// connects to, passing CI-V frames both ways.
+/// to the radio over its LAN control link and listens on a loopback port, TCP and UDP, that
+/// Hamlib connects to, passing CI-V frames both ways.
 /// <para>The band scope, memory channels and banks, VFO selection, levels, radio settings,
 /// meters and PTT are spoken to the radio directly over the <see cref="IcomLanLink"/>.</para>
 /// </summary>
@@ -23,6 +23,9 @@ public sealed class IcomLanBridge : IDisposable
     private readonly ManualResetEventSlim _up = new(false);
     private readonly CancellationTokenSource _cts = new();
     private readonly TcpListener _listener;
+    // Hamlib 4.5 opens an Icom model's network path as UDP, so the same port answers CI-V there too.
+    private readonly UdpClient _udp;
+    private volatile IPEndPoint? _udpPeer;
     private readonly List<byte> _frame = new();
     private readonly ScopeAssembler _scope = new();
     private int _scopeAmpMax = 160;
@@ -94,6 +97,8 @@ public sealed class IcomLanBridge : IDisposable
         _listener.Start(1);
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         new Thread(AcceptLoop) { IsBackground = true, Name = "IcomLan bridge" }.Start();
+        _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
+        new Thread(UdpLoop) { IsBackground = true, Name = "IcomLan bridge UDP" }.Start();
         IcomLanScope.WantedChanged += ApplyScope;
         IcomLanScope.SpanRequested += SendSpan;
         IcomLanScope.FrequencyRequested += SetFrequency;
@@ -188,6 +193,20 @@ public sealed class IcomLanBridge : IDisposable
                 _frame.Clear();
             }
             new Thread(() => ReadLoop(c)) { IsBackground = true, Name = "IcomLan bridge read" }.Start();
+        }
+    }
+
+    /// <summary>CI-V from Hamlib's UDP path; the answers go back to whoever wrote last.</summary>
+    private void UdpLoop()
+    {
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        while (!_stop)
+        {
+            byte[] d;
+            try { d = _udp.Receive(ref from); }
+            catch { continue; }
+            _udpPeer = from;
+            foreach (var b in d) FromHamlib(b);
         }
     }
 
@@ -354,6 +373,9 @@ public sealed class IcomLanBridge : IDisposable
         }
         // Nothing is written when every frame was kept back.
         if (outb.Count == 0) return;
+        // Hamlib reads its UDP port a byte at a time and a datagram's unread rest is lost, so each
+        // byte goes in a datagram of its own.
+        if (_udpPeer is { } peer) try { foreach (var b in outb) _udp.Send([b], 1, peer); } catch { }
         TcpClient? c;
         lock (_lock) c = _client;
         if (c == null) return;
@@ -943,6 +965,7 @@ public sealed class IcomLanBridge : IDisposable
         _stop = true;
         _cts.Cancel();
         try { _listener.Stop(); } catch { }
+        _udp.Close();
         lock (_lock)
         {
             try { _client?.Close(); } catch { }
