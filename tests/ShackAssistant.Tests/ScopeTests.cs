@@ -8,7 +8,9 @@ using Xunit;
 
 namespace ShackAssistant.Tests;
 
-/// <summary>The main window's radio scope and its rig strip, driven by the scope demo (no radio).</summary>
+/// <summary>The main window's radio scope and its rig strip, driven by the scope demo (no radio).
+/// The scope's state is shared with the LAN radios, so it runs in their collection.</summary>
+[Collection("LAN radios")]
 public class ScopeTests
 {
     private static object Field(object o, string name)
