@@ -244,6 +244,7 @@ public partial class MainForm : Form
             _settings.Save();
             mnuStationSetup.Enabled = true;
             mnuSaveAs.Enabled = true;
+            mnuOpenLogbookLocation.Enabled = _logStore.Path != null;
             UpdateTitle();
             UpdateMyStationDisplay();
             PushUdpStatus();
