@@ -130,8 +130,7 @@ public partial class MainForm : Form
         {
             // A missing last path, or one with no folder part, falls back to the default log
             // folder, as does a folder that no longer exists.
-            var last = _settings.LastLogbookPath;
-            var fromLast = string.IsNullOrEmpty(last) ? null : Path.GetDirectoryName(last);
+            var fromLast = string.IsNullOrEmpty(_settings.LastLogbookPath) ? null : Path.GetDirectoryName(_settings.LastLogbookPath);
             return !string.IsNullOrEmpty(fromLast) && Directory.Exists(fromLast) ? fromLast : AppSettings.LogFolder;
         }
     }
@@ -245,6 +244,7 @@ public partial class MainForm : Form
             _settings.Save();
             mnuStationSetup.Enabled = true;
             mnuSaveAs.Enabled = true;
+            mnuOpenLogbookLocation.Enabled = _logStore.Path != null;
             UpdateTitle();
             UpdateMyStationDisplay();
             PushUdpStatus();

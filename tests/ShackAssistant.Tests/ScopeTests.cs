@@ -8,7 +8,9 @@ using Xunit;
 
 namespace ShackAssistant.Tests;
 
-/// <summary>The main window's radio scope and its rig strip, driven by the scope demo (no radio).</summary>
+/// <summary>The main window's radio scope and its rig strip, driven by the scope demo (no radio).
+/// The scope's state is shared with the LAN radios, so it runs in their collection.</summary>
+[Collection("LAN radios")]
 public class ScopeTests
 {
     private static object Field(object o, string name)
@@ -30,7 +32,8 @@ public class ScopeTests
             Application.DoEvents();
             // Help → Radio scope demo (no radio), then the scope in its own window
             ((ToolStripMenuItem)Field(main, "mnuScopeDemo")).PerformClick();
-            main.GetType().GetMethod("UndockScope", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, [false]);
+            var dock = (Button)Field(main, "_btnDock");
+            dock.PerformClick();
             var w = (ScopeWindow)Field(main, "_scopeWindow");
             Pump(2000, () => w.Visible);
             Assert.True(w.Visible);
@@ -43,6 +46,11 @@ public class ScopeTests
             cw.PerformClick();
             Pump(3000, () => cw.BackColor != SystemColors.Control);
             Assert.NotEqual(SystemColors.Control, cw.BackColor);
+
+            // The same key, now Dock, puts the scope back under the logbook.
+            dock.PerformClick();
+            Assert.False(w.Visible);
+            Assert.Same(Field(main, "pnlOuter"), ((Control)Field(main, "_scopeBlock")).Parent);
         }
         finally
         {
