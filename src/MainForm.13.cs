@@ -499,7 +499,7 @@ namespace ShackAssistant
 
 
         // Hands a folder to the system's opener: Explorer on Windows, xdg-open under Mono on Linux.
-        private static void OpenFolder(string folder) =>
+        internal static void OpenFolder(string folder) =>
             Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : "explorer.exe", "\"" + folder + "\"");
 
         private void OpenLogbookLocation()

@@ -755,7 +755,7 @@ namespace ShackAssistant.Forms
             {
                 // The folder is created first, so it opens even before anything has been logged.
                 Directory.CreateDirectory(_rxLog.Folder);
-                Process.Start("explorer.exe", _rxLog.Folder);
+                MainForm.OpenFolder(_rxLog.Folder);
             }
             catch (Exception ex) { SetStatus("Could not open the folder: " + ex.Message); }
         }

@@ -188,7 +188,7 @@ internal class EntryMacroForm : Form {
 			// The folder is created first, so Explorer opens it even before any recording has been
 			// made.
 			Directory.CreateDirectory(_settings.WavFolder);
-			System.Diagnostics.Process.Start("explorer.exe", _settings.WavFolder);
+			MainForm.OpenFolder(_settings.WavFolder);
 		}
 		catch (Exception ex) {
 			MessageBox.Show(this, "Could not open the folder:" + Environment.NewLine + _settings.WavFolder

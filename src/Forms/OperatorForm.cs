@@ -139,7 +139,7 @@ internal sealed class OperatorForm : Form
 
     // Refreshes the note, so "(will be made)" now reads "(already there)".
     ShowFolder();
-    System.Diagnostics.Process.Start("explorer.exe", folder);
+    MainForm.OpenFolder(folder);
   }
 
   private void Accept()

@@ -1387,7 +1387,7 @@ namespace ShackAssistant.Forms
             try
             {
                 Directory.CreateDirectory(dir);
-                Process.Start("explorer.exe", dir);
+                MainForm.OpenFolder(dir);
             }
             catch
             {
