@@ -146,11 +146,17 @@ public partial class LogbookForm : Form
         internal void OnCellMouseDown(object? s, DataGridViewCellMouseEventArgs e)
         {
             // A right-click on an unselected row selects only that row. A right-click on a row
-            // that is already selected keeps a multi-row selection intact.
+            // that is already selected keeps a multi-row selection intact: Mono selects the
+            // clicked row alone after this handler, so the selection is put back after it.
             if (e.Button == MouseButtons.Right && e.RowIndex >= 0 && !owner._grid.Rows[e.RowIndex].Selected)
             {
                 owner._grid.ClearSelection();
                 owner._grid.Rows[e.RowIndex].Selected = true;
+            }
+            else if (e.Button == MouseButtons.Right && e.RowIndex >= 0)
+            {
+                var rows = owner._grid.SelectedRows.Cast<DataGridViewRow>().ToList();
+                owner.BeginInvoke(() => rows.ForEach(r => r.Selected = true));
             }
         }
         internal void OnImportClick(object? s, EventArgs e) => owner.ImportAdif();

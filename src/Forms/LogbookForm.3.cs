@@ -97,7 +97,7 @@ public partial class LogbookForm : Form
                         case "mysota": rec.MySotaRef = Refs.Join(value); break;
                         case "myiota": rec.MyIotaRef = Refs.Join(value); break;
                         case "qslsent":
-                            rec.QslSent = value;
+                            rec.QslSent = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked("qslsentdate"))
                             {
                                 if (value == "Yes") rec.QslSentDate = today;
@@ -107,7 +107,7 @@ public partial class LogbookForm : Form
                         case "qslsentdate": rec.QslSentDate = value; break;
                         case "qslsentvia": rec.QslSentVia = value; break;
                         case "qslrcvd":
-                            rec.QslReceived = value;
+                            rec.QslReceived = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked(""))
                             {
                                 if (value == "Yes") rec.QslReceivedDate = today;
@@ -117,7 +117,7 @@ public partial class LogbookForm : Form
                         case "qslrcvddate": rec.QslReceivedDate = value; break;
                         case "qslrcvdvia": rec.QslReceivedVia = value; break;
                         case "lotwsent":
-                            rec.LotwSent = value;
+                            rec.LotwSent = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked("lotwsentdate"))
                             {
                                 if (value == "Yes") rec.LotwSentDate = today;
@@ -126,7 +126,7 @@ public partial class LogbookForm : Form
                             break;
                         case "lotwsentdate": rec.LotwSentDate = value; break;
                         case "lotwrcvd":
-                            rec.LotwReceived = value;
+                            rec.LotwReceived = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked(""))
                             {
                                 if (value == "Yes") rec.LotwReceivedDate = today;
@@ -135,7 +135,7 @@ public partial class LogbookForm : Form
                             break;
                         case "lotwrcvddate": rec.LotwReceivedDate = value; break;
                         case "eqslsent":
-                            rec.EqslSent = value;
+                            rec.EqslSent = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked("eqslsentdate"))
                             {
                                 if (value == "Yes") rec.EqslSentDate = today;
@@ -144,7 +144,7 @@ public partial class LogbookForm : Form
                             break;
                         case "eqslsentdate": rec.EqslSentDate = value; break;
                         case "eqslrcvd":
-                            rec.EqslReceived = value;
+                            rec.EqslReceived = EditQsoForm.ConfirmCode(value);
                             if (!IsChecked(""))
                             {
                                 if (value == "Yes") rec.EqslReceivedDate = today;

@@ -360,17 +360,16 @@ public partial class LogbookForm : Form
     private void HideAllOptionalQsos_Click(object? sender, EventArgs e)
     {
         foreach (DataGridViewColumn c in _grid.Columns) c.Visible = false;
-        int i = 0;
         foreach (var c in DefaultColumns.Where(c => c.Visible))
         {
             var col = _grid.Columns[c.Name];
             col.Visible = true;
-            col.DisplayIndex = i++;
+            MoveLast(col);
         }
         SaveLayout();
     }
 
-    private void FindDuplicates(bool seconds, bool minutes, bool hours)
+    private void FindDuplicates(bool hours, bool minutes, bool seconds)
     {
         var st = new DuplicateDialogState { form = this, sc = DeviceDpi / 96f, groups = new(), rowToIdx = new(),
             palette = [Color.FromArgb(255, 240, 200), Color.FromArgb(210, 235, 255), Color.FromArgb(220, 245, 220), Color.FromArgb(245, 220, 245)] };
@@ -452,8 +451,8 @@ public partial class LogbookForm : Form
             if (choice.result == "all") add = st.newRecs.Concat(st.dupeRecs).ToList();
         }
         foreach (var r in add) _logbook.AddRecord(r);
-        Save();
         RefreshGrid();
+        // Saved once, by the main window on LogbookChanged.
         LogbookChanged?.Invoke();
         Notify($"{add.Count} QSO(s) imported.", "Import ADIF");
     }
@@ -692,6 +691,7 @@ public partial class LogbookForm : Form
     private async void CheckEqslConfirmations(bool all)
     {
         string user = _logbook.StationGet("EqslUser", "").Trim(), pass = _logbook.StationGet("EqslPassword", "");
+        if (user.Length == 0) user = MyCall;
         if (user.Length == 0 || pass.Length == 0) { Notify("Enter your eQSL user name and password in the station setup first.", "Check eQSL", MessageBoxIcon.Warning); return; }
         string since = all ? "" : _logbook.StationGet("EqslLastCheck", "");
         using var wait = ShowWait("Checking eQSL confirmations, please wait...");

@@ -160,8 +160,8 @@ public partial class LogbookForm : Form
         btnDown.Click += (_, __) => { int i = lstVis.SelectedIndex; if (i >= 0 && i < lstVis.Items.Count - 1) { lstVis.Items.Insert(i + 2, lstVis.Items[i]); lstVis.Items.RemoveAt(i); lstVis.SelectedIndex = i + 1; } };
         btnDefaults.Click += (_, __) => { HideAllOptionalQsos_Click(null, null!); dlg.DialogResult = DialogResult.OK; dlg.Tag = "defaults"; };
 
-        // On cancel the grid is left as it was and nothing is saved.
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        // Cancel leaves the grid as it was; Reset defaults has applied and saved the defaults itself.
+        if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Tag is "defaults") return;
 
         // Apply new layout
         var newOrder = lstVis.Items.Cast<string>().ToList();
@@ -172,12 +172,11 @@ public partial class LogbookForm : Form
 
         for (int i = 0; i < newOrder.Count; i++)
         {
-            // Headers with no matching column are skipped, and that skipped slot number is not
-            // reused.
+            // Headers with no matching column are skipped.
             if (!headerToName.TryGetValue(newOrder[i], out var name)) continue;
             var col = _grid.Columns[name]; if (col == null) continue;
             col.Visible = true;
-            col.DisplayIndex = i;
+            MoveLast(col);
         }
 
         SaveLayout();
@@ -271,7 +270,7 @@ public partial class LogbookForm : Form
             var col = _grid.Columns[names[i]];
             if (col == null) continue;
             col.Visible = true;
-            col.DisplayIndex = i;
+            MoveLast(col);
         }
         // Columns missing from the saved list are shown at the end.
         foreach (var n in new[] { "QslVia", "Contest", "State", "ArrlSect", "MyArrlSect" })
@@ -279,11 +278,18 @@ public partial class LogbookForm : Form
             if (!names.Contains(n))
             {
                 var col = _grid.Columns[n];
-                // Count - 1 moves the column to the last position, so each one added here goes
-                // after the one before it.
-                if (col != null) { col.Visible = true; col.DisplayIndex = _grid.Columns.Count - 1; }
+                if (col != null) { col.Visible = true; MoveLast(col); }
             }
         }
+    }
+
+    /// <summary>Moves a column behind all others, so columns moved in turn stand in that order.
+    /// Count - 1 does it on .NET; Mono sorts the two columns that then share that index either
+    /// way round, but takes an index past the end, which puts the column last.</summary>
+    private void MoveLast(DataGridViewColumn col)
+    {
+        col.DisplayIndex = _grid.Columns.Count - 1;
+        if (col.DisplayIndex < _grid.Columns.Count - 1) col.DisplayIndex = _grid.Columns.Count;
     }
 
     private void Save()

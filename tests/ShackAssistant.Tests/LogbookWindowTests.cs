@@ -104,24 +104,35 @@ public class LogbookWindowTests : IDisposable
     }
 
     [Fact]
-    public void BulkEditSetsTheModeOfTheSelectedQsos()
+    public void BulkEditFromTheContextMenuSetsTheModeAndQslCodeOfTheSelectedQsos()
     {
         var log = ThreeQsos();
         using var form = Open(log);
         var grid = All(form).OfType<DataGridView>().Single();
         grid.ClearSelection();
         grid.Rows[0].Selected = grid.Rows[1].Selected = true;
+        // A right-click on a selected row, as the mouse gives it, keeps both rows selected.
+        var cell = grid.GetCellDisplayRectangle(2, 0, false);
+        typeof(DataGridView).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(grid, [new MouseEventArgs(MouseButtons.Right, 1, cell.X + 5, cell.Y + 5, 0)]);
+        Application.DoEvents();
 
-        Modal(() => Call(form, "BulkEdit"), ("Bulk Edit", dlg =>
+        Modal(() => grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Bulk Edit...").PerformClick(), ("Bulk Edit", dlg =>
         {
-            var mode = All(dlg).OfType<CheckBox>().First(c => c.Text == "Mode");
-            mode.Checked = true;
-            var box = All(dlg).OfType<ComboBox>().First(c => c.Location.Y == mode.Location.Y && c.Left > mode.Left);
-            box.SelectedItem = "RTTY";
+            void Pick(string field, string value)
+            {
+                var check = All(dlg).OfType<CheckBox>().First(c => c.Text == field);
+                check.Checked = true;
+                All(dlg).OfType<ComboBox>().First(c => c.Location.Y == check.Location.Y && c.Left > check.Left).SelectedItem = value;
+            }
+            Pick("Mode", "RTTY");
+            Pick("QSL sent", "Queued");
             ButtonOf(dlg, "Apply").PerformClick();
         }));
 
-        Assert.Equal("RTTY RTTY FT8", string.Join(" ", log.Records.OrderByDescending(r => r.Date).Select(r => r.Mode)));
+        var byDate = log.Records.OrderByDescending(r => r.Date).ToList();
+        Assert.Equal("RTTY RTTY FT8", string.Join(" ", byDate.Select(r => r.Mode)));
+        Assert.Equal("Q Q ", string.Join(" ", byDate.Select(r => r.QslSent)));
     }
 
     [Fact]
@@ -129,16 +140,54 @@ public class LogbookWindowTests : IDisposable
     {
         var log = ThreeQsos();
         log.Records.Add(Qso("G4BBB", "2024-01-03", "11:00", "SSB", "Bob"));
+        log.Records.Add(Qso("G4BBB", "2024-01-03", "11:01", "SSB"));
         using var form = Open(log);
 
-        Modal(() => Call(form, "FindDuplicates", true, true, false), ("Find Duplicates", dlg =>
+        // The window opens the dialog comparing hour and minute, so 11:01 is not a duplicate of 11:00.
+        int found = 0;
+        Modal(() => ButtonOf(form, "Duplicates...").PerformClick(), ("Find Duplicates", dlg =>
         {
-            Assert.Equal(2, All(dlg).OfType<DataGridView>().Single().RowCount);
+            found = All(dlg).OfType<DataGridView>().Single().RowCount;
             ButtonOf(dlg, "Keep Most Complete").PerformClick();
         }));
 
-        Assert.Equal(3, log.Records.Count);
-        Assert.Equal("Bob", log.Records.Single(r => r.Callsign == "G4BBB").Name);
+        Assert.Equal((2, 4), (found, log.Records.Count));
+        Assert.Equal("Bob", log.Records.Single(r => r.Callsign == "G4BBB" && r.Time == "11:00").Name);
+    }
+
+    [Fact]
+    public void ColumnsComeBackInTheSavedOrderAndResetToTheDefaults()
+    {
+        var settings = new AppSettings();
+        settings.Set("LogbookLayout", "visible_columns", "Mode,Callsign,Date");
+        settings.Save();
+        using var form = Open(ThreeQsos());
+        var grid = All(form).OfType<DataGridView>().Single();
+        string Shown() => string.Join(",", grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Select(c => c.Name));
+        Assert.Equal("Mode,Callsign,Date,QslVia,Contest,State,ArrlSect,MyArrlSect", Shown());
+
+        Modal(() => ButtonOf(form, "Columns...").PerformClick(), ("Customize Column Layout", dlg => ButtonOf(dlg, "Reset defaults").PerformClick()));
+
+        Assert.Equal("Date,Time,Callsign,Name,Band,Mode,Frequency,Sent,Received,Locator,Country,QslSent,QslReceived,LotwReceived,Comment", Shown());
+    }
+
+    [Fact]
+    public void EqslCheckWithABlankEqslUserLogsInAsTheStationAndMarksTheQso()
+    {
+        using var web = OnlineTests.Web();
+        web.EqslInbox.Enqueue("<CALL:6>DL1ABC<QSO_DATE:8>20240102<TIME_ON:4>1000<BAND:3>20m<MODE:2>CW<QSL_RCVD:1>Y<EOR>");
+        var log = ThreeQsos();
+        log.Station["Callsign"] = "PA3TST";
+        log.Station["EqslPassword"] = "pw";
+        using var form = Open(log);
+
+        Modal(() =>
+        {
+            ButtonOf(form, "eQSL").PerformClick();
+            Assert.True(OnlineTests.Pump(() => log.Records[0].EqslReceived == "Y"));
+        });
+
+        Assert.Equal("", log.Records[1].EqslReceived);
     }
 
     [Fact]

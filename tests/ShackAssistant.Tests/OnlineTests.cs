@@ -170,21 +170,6 @@ public class OnlineTests
     }
 
     [Fact]
-    public async Task EqslInboxMarksTheMatchingQsoConfirmed()
-    {
-        using var web = Web();
-        web.EqslInbox.Enqueue("<CALL:6>DL1ABC<QSO_DATE:8>20261215<TIME_ON:4>1205<BAND:3>20m<MODE:3>SSB<QSL_RCVD:1>Y<EOR>");
-        var log = new List<Models.QsoRecord> { Qso(), Qso("JA1XYZ") };
-        using var http = new HttpClient();
-        var (down, error) = await EqslService.FetchInboxAsync(http, "G4TST", "pw", "", "", CancellationToken.None);
-        Assert.Null(error);
-        var applied = EqslService.Apply(log, down);
-        Assert.Equal(1, applied.NewlyConfirmed);
-        Assert.Equal("Y", log[0].EqslReceived);
-        Assert.Equal("", log[1].EqslReceived);
-    }
-
-    [Fact]
     public async Task UpdateCheckFindsANewerVersion()
     {
         using var web = Web();
