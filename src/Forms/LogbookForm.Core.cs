@@ -288,9 +288,9 @@ public partial class LogbookForm : Form
 
     private void OpenQslQueue()
     {
-        var queue = new QslQueueForm(_logbook, _settings, () => { Save(); RefreshGrid(); UpdateQueueButton(); LogbookChanged?.Invoke(); }, _dxcc);
-        queue.FormClosed += (_, _) => UpdateQueueButton();
-        queue.Show(this);
+        using var queue = new QslQueueForm(_logbook, _settings, () => { Save(); RefreshGrid(); UpdateQueueButton(); LogbookChanged?.Invoke(); }, _dxcc);
+        queue.ShowDialog(this);
+        UpdateQueueButton();
     }
 
     private void EditSelected()
