@@ -96,8 +96,9 @@ public class AudioTests
         var wave = BleepsModem.Modulate(BleepsCode.Encode("n0call", "hello from the test bench 73", BleepsSpeed.Normal), 1000, 0.5, BleepsSpeed.Normal);
         var rnd = new Random(7);
         var air = new float[48000 + wave.Length + 48000 * 3];
+        // Band noise, the message, then the silence of a recording that has ended.
         for (int i = 0; i < air.Length; i++)
-            air[i] = (float)(0.05 * (rnd.NextDouble() - 0.5)) + (i >= 48000 && i < 48000 + wave.Length ? wave[i - 48000] : 0);
+            air[i] = i < 48000 + wave.Length ? (float)(0.05 * (rnd.NextDouble() - 0.5)) + (i >= 48000 ? wave[i - 48000] : 0) : 0;
         var rx = new BleepsReceiver(30) { Threads = 1, Speeds = [BleepsSpeed.Normal] };
         Feed(rx.Feed, air);
         rx.Flush();

@@ -278,7 +278,7 @@ public sealed class BleepsDecoder
     {
         if (Late)
             return _bytes.Count == 0 ? null : new BleepsCode.Decoded(null, Encoding.UTF8.GetString(_bytes.ToArray()), false);
-        if (_bytes.Count == 0 || _bytes.Count < _bytes[0] + 1) return null;
+        if (_bytes.Count == 0 || _bytes[0] == 0 || _bytes.Count < _bytes[0] + 1) return null;
         int callLen = _bytes[0];
         string call = Encoding.ASCII.GetString(_bytes.ToArray(), 1, callLen);
         string text = "";
