@@ -62,15 +62,12 @@ public sealed partial class CwWindow : Form
     void ApplyColours()
     {
         var f = _colours.TextFont();
-        var old = _paneFont;
         _txtDecoded.Font = f;
         _charWidth = 0;
         _txtSend.Font    = f;
         _txStrikeFont?.Dispose();
         _txStrikeFont = null;                       // rebuilt lazily at the new size
         _paneFont = f;
-        // The old font is disposed only after both boxes have moved to the new one.
-        old?.Dispose();
 
         _txtDecoded.BackColor = _colours.ReceivedBack;
         _txtDecoded.ForeColor = _colours.ReceivedText;
