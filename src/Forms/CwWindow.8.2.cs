@@ -19,19 +19,6 @@ namespace ShackAssistant.Forms
     /// </summary>
     public sealed partial class CwWindow : Form
     {
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                _ui.Dispose();
-                _wfClock.Dispose();
-                _tips.Dispose();
-                _txStrikeFont?.Dispose();
-                _paneFont?.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
         private static readonly Color MacroGround = Color.FromArgb(206, 206, 206);
 
         private static readonly Color RxGreen = Color.FromArgb(120, 200, 120);

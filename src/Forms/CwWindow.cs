@@ -18,6 +18,19 @@ namespace ShackAssistant.Forms
 {
     public sealed partial class CwWindow : Form
     {
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _ui.Dispose();
+                _wfClock.Dispose();
+                _tips.Dispose();
+                _txStrikeFont?.Dispose();
+                _paneFont?.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         // ---------------------------------------------------------------- Bleeps (group chat)
 
         private BleepsPanel _bleepsPanel;
