@@ -275,7 +275,7 @@ public sealed partial class CwWindow : Form
         _cwView.Controls.Add(grip);
         _cwView.Controls.Add(ctrl);
         _cwView.Controls.Add(_wfHost);
-        _cwOnly = [txBar, grip, ctrl];
+        _cwOnly = [modeHost, txBar, grip, ctrl];
         Controls.Add(_cwView);
         Controls.Add(_qlogHost);
         Controls.Add(_statusBar);
