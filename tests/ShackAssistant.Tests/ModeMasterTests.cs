@@ -18,11 +18,11 @@ public class ModeMasterTests
     private static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    private static CwWindow Open(AppSettings s, KeyMode mode, Func<CwLogEntry, string?>? logQso = null)
+    private static CwWindow Open(AppSettings s, KeyMode mode, Func<CwLogEntry, string?>? logQso = null, Func<string, bool>? knownPrefix = null)
     {
         s.Set("cw", "key_mode", mode.ToString());
         s.Set("cw", "afsk_alc_seen", true);
-        var w = new CwWindow(s, new PttController(s, () => null, "ptt_cw"), new PttController(s, () => null, "ptt_rtty"), logQso);
+        var w = new CwWindow(s, new PttController(s, () => null, "ptt_cw"), new PttController(s, () => null, "ptt_rtty"), logQso, knownPrefix: knownPrefix);
         w.Show();
         Application.DoEvents();
         return w;
@@ -103,6 +103,38 @@ public class ModeMasterTests
         }
         finally
         {
+            w.Close();
+            Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void SkimmerTabListsEachStationWithItsCallAtItsPitch()
+    {
+        using var one = new CwKeyer { Wpm = 22, ToneHz = 700, PttLeadMs = 300 };
+        using var two = new CwKeyer { Wpm = 25, ToneHz = 1200, PttLeadMs = 300 };
+        var a = one.RenderSamples(string.Concat(Enumerable.Repeat("CQ CQ DE DL1ABC DL1ABC K ", 4)));
+        var b = two.RenderSamples(string.Concat(Enumerable.Repeat("CQ TEST K1XYZ K1XYZ TEST ", 4)));
+        string path = Wav(OnAir(Enumerable.Range(0, Math.Max(a.Length, b.Length))
+            .Select(i => (short)(((i < a.Length ? a[i] : 0) + (i < b.Length ? b[i] : 0)) / 2)).ToArray()));
+        Environment.SetEnvironmentVariable("SHACK_WAVE_IN", path);
+        var w = Open(new AppSettings(), KeyMode.CwAfsk, knownPrefix: call => call is "DL1ABC" or "K1XYZ");
+        try
+        {
+            Field<TabControl>(w, "_view").SelectedIndex = 2;
+            Application.DoEvents();
+            // The skimmer page takes the place of the mode panels, which step aside.
+            Assert.False(Field<SplitContainer>(w, "_split").Parent!.Visible);
+            var skim = Field<CwSkimmer>(w, "_skimmer");
+            bool Heard(double hz, string call) => skim.Stations().Any(s => Math.Abs(s.Hz - hz) < 15 && s.Call == call);
+            Assert.True(Until(() => Heard(700, "DL1ABC") && Heard(1200, "K1XYZ"), 45000),
+                string.Join(" | ", skim.Stations().Select(s => $"{s.Hz:0} {s.Call} {s.Text}")));
+        }
+        finally
+        {
+            // The tab is saved: the next window opens on the waterfall again.
+            Field<TabControl>(w, "_view").SelectedIndex = 0;
             w.Close();
             Environment.SetEnvironmentVariable("SHACK_WAVE_IN", null);
             File.Delete(path);

@@ -96,7 +96,7 @@ public sealed class CwDecoder
     private int _rate, _perStep;
     private double _stepMs, _filterHz, _phase;
     private bool _filterWindowed;
-    private double _accI, _accQ;
+    private double _accI, _accQ, _nextI, _nextQ;
     private int _accN;
     private double[] _taps = [1];
     private double[] _histI = [0], _histQ = [0];
@@ -104,6 +104,8 @@ public sealed class CwDecoder
     private long _steps;
     private double _t;                        // ms since start
     private double _noise = 1e-12, _sig = 1e-12, _warm;
+    private int _quiet;                       // steps in a row far under the noise level, and their sum
+    private double _quietSum;
 
     private bool _raw, _mark;                 // raw level and debounced key
     private double _rawSince, _edgeAt;
@@ -127,12 +129,18 @@ public sealed class CwDecoder
         double dc = Math.Cos(step), ds = Math.Sin(step);
         foreach (float s in samples)
         {
-            _accI += s * c;
-            _accQ -= s * sn;
+            // Each sample counts in two steps, falling through this one and rising into the next: a
+            // triangle two steps long, which keeps a tone a step rate (1 kHz) away from folding onto
+            // this one.
+            double up = (_accN + 0.5) / _perStep;
+            _accI += s * c * (1 - up);
+            _accQ -= s * sn * (1 - up);
+            _nextI += s * c * up;
+            _nextQ -= s * sn * up;
             (c, sn) = (c * dc - sn * ds, sn * dc + c * ds);
             if (++_accN < _perStep) continue;
-            Step(_accI / _accN, _accQ / _accN);
-            _accI = _accQ = 0;
+            Step(_accI / _perStep, _accQ / _perStep);
+            (_accI, _accQ, _nextI, _nextQ) = (_nextI, _nextQ, 0, 0);
             _accN = 0;
         }
         _phase = (_phase + step * samples.Length) % (2 * Math.PI);
@@ -196,6 +204,10 @@ public sealed class CwDecoder
         }
 
         double thr = Math.Pow(10, ThresholdDb / 10.0);
+        // A noise level taken on a signal (a decoder started during a mark) would never let it key: 50 ms in a
+        // row far under that level, which noise does not give, measure it again.
+        if (p < _noise / thr) { _quietSum += p; if (++_quiet >= 50) { _noise = Math.Max(1e-12, _quietSum / _quiet); _quiet = 0; _quietSum = 0; } }
+        else { _quiet = 0; _quietSum = 0; }
         bool raw = _raw ? p > Decide / 1.4 : p > Math.Max(_noise * thr, Decide * 1.4);
         if (!_raw && !_mark && p < _noise * thr)
             _noise = Math.Max(1e-12, _noise + (p - _noise) / 500);
@@ -306,14 +318,15 @@ public sealed class CwDecoder
         _weighed?.Reset();
         _dotMs = PriorDotMs;
         _noise = _sig = 1e-12;
-        _warm = 0;
+        _warm = _quietSum = 0;
+        _quiet = 0;
         _steps = 0;
         _raw = _mark = false;
         _rawSince = _edgeAt = _t;
         _wordDone = true;
         _pendingSpace = _printed = _heard = false;
         _rate = 0;
-        _accI = _accQ = 0;
+        _accI = _accQ = _nextI = _nextQ = 0;
         _accN = 0;
     }
 }
