@@ -174,6 +174,11 @@ public class LogbookWindowTests : IDisposable
     [Fact]
     public void EqslCheckWithABlankEqslUserLogsInAsTheStationAndMarksTheQso()
     {
+        // Mono's WinForms posts each await's continuation to one control, made on the first thread
+        // that made a form; xunit may run this test on another, so one is made on this thread.
+        var here = new Control();
+        here.CreateControl();
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, here);
         using var web = OnlineTests.Web();
         web.EqslInbox.Enqueue("<CALL:6>DL1ABC<QSO_DATE:8>20240102<TIME_ON:4>1000<BAND:3>20m<MODE:2>CW<QSL_RCVD:1>Y<EOR>");
         var log = ThreeQsos();
