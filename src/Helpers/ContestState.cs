@@ -680,6 +680,7 @@ public sealed class ContestState
             // Stepping forward on a shared log lets go of the held number without giving it back
             // and takes a fresh one from the shared counter.
             _reserved = null;
+            ApplyPendingRules();
             Reserve();
             return true;
         }
