@@ -275,45 +275,46 @@ public class ModeMasterTests
         catch (ArgumentException) { return false; }
     }
 
-    [Fact]
-    public void SstvWavDecodesIntoTheGallery()
+    // Decodes the WAV through the window's own file decoder, waits for the new picture that fits
+    // the pattern in the gallery, and hands it to the check.
+    private static void DecodeIntoGallery(KeyMode mode, string path, string pattern, Action<string> check)
     {
-        var mode = SstvModes.ByName("Robot 36");
-        using var picture = Bars(mode.Width, mode.Lines);
-        string path = Wav(OnAir(SstvEncoder.Encode(mode, picture)));
         string gallery = CwWindow.SstvFolder("rx");
-        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png") : [];
-        var w = Open(new AppSettings(), KeyMode.Sstv);
+        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, pattern) : [];
+        var w = Open(new AppSettings(), mode);
         try
         {
             typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
-            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_wav.png").Except(before).ToArray() : [];
+            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, pattern).Except(before).ToArray() : [];
             Assert.True(Until(() => Added() is { Length: > 0 } a && Written(a[0]), 30000), "nothing in the gallery");
-            using var got = new Bitmap(Added()[0]);
-            AssertBars(got);
+            check(Added()[0]);
             foreach (var f in Added()) File.Delete(f);
         }
         finally { w.Close(); File.Delete(path); }
     }
 
     [Fact]
+    public void SstvWavDecodesIntoTheGallery()
+    {
+        var mode = SstvModes.ByName("Robot 36");
+        using var picture = Bars(mode.Width, mode.Lines);
+        DecodeIntoGallery(KeyMode.Sstv, Wav(OnAir(SstvEncoder.Encode(mode, picture))), "*_wav.png", png =>
+        {
+            using var got = new Bitmap(png);
+            AssertBars(got);
+        });
+    }
+
+    [Fact]
     public void KgStvWavDecodesIntoTheGalleryNamedWithTheSendersCall()
     {
         using var picture = Bars(320, 240);
-        string path = Wav(OnAir(KgStvEncoder.Encode(picture, "N0CALL", conv: true).Samples));
-        string gallery = CwWindow.SstvFolder("rx");
-        var before = Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_N0CALL.png") : [];
-        var w = Open(new AppSettings(), KeyMode.KgStv);
-        try
+        DecodeIntoGallery(KeyMode.KgStv, Wav(OnAir(KgStvEncoder.Encode(picture, "N0CALL", conv: true).Samples)), "*_N0CALL.png", png =>
         {
-            typeof(CwWindow).GetMethod("DecodeSstvWavFile", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(w, [path]);
-            string[] Added() => Directory.Exists(gallery) ? Directory.GetFiles(gallery, "*_N0CALL.png").Except(before).ToArray() : [];
-            Assert.True(Until(() => Added() is { Length: > 0 } a && Written(a[0]), 30000), "nothing in the gallery");
-            Assert.Contains("_wav_N0CALL", Added()[0]);
-            using (var got = new Bitmap(Added()[0])) AssertBars(got);
-            foreach (var f in Added()) File.Delete(f);
-        }
-        finally { w.Close(); File.Delete(path); }
+            Assert.Contains("_wav_N0CALL", png);
+            using var got = new Bitmap(png);
+            AssertBars(got);
+        });
     }
 
     [Fact]
