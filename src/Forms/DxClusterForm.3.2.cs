@@ -178,13 +178,14 @@ namespace ShackAssistant.Forms
             };
             pnlRight.Controls.Add(grpAlert);
 
-            // Layout: [Edit Filter] [Clear Alerts] [Play sound on alert]
-            var btnEditFilter  = new Button { Text = "✏️ Edit Filter",  Left = 6, Top = 20, Width = 104, Height = 24, FlatStyle = FlatStyle.Flat};
+            // Layout: [Edit Filter] [Clear Alerts] [Play sound on alert]; 25 px high, as under Mono a
+            // 24 px key drops a 9 pt label whose emoji comes from the taller Symbola font.
+            var btnEditFilter  = new Button { Text = "✏️ Edit Filter",  Left = 6, Top = 20, Width = 104, Height = 25, FlatStyle = FlatStyle.Flat};
             btnEditFilter.FlatAppearance.BorderSize = 1;
             btnEditFilter.Click += (_, _) => OpenAlertConfig();
             grpAlert.Controls.Add(btnEditFilter);
 
-            var btnClearAlerts = new Button { Text = "🗑️ Clear Alerts", Left = 112, Top = 20, Width = 104, Height = 24, FlatStyle = FlatStyle.Flat};
+            var btnClearAlerts = new Button { Text = "🗑️ Clear Alerts", Left = 112, Top = 20, Width = 104, Height = 25, FlatStyle = FlatStyle.Flat};
             btnClearAlerts.FlatAppearance.BorderSize = 1;
             // This empties the alert list, then UpdateAlerts redraws the grid from it, so both
             // stay in step.

@@ -54,8 +54,8 @@ public sealed class WebStandIn : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         Address = $"http://127.0.0.1:{port}";
-        // The country file the program ships is the one the stand-in hands out.
-        string cty = Path.Combine(AppContext.BaseDirectory, "data", "cty.dat");
+        // The country file the program ships (beside this assembly) is the one the stand-in hands out.
+        string cty = Path.Combine(Path.GetDirectoryName(typeof(WebStandIn).Assembly.Location)!, "data", "cty.dat");
         if (File.Exists(cty)) Files["www.country-files.com/bigcty/cty.dat"] = File.ReadAllBytes(cty);
         _http.Prefixes.Add(Address + "/");
         _http.Start();
@@ -120,7 +120,10 @@ public sealed class WebStandIn : IDisposable
                 Reply(ctx, 200, $"RESULT=OK&LOGID={Uploads.Count}&COUNT={Records(adif ?? "")}");
                 return;
             case "clublog.org":
-                if (form.Count > 0 && (!form.TryGetValue("password", out var clp) || clp != _secret)) { Reply(ctx, 403, "Invalid login"); return; }
+                // realtime.php posts a plain form, getmatches.php asks by query; putlogs.php sends a multipart field.
+                string clp = form.TryGetValue("password", out var f) || q.TryGetValue("password", out f) ? f
+                    : Regex.Match(body, "name=\"?password\"?[^\r\n]*\r\n(?:[^\r\n]+\r\n)*\r\n([^\r\n]*)").Groups[1].Value;
+                if (clp != _secret) { Reply(ctx, 403, "Invalid login"); return; }
                 Uploads.Enqueue((host, form.TryGetValue("adif", out var cla) ? cla : body));
                 Reply(ctx, 200, "OK");
                 return;
