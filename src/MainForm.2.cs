@@ -278,9 +278,13 @@ namespace ShackAssistant
                     return _serials.Next(SerialsInLog(tpl));
                 },
                 SharesSerials = () => _peers != null || _logStore is NetworkLogStore,
-                ReservationDropped = () =>
+                ReservationDropped = wiped =>
                 {
                     _serials.Drop();
+                    // A wiped entry's claim on a network logbook goes back to the server, so the
+                    // next entry gets the same number.
+                    if (wiped is long n && _peers == null && _logStore is NetworkLogStore store)
+                        store.ReleaseSerial(n);
                     PushPeerAdvert();
                     _peers?.Beacon();
                 }

@@ -58,8 +58,9 @@ public sealed class ContestState
     /// <summary>Whether the selected log is one whose serials are shared with another station.</summary>
     public System.Func<bool>? SharesSerials;
 
-    /// <summary>Fires when a logged or wiped contact lets go of its reserved shared serial.</summary>
-    public System.Action? ReservationDropped;
+    /// <summary>Fires when a logged or wiped contact lets go of its reserved shared serial; a wiped
+    /// one passes the number it gives back, a logged one null, as its number stays in use.</summary>
+    public System.Action<long?>? ReservationDropped;
 
     /// <summary>Saves the logbook with the contest in it.</summary>
     public System.Action? SaveLog;
@@ -530,10 +531,10 @@ public sealed class ContestState
 
     public void DropReservation()
     {
-        bool held = _reserved is not null;
+        string? held = _reserved;
         _reserved = null;
         // A wiped entry gives its held serial back to the shared count.
-        if (held) ReservationDropped?.Invoke();
+        if (held is not null) ReservationDropped?.Invoke(long.TryParse(held, out long n) ? n : null);
         ApplyPendingRules();
     }
 
@@ -697,7 +698,7 @@ public sealed class ContestState
         if (SharedSerials)
         {
             _reserved = null;
-            ReservationDropped?.Invoke();
+            ReservationDropped?.Invoke(null);
             // Pending rules are applied after the logged contact lets go of its serial, so that
             // contact was logged under the rules it was entered with.
             ApplyPendingRules();

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
@@ -121,21 +122,39 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
         var contestBook = LogBook.New();
         contestBook.Contest = new ContestProfile { Name = "SERIAL", SourceFile = "Serial.ctd" };
         contestBook.Save(path);
-        var mf = Open();
+        var server = new NetworkTarget("127.0.0.1", 3306, "sa_test", "sa_test", "");
+        var (database, error) = NetworkLogbookForm.Create(server, "t" + Guid.NewGuid().ToString("N").Substring(0, 10), contestBook);
+        Assert.Null(error);
+        var net = server with { Database = database };
+        List<string> WipedTwice(Action<MainForm> openLog)
+        {
+            var mf = Open();
+            try
+            {
+                openLog(mf);
+                var sent = new List<string>();
+                foreach (var call in new[] { "DL1ABC", "G4XYZ" })
+                {
+                    F<TextBox>(mf, "txtCallsign").Text = call;
+                    Call(mf, "ReserveSerial");      // leaving the call box holds a serial
+                    sent.Add(mf.Contest.Rendered);
+                    Call(mf, "RunEntryMacro", 11);  // F12: <WIPE>
+                }
+                return sent;
+            }
+            finally { mf.Close(); mf.Dispose(); }
+        }
         try
         {
-            Call(mf, "LoadLogbookFile", path, true);
-            var sent = new List<string>();
-            foreach (var call in new[] { "DL1ABC", "G4XYZ" })
+            // With the peer link's port taken, the network logbook's server hands out the serials.
+            using (var port = new UdpClient { ExclusiveAddressUse = true })
             {
-                F<TextBox>(mf, "txtCallsign").Text = call;
-                Call(mf, "ReserveSerial");      // leaving the call box holds a serial
-                sent.Add(mf.Contest.Rendered);
-                Call(mf, "RunEntryMacro", 11);  // F12: <WIPE>
+                port.Client.Bind(new IPEndPoint(IPAddress.Any, 47730));
+                Assert.Equal(["001", "001"], WipedTwice(mf => Call(mf, "OpenStore", new NetworkLogStore(net), net.Uri, false)));
             }
-            Assert.Equal(["001", "001"], sent);
+            Assert.Equal(["001", "001"], WipedTwice(mf => Call(mf, "LoadLogbookFile", path, true)));
         }
-        finally { mf.Close(); mf.Dispose(); }
+        finally { NetworkLogStore.DropDatabase(server, database); }
     }
 
     [Fact]
