@@ -368,6 +368,8 @@ public sealed partial class CwWindow : Form
             _chkHorizontal.Left = _chkVertical.Right + 2;
             divWfSpeed.SendToBack();
             int orientEnd = _chkHorizontal.Right + 2;
+            // The whole row: up to the orientation keys, then the speed label and box side by side.
+            _colourRowNeed = orientEnd + 2 + lblWfSpeed.Width + 2 + _cboWfSpeed.Width + 2;
             divOrient.Visible = divOrient.Left > orientEnd;
 
             var (gStart, gEnd) = divOrient.Visible ? (divOrient.Right + 2, bar.Width) : (orientEnd, bar.Width);
@@ -764,7 +766,7 @@ public sealed partial class CwWindow : Form
         string rigMode = _sstvMode
             ? SstvFrequencies.RigMode(SstvFrequencies.SideFor(known.FreqHz / 1e6, known.Mode), SstvFrequencies.UseData(_settings))
             : Info.Audio
-                ? SpotMode.ForRig(_rttyMode ? RttyHeader : "DATA", known.FreqHz / 1e6, _settings.SpotDataAsPkt, false, _settings.RttyAfskUsb, false)
+                ? SpotMode.ForRig(_rttyMode ? RttyHeader : "DATA", known.FreqHz / 1e6, _settings.SpotDataAsPkt, false, true, _settings.RttyAfskUsb, false)
                 : (_rttyMode ? RttyHeader : CwHeader);
         // The comparison ignores case and surrounding spaces, so a rig already on the mode is not
         // set again.

@@ -505,7 +505,7 @@ namespace ShackAssistant.Forms
             _tuneRig?.Invoke((long)Math.Round(f.MHz * 1e6));
             // The mode is worked out even when the rig mode is not set, because the status line
             // shows it.
-            var mode = Helpers.SpotMode.ForRig("DATA", f.MHz, _settings.SpotDataAsPkt, false, _settings.RttyAfskUsb, false);
+            var mode = Helpers.SpotMode.ForRig("DATA", f.MHz, _settings.SpotDataAsPkt, false, false, _settings.RttyAfskUsb, false);
             // Setting the rig mode is on unless the setting turns it off.
             if (_settings.GetBool("bleeps", "mode_sets_rig", true))
                 _setRigMode?.Invoke(mode);

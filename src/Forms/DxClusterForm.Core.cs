@@ -657,7 +657,7 @@ public sealed partial class DxClusterForm
     internal void FireSpotClicked(DxSpot s)
     {
         string kind = KindOf(s);
-        string mode = SpotMode.ForRig(kind, s.Freq, _settings.SpotDataAsPkt, false, _settings.RttyAfskUsb, false);
+        string mode = SpotMode.ForRig(kind, s.Freq, _settings.SpotDataAsPkt, false, !_settings.RttyKeysFsk, _settings.RttyAfskUsb, false);
         _onSpotClicked?.Invoke(s.Dx, s.Freq, mode, kind);
     }
 

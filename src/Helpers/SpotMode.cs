@@ -5,18 +5,19 @@ namespace ShackAssistant.Helpers;
 public static class SpotMode
 {
     /// <summary>The Hamlib mode for a spot mode word (CW, SSB, FM, AM, RTTY, DATA/Digital, FT8...) at
-    /// <paramref name="mhz"/>: sideband by band (LSB below 10 MHz, but USB on 60 m), data as PKTUSB/PKTLSB
-    /// or plain USB/LSB, RTTY as the rig's RTTY mode or as AFSK data when <paramref name="rttyAfskUsb"/>.</summary>
-    public static string ForRig(string spotMode, double mhz, bool dataAsPkt, bool cwReverse, bool rttyAfskUsb, bool rttyReverse)
+    /// <paramref name="mhz"/>: sideband by band (LSB below 10 MHz, but USB on 60 m), data as PKTUSB or
+    /// plain USB on every band, RTTY as the rig's RTTY mode (FSK) or, when <paramref name="rttyAfsk"/>, as
+    /// AFSK data on the side <paramref name="rttyAfskUsb"/> picks (PKTUSB/PKTLSB, or USB/LSB).</summary>
+    public static string ForRig(string spotMode, double mhz, bool dataAsPkt, bool cwReverse, bool rttyAfsk, bool rttyAfskUsb, bool rttyReverse)
     {
         string m = (spotMode ?? "").Trim().ToUpperInvariant();
         bool lower = mhz < 10 && !(mhz >= 5.25 && mhz <= 5.45);
         string side = lower ? "LSB" : "USB";
-        string data = dataAsPkt ? "PKT" + (lower ? "LSB" : "USB") : side;
+        string pkt = dataAsPkt ? "PKT" : "", data = pkt + "USB";
         return m switch
         {
             "CW" => cwReverse ? "CWR" : "CW",
-            "RTTY" => rttyAfskUsb ? (dataAsPkt ? "PKTUSB" : "USB") : rttyReverse ? "RTTYR" : "RTTY",
+            "RTTY" => rttyAfsk ? pkt + (rttyAfskUsb ? "USB" : "LSB") : rttyReverse ? "RTTYR" : "RTTY",
             "FM" => "FM",
             "AM" => "AM",
             "SSB" or "PHONE" or "" => side,

@@ -18,11 +18,13 @@ public class ModeMasterTests
     private static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
 
-    private static CwWindow Open(AppSettings s, KeyMode mode, Func<CwLogEntry, string?>? logQso = null, Func<string, bool>? knownPrefix = null)
+    private static CwWindow Open(AppSettings s, KeyMode mode, Func<CwLogEntry, string?>? logQso = null, Func<string, bool>? knownPrefix = null,
+        Func<(bool, long, string)>? rigState = null, Action<string>? setRigMode = null)
     {
         s.Set("cw", "key_mode", mode.ToString());
         s.Set("cw", "afsk_alc_seen", true);
-        var w = new CwWindow(s, new PttController(s, () => null, "ptt_cw"), new PttController(s, () => null, "ptt_rtty"), logQso, knownPrefix: knownPrefix);
+        var w = new CwWindow(s, new PttController(s, () => null, "ptt_cw"), new PttController(s, () => null, "ptt_rtty"), logQso,
+            knownPrefix: knownPrefix, rigState: rigState, setRigMode: setRigMode);
         w.Show();
         Application.DoEvents();
         return w;
@@ -74,6 +76,26 @@ public class ModeMasterTests
             w.Close();
         }
         finally { main.Dispose(); }
+    }
+
+    [Fact]
+    public void AfskModesPutTheRigInTheirDataMode()
+    {
+        var set = new List<string>();
+        string rig = "USB";
+        var w = Open(new AppSettings(), KeyMode.Cw, rigState: () => (true, 3_580_000L, rig), setRigMode: m => set.Add(rig = m));
+        try
+        {
+            var box = Field<ComboBox>(w, "_cboMode");
+            foreach (var mode in new[] { KeyMode.CwAfsk, KeyMode.RttyAfsk })
+            {
+                box.SelectedItem = box.Items.Cast<object>().First(i => i.GetType().GetProperty("Mode")?.GetValue(i) is KeyMode m && m == mode);
+                Application.DoEvents();
+            }
+            // On 80 m too: CW-AFSK in the data mode, RTTY-AFSK in its own (PKTLSB by default), not the FSK mode RTTY.
+            Assert.Equal(new[] { "PKTUSB", "PKTLSB" }, set);
+        }
+        finally { w.Close(); }
     }
 
     /// <summary>A second of quiet band noise, then the signal: the window skips the first half

@@ -39,7 +39,8 @@ public class OnlineTests
         // The window keeps its filters in its own INI file beside the program; start from none.
         File.Delete(Path.Combine(AppContext.BaseDirectory, "ShackAssistant.ini"));
         (string call, double mhz, string mode, string kind)? clicked = null;
-        var form = new DxClusterForm(SmallDxcc(), new AppSettings(), (c, f, m, k) => clicked = (c, f, m, k));
+        var settings = new AppSettings();
+        var form = new DxClusterForm(SmallDxcc(), settings, (c, f, m, k) => clicked = (c, f, m, k));
         form.Show();
         Assert.Equal("Not connected to a DX cluster.", form.WriteSpot("DL1ABC", 14.025, ""));
         // The Clusters page, where a cluster is added and connected, opens.
@@ -63,6 +64,16 @@ public class OnlineTests
         typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
         Assert.Equal(("DL1ABC", 14.025, "CW", "CW"), clicked);
+        // FT8 on 40 m goes in the data mode; RTTY in RTTY when Mode Master keys FSK, else in its AFSK data mode.
+        form.FireSpotClicked(DxClusterForm.ParseSpot("DX de K1TTT:      7074.0  JA1XYZ       FT8 -12 dB                     1201Z", SmallDxcc())!);
+        Assert.Equal("PKTUSB", clicked?.mode);
+        var rtty = DxClusterForm.ParseSpot("DX de K1TTT:      3585.0  JA1XYZ       RTTY 45 bd                     1201Z", SmallDxcc())!;
+        settings.Set("rtty", "afsk", false);
+        form.FireSpotClicked(rtty);
+        Assert.Equal("RTTY", clicked?.mode);
+        settings.Set("rtty", "afsk", true);
+        form.FireSpotClicked(rtty);
+        Assert.Equal("PKTLSB", clicked?.mode);
 
         // The band map shows the spots that pass the filter.
         All(form).OfType<Button>().First(b => b.Text.Contains("Band Map")).PerformClick();
@@ -230,10 +241,10 @@ public class OnlineTests
         Assert.Null(DxClusterForm.ParseSpot("G4TST de STANDIN >", dxcc));
         Assert.Null(DxClusterForm.ParseSpot("WWV de VE7CC <18>:   SFI=150, A=5, K=1", dxcc));
 
-        Assert.Equal("LSB", SpotMode.ForRig("SSB", 7.1, true, false, false, false));
-        Assert.Equal("USB", SpotMode.ForRig("SSB", 5.36, true, false, false, false));
-        Assert.Equal("PKTUSB", SpotMode.ForRig("DATA", 14.074, true, false, false, false));
-        Assert.Equal("RTTY", SpotMode.ForRig("RTTY", 14.085, true, false, false, false));
+        Assert.Equal("LSB", SpotMode.ForRig("SSB", 7.1, true, false, false, false, false));
+        Assert.Equal("USB", SpotMode.ForRig("SSB", 5.36, true, false, false, false, false));
+        Assert.Equal("PKTUSB", SpotMode.ForRig("DATA", 14.074, true, false, false, false, false));
+        Assert.Equal("RTTY", SpotMode.ForRig("RTTY", 14.085, true, false, false, false, false));
         // A CW spot heard at a 700 Hz cursor: the dial sits below it on USB, above it on LSB.
         Assert.Equal(14_024_300, SpotMode.DialHz("CW", "USB", 14_025_000, 700, 2125, 170, false));
         Assert.Equal(7_025_700, SpotMode.DialHz("CW", "LSB", 7_025_000, 700, 2125, 170, false));
