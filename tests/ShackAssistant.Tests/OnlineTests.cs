@@ -40,7 +40,8 @@ public class OnlineTests
         File.Delete(Path.Combine(AppContext.BaseDirectory, "ShackAssistant.ini"));
         (string call, double mhz, string mode, string kind)? clicked = null;
         var settings = new AppSettings();
-        var form = new DxClusterForm(SmallDxcc(), settings, (c, f, m, k) => clicked = (c, f, m, k));
+        var dxcc = SmallDxcc();
+        var form = new DxClusterForm(dxcc, settings, (c, f, m, k) => clicked = (c, f, m, k));
         form.Show();
         Assert.Equal("Not connected to a DX cluster.", form.WriteSpot("DL1ABC", 14.025, ""));
         // The Clusters page, where a cluster is added and connected, opens.
@@ -65,9 +66,9 @@ public class OnlineTests
             .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
         Assert.Equal(("DL1ABC", 14.025, "CW", "CW"), clicked);
         // FT8 on 40 m goes in the data mode; RTTY in RTTY when Mode Master keys FSK, else in its AFSK data mode.
-        form.FireSpotClicked(DxClusterForm.ParseSpot("DX de K1TTT:      7074.0  JA1XYZ       FT8 -12 dB                     1201Z", SmallDxcc())!);
+        form.FireSpotClicked(DxClusterForm.ParseSpot("DX de K1TTT:      7074.0  JA1XYZ       FT8 -12 dB                     1201Z", dxcc)!);
         Assert.Equal("PKTUSB", clicked?.mode);
-        var rtty = DxClusterForm.ParseSpot("DX de K1TTT:      3585.0  JA1XYZ       RTTY 45 bd                     1201Z", SmallDxcc())!;
+        var rtty = DxClusterForm.ParseSpot("DX de K1TTT:      3585.0  JA1XYZ       RTTY 45 bd                     1201Z", dxcc)!;
         settings.Set("rtty", "afsk", false);
         form.FireSpotClicked(rtty);
         Assert.Equal("RTTY", clicked?.mode);
