@@ -306,11 +306,11 @@ namespace ShackAssistant.Forms
 
             // Keeps spots newer than the cutoff that lie within the visible span plus a 10 kHz
             // margin. A repeat spot of the same call, compared in upper case, within the same 100
-            // Hz (Freq is in MHz, so rounding to one decimal of Freq*10) keeps only its newest
+            // Hz (Freq is in MHz, so rounding Freq to four decimals) keeps only its newest
             // report.
             List<DxSpot> visible = _spots
                 .Where(s => s.Dt >= cutoff && Math.Abs(s.Freq * 1000 - centerKhz) <= visibleKhz / 2 + 10)
-                .GroupBy(s => (dx: s.Dx.ToUpper(), freq: Math.Round(s.Freq * 10) / 10))
+                .GroupBy(s => (dx: s.Dx.ToUpper(), freq: Math.Round(s.Freq * 10000) / 10000))
                 .Select(grp => grp.OrderByDescending(s => s.Dt).First())
                 .OrderBy(s => s.Freq)
                 .ToList();
@@ -336,6 +336,7 @@ namespace ShackAssistant.Forms
                     layouts[i].LabelY = minY;
             }
             // Push-up pass from the bottom in case some got shoved below the panel
+            if (layouts[^1].LabelY > H - lblH) layouts[^1].LabelY = H - lblH;
             for (int i = layouts.Count - 2; i >= 0; i--)
             {
                 int maxY = layouts[i + 1].LabelY - lblH - 1;
