@@ -19,6 +19,7 @@ public sealed class CameraForm : Form
 
     CaptureDeviceDescriptor[] _cams = [];
     CaptureDevice? _dev;
+    int _opens;                  // counts closes, so a camera that finishes opening late is let go
     volatile bool _showing;      // one preview frame on screen at a time
     Bitmap? _last;  // the frame showing now - what Take keeps
 
@@ -128,6 +129,7 @@ public sealed class CameraForm : Form
         // Closing first means switching cameras never holds two open. Take stays off until the new
         // camera shows a frame.
         await CloseCamera();
+        int gen = _opens;
         _btnTake.Enabled = false;
         int di = _cboCam.SelectedIndex;
         if (di < 0 || di >= _cams.Length) return;
@@ -141,8 +143,16 @@ public sealed class CameraForm : Form
         _lblState.Text = $"{fmt.Width} x {fmt.Height}";
         try
         {
-            _dev = await desc.OpenAsync(fmt, OnFrame);
-            await _dev.StartAsync();
+            var dev = await desc.OpenAsync(fmt, OnFrame);
+            await dev.StartAsync();
+            if (gen != _opens)
+            {
+                // Closed or switched while this camera was opening: it is no longer wanted.
+                try { await dev.StopAsync(); } catch { /* already stopped */ }
+                try { dev.Dispose(); } catch { /* best effort */ }
+                return;
+            }
+            _dev = dev;
             // Saved only after the camera starts, so a camera that fails to open is not
             // remembered.
             _s.Set("sstv", "camera", desc.Name);
@@ -203,6 +213,7 @@ public sealed class CameraForm : Form
     {
         // Clear _dev before awaiting, so a second call (a camera change and the form closing)
         // finds null instead of stopping the same device twice.
+        _opens++;
         var d = _dev;
         _dev = null;
         if (d == null) return;
