@@ -69,9 +69,9 @@ internal sealed class ChatView : Control
             | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint, true);
         Controls.Add(_sb);
         _sb.Scroll += (_, _) => { if (AtEnd) { _newBelow = 0; NewBelow?.Invoke(0); } Invalidate(); };
-        // One wheel notch is a delta of 120 and scrolls three lines. Integer division makes a
-        // delta under 120 scroll nothing.
-        MouseWheel += (_, e) => ScrollBy(-e.Delta / 120 * 3 * LineH);
+        // One wheel notch is a delta of 120 and scrolls three lines. A smaller delta scrolls
+        // in proportion.
+        MouseWheel += (_, e) => ScrollBy(-e.Delta * 3 * LineH / 120);
         MakeFonts();
         ReloadOptions();
     }
