@@ -442,7 +442,7 @@ public sealed partial class CwWindow : Form
             if (_waterfallTab ? _wfStripOff
                              : _starts.Count > CwCore.WaterfallSignals || _stationsLabel.Text.Length > 80)
             { _wfTrained = false; _wfStripOff = false; ApplyLayout(); }
-            if (_waterfallTab) _waterfall.StopRedraw(); else _waterfall.resumeRedraw();
+            if (_waterfallTab) _waterfall.resumeRedraw(); else _waterfall.StopRedraw();
             if (_qsoCall is not null) PlaceQsoBar();
             // View follows the tab: the waterfall for index 0 and the analysis panel for the
             // others. The choice is then persisted.
