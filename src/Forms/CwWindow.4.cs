@@ -107,10 +107,10 @@ public sealed partial class CwWindow : Form
     }
 
     /// <summary>The software gain a slider value gives: 1 at the middle, four times at the right.</summary>
-    private static float RxGainOf(int value) => value > 0 ? (float)Math.Pow(value / SameSignalFloorHz, 2) : 0f;
+    private static float RxGainOf(int value) => value > 0 ? (float)Math.Pow(value / (double)RxGainUnity, 2) : 0f;
 
     /// <summary>What that gain is in decibels, for the label.</summary>
-    private static double RxGainDb(int value) => value > 0 ? 40d * Math.Log10(value / SameSignalFloorHz) : double.NegativeInfinity;
+    private static double RxGainDb(int value) => value > 0 ? 40d * Math.Log10(value / (double)RxGainUnity) : double.NegativeInfinity;
 
     /// <summary>The gain that will apply now, from the slider as it stands.</summary>
     private void ShowRxGain() => _rxGain = _rxSoft ? RxGainOf(_tbRxLevel.Value) : 1f;
