@@ -571,7 +571,7 @@ public sealed partial class CwWindow : Form
         int len   = _txtSend.SelectionLength;
 
         // Keys that would delete from the send box
-        bool clear = e.KeyCode == Keys.Back || e.KeyCode == (Keys)ClearBtnW || (e.Control && e.KeyCode == (Keys)MacroBtnW);
+        bool clear = e.KeyCode == Keys.Back || e.KeyCode == Keys.Delete || (e.Control && e.KeyCode == Keys.X);
 
         // Blocked when they would reach into what has already been sent
         bool joining = e.KeyCode == Keys.Back ? (len == 0 ? start <= _txSentCount : start < _txSentCount) : start < _txSentCount;
