@@ -955,9 +955,12 @@ public sealed partial class CwWindow : Form
             {
                 // The RTTY receiver is only made the first time RTTY is used, and after that it is
                 // kept.
-                _rttyRx ??= NewRttyReceiver();
-                _rttyRx.Apply(_rtty, MarkFor(_waterfall.CursorHz), AfskFlip);
-                _rttyRx.Reset();
+                lock (_decLock)
+                {
+                    _rttyRx ??= NewRttyReceiver();
+                    _rttyRx.Apply(_rtty, MarkFor(_waterfall.CursorHz), AfskFlip);
+                    _rttyRx.Reset();
+                }
             }
 
             lock (_decLock)

@@ -453,9 +453,12 @@ namespace ShackAssistant.Forms
                 {
                     // Created once on first use and then reused. Apply comes before Reset, so the
                     // receiver restarts on the new settings.
-                    _rttyRx ??= NewRttyReceiver();
-                    _rttyRx.Apply(_rtty, MarkFor(_waterfall.CursorHz), AfskFlip);
-                    _rttyRx.Reset();
+                    lock (_decLock)
+                    {
+                        _rttyRx ??= NewRttyReceiver();
+                        _rttyRx.Apply(_rtty, MarkFor(_waterfall.CursorHz), AfskFlip);
+                        _rttyRx.Reset();
+                    }
                 }
                 lock (_decLock)
                 {
