@@ -637,8 +637,14 @@ namespace ShackAssistant.Forms
             // Audio that arrives while Bleeps is off, or after stopping has begun, is ignored.
             if (q == null || q.IsAddingCompleted) return;
             // copy: the source callback's buffer is reused right after it returns.
-            if (!q.TryAdd((float[])s.Clone()))
-                AppLogger.App.Warn("Bleeps: receiver behind, audio dropped");
+            // Stopping can complete the queue between the check above and the add; the chunk is
+            // then ignored like any other that arrives after stopping.
+            try
+            {
+                if (!q.TryAdd((float[])s.Clone()))
+                    AppLogger.App.Warn("Bleeps: receiver behind, audio dropped");
+            }
+            catch (InvalidOperationException) { }
         }
 
         private void BleepsLoop(BlockingCollection<float[]> q, BleepsReceiver rx)
