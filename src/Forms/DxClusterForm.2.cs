@@ -25,14 +25,22 @@ namespace ShackAssistant.Forms
                     bool change = entries != null && entries.Count > 0 && AddRttyOnce(entries);
                     if (entries != null && entries.Count > 0 && AdoptModeDefaults(entries)) change = true;
                     if (entries != null && entries.Count > 0 && AddMicrowaveOnce(entries)) change = true;
-                    if (change) File.WriteAllText(ModesFile, JsonConvert.SerializeObject(entries, Formatting.Indented));
-                    // A null or empty list, or any read or parse error, lands on the defaults
-                    // path, which overwrites the file.
+                    if (change)
+                    {
+                        try { File.WriteAllText(ModesFile, JsonConvert.SerializeObject(entries, Formatting.Indented)); }
+                        catch (Exception ex) { AppLogger.App.Info("DX Cluster: could not update " + ModesFile + ": " + ex.Message); }
+                    }
+                    // A null or empty list lands on the defaults path, which overwrites the file;
+                    // a read or parse error uses the defaults but leaves the file as it is.
                     if (entries != null && entries.Count > 0)
                         return entries.ToDictionary(e => e.Name,
                             e => e.Ranges.Select(r => (r.Low, r.High)).ToArray(), StringComparer.OrdinalIgnoreCase);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    AppLogger.App.Info("DX Cluster: could not read " + ModesFile + ", using built-in modes: " + ex.Message);
+                    return DefaultModes;
+                }
             }
             // Even when RTTY was not added, it must not be treated as brand new the
             // next time a file does turn up.
@@ -366,7 +374,7 @@ namespace ShackAssistant.Forms
                 current = null;
             };
 
-            btnCancel.Click += (_, _) => win.DialogResult = DialogResult.Cancel;
+            btnCancel.Click += (_, _) => { win.DialogResult = DialogResult.Cancel; win.Close(); };
             btnSave.Click += (_, _) =>
             {
                 // Only the entry selected when Save is pressed takes its name and ranges from the
@@ -407,6 +415,7 @@ namespace ShackAssistant.Forms
                 SaveBandMapColors(rebuilt);
                 _bandMapForm?.SetBandColors(_bandMapColors);
                 win.DialogResult = DialogResult.OK;
+                win.Close();
             };
 
             win.Load += (_, _) =>

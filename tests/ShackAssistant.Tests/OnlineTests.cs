@@ -38,10 +38,15 @@ public class OnlineTests
         });
         // The window keeps its filters in its own INI file beside the program; start from none.
         File.Delete(Path.Combine(AppContext.BaseDirectory, "ShackAssistant.ini"));
+        // A modes file with a slip in it is read as the built-in modes and left as it is.
+        string modes = Path.Combine(AppContext.BaseDirectory, "DXCluster_Modes.txt");
+        File.WriteAllText(modes, "[{\"Name\": \"CW\", ");
         (string call, double mhz, string mode, string kind)? clicked = null;
         var settings = new AppSettings();
         var dxcc = SmallDxcc();
         var form = new DxClusterForm(dxcc, settings, (c, f, m, k) => clicked = (c, f, m, k));
+        Assert.Equal("[{\"Name\": \"CW\", ", File.ReadAllText(modes));
+        File.Delete(modes);
         form.Show();
         Assert.Equal("Not connected to a DX cluster.", form.WriteSpot("DL1ABC", 14.025, ""));
         // The Clusters page, where a cluster is added and connected, opens.
