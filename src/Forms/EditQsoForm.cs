@@ -161,8 +161,7 @@ public class EditQsoForm : Form
         Font            = new Font("Arial", 9f);
 
         // These labels must stay in step with QslToLabel, LotwToLabel and ConfirmCode. Yes and No
-        // pass through ConfirmCode unchanged, so choosing Yes stores "Yes". On reload
-        // ToUpperInvariant gives "YES", which maps back to "Yes".
+        // are stored as "Y" and "N", and on reload those codes map back to "Yes" and "No".
         string[] confirmItems = { "", "Yes", "No", "Requested", "Queued", "Invalid", "Verified" };
         string[] lotwItems    = { "", "Yes", "No", "Requested", "Queued", "Invalid", "Verified" };
         string[] agItems      = { "", "Yes", "No", "Unknown" };
@@ -574,20 +573,20 @@ public class EditQsoForm : Form
             MyLocator         = GetField("MyLocator"),
             MyLocation        = GetField("MyLocation"),
             MyArrlSect        = GetField("MyArrlSect"),
-            QslSent           = ConfirmCode(GetField("QslSent")),
+            QslSent           = QslToCode(GetField("QslSent")),
             QslSentDate       = GetField("QslSentDate"),
             QslSentVia        = GetField("QslSentVia"),
             QslVia            = GetField("QslVia"),
-            QslReceived       = ConfirmCode(GetField("QslReceived")),
+            QslReceived       = QslToCode(GetField("QslReceived")),
             QslReceivedDate   = GetField("QslReceivedDate"),
             QslReceivedVia    = GetField("QslReceivedVia"),
-            LotwSent          = ConfirmCode(GetField("LotwSent")),
+            LotwSent          = ConfirmCode(LotwToCode(GetField("LotwSent"))),
             LotwSentDate      = GetField("LotwSentDate"),
-            LotwReceived      = ConfirmCode(GetField("LotwReceived")),
+            LotwReceived      = ConfirmCode(LotwToCode(GetField("LotwReceived"))),
             LotwReceivedDate  = GetField("LotwReceivedDate"),
-            EqslSent          = ConfirmCode(GetField("EqslSent")),
+            EqslSent          = ConfirmCode(LotwToCode(GetField("EqslSent"))),
             EqslSentDate      = GetField("EqslSentDate"),
-            EqslReceived      = ConfirmCode(GetField("EqslReceived")),
+            EqslReceived      = ConfirmCode(LotwToCode(GetField("EqslReceived"))),
             EqslReceivedDate  = GetField("EqslReceivedDate"),
             EqslAg            = AgToCode(GetField("EqslAg")),
             PotaRef           = Refs.Join(GetField("PotaRef")),

@@ -86,6 +86,8 @@ public class LogbookWindowTests : IDisposable
     public void EditSavesTheReportAndRefusesAnEmptyCallsign()
     {
         var qso = Qso("DL1ABC", "2024-01-02", "10:00", "CW");
+        qso.QslReceived = "B";
+        qso.LotwReceived = "Y";
         using var edit = new EditQsoForm(qso);
         edit.Show();
         var boxes = All(edit).OfType<TextBox>().ToList();
@@ -101,6 +103,7 @@ public class LogbookWindowTests : IDisposable
         ButtonOf(edit, "Save").PerformClick();
         Assert.Equal(DialogResult.OK, edit.DialogResult);
         Assert.Equal(("DL1ABC", "57"), (edit.Result!.Callsign, edit.Result.Sent));
+        Assert.Equal(("B", "Y"), (edit.Result.QslReceived, edit.Result.LotwReceived));   // the codes stay codes
     }
 
     [Fact]
