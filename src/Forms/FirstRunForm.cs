@@ -526,13 +526,13 @@ public sealed class FirstRunForm : Form
     {
         try
         {
-            // This runs on every keystroke in the folder box, so partly typed paths are created as
-            // directories as the user types; the wizard's promise that nothing is created refers
-            // to the logbook.
-            Directory.CreateDirectory(folder);
+            // This runs on every keystroke in the folder box, so no directory is created here: the
+            // probe goes into the nearest folder on the path that already exists.
+            string dir = Path.GetFullPath(folder);
+            while (!Directory.Exists(dir) && Path.GetDirectoryName(dir) is string parent) dir = parent;
             // A random file name avoids colliding with real files or an earlier probe; the "~"
             // prefix and ".tmp" extension mark it as throwaway.
-            string probe = Path.Combine(folder, "~sa_" + Guid.NewGuid().ToString("N") + ".tmp");
+            string probe = Path.Combine(dir, "~sa_" + Guid.NewGuid().ToString("N") + ".tmp");
             File.WriteAllText(probe, "x");
             // Once the write has succeeded the folder is usable, so a failed delete is ignored and
             // does not turn into a reported problem.
@@ -645,8 +645,11 @@ public sealed class FirstRunForm : Form
         if (problem != null) { _lblProblem.Text = problem; return; }
         var choice = Collect();
         // With no Apply set, the wizard succeeds without creating anything; the caller receives
-        // only Choice.
-        string? failed = Apply?.Invoke(choice);
+        // only Choice. The logbook's folder is made here, not while its path is typed.
+        string? failed = null;
+        if (Apply != null && choice.Home == LogbookHome.ThisComputer)
+            try { Directory.CreateDirectory(_txtFolder.Text.Trim()); } catch (Exception ex) { failed = ex.Message; }
+        failed ??= Apply?.Invoke(choice);
         if (failed is { Length: > 0 })
         {
             // The red label holds one line, so only the first line of the error is shown there;

@@ -83,6 +83,7 @@ public class SettingsFormTests
         Box(FirstRunForm.BoxName).Text = "Home";
         Box(FirstRunForm.BoxFolder).Text = folder;
         Btn(FirstRunForm.BtnNext).PerformClick();
+        Assert.False(Directory.Exists(folder));   // the folder is made at Finish, not as it is typed
         Btn(FirstRunForm.BtnNext).PerformClick();
         Btn(FirstRunForm.BtnFinish).PerformClick();
 
