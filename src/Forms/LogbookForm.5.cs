@@ -499,15 +499,16 @@ namespace ShackAssistant.Forms
             var visible = saved.Split(',', StringSplitOptions.RemoveEmptyEntries);
             foreach (DataGridViewColumn c in _grid.Columns)
                 c.Visible = false;
+            int slot = 0;
             for (int i = 0; i < visible.Length; i++)
             {
-                // Names no longer present in the grid are skipped, yet they keep their slot i in
-                // the display order.
+                // Names no longer present in the grid are skipped and take no slot in the
+                // display order.
                 var col = _grid.Columns[visible[i]];
                 if (col != null)
                 {
                     col.Visible = true;
-                    col.DisplayIndex = i;
+                    col.DisplayIndex = slot++;
                 }
             }
 
