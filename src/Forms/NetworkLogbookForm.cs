@@ -350,6 +350,7 @@ public sealed class NetworkLogbookForm : Form
         }
         _connecting = true;
         _connect.Enabled = false;
+        NetworkServer asked = _server;
         Say("Connecting to " + server.Host + "...", false);
         Task.Run(() =>
         {
@@ -373,7 +374,18 @@ public sealed class NetworkLogbookForm : Form
             }
             try
             {
-                BeginInvoke(new Action(() => Connected(books, why)));
+                BeginInvoke(new Action(() =>
+                {
+                    // A list for a server that is no longer the chosen one is dropped. The entry is
+                    // compared, not its target, whose password a refusal has just forgotten.
+                    if (asked != _server)
+                    {
+                        _connecting = false;
+                        _connect.Enabled = true;
+                        return;
+                    }
+                    Connected(books, why);
+                }));
             }
             catch (ObjectDisposedException)
             {
