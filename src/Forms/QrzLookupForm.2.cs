@@ -237,7 +237,7 @@ public class QrzLookupForm : Form
 
             // The window may have closed while the photo downloaded; the image is then dropped.
             // Otherwise the picture box takes it over, replacing and disposing any earlier one.
-            using var ms = new System.IO.MemoryStream(bytes);
+            var ms = new System.IO.MemoryStream(bytes);
             var img = Image.FromStream(ms);
             // Without a handle BeginInvoke would throw, so the image is dropped here.
             if (IsDisposed || !IsHandleCreated) { img.Dispose(); return; }

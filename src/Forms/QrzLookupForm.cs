@@ -200,8 +200,8 @@ public class QrzLookupForm : Form
             http.DefaultRequestHeaders.Add("User-Agent", "ShackAssistant");
             byte[] data = await http.GetByteArrayAsync(url);
 
-            Image img;
-            using (var stream = new MemoryStream(data)) img = Image.FromStream(stream);
+            // The stream is left open: an image read from one needs it for as long as it lives.
+            Image img = Image.FromStream(new MemoryStream(data));
 
             // BeginInvoke needs a window handle; an image with nowhere to go is released here.
             if (IsDisposed || !IsHandleCreated) { img.Dispose(); return; }
