@@ -548,8 +548,8 @@ internal sealed class QuickLogPanel : UserControl
     Status?.Invoke("QRZ: looking up " + call + "…");
     var info = await QrzLookup(call);
     // The control may have been disposed while the lookup was pending, and its boxes must not be
-    // touched after that.
-    if (IsDisposed || info == null)
+    // touched after that. A result for a call no longer in the box belongs to an earlier station.
+    if (IsDisposed || info == null || call != _qsoCall || call != CallBox.Text.Trim().ToUpperInvariant())
       return;
     _lastLookedUp = call;
     // Only empty boxes are filled, so a name or locator typed during the lookup is kept.
