@@ -441,9 +441,10 @@ internal sealed class QuickLogPanel : UserControl
             return;
         Status?.Invoke("QRZ: looking up " + call + "…");
         // The panel can be disposed while the lookup is awaited, so the check after the await must
-        // stay before any box is touched.
+        // stay before any box is touched. A result for a call no longer in the box belongs to an
+        // earlier station.
         var info = await QrzLookup(call);
-        if (IsDisposed || info == null)
+        if (IsDisposed || info == null || call != _qsoCall || call != CallBox.Text.Trim().ToUpperInvariant())
             return;
         // Set only after a successful lookup, so a call that found nothing is tried again on the
         // next Leave or Enter.

@@ -383,7 +383,16 @@ public class ModeMasterTests
         var w = Open(new AppSettings(), KeyMode.Cw, e => { logged.Add(e); return null; });
         try
         {
+            // A lookup that answers after another call was typed fills nothing in.
+            var answer = new TaskCompletionSource<QrzInfo?>();
+            var panel = Field<QuickLogPanel>(w, "_quickLog");
+            panel.QrzLookup = _ => answer.Task;
+            Field<TextBox>(w, "_qCall").Text = "G4ABC";
+            panel.Lookup();
             Field<TextBox>(w, "_qCall").Text = "DL1ABC";
+            answer.SetResult(new QrzInfo("G4ABC", "John", "IO91", "", "", "", ""));
+            Until(() => false, 200);
+            Assert.Equal("", Field<TextBox>(w, "_qName").Text);
             Field<TextBox>(w, "_qName").Text = "Hans";
             Field<ComboBox>(w, "_qRstS").Text = "599";
             Field<ComboBox>(w, "_qRstR").Text = "579";
