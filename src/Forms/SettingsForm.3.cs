@@ -45,6 +45,11 @@ public partial class SettingsForm : Form
         _lvUdpDest.Columns.Add("IP address", u(150));
         _lvUdpDest.Columns.Add("Port", u(80));
         _lvUdpDest.DoubleClick += (_, _) => EditSelectedDestination();
+        // A double-click opens the editor; the checkbox that it toggles on the way is put back.
+        bool holdCheck = false;
+        _lvUdpDest.MouseDown += (_, e) => holdCheck = e.Clicks > 1;
+        _lvUdpDest.MouseUp += (_, _) => holdCheck = false;
+        _lvUdpDest.ItemChecked += (_, e) => { if (holdCheck) { holdCheck = false; e.Item.Checked = !e.Item.Checked; } };
         UITheme.ApplyListHeader(_lvUdpDest);
         gb1.Controls.Add(_lvUdpDest);
 
