@@ -51,6 +51,8 @@ internal sealed class VoiceRecorderForm : Form
     // and the result recomputed without recording again.
     private float[] _raw = Array.Empty<float>();
     private int _rawRate = 48000;
+    // The rate of the capture now open, which becomes _rawRate when a take ends.
+    private int _capRate = 48000;
 
     // The cut points dragged on the waveform, which override the automatic
     // silence detection until Auto Trim is pressed or the material changes.
@@ -537,8 +539,8 @@ internal sealed class VoiceRecorderForm : Form
             cap.Start();
             _capture = cap;
             // The rate actually in use is taken from the capture, not from the value asked for,
-            // because every duration and trim position is computed from _rawRate.
-            _rawRate = cap.SampleRate;
+            // because every duration and trim position of the next take is computed from it.
+            _capRate = cap.SampleRate;
             // This prompt only appears while no take exists, so reopening a device does not
             // replace the result line.
             if (_raw.Length == 0) Say("Speak to check your level, then press Record.");
@@ -629,6 +631,7 @@ internal sealed class VoiceRecorderForm : Form
             // is still readable when Reprocess picks the status message.
             _meter.Latch = false;
             _raw = raw;
+            _rawRate = _capRate;
             _manual = null;
             Reprocess();
             UpdateButtons();
