@@ -268,10 +268,10 @@ public static class AdifHelper
             {
                 case "CALL": r.Callsign = val.ToUpper(); break;
                 case "QSO_DATE": r.Date = FormatDate(val); break;
-                // When both tags are present, TIME_OFF always sets the time. TIME_ON only fills an
-                // empty time, so if TIME_OFF comes first, TIME_ON is ignored.
-                case "TIME_ON": if (string.IsNullOrEmpty(r.Time)) r.Time = FormatTime(val); break;
-                case "TIME_OFF": r.Time = FormatTime(val); break;
+                // When both tags are present, TIME_ON always sets the time. TIME_OFF only fills an
+                // empty time, so if TIME_ON comes first, TIME_OFF is ignored.
+                case "TIME_ON": r.Time = FormatTime(val); break;
+                case "TIME_OFF": if (string.IsNullOrEmpty(r.Time)) r.Time = FormatTime(val); break;
                 case "BAND": r.Band = QsoRecord.NormalizeBand(val); break;
                 case "MODE": r.Mode = val; break;
                 case "SUBMODE": r.Submode = val; break;

@@ -24,4 +24,11 @@ public class AdifTests
         Assert.Equal("CW", back[1].Mode);
         Assert.Equal("7.012", back[1].Frequency);
     }
+
+    [Fact]
+    public void ImportKeepsTheStartTimeWhenAnEndTimeIsGiven()
+    {
+        var back = AdifHelper.Import("<CALL:6>DL1ABC <QSO_DATE:8>20261201 <TIME_ON:4>1234 <TIME_OFF:4>1250 <BAND:3>20m <MODE:2>CW <EOR>");
+        Assert.Equal("12:34:00", Assert.Single(back).Time);
+    }
 }
