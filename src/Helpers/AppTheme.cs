@@ -98,7 +98,7 @@ namespace ShackAssistant.Helpers
 
         private static readonly ConditionalWeakTable<TabControl, TabFrame> Frames = new();
 
-        private static readonly HashSet<Control> Colours = new();
+        private static readonly ConditionalWeakTable<Control, object> Colours = new();
 
         private static readonly ConditionalWeakTable<ToolStripItem, StrongBox<Color>> AdoptedItems = new();
 
@@ -313,10 +313,11 @@ namespace ShackAssistant.Helpers
                 return;
             }
 
-            // Colours holds strong references, so the handlers are hooked only once per control;
-            // it is filled only in dark mode.
-            if (Colours.Add(c))
+            // Colours holds each control only while it is alive, and the handlers are hooked only
+            // once per control; it is filled only in dark mode.
+            if (!Colours.TryGetValue(c, out _))
             {
+                Colours.Add(c, null);
                 c.BackColorChanged += (s, e) => { if (!_busy) Fix(c); };
                 c.ForeColorChanged += (s, e) =>
                 {
