@@ -443,15 +443,15 @@ namespace ShackAssistant.Helpers.Audio
                     for (int i = 0; i < _decoders.Length && !_stop; i++)
                     {
                         bool busy;
-                        // Busy is read under _lock, but Process runs outside it, so Retarget and
-                        // Stations are not held up for the length of a decode.
-                        lock (_lock) busy = _slots[i].Busy;
-                        if (!busy) continue;
-                        // Every busy decoder gets the same whole block, each tuned to its own
-                        // ToneHz.
-                        _decoders[i].Process(item.Pcm, item.Rate);
+                        // Busy is read and Process runs under _lock, so Retarget, Tidy and Drop
+                        // cannot reset, retune or hand on a slot in the middle of a decode.
                         lock (_lock)
                         {
+                            busy = _slots[i].Busy;
+                            if (!busy) continue;
+                            // Every busy decoder gets the same whole block, each tuned to its own
+                            // ToneHz.
+                            _decoders[i].Process(item.Pcm, item.Rate);
                             _slots[i].Wpm = _decoders[i].SteadyWpm;
                             _slots[i].SnrDb = _decoders[i].SquelchSnrDb;
                         }
