@@ -75,7 +75,9 @@ namespace ShackAssistant.Helpers.Audio
             // Five dots splits a three-unit letter gap from a seven-unit word gap; the bias is
             // added back because gaps read short by it.
             bool spaceTerminated = !mark && ms + BiasMs > 5 * DotMs; // seven-unit word gap
-            if (marks >= MaxElements && (spaceTerminated || marks >= Impatient))
+            // A long run is cut early only on a gap that reads as at least a letter gap.
+            bool letterTerminated = !mark && ms + BiasMs > 2 * DotMs;
+            if (marks >= MaxElements && (spaceTerminated || (marks >= Impatient && letterTerminated)))
             {
                 Emit(spaceTerminated);
                 _pending.Clear();
