@@ -175,8 +175,10 @@ namespace ShackAssistant.Helpers.Audio.Sstv.KgStv
                 var tile = new byte[16 * 16 * 3];
                 for (int r = 0; r < 16; r++)
                     Buffer.BlockCopy(rgb, ((by * 16 + r) * 320 + bx * 16) * 3, tile, r * 48, 48);
-                byte[] jpg = KgJpeg.Encode(tile, sc);
-                Frame(bits, new KgHeader(0, 2, conv, fourLevel, bx, by, sc, jpg.Length), jpg);
+                // payload must fit the 12-bit length field; back sc off until it does
+                int usc = sc; byte[] jpg;
+                do { jpg = KgJpeg.Encode(tile, usc); } while (jpg.Length > 4095 && ++usc <= 15);
+                Frame(bits, new KgHeader(0, 2, conv, fourLevel, bx, by, Math.Min(usc, 15), jpg.Length), jpg);
                 if (++n % DefaultSc == 0) CallFrame();
             }
             for (int i = 0; i < DefaultSc; i++) Frame(bits, new KgHeader(0, 3, conv, fourLevel, 20, 15, sc, 0), null);
