@@ -215,6 +215,8 @@ public static class ContestScorer
         // Every new multiplier value, in the order it was worked.
         var inOrder = new List<string>();
         var total = 0;
+        // The callsigns that have already had their BonusPoints2 bonus.
+        var bonusGiven = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // QSOs are scored in time order so the first contact with a key is the one that counts and
         // later ones are dupes; a QSO with no time sorts first.
@@ -319,7 +321,8 @@ public static class ContestScorer
             // own flags; a "*" bonus multiplies the points already multiplied.
             pts = ApplyBonus(pts, q, info, bonus, isMult[0], isMult[1]);
             // BonusPoints2: one bonus for a callsign listed in the file.
-            if (bonusFile.Points != 0 && bonusFile.Set.Contains(q.Callsign.Trim()))
+            if (bonusFile.Points != 0 && bonusFile.Set.Contains(q.Callsign.Trim())
+                && bonusGiven.Add(q.Callsign.Trim()))
                 pts += bonusFile.Points;
             scored.Add(new ScoredQso(q, pts, isMult[0], value1[0] ?? "", false, isMult[1], value1[1] ?? "", isMult[2], value1[2] ?? ""));
             total += pts;

@@ -106,6 +106,22 @@ public class ContestTests
     }
 
     [Fact]
+    public void ABonusStationWorkedOnTwoBandsGivesItsBonusOnce()
+    {
+        var settings = Seeded();
+        string file = Path.Combine(settings.CtdFolder, "bonus-stations.txt");
+        File.WriteAllText(file, "DL1ABC\r\n");
+        try
+        {
+            var contest = Adopted(settings, "VHF-Serial.ctd", new List<QsoRecord>()).Current!;
+            contest.Raw["BonusPoints2"] = "10,bonus-stations.txt";
+            var s = ContestScorer.Score(contest, null, [Qso("DL1ABC", "2m", "10:00", "JO62QM"), Qso("DL1ABC", "70cm", "10:20", "JO62QM")]);
+            Assert.Equal(12, s.Points);          // one point a contact, and the bonus once
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
     public void ScoreWindowShowsScoreMultipliersAndRules()
     {
         var settings = Seeded();
