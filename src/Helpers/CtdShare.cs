@@ -77,6 +77,7 @@ public static class CtdShare
         if (n.Length > 64) return "a folder name that long";
         if (Path.GetFileName(n) != n) return "a folder name with a path in it";
         if (n.Contains("..", StringComparison.Ordinal)) return "a folder name with .. in it";
+        if (n == ".") return "a folder name of .";
         if (Path.IsPathRooted(n)) return "a rooted path";
         if (n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             return "a folder name with invalid characters";
