@@ -385,7 +385,13 @@ namespace ShackAssistant.Helpers
                     return b;
                 }
             }
-            catch (Exception ex) { AppLogger.App.Exception("CW macros load", ex); }
+            catch (Exception ex)
+            {
+                AppLogger.App.Exception("CW macros load", ex);
+                // The unreadable file is kept aside, so saving the default book cannot lose it.
+                try { System.IO.File.Copy(FilePath(), FilePath() + ".damaged", overwrite: true); }
+                catch (Exception cex) { AppLogger.App.Exception("CW macros keep damaged file", cex); }
+            }
             return DefaultBook();
         }
 

@@ -428,6 +428,27 @@ public class ModeMasterTests
     }
 
     [Fact]
+    public void ADamagedMacroFileIsKeptAsideBeforeTheDefaultsAreSaved()
+    {
+        string path = AppSettings.UserCwMacroFile();
+        string? before = File.Exists(path) ? File.ReadAllText(path) : null;
+        const string damaged = "{ \"Active\": \"Mine\", \"Sets\": [ { \"Name\": \"Mine\", ";
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, damaged);
+            Assert.Contains(CwMacros.Load().Sets, s => s.Name == "Contest");
+            Assert.Equal(damaged, File.ReadAllText(path + ".damaged"));
+        }
+        finally
+        {
+            if (before != null) File.WriteAllText(path, before);
+            else File.Delete(path);
+            File.Delete(path + ".damaged");
+        }
+    }
+
+    [Fact]
     public void DriveSliderIsOffAtTheBottomFullAtTheTopAndATenthOfADecibelAStep()
     {
         var w = Open(new AppSettings(), KeyMode.CwAfsk);
