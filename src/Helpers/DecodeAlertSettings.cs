@@ -45,6 +45,7 @@ public sealed class DecodeAlertSettings
     public bool TopMost { get; set; }
 
     /// <summary>Confirmation sources, LOTW and PAPER by default.</summary>
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public List<string> Sources { get; set; } = new() { "LOTW", "PAPER" };
 
     /// <summary>Clears the window on a band change.</summary>

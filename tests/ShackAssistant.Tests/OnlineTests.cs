@@ -288,6 +288,25 @@ public class OnlineTests
     }
 
     [Fact]
+    public void DecodeAlertKeepsTheConfirmationSourcesSaved()
+    {
+        string? before = File.Exists(DecodeAlertSettings.FilePath) ? File.ReadAllText(DecodeAlertSettings.FilePath) : null;
+        try
+        {
+            Directory.CreateDirectory(AppSettings.SettingsFolder);
+            var set = DecodeAlertSettings.Load();
+            set.Sources = ["LOTW"];
+            set.Save();
+            Assert.Equal(["LOTW"], DecodeAlertSettings.Load().Sources);
+        }
+        finally
+        {
+            if (before != null) File.WriteAllText(DecodeAlertSettings.FilePath, before);
+            else File.Delete(DecodeAlertSettings.FilePath);
+        }
+    }
+
+    [Fact]
     public async Task ReferenceListDownloads()
     {
         using var web = Web();
