@@ -150,6 +150,22 @@ public class LanTests
     }
 
     [Fact]
+    public void MetersWantedBeforeTheRadioIsUpAreRead()
+    {
+        using var radio = new IcomRadioStandIn("op", "secret");
+        var read = new TaskCompletionSource<RigMeter>();
+        Action<RigMeter, int> meter = (m, _) => read.TrySetResult(m);
+        IcomLanControl.MeterRead += meter;
+        IcomLanControl.MetersWanted = true;
+        try
+        {
+            using var bridge = new IcomLanBridge(new IcomLanConfig("127.0.0.1", radio.ControlPort, "op", "secret", radio.CivPort, radio.AudioPort));
+            Assert.True(read.Task.Wait(10000), "no meter was read");
+        }
+        finally { IcomLanControl.MeterRead -= meter; IcomLanControl.MetersWanted = false; }
+    }
+
+    [Fact]
     public void ScopeAssemblerDropsDivisionsWithoutTheirFirstAndReadsFixedEdges()
     {
         var asm = new ScopeAssembler();

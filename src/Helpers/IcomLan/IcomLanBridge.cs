@@ -154,6 +154,7 @@ public sealed class IcomLanBridge : IDisposable
                 _up.Set();
                 IcomLanScope.SetAvailable(true);
                 ApplyScope();
+                if (IcomLanControl.MetersWanted) OnMetersWanted(true);
                 if (!detected)
                     _ = Task.Run(() => DetectMode(link, 0, waitForAddress: true));
                 else if (!_inMemory)
@@ -613,6 +614,11 @@ public sealed class IcomLanBridge : IDisposable
         // Without an ack for selecting A, the comparison below would be meaningless.
         if (was != 0xFB) return;
         var selNow = FreqFrom((await SendOwnAsk(new byte[] { 0xFE, 0xFE, to, ScopeController, 0x25, 0x00, 0xFD }, 0x25, 0).ConfigureAwait(false)).Item1);
+        if (_link != link || selNow == null)
+        {
+            AppLogger.Hamlib.Info("Icom LAN: VFO A/B could not be told (no frequency)");
+            return;
+        }
         // Example: selected 14.074 MHz, other 7.074 MHz. After selecting A the selected frequency
         // reads 7.074, so B had been selected and is selected again.
         var ab = selNow != sel ? 1 : 0;
