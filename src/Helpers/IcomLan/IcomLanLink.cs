@@ -467,6 +467,7 @@ public sealed class IcomLanLink : IDisposable, ILanAudioLink
             // delivered once.
             for (int i = 0; i < gap; i++) Remember((ushort)(_rxNext + i));
             Shift(gap);
+            force = false;
         }
         // The gap timer is cleared only when no hole remains; with key 0 present, Drain has not
         // run to its end, so that case never reaches here with a hole open.
