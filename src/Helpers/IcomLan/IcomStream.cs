@@ -247,12 +247,14 @@ internal sealed class IcomStream : IDisposable
     {
         WeAsked++;
         if (from == to) { SendTwice(NewPacket(16, 0x01, from)); return; }   // retransmit request, type 0x01
-        var p = NewPacket(20, 0x01);
-        // Byte 0 becomes 24 while the array is 20 long: this is the length field the radio reads
+        var p = NewPacket(24, 0x01);
+        // Byte 0 is 24, the array's length: this is the length field the radio reads
         // for a range request, matching the 24 checked on receipt.
         p[0] = 0x18;
         BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(16), from);  // the range goes low-then-high
         BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(18), to);
+        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(20), from);
+        BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(22), to);
         SendTwice(p);
     }
 
