@@ -187,4 +187,19 @@ public class NetworkTests
         foreach (var book in new[] { a, b })
             Assert.Equal(["DL1ABC", "JA1XYZ"], book.Records.Select(r => r.Callsign).OrderBy(c => c));
     }
+
+    [Fact]
+    public void AskingAPeerThatNeverAnswersEndsAtTheTimeout()
+    {
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            int port = ((System.Net.IPEndPoint)silent.LocalEndpoint).Port;
+            var asking = Task.Run(() => PeerSync.AskOf("127.0.0.1", port, new PeerSync.Ask("all"), 1000));
+            Assert.True(asking.Wait(10000));
+            Assert.Null(asking.Result);
+        }
+        finally { silent.Stop(); }
+    }
 }

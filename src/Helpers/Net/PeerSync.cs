@@ -246,7 +246,9 @@ namespace ShackAssistant.Helpers.Net
                     client.ReceiveTimeout = 10000;
                     client.SendTimeout = 30000;
                     var s = client.GetStream();
-                    var text = await ReadFrame(s, MaxAsk, ct);
+                    using var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    readCts.CancelAfter(client.ReceiveTimeout);
+                    var text = await ReadFrame(s, MaxAsk, readCts.Token);
                     if (text == null) return;
                     var ask = UnpackAsk(text);
                     if (ask == null) return;
@@ -317,6 +319,8 @@ namespace ShackAssistant.Helpers.Net
 
         static async Task<bool> Fill(NetworkStream s, byte[] buf, CancellationToken ct)
         {
+            // A pending read does not heed the token, so the token closes the stream instead.
+            using var abort = ct.Register(s.Close);
             int at = 0;
             while (at < buf.Length)
             {
