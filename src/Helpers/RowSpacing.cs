@@ -25,7 +25,7 @@ public static class RowSpacing
     public static int Fix(Control host, int gap = 4, bool all = false)
     {
         var rows = host.Controls.Cast<Control>()
-            .Where(c => c.Dock == DockStyle.None && c.Visible)
+            .Where(c => c.Dock == DockStyle.None && (all || c.Visible))
             .OrderBy(c => c.Top)
             .ToList();
         // With fewer than two controls there is nothing to separate, so no row moves and 0 is
