@@ -31,7 +31,7 @@ internal sealed class ScuAudio : ILanAudioLink, IDisposable
         _s = s;
         _fmt = cfg.Format;
         _txULaw = _fmt is ScuAudioFormat.ULaw8k or ScuAudioFormat.ULaw16k;
-        _txRate = _fmt == ScuAudioFormat.ULaw8k ? 8000 : 16000;
+        _txRate = _fmt is ScuAudioFormat.ULaw8k or ScuAudioFormat.Pcm8k ? 8000 : 16000;
         // Samples per sent packet. 16 kHz u-law gets 320 (20 ms), 8 kHz u-law 80 (10 ms), and 16
         // kHz PCM 160 (10 ms).
         _txFrames = _fmt == ScuAudioFormat.ULaw16k ? 320 : _fmt == ScuAudioFormat.ULaw8k ? 80 : 160;
