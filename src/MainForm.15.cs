@@ -239,7 +239,7 @@ namespace ShackAssistant
             if (state.Length > 0) _autoState.SetAuto(state);
             // Non-numeric zones are ignored, as are zones outside the accepted range; ITU zones
             // must be 1 to 90.
-            if (int.TryParse(info.Get("cqzone").Trim(), out int cq) && cq >= 1 && cq <= VolumeW) _autoCq.SetAuto(cq.ToString());
+            if (int.TryParse(info.Get("cqzone").Trim(), out int cq) && cq >= 1 && cq <= 40) _autoCq.SetAuto(cq.ToString());
             if (int.TryParse(info.Get("ituzone").Trim(), out int itu) && itu >= 1 && itu <= 90) _autoItu.SetAuto(itu.ToString());
         }
 
