@@ -51,6 +51,9 @@ public partial class MainForm : Form
         var serial = new HamlibSerialConfig(
             _settings.RigPort, _settings.RigBaud, _settings.RigDataBits,
             _settings.RigStopBits, _settings.RigHandshake, _settings.RigDtr, _settings.RigRts);
+        var staleLink = _hamlib;
+        if (staleLink != null)
+            Task.Run(() => { try { staleLink.Disconnect(); staleLink.Dispose(); } catch { } });
         _hamlib = new HamlibClient(_settings.RigModel, serial,
             _settings.RigHost, _settings.RigNetPort,
             _settings.HamlibPollInterval);
