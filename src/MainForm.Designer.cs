@@ -19,9 +19,9 @@ namespace ShackAssistant
             {
                 Text      = "🔍",
                 Left      = 235,
-                Top       = MasterSettleSeconds,
-                Width     = DeafSeconds,
-                Height    = DeafSeconds,
+                Top       = 15,
+                Width     = 30,
+                Height    = 30,
                 Font      = new Font("Segoe UI Emoji", 10f),
                 TabStop = false,
             };
