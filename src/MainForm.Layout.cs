@@ -682,9 +682,9 @@ public partial class MainForm
     private void MicPttCore(bool on)
     {
         var ptt = Ptt;
-        // Every press and release bumps the generation. A delayed unkey that finds a different
-        // value knows another call came after it.
-        int gen = ++_micGen;
+        // Every accepted press and release bumps the generation. A delayed unkey that finds a
+        // different value knows another call came after it.
+        int gen = _micGen;
         if (on)
         {
             // Nothing is opened or keyed when the PTT reports it is not ready.
@@ -696,6 +696,7 @@ public partial class MainForm
             var lan = _lanRemote;
             // The LAN mic goes live only when it reports ready. The rig is keyed either way.
             bool openMic = lan is { MicReady: true };
+            ++_micGen;
             _micPtt = true;
             if (openMic)
                 _lanRemote!.Live = true;
@@ -718,6 +719,7 @@ public partial class MainForm
                 return;
             }
             _micPtt = false;
+            gen = ++_micGen;
             if (_lanRemote != null)
                 _lanRemote.Live = false;
             _ = Task.Run(async () =>
@@ -725,11 +727,15 @@ public partial class MainForm
                 // The mic is already closed. The rig stays keyed until what was buffered has gone
                 // out.
                 await Task.Delay(IcomLanLink.TxBufferMs + 60);
-                // Any later call, including another release, changes _micGen, so only the newest
+                // Any later accepted press or release changes _micGen, so only the newest
                 // release ever unkeys.
                 if (gen != _micGen) return;     // reasserted - stay keyed
                 try { ptt.Set(false); }
-                catch { }
+                catch (Exception ex)
+                {
+                    AppLogger.App.Warn("PTT off failed: " + ex.Message);
+                    if (IsHandleCreated) try { BeginInvoke(() => lblStatusLeft.Text = "PTT off failed: " + ex.Message); } catch { }
+                }
             });
             lblStatusLeft.Text = "RX";
         }

@@ -198,6 +198,30 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
         finally { mf.Close(); mf.Dispose(); }
     }
 
+    [Fact]
+    public void ASecondPttOffStillUnkeysTheRig()
+    {
+        var mf = Open(s =>
+        {
+            s.RigModel = 2;
+            s.RigHost = "127.0.0.1";
+            s.RigNetPort = rigctld.Port;
+            s.Set("ptt", "mode", "cat");
+        });
+        try
+        {
+            Call(mf, "ConnectHamlib");
+            Assert.True(Until(() => F<HamlibClient?>(mf, "_hamlib")?.IsConnected == true, 10000));
+            Call(mf, "MicPtt", true);
+            Assert.True(Until(() => Rigctld("t") == "1", 5000));
+            // A second release while the first waits for the buffer to drain leaves the unkey in place.
+            Call(mf, "MicPtt", false);
+            Call(mf, "MicPtt", false);
+            Assert.True(Until(() => Rigctld("t") == "0", 5000));
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
     private string Rigctld(string cmd)
     {
         using var c = new TcpClient("127.0.0.1", rigctld.Port);
