@@ -275,7 +275,7 @@ public partial class MainForm
         var items = RefItems(tb.Text);
         // Only boxes holding two or more plain numbers are rewritten. Anything with a prefix is
         // left as typed.
-        if (items.Count < 2 || !items.All(i => i.All(char.IsDigit))) return;
+        if (items.Count < 2 || !items.All(i => i.All(char.IsDigit) && int.TryParse(i, out _))) return;
         var nums = items.Select(int.Parse).Distinct().OrderBy(n => n).ToList();
         var parts = new List<string>();
         for (var i = 0; i < nums.Count;)

@@ -249,6 +249,24 @@ public class MainFormTests(RigctldFixture rigctld) : IClassFixture<RigctldFixtur
     }
 
     [Fact]
+    public void LeavingAReferenceBoxTidiesPlainNumbersAndLeavesAnOverlongOneAsTyped()
+    {
+        var mf = Open();
+        try
+        {
+            var pota = F<TextBox>(mf, "txtPota");
+            void Leave() => typeof(Control).GetMethod("OnLeave", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pota, [EventArgs.Empty]);
+            pota.Text = "12 10 11 15";
+            Leave();
+            Assert.Equal("10-12 15", pota.Text);
+            pota.Text = "12 12345678901";
+            Leave();
+            Assert.Equal("12 12345678901", pota.Text);
+        }
+        finally { mf.Close(); mf.Dispose(); }
+    }
+
+    [Fact]
     public void StatusMessagesWindowListsTheStatusLines()
     {
         var mf = Open();
