@@ -166,13 +166,14 @@ public partial class MainForm
     private void MicPttCore(bool on)
     {
         var ptt = Ptt;
-        // Each press or release takes a new generation; a delayed release compares against it so
-        // it cannot unkey a transmission started after it.
-        var gen = ++_micGen;
+        // Each accepted press or release takes a new generation; a delayed release compares
+        // against it so it cannot unkey a transmission started after it.
+        var gen = _micGen;
         if (on)
         {
             if (!ptt.IsReady(out var why)) { lblStatusLeft.Text = "PTT: " + why; return; }
             var lanMic = _lanRemote is { MicReady: true };
+            ++_micGen;
             _micPtt = true;
             // The LAN mic goes live before PTT is asserted so the opening syllable is already
             // flowing when the rig keys.
@@ -192,6 +193,7 @@ public partial class MainForm
             // transmission keyed elsewhere.
             if (!_micPtt) { lblStatusLeft.Text = "RX"; return; }
             _micPtt = false;
+            gen = ++_micGen;
             if (_lanRemote != null) _lanRemote.Live = false; // mute at once, stop after the buffer
             // Off lands once the speaker stream has played out, so the last of
             // the voice isn't clipped - and not if a new press moved on.
@@ -203,7 +205,12 @@ public partial class MainForm
                 // A newer press or release has happened since this release began, so this late
                 // unkey is dropped.
                 if (gen != _micGen) return;
-                try { ptt.Set(false); } catch { }
+                try { ptt.Set(false); }
+                catch (Exception e)
+                {
+                    AppLogger.App.Warn("PTT off failed: " + e.Message);
+                    if (IsHandleCreated) try { BeginInvoke(() => lblStatusLeft.Text = "PTT off failed: " + e.Message); } catch { }
+                }
             });
             lblStatusLeft.Text = "RX";
         }
