@@ -54,7 +54,7 @@ public static class LogMerge
 
             // A uid counts as held if it is already in the book or was added earlier in this same
             // batch.
-            bool mine = position.ContainsKey(c.Uid) || slot.ContainsKey(c.Uid);
+            bool mine = (position.ContainsKey(c.Uid) && !deleted.Contains(c.Uid)) || slot.ContainsKey(c.Uid);
 
             // A change with a counter of zero or below is never skipped by this test.
             if (c.Seq > 0 && have.TryGetValue(c.Uid, out var had) && !Newer(c.Origin, c.Seq, had))
