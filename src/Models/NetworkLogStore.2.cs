@@ -826,6 +826,13 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
             if (rec is { Length: > 0 }) book.Contest = Read<ContestProfile>(rec);
         }
 
+        // The watermark must also cover tombstones, which the row loop below skips. Otherwise the
+        // first poll would re-read every deletion. It is read before the tombstones and rows, so a
+        // record committed in between is read with them and not passed over.
+        long highest;
+        using (var cmd = new MySqlCommand("SELECT IFNULL(MAX(change_seq),0) FROM qso", con))
+            highest = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L, CultureInfo.InvariantCulture);
+
         // Deleted records become Gone, so the deletion carries on to other copies.
         using (var cmd = new MySqlCommand("SELECT uid, origin, origin_seq FROM qso WHERE deleted=1 AND uid<>''", con))
         using (var r = cmd.ExecuteReader())
@@ -837,7 +844,6 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
             _headRev = cmd.ExecuteScalar()?.ToString() ?? "";
 
         // One query, newest contact first, each row read where it stands.
-        long highest = 0;
         // _known is rebuilt from the rows read. Anything not reloaded is not treated as known, and
         // a later save will not send a deletion for it.
         _known.Clear();
@@ -857,10 +863,6 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
             }
         }
 
-        // The watermark must also cover tombstones, which the loop above skips. Otherwise the
-        // first poll would re-read every deletion.
-        using (var cmd = new MySqlCommand("SELECT IFNULL(MAX(change_seq),0) FROM qso", con))
-            highest = Math.Max(highest, Convert.ToInt64(cmd.ExecuteScalar() ?? 0L, CultureInfo.InvariantCulture));
         Watermark = highest;
         // After a full load every row is already in the book, so numbers awaiting a skip no longer
         // matter.
@@ -908,7 +910,7 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
         lock (_gate)
         {
             // A copy of the book, and the records this machine knew of, taken under the lock.
-            snap = new LogBook { Version = book.Version, Contest = book.Contest };
+            snap = new LogBook { Version = book.Version, Contest = book.Contest, LogbookId = book.LogbookId };
             snap.Records.AddRange(book.Records);
             foreach (var kv in book.Station) snap.Station[kv.Key] = kv.Value;
             knewThen = new HashSet<string>(_known.Keys, StringComparer.Ordinal);
@@ -1125,6 +1127,8 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
         // numbers, and a failed attempt's numbers are left unused.
         Retrying(() =>
         {
+            var head = _head; var headRev = _headRev;
+            try
             {
                 using var con = Open();
                 EnsureSchema(con);
@@ -1209,6 +1213,7 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
                 }
                 tx.Commit();
             }
+            catch { _head = head; _headRev = headRev; throw; }
         });
 
         // The numbers written here are this machine's own, so a poll skips them; the marks

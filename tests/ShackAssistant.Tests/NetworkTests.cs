@@ -51,6 +51,24 @@ public class NetworkTests
     }
 
     [Fact]
+    public void LogbookIdSurvivesAQueuedSave()
+    {
+        var target = NewBook();
+        try
+        {
+            var one = new NetworkLogStore(target);
+            var book = one.Load();
+            book.LogbookId = "contest-id";
+            book.Station["call"] = "G4TST";
+            one.SaveAsync(book);
+            LogBook? seen = null;
+            Pump(() => (seen = new NetworkLogStore(target).Load()).Station.ContainsKey("call"));
+            Assert.Equal("contest-id", seen!.LogbookId);
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    [Fact]
     public void LogbookIsRenamedThenDeleted()
     {
         var target = NewBook();
