@@ -305,7 +305,7 @@ public partial class MainForm : Form
         // The midnight check above runs even when the clock is not tracked.
         if (!_trackTime) return;
         var now = DateTime.UtcNow;
-        txtTime.Text = now.ToString("HH:mm:ss");
+        txtTime.Text = now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
         dtpDate.Value = now.Date;
     }
 

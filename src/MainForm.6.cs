@@ -549,7 +549,7 @@ public partial class MainForm : Form
         var info = _dxcc?.Lookup(call, true, true);
         var rec = new QsoRecord
         {
-            Date = now.ToString("yyyy-MM-dd"), Time = now.ToString("HH:mm"),
+            Date = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), Time = now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
             Callsign = call, Name = e.Name.Trim(),
             Country = info?.Country ?? "", Dxcc = info?.EntityCode ?? "",
             CqZone = info?.CqZone.ToString() ?? "", ItuZone = info?.ItuZone.ToString() ?? "",
@@ -590,7 +590,7 @@ public partial class MainForm : Form
                                  true, true);
         var rec = new QsoRecord
         {
-            Date = dtpDate.Value.ToString("yyyy-MM-dd"),
+            Date = dtpDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             Time = txtTime.Text,
             Callsign = txtCallsign.Text.Trim().ToUpper(),
             Name = txtName.Text.Trim(),

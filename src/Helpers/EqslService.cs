@@ -372,7 +372,7 @@ public static class EqslService
   {
     string d = (r.Date ?? "").Trim();
     string t = new string((r.Time ?? "").Where(char.IsDigit).ToArray());
-    if (!DateTime.TryParseExact(d, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime day)) return null;
+    if (!DateTime.TryParseExact(d, "yyyy-MM-dd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime day)) return null;
     return t.Length >= 4 && int.TryParse(t[..2], out int h) && int.TryParse(t.Substring(2, 2), out int m) && h < 24 && m < 60
       ? day.AddHours(h).AddMinutes(m) : day;
   }

@@ -166,12 +166,12 @@ public class QsoRecord
         get
         {
             // The time with seconds is tried first. "2024-05-01 14:30" fails that pattern and
-            // matches the HH:mm one. The null provider means the current culture is used.
+            // matches the HH:mm one. The invariant culture is used whatever the current culture.
             if (DateTime.TryParseExact(Date + " " + Time,
-                    "yyyy-MM-dd HH:mm:ss", null, DateTimeStyles.None, out var dt))
+                    "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                 return dt;
             if (DateTime.TryParseExact(Date + " " + Time,
-                    "yyyy-MM-dd HH:mm", null, DateTimeStyles.None, out dt))
+                    "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 return dt;
             // Null when Date or Time is empty or badly formed.
             return null;

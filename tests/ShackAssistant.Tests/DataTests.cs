@@ -123,6 +123,18 @@ public class DataTests
     }
 
     [Fact]
+    public void QsoTimeReadsTheSameUnderACultureWithAnotherCalendar()
+    {
+        var was = Thread.CurrentThread.CurrentCulture;
+        try
+        {
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            Assert.Equal(new DateTime(2026, 12, 1, 14, 30, 0), Qso("DL1ABC", "14:30").QsoDateTime);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = was; }
+    }
+
+    [Fact]
     public void MyRefsStampsTheHeldParkOnANewQso()
     {
         var station = new Dictionary<string, string> { ["MyRefPota"] = "DA-0123, da-0456", ["MyRefWwff"] = "" };
