@@ -375,7 +375,7 @@ namespace ShackAssistant
         {
             picFlag = new PictureBox
             {
-                Left = 4, Top = 4, Width = 42, Height = DeafSeconds,
+                Left = 4, Top = 4, Width = 42, Height = 30,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BorderStyle = BorderStyle.None,
             };

@@ -168,7 +168,7 @@ public partial class MainForm
         int Scaled(int v) => LogicalToDeviceUnits(v);
         var nameW = new[] { "RF gain", "Squelch" }.Max(n => TextRenderer.MeasureText(n, font).Width) + Scaled(8);
         var valW = TextRenderer.MeasureText("100%", font).Width + Scaled(6);
-        var rowH = Scaled(DeafSeconds);
+        var rowH = Scaled(30);
         var barW = Scaled(150);
         var row = new Panel { Width = Scaled(6) + nameW + barW + valW + Scaled(6), Height = rowH, BackColor = SystemColors.Window };
         var l = new Label { Text = name, Font = font, AutoSize = false, Left = Scaled(6), Top = 0, Width = nameW, Height = rowH, TextAlign = ContentAlignment.MiddleLeft };
