@@ -619,7 +619,7 @@ namespace ShackAssistant
             bool tx = RadioTransmits;
             _lblRxInd.BackColor = tx ? SystemColors.Control : Color.FromArgb(60, 190, 90);
             _lblRxInd.ForeColor = tx ? Color.FromArgb(150, 150, 150) : Color.White;
-            _lblTxInd.BackColor = tx ? Color.FromArgb(210, VolumeW, VolumeW) : SystemColors.Control;
+            _lblTxInd.BackColor = tx ? Color.FromArgb(210, 40, 40) : SystemColors.Control;
             _lblTxInd.ForeColor = tx ? Color.White : Color.FromArgb(150, 150, 150);
         }
     }

@@ -36,8 +36,8 @@ public partial class MainForm : System.Windows.Forms.Form
         lblMyLocator.SetBounds(x0, y2, lcW, labH);
         btnMyLocator.SetBounds(x1, y2, valW, labH);
         lblMyLocation.SetBounds(x2, y2, lrW, labH);
-        // The location button never goes below Px(VolumeW), even if that runs past the frame.
-        btnMyLocation.SetBounds(x3, y2, Math.Max(Px(VolumeW), frameW - x3), labH);
+        // The location button never goes below Px(40), even if that runs past the frame.
+        btnMyLocation.SetBounds(x3, y2, Math.Max(Px(40), frameW - x3), labH);
         btnMyLocation.Text = FitWithEllipsis(_settings.StationLocation, bfont, btnMyLocation.Width - Px(8));
     }
 
@@ -129,8 +129,8 @@ public partial class MainForm : System.Windows.Forms.Form
         if (trvW > 0) { lblTrvMark.SetBounds(rx - trvW, scoreMin + (rowH - labH) / 2, trvW, labH); rx = lblTrvMark.Left - gap; }
         int lx = btnMyOperator.Right + gap;
         // The operating info fills the space between the operator button and rx, and is at least
-        // Px(VolumeW) wide.
-        _lblOperating.SetBounds(lx, scoreMin, Math.Max(Px(VolumeW), rx - lx), rowH);
+        // Px(40) wide.
+        _lblOperating.SetBounds(lx, scoreMin, Math.Max(Px(40), rx - lx), rowH);
     }
 
     private Button MakeScoreKey()

@@ -593,10 +593,10 @@ public partial class MainForm
         }
         // Stopping first makes the new interval count from now.
         _wavStop.Stop();
-        int ms = _wav.PlayoutMs + VolumeW;
-        // Never below VolumeW, even when PlayoutMs is zero or negative. A Windows Forms timer
+        int ms = _wav.PlayoutMs + 40;
+        // Never below 40 ms, even when PlayoutMs is zero or negative. A Windows Forms timer
         // interval must be positive.
-        _wavStop.Interval = Math.Max(VolumeW, ms);
+        _wavStop.Interval = Math.Max(40, ms);
         _wavStop.Start();
     }
 

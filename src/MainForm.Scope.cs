@@ -129,8 +129,8 @@ public partial class MainForm
         };
         // The saved channel (1 when none is saved) is wrapped into the radio's channel range.
         _memChannel = IcomLanScope.WrapChannel(_settings.GetInt("scope", "mem_channel", 1));
-        _btnVfo = ScopeButton("VFO", VolumeW, "The radio to VFO mode.");
-        _btnMem = ScopeButton("MEM", VolumeW, "The radio to memory mode, on the channel shown next to it.");
+        _btnVfo = ScopeButton("VFO", 40, "The radio to VFO mode.");
+        _btnMem = ScopeButton("MEM", 40, "The radio to memory mode, on the channel shown next to it.");
         _btnMemDown = ScopeButton("◀", ScopeHeaderH, "The next memory channel down - an empty channel is stepped past.");
         _btnMemUp = ScopeButton("▶", ScopeHeaderH, "The next memory channel up - an empty channel is stepped past.");
         _lblMemCh = new Label

@@ -62,7 +62,7 @@ public partial class MainForm
         Group("Mode", modeRow.Select(k => new[] { k }).ToArray());
 
         _lblWidth = Small("");
-        _tbWidth = new TrackBar { AutoSize = false, Minimum = 0, Maximum = VolumeW, TickStyle = TickStyle.None, SmallChange = 1, LargeChange = 5 };
+        _tbWidth = new TrackBar { AutoSize = false, Minimum = 0, Maximum = 40, TickStyle = TickStyle.None, SmallChange = 1, LargeChange = 5 };
         _tbWidth.ValueChanged += (_, _) =>
         {
             int mode = TryGetRig(RigSetting.Mode, out int mv) ? mv >> 8 : 1;
