@@ -81,7 +81,7 @@ public partial class MainForm : System.Windows.Forms.Form
         // These are set after the loop so they override it if the controls are among _operating.
         chkTrackFreq.Font = new Font("Arial", 9F, FontStyle.Bold);
         lblTrvMark.Font = new Font("Arial", 9F, FontStyle.Bold);
-        int left = Px(8), gap = Px(10), gapS = Px(6), labW = Px(20), scoreMin = Px(16), rowH = Px(ScopeHeaderH), row2 = Px(44), row2H = Px(ScopeHeaderH), labH = Px(18);
+        int left = Px(8), gap = Px(10), gapS = Px(6), labW = Px(20), scoreMin = Px(16), rowH = Px(24), row2 = Px(44), row2H = Px(24), labH = Px(18);
 
         // Cell widths follow the content: comboboxes exactly fit their longest
         // item, the frequency box the longest it might hold.

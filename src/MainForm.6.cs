@@ -297,7 +297,7 @@ public partial class MainForm : Form
             Text = "OK",
             DialogResult = DialogResult.OK,
             Location = new Point(px(116), px(97)),
-            Size = new Size(px(70), px(ScopeHeaderH)),
+            Size = new Size(px(70), px(24)),
             Font = new Font("Arial", 9),
         };
         var btnCancel = new Button
@@ -305,7 +305,7 @@ public partial class MainForm : Form
             Text = "Cancel",
             DialogResult = DialogResult.Cancel,
             Location = new Point(px(196), px(97)),
-            Size = new Size(px(70), px(ScopeHeaderH)),
+            Size = new Size(px(70), px(24)),
             Font = new Font("Arial", 9),
         };
 
