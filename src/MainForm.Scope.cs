@@ -82,7 +82,7 @@ public partial class MainForm
             }
             _spanMenu.Show(_btnSpan, new Point(0, _btnSpan.Height));
         };
-        _wheelStepHz = _settings.GetInt("scope", "wheel_step_hz", NetWatchMs);
+        _wheelStepHz = _settings.GetInt("scope", "wheel_step_hz", 1000);
         // A stored step that is not among WheelSteps falls back to 1000 Hz.
         if (Array.IndexOf(IcomLanScope.WheelSteps, _wheelStepHz) < 0) _wheelStepHz = 1000;
         _btnStep = new Button
