@@ -473,7 +473,7 @@ public partial class MainForm : Form
         if (_netBusy || _logStore is not NetworkLogStore net) return;
         _netBusy = true;
         // The heartbeat goes with every fifth poll; the poll runs on every tick.
-        var beat = ++_netBeat % 5 == 1
+        var beat = ++_netBeat % HeartbeatEvery == 1
             ? (_settings.StationCallsign, _settings.StationOperator, cmbBand.Text, cmbMode.Text, Contest.Name, VERSION, ContestFingerprint.Serial(Contest.Current), ContestFingerprint.Rules(Contest.Current), Contest.RunningLabel)
             : ((string, string, string, string, string, string, string, string, string)?)null;
         Task.Run(() =>

@@ -72,7 +72,7 @@ public partial class MainForm
                 _shouted = LogSync.Have(_logbook).TryGetValue(LogIdentity.ThisMachine, out var mine) ? mine : 0;
                 NoteSerialTop();
                 PushPeerAdvert();
-                _peerTick ??= new System.Windows.Forms.Timer { Interval = 2000 };
+                _peerTick ??= new System.Windows.Forms.Timer { Interval = PeerTickMs };
                 // The timer is kept across leaving and rejoining. Removing the handler before
                 // adding it stops a rejoin from attaching it twice, which would run every tick
                 // twice.
@@ -500,7 +500,7 @@ public partial class MainForm
         {
             // Grace, not a label: within fifteen seconds of the network coming up the chosen
             // master may not have been heard yet. The rule re-evaluates every tick; the grace expires.
-            bool warmingUp = (DateTime.UtcNow - _netUpAt).TotalSeconds < 15;
+            bool warmingUp = (DateTime.UtcNow - _netUpAt).TotalSeconds < MasterSettleSeconds;
             // During the grace, Slave with stop set keeps this machine from opening its own line.
             // Afterwards, Free lets the operator claim it.
             return (warmingUp ? DxClusterForm.NetRole.Slave : DxClusterForm.NetRole.Free,
