@@ -375,7 +375,7 @@ public partial class MainForm
             // A spin that resumes within 1500 ms builds on the pending target rather than the
             // rig's last report, so fast notches add up before the rig catches up. A pause, or no
             // target yet, restarts from h.LastFrequencyHz.
-            var from = _wheelTarget <= 0 || (now - _wheelAt).TotalMilliseconds >= 1500
+            var from = _wheelTarget <= 0 || (now - _wheelAt).TotalMilliseconds >= WheelCarryMs
                 ? h.LastFrequencyHz
                 : _wheelTarget;
             if (from <= 0) return;
