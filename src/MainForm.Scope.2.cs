@@ -318,7 +318,7 @@ public partial class MainForm
     {
         if (_scopeBlock is null) return;
         _scopeBlock.Left = pnlWorkedRow.Left;
-        _scopeBlock.Top = pnlWorkedRow.Bottom + LogicalToDeviceUnits(4);
+        _scopeBlock.Top = pnlWorkedRow.Bottom + LogicalToDeviceUnits(ScopeGap);
         // SnapFormHeight needs a window handle, so it waits until one exists.
         if (IsHandleCreated) SnapFormHeight();
     }
