@@ -485,7 +485,7 @@ namespace ShackAssistant
             if (_snapDeferred) { _snapDeferred = false; if (IsHandleCreated) SnapFormHeight(); }
             // Once, and only now that redraw is back ON: invalidate, erase, all
             // children, frame, and update now.
-            if (wasOff) RedrawWindow(Handle, IntPtr.Zero, IntPtr.Zero, 0x585u);
+            if (wasOff) RedrawWindow(Handle, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_FRAME | RDW_UPDATENOW);
         }
 
         // ---------------------------------------------------------------------
