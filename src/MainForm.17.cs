@@ -248,7 +248,7 @@ public partial class MainForm : Form
         {
             // The other dial's frequency arrives in tens of Hz, so 1_409_700 becomes 14_097_000
             // Hz.
-            long other = (long)otherTrun * 10L;
+            long other = otherTrun * 10L;
             if (_hamlib is not null) other = _hamlib.Trv.Displayed(other);
             botName = theirs;
             botFreq = FreqText(other);
