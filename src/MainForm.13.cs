@@ -590,7 +590,6 @@ namespace ShackAssistant
             base.Dispose(disposing);
         }
 
-    // The four members of the older MainForm.13.2.cs that no other file holds.
         private static void ShowLevel(TrackBar bar, Label val, int value)
         {
             if (bar == null || bar.IsDisposed) return;
