@@ -2,8 +2,8 @@ namespace ShackAssistant.Helpers;
 
 /// <summary>
 /// Where the web services are reached. Each service keeps its real address; the setting
-/// [online] web_base (empty by default) names another server - the stand-in on this machine for a
-/// test or a trial run - and then a request for https://host/path goes to web_base/host/path.
+/// [online] web_base (empty by default) names another server (for a test or a trial run on this
+/// machine), and then a request for https://host/path goes to web_base/host/path.
 /// </summary>
 public static class WebBase
 {
