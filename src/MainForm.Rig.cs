@@ -8,7 +8,7 @@ namespace ShackAssistant;
 
 public partial class MainForm
 {
-    private sealed partial class gv
+    private sealed partial class RigStripHandlers
     {
         // One button per input the radio offers. With more than six inputs the "+" combos and
         // the plain ones get separate rows; a combo row goes without a caption.
@@ -270,7 +270,7 @@ public partial class MainForm
             TextAlign = ContentAlignment.MiddleCenter,
             Font = new Font("Arial", 10f, FontStyle.Bold),
             BorderStyle = BorderStyle.FixedSingle,
-            Size = new Size(dun(VolumeW), dun(ScopeHeaderH)),
+            Size = new Size(Dun(VolumeW), Dun(ScopeHeaderH)),
         };
 
         // Every text a button may show, so its cell fits the widest.
@@ -298,35 +298,35 @@ public partial class MainForm
             switch (c)
             {
                 case TrackBar:
-                    return dun(110);
+                    return Dun(110);
                 case MeterBar:
-                    return dun(100);
+                    return Dun(100);
                 case NumericUpDown nud:
                     // The sample texts stand for the widest value each box shows, plus room for
                     // the spin buttons.
-                    return TextRenderer.MeasureText(nud == dul._nudRit ? "-9990" : "-20.0", font).Width + dun(26);
+                    return TextRenderer.MeasureText(nud == dul._nudRit ? "-9990" : "-20.0", font).Width + Dun(26);
                 case ComboBox combo:
                     // DefaultIfEmpty keeps Max from throwing on an empty combo box.
-                    return combo.Items.Cast<string>().DefaultIfEmpty("").Max(text => TextRenderer.MeasureText(text, font).Width) + dun(DeafSeconds);
+                    return combo.Items.Cast<string>().DefaultIfEmpty("").Max(text => TextRenderer.MeasureText(text, font).Width) + Dun(DeafSeconds);
                 case Label { Tag: "caption" }:
                     return capW;
                 case Label { Tag: "gap" }:
-                    return dun(8);
+                    return Dun(8);
                 case Label lbl when lbl == dul._lblMemCh:
-                    return TextRenderer.MeasureText("Ch 999", lbl.Font).Width + dun(4);
+                    return TextRenderer.MeasureText("Ch 999", lbl.Font).Width + Dun(4);
                 case Label lbl when lbl == dul._lblVfoMine || lbl == dul._lblVfoOther:
                     // Without banks the bank sample is empty and adds no width.
                     return new[] { "VFO B", "MAIN", "Ch 999", IcomLanScope.HasBanks ? "Bk 99  Ch 99" : "" }
-                        .Max(text => TextRenderer.MeasureText(text, lbl.Font).Width) + dun(10);
+                        .Max(text => TextRenderer.MeasureText(text, lbl.Font).Width) + Dun(10);
                 case Label lbl:
                     // A label whose Tag is a string is sized by that text; otherwise by "100%".
-                    return TextRenderer.MeasureText(lbl.Tag as string ?? "100%", font).Width + dun(4);
+                    return TextRenderer.MeasureText(lbl.Tag as string ?? "100%", font).Width + Dun(4);
                 case SMeterDial:
-                    return dun(210);
+                    return Dun(210);
                 case TextBox box when box == dul._txtRigFreq || box == dul._txtOther:
                     return dul.FreqBoxW(box.Font);
                 default:
-                    return CaptionsOf(c).Max(text => TextRenderer.MeasureText(text, c.Font).Width) + dun(12);
+                    return CaptionsOf(c).Max(text => TextRenderer.MeasureText(text, c.Font).Width) + Dun(12);
             }
         }
 
