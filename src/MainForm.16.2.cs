@@ -6,7 +6,7 @@ namespace ShackAssistant
 {
     public partial class MainForm : Form
     {
-        private sealed partial class fd
+        private sealed partial class RigStripState
         {
             internal void LayDials()
             {
@@ -16,12 +16,12 @@ namespace ShackAssistant
                 laying = true;
                 try
                 {
-                    var rowH = caj(ScopeHeaderH);
-                    var gap = caj(2);
-                    int side = caj(6), space = caj(6), captionTop = caj(17);
-                    int inner = caj(6), bottom = caj(6);
-                    var pttW = caj(118);
-                    var pttH = caj(64);
+                    var rowH = Dun(ScopeHeaderH);
+                    var gap = Dun(2);
+                    int side = Dun(6), space = Dun(6), captionTop = Dun(17);
+                    int inner = Dun(6), bottom = Dun(6);
+                    var pttW = Dun(118);
+                    var pttH = Dun(64);
                     foreach (var (frame, frameLines, uniform) in frames)
                         frame.Size = DialFrameSize(frameLines, uniform ? gap : captionTop);
                     foreach (var (panel, host, popLines) in pops)
@@ -47,7 +47,7 @@ namespace ShackAssistant
                         // The volume box sits inside the left side box, so that box is at least as
                         // wide as the volume control plus its margins.
                         if (box == w.Side && cah._volBox is { IsDisposed: false } vb && vb.Parent == strip)
-                            fw = Math.Max(fw, caj(VolumeW) + 2 * side);
+                            fw = Math.Max(fw, Dun(VolumeW) + 2 * side);
                         if (box.Width != fw) box.Width = fw;
                         sumW += fw;
                     }
@@ -114,15 +114,15 @@ namespace ShackAssistant
                         side + pttH + side);
                     var scopeCtls = new Control[] { cah._btnScope, cah._btnSpan, cah._btnStep, cah._btnRx, cah._btnDock };
                     var scopeSplit = scopeCtls.Sum(c => c?.Width ?? 0) +
-                        cah._hdrScopeKeys.Where(c => !c.IsDisposed).Sum(c => c.Width) + caj(12);
+                        cah._hdrScopeKeys.Where(c => !c.IsDisposed).Sum(c => c.Width) + Dun(12);
                     // Width is the larger of the content width and the side boxes plus room for
                     // the scope header buttons, with a 300 scaled-pixel floor, plus the non-client
                     // border.
-                    var minW = Math.Max(minContentW, sumW + Math.Max(caj(300), scopeSplit)) +
+                    var minW = Math.Max(minContentW, sumW + Math.Max(Dun(300), scopeSplit)) +
                                (w.Width - w.ClientSize.Width);
                     // Height leaves at least 150 scaled pixels for the scope below its top, plus
                     // the strip and the window's non-client border.
-                    var minH = Math.Max((cah._scope?.Top ?? caj(ScopeHeaderH)) + caj(150), contentH) +
+                    var minH = Math.Max((cah._scope?.Top ?? Dun(ScopeHeaderH)) + Dun(150), contentH) +
                                total + (w.Height - w.ClientSize.Height);
                     if (w.MinimumSize.Width != minW || w.MinimumSize.Height != minH)
                     {
@@ -141,7 +141,7 @@ namespace ShackAssistant
                     cah._btnScopePtt.SetBounds(width - side - pttW, total - side - pttH, pttW, pttH);
                     if (cah._volBox is { IsDisposed: false } volBox && volBox.Parent == strip)
                     {
-                        var volW = caj(VolumeW);
+                        var volW = Dun(VolumeW);
                         var volY = cah._lblRxInd?.Top ?? side;
                         // The volume box runs from the indicator row, or the top margin, down to
                         // the bottom margin, and is clamped so its height never goes negative.
@@ -188,9 +188,9 @@ namespace ShackAssistant
                     // Preferred height for each control type in a dial frame.
                     int DialControlH(Control ctl) => ctl switch
                     {
-                        TrackBar => caj(22),
-                        MeterBar => caj(14),
-                        SMeterDial => caj(94),
+                        TrackBar => Dun(22),
+                        MeterBar => Dun(14),
+                        SMeterDial => Dun(94),
                         NumericUpDown or ComboBox or TextBox => ctl.Height,
                         _ => rowH
                     };
@@ -198,7 +198,7 @@ namespace ShackAssistant
                 finally { laying = false; }
             }
 
-            internal int MeasureLabel(Label l) => TextRenderer.MeasureText(l.Text, font).Width + caj(4);
+            internal int MeasureLabel(Label l) => TextRenderer.MeasureText(l.Text, font).Width + Dun(4);
 
             internal Control? FrameByText(string t) => frames.Select(f => f.Item1).FirstOrDefault(b => b.Text == t);
 
@@ -257,7 +257,7 @@ namespace ShackAssistant
         {
             public ToolStripDropDown drop;
             public Button button;
-            public fd owner;
+            public RigStripState owner;
 
             internal void OnClick(object? s, EventArgs e)
             {
@@ -269,7 +269,7 @@ namespace ShackAssistant
         private sealed class BandClick
         {
             public ScopeBand band;
-            public fd owner;
+            public RigStripState owner;
 
             internal void OnClick(object? s, EventArgs e) => owner.cah.GoToBand(band);
         }
@@ -278,7 +278,7 @@ namespace ShackAssistant
         {
             public ContextMenuStrip bankMenu;
             public Button bankKey;
-            public fd owner;
+            public RigStripState owner;
 
             internal void OnOpening(object? s, CancelEventArgs e)
             {
@@ -291,11 +291,11 @@ namespace ShackAssistant
 
         private sealed class AntennaClick
         {
-            public int ant;
-            public fd owner;
+            public int antenna;
+            public RigStripState owner;
 
             internal void OnClick(object? s, EventArgs e) =>
-                IcomLanControl.Request(RigSetting.Antenna, ant << 8 | owner.cbi());
+                IcomLanControl.Request(RigSetting.Antenna, antenna << 8 | owner.cbi());
         }
 
         private sealed class ControlTextMeasure
@@ -315,7 +315,7 @@ namespace ShackAssistant
         private sealed class LayOnHandleCreated
         {
             public EventHandler once;
-            public fd owner;
+            public RigStripState owner;
 
             internal void OnHandleCreated(object? s, EventArgs e)
             {
@@ -328,7 +328,7 @@ namespace ShackAssistant
         private sealed class ModeClick
         {
             public int[] codes;
-            public fd owner;
+            public RigStripState owner;
 
             /// <summary>
             /// Only the first code is used to set the mode.
@@ -338,8 +338,8 @@ namespace ShackAssistant
 
         private sealed class FilterClick
         {
-            public int fil;
-            public fd owner;
+            public int filter;
+            public RigStripState owner;
 
             // In data mode the filter goes with the data setting, otherwise with the mode.
             internal void OnClick(object? s, EventArgs e)
@@ -350,11 +350,11 @@ namespace ShackAssistant
                 if (owner.cah._rig.TryGetValue(RigSetting.Data, out int data) && data >> 8 != 0)
                 {
                     // The low byte carries the filter and the high byte keeps the current mode or
-                    // data value. For example, data 0x0102 with fil 3 sends 0x0103.
-                    IcomLanControl.Request(RigSetting.Data, data & 0xFF00 | fil);
+                    // data value. For example, data 0x0102 with filter 3 sends 0x0103.
+                    IcomLanControl.Request(RigSetting.Data, data & 0xFF00 | filter);
                     return;
                 }
-                IcomLanControl.Request(RigSetting.Mode, mode & 0xFF00 | fil);
+                IcomLanControl.Request(RigSetting.Mode, mode & 0xFF00 | filter);
             }
         }
 
