@@ -185,7 +185,7 @@ public sealed partial class CwWindow : Form
 
             // Threshold mark at 80% of the bar.
             int thr = (Height - 1) - (int)Math.Round(0.8f * (Height - 2));
-            using var tp = new Pen(Color.FromArgb(PingTimeoutS, PingTimeoutS, 125)) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot };
+            using var tp = new Pen(Color.FromArgb(120, 120, 125)) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot };
             g.DrawLine(tp, 1, thr, Width - 2, thr);
         }
     }
@@ -395,7 +395,7 @@ public sealed partial class CwWindow : Form
             }
 
             // The bar turns green only when the SNR is at or above the threshold.
-            using (var bar = new SolidBrush(_snr >= _threshold ? Color.FromArgb(70, 170, 70) : AppTheme.Pick(Color.FromArgb(170, 175, 185), Color.FromArgb(105, 110, PingTimeoutS))))
+            using (var bar = new SolidBrush(_snr >= _threshold ? Color.FromArgb(70, 170, 70) : AppTheme.Pick(Color.FromArgb(170, 175, 185), Color.FromArgb(105, 110, 120))))
             {
                 g.FillRectangle(bar, 1f, 1f, Math.Max(0f, (w - 2) * frac), h - 2);
             }

@@ -399,7 +399,7 @@ private int QuickLogChrome
                 && active.Parent is TabControl tabs && tabs.SelectedTab == active)
             {
                 int measured = _qlogHost.Height - _quickLog.Height;
-                if (measured >= 0 && measured < LogicalToDeviceUnits(PingTimeoutS))
+                if (measured >= 0 && measured < LogicalToDeviceUnits(120))
                     _qlogChrome = measured;
             }
         }

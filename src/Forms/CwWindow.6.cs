@@ -211,7 +211,7 @@ public sealed partial class CwWindow : Form
         _rttyKeyer.Reverse = _rtty.Reverse ^ AfskFlip;
         _rttyKeyer.Volume = DriveGain;
         // Lead is held to 0–1000 ms and tail to 0–3000 ms, whatever is saved.
-        _rttyKeyer.PttLeadMs = Math.Clamp(_settings.GetInt("rtty", "tx_delay_ms", PingTimeoutS), 0, 1000);
+        _rttyKeyer.PttLeadMs = Math.Clamp(_settings.GetInt("rtty", "tx_delay_ms", 120), 0, 1000);
         _rttyKeyer.PttHangMs = Math.Clamp(_settings.GetInt("rtty", "ptt_tail_ms", 300), 0, 3000);
         _rttyKeyer.Output = _mode == KeyMode.RttyAfsk ? RttyKeyOutput.AfskAudio
                           : KeysOnDtr("rtty")         ? RttyKeyOutput.DtrFsk : RttyKeyOutput.RtsFsk;
@@ -283,7 +283,7 @@ public sealed partial class CwWindow : Form
         // once.
         _keyer.Ptt = UsePtt ? Ptt.Set : null;                            // apply CW Options live, every press
         _keyer.Wpm = _tbWpm.Value;
-        _keyer.PttLeadMs = Math.Clamp(_settings.GetInt("cw", "tx_delay_ms", PingTimeoutS), 0, 1000);
+        _keyer.PttLeadMs = Math.Clamp(_settings.GetInt("cw", "tx_delay_ms", 120), 0, 1000);
         _keyer.PttHangMs = Math.Clamp(_settings.GetInt("cw", "ptt_tail_ms", 300), 0, 3000);
         _keyer.Volume = DriveGain;
         _keyer.Output = _mode == KeyMode.CwAfsk ? CwKeyOutput.AfskAudio

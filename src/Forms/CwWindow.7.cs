@@ -722,7 +722,7 @@ public sealed partial class CwWindow : Form
 
         bool sure = dupe == ContestState.Dupe.Yes;
         // A sure dupe and a call already worked on other bands are shown in different colours.
-        _qCall.BackColor = sure ? Color.FromArgb(255, PingTimeoutS, PingTimeoutS) : Color.FromArgb(255, 255, 140);
+        _qCall.BackColor = sure ? Color.FromArgb(255, 120, 120) : Color.FromArgb(255, 255, 140);
         SetStatus(sure
             ? $"DUPE — {call} already worked on {band}"
             : $"{call} on {string.Join(", ", bands)}");
