@@ -52,7 +52,7 @@ public sealed partial class CwWindow : Form
 
         private static void DrawArrow(Graphics g, Rectangle r, bool up)
         {
-            int tall = Math.Max(8, Math.Min(r.Height - 6, CwWindow.MacroSlots));
+            int tall = Math.Max(8, Math.Min(r.Height - 6, 12));
             int wide = Math.Max(6, tall * 2 / 3);
             int x = r.X + (r.Width - wide) / 2, y = r.Y + (r.Height - tall) / 2;
             int mid = x + wide / 2;
@@ -180,7 +180,7 @@ public sealed partial class CwWindow : Form
             if (_overload)
             {
                 using var led = new SolidBrush(Color.FromArgb(210, 40, 40));
-                g.FillRectangle(led, 2, 2, Width - 4, Math.Max(3, Height / MacroSlots));
+                g.FillRectangle(led, 2, 2, Width - 4, Math.Max(3, Height / 12));
             }
 
             // Threshold mark at 80% of the bar.
@@ -223,7 +223,7 @@ public sealed partial class CwWindow : Form
                 Font = new Font("Arial", 11, FontStyle.Bold),
                 Margin = new Padding(0, 0, 0, 6),
             });
-            _count = new Label { AutoSize = true, Margin = new Padding(0, 0, 0, MacroSlots) };
+            _count = new Label { AutoSize = true, Margin = new Padding(0, 0, 0, 12) };
             table.Controls.Add(_count);
             var answer = new Button
             {

@@ -466,7 +466,7 @@ namespace ShackAssistant.Forms
                 }
                 ShowCwViewTabs(_cwMode);
 
-                _meter.Threshold = rtty ? (float)_rtty.SquelchDb : _settings.GetInt("cw", "threshold_db", MacroSlots);
+                _meter.Threshold = rtty ? (float)_rtty.SquelchDb : _settings.GetInt("cw", "threshold_db", 12);
                 _settings.Set("cw", "key_mode", _mode.ToString());
                 // Only the AFSK flag of the active mode family is written; the other family's
                 // stored choice is left alone.

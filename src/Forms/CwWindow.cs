@@ -443,7 +443,7 @@ namespace ShackAssistant.Forms
             _statusBar.Items.Add(_pingSign);
             _statusBar.Items.Add(_bleepsLevel);
             _bleepsLevel.Width = BleepsAudioMeter.PreferredWidth(
-                _bleepsLevel.Font, LogicalToDeviceUnits(120), LogicalToDeviceUnits(MacroSlots));
+                _bleepsLevel.Font, LogicalToDeviceUnits(120), LogicalToDeviceUnits(12));
             _pingSign.Click += (_, _) => ShowPingLog();
         }
 
