@@ -148,7 +148,7 @@ public sealed partial class CwWindow : Form
         /// -99 lies below the -60 dB floor, so the bar starts empty.
         /// </summary>
         private float _db = -99;
-        public LevelBar() { DoubleBuffered = true; SetStyle((ControlStyles)MacroSetLabelH, true); }
+        public LevelBar() { DoubleBuffered = true; SetStyle(ControlStyles.ResizeRedraw, true); }
         /// <summary>
         /// Changes under 0.4 dB are ignored to save repaints, so the shown level can lag the true
         /// one by up to that much.

@@ -661,7 +661,7 @@ public sealed partial class CwWindow : Form
         // ToolTip.Show needs the text box's handle, so nothing is shown before it exists.
         if (_wordTipText.Length == 0 || !_txtDecoded.IsHandleCreated)
             return;
-        _wordTip.Show(_wordTipText, _txtDecoded, _wordTipAt.X + MacroSetLabelH, _wordTipAt.Y + MacroBtnH, 5000);
+        _wordTip.Show(_wordTipText, _txtDecoded, _wordTipAt.X + 16, _wordTipAt.Y + 20, 5000);
     }
 
     private void HideWordTip()

@@ -334,9 +334,9 @@ public sealed partial class CwWindow : Form
             - gap * 5 - sep - LogicalToDeviceUnits(MacroSetMinW)
             - sep - send - gap - clear;
         // When there is room, the six columns share the spare width, but never narrower than
-        // MacroSetLabelH. With a spare of 600 each tile is 100 wide; with none at all the tiles
+        // 16 px. With a spare of 600 each tile is 100 wide; with none at all the tiles
         // keep MacroBtnW.
-        if (spare > 0) w = Math.Max(LogicalToDeviceUnits(MacroSetLabelH), spare / 6);
+        if (spare > 0) w = Math.Max(LogicalToDeviceUnits(16), spare / 6);
 
         // Tile i goes to column i % 6 and row i / 6, so with twelve tiles F7 starts the second
         // row.

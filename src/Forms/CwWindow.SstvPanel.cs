@@ -637,7 +637,7 @@ namespace ShackAssistant.Forms
 
             // This is a bin count, not hertz. At 2 Hz per bin the 250 Hz target gives 125 bins;
             // hzPerBin is floored at 0.5, so that term never exceeds 500 bins.
-            int sliceHz = Math.Max(MacroSetLabelH, (int)(250 / Math.Max(0.5, hzPerBin)));
+            int sliceHz = Math.Max(16, (int)(250 / Math.Max(0.5, hzPerBin)));
             // This rounds up, so a short last slice still gets its own median. For example, 300
             // bins in 128-bin slices make 3 slices, the last one 44 bins wide.
             int numSlices = (n + sliceHz - 1) / sliceHz;
