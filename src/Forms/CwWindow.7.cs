@@ -205,7 +205,7 @@ public sealed partial class CwWindow : Form
 
         // Refresh means lines per second, written into a clock that ticks twenty times a
         // second: a timer cannot tick fractionally, so the line is drawn on every Nth tick.
-        int fps = Math.Clamp(_settings.GetInt("cw", "wf_fps", MacroBtnH), 5, MacroBtnH);
+        int fps = Math.Clamp(_settings.GetInt("cw", "wf_fps", 20), 5, 20);
         // A 20 Hz timer draws a line every Nth tick. 20 lines a second is every tick, 5 is every
         // fourth tick, and 6 rounds to every third tick, which actually gives about 6.7 lines a
         // second.
