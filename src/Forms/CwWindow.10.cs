@@ -160,7 +160,7 @@ public sealed partial class CwWindow : Form
             // DrawRectangle covers one pixel more than its size, so the rim needs Width-1 by
             // Height-1 to stay inside.
             var r = new Rectangle(0, 0, Width - 1, Height - 1);
-            using (var back = new SolidBrush(AppTheme.Pick(Color.FromArgb(245, 245, 248), Color.FromArgb(42, 42, ClearBtnW)))) { g.FillRectangle(back, r); }
+            using (var back = new SolidBrush(AppTheme.Pick(Color.FromArgb(245, 245, 248), Color.FromArgb(42, 42, 46)))) { g.FillRectangle(back, r); }
             // -60 dB gives an empty bar and 0 dB or more gives a full one. For example, -30 dB
             // with Height 102 fills (30/60)*100 = 50 px.
             int fill = (int)Math.Round(Math.Clamp((_db + 60f) / 60f, 0f, 1f) * (Height - 2));
@@ -389,7 +389,7 @@ public sealed partial class CwWindow : Form
             var g = e.Graphics;
             int w = Width, h = Height;
             float frac = Math.Clamp(_snr / Scale, 0f, 1f);
-            using (var back = new SolidBrush(AppTheme.Pick(Color.FromArgb(238, 238, 240), Color.FromArgb(42, 42, ClearBtnW))))
+            using (var back = new SolidBrush(AppTheme.Pick(Color.FromArgb(238, 238, 240), Color.FromArgb(42, 42, 46))))
             {
                 g.FillRectangle(back, 0, 0, w, h);
             }
