@@ -172,7 +172,7 @@ public sealed partial class CwWindow : Form
                 using var brush = new SolidBrush(_db > -3 ? Color.FromArgb(200, 60, 60) : _db > -12 ? Color.FromArgb(220, 170, 40) : Color.FromArgb(70, 170, 90));
                 g.FillRectangle(brush, b);
             }
-            using (var pen = new Pen(_overload ? Color.FromArgb(210, 40, 40) : Color.FromArgb(WfMinHeight, WfMinHeight, 155), _overload ? 2 : 1))
+            using (var pen = new Pen(_overload ? Color.FromArgb(210, 40, 40) : Color.FromArgb(150, 150, 155), _overload ? 2 : 1))
             {
                 g.DrawRectangle(pen, r);
             }
@@ -424,7 +424,7 @@ public sealed partial class CwWindow : Form
                 g.FillRectangle(caps, tx - capW / 2f, h - capH, capW, capH);
             }
 
-            using (var rim = new Pen(Color.FromArgb(WfMinHeight, WfMinHeight, 160)))
+            using (var rim = new Pen(Color.FromArgb(150, 150, 160)))
             {
                 g.DrawRectangle(rim, 0, 0, w - 1, h - 1);
             }

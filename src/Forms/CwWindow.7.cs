@@ -237,7 +237,7 @@ public sealed partial class CwWindow : Form
     {
         // Any stored number is snapped to one of a few fixed speeds, so a hand-edited value cannot
         // set an arbitrary column rate.
-        if (v > 70) return v < WfMinHeight ? 100 : 200;
+        if (v > 70) return v < 150 ? 100 : 200;
         return RxGainUnity;
     }
 
