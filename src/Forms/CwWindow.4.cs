@@ -26,7 +26,7 @@ public sealed partial class CwWindow : Form
         _tbDrive = new TrackBar
         {
             Orientation = Orientation.Vertical, TickStyle = TickStyle.Both,
-            TickFrequency = RxGainUnity, Minimum = 0, Maximum = DriveSteps, SmallChange = 5, LargeChange = 30, Value = 390, AutoSize = false,
+            TickFrequency = 50, Minimum = 0, Maximum = DriveSteps, SmallChange = 5, LargeChange = 30, Value = 390, AutoSize = false,
         };
         _tbDrive.ValueChanged += (_, _) => UpdateDrive();
 

@@ -221,7 +221,7 @@ public sealed partial class CwWindow : Form
 
         _waterfall.CurveDb = Math.Clamp(_settings.GetInt("cw", "wf_curve_db", 11), 3, 30);
         // The setting is stored in percent and the panel takes a fraction, so 8 becomes 0.08.
-        _waterfall.Background = Math.Clamp(_settings.GetInt("cw", "wf_background", 8), 0, RxGainUnity) / 100f;
+        _waterfall.Background = Math.Clamp(_settings.GetInt("cw", "wf_background", 8), 0, 50) / 100f;
         // This has to come after CurveDb and Background are set, because the row reads its slider
         // values back from the panel.
         ShowColourRow();
@@ -238,7 +238,7 @@ public sealed partial class CwWindow : Form
         // Any stored number is snapped to one of a few fixed speeds, so a hand-edited value cannot
         // set an arbitrary column rate.
         if (v > 70) return v < 150 ? 100 : 200;
-        return RxGainUnity;
+        return 50;
     }
 
     /// <summary>
@@ -390,7 +390,7 @@ public sealed partial class CwWindow : Form
             TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Arial", 9, FontStyle.Regular), Text = "Background 8%" };
         bar.Controls.Add(_lblBackground);
         _tbBackground = new TrackBar { AutoSize = false, Location = new Point(436, 2), Size = new Size(64, 22),
-            Minimum = 0, Maximum = RxGainUnity, TickStyle = TickStyle.None, SmallChange = 2, LargeChange = 5, Value = 8 };
+            Minimum = 0, Maximum = 50, TickStyle = TickStyle.None, SmallChange = 2, LargeChange = 5, Value = 8 };
         _tbBackground.ValueChanged += (_, _) => { _lblBackground.Text = $"Background {_tbBackground.Value}%"; SaveRow(); };
         bar.Controls.Add(_tbBackground);
         _tips.Tip(_tbBackground, "How bright the band noise itself is drawn. Low keeps the background almost black; higher lets the texture of the noise come up, still well under the brightness of a signal. Applies standing and lying down alike.");
@@ -433,7 +433,7 @@ public sealed partial class CwWindow : Form
             _lblCurve.Text = $"Curve {_tbCurve.Value} dB";
             _tbCurve.Enabled = _lblCurve.Enabled = true;
 
-            _tbBackground.Value = Math.Clamp((int)Math.Round(_waterfall.Background * 100f), 0, RxGainUnity);
+            _tbBackground.Value = Math.Clamp((int)Math.Round(_waterfall.Background * 100f), 0, 50);
             _lblBackground.Text = $"Background {_tbBackground.Value}%";
             _tbBackground.Enabled = _lblBackground.Enabled = true;
 

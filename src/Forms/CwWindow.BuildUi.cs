@@ -178,7 +178,7 @@ public sealed partial class CwWindow : Form
         var divFilter = AddDivider(ctrl, 446, 4);
         var lblFilter = MakeLabel("Filter:", 454, 40);
         _tbBandwidth = new TrackBar { AutoSize = false, Location = new Point(496, CtlY), Size = new Size(80, CtlH), Minimum = 40, Maximum = 250,
-            TickStyle = TickStyle.None, SmallChange = 10, LargeChange = RxGainUnity, Value = 120 };
+            TickStyle = TickStyle.None, SmallChange = 10, LargeChange = 50, Value = 120 };
         _lblBandwidth = MakeLabel("", 580, 56);
         _tbBandwidth.ValueChanged += (_, _) =>
         {
