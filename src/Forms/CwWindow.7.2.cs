@@ -137,7 +137,7 @@ namespace ShackAssistant.Forms
             });
             var bw = new TrackBar
             {
-                AutoSize = false, Location = new Point(TextMinHeight, 2), Size = new Size(90, 22),
+                AutoSize = false, Location = new Point(180, 2), Size = new Size(90, 22),
                 Minimum = 40, Maximum = 300, TickStyle = TickStyle.None, SmallChange = 10, LargeChange = 25,
                 Value = Math.Clamp(_settings.GetInt("cw", "skim_bw_hz", 70), 40, 300),
             };
