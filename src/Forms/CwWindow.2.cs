@@ -49,7 +49,7 @@ private void PingNote(string text)
 private void PingEvent(string text, bool blink = true)
 {
     _pingLog.Add((DateTime.UtcNow, text));
-    if (_pingLog.Count > CaptureWarmupMs) _pingLog.RemoveAt(0);
+    if (_pingLog.Count > 500) _pingLog.RemoveAt(0);
     _pingSign.Visible = _bleepsMode;
     // Only blinking events count as unseen, and only while the log is not
     // showing - the rest just refresh the count.
