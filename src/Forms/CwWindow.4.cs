@@ -284,7 +284,7 @@ public sealed partial class CwWindow : Form
             LogQso = _logQso == null ? null : LogEntry,
             BandInfo = _bandInfo,
             Status = SetStatus,
-            DefaultMode = CwHeader,
+            DefaultMode = "CW",
             Logged = () => _txtSend.Focus(),
         };
         // This also stores the rendered exchange in _qExSAuto each time the panel asks for it.

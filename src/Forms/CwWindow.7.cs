@@ -766,8 +766,8 @@ public sealed partial class CwWindow : Form
         string rigMode = _sstvMode
             ? SstvFrequencies.RigMode(SstvFrequencies.SideFor(known.FreqHz / 1e6, known.Mode), SstvFrequencies.UseData(_settings))
             : Info.Audio
-                ? SpotMode.ForRig(_rttyMode ? RttyHeader : "DATA", known.FreqHz / 1e6, _settings.SpotDataAsPkt, false, true, _settings.RttyAfskUsb, false)
-                : (_rttyMode ? RttyHeader : CwHeader);
+                ? SpotMode.ForRig(_rttyMode ? "RTTY" : "DATA", known.FreqHz / 1e6, _settings.SpotDataAsPkt, false, true, _settings.RttyAfskUsb, false)
+                : (_rttyMode ? "RTTY" : "CW");
         // The comparison ignores case and surrounding spaces, so a rig already on the mode is not
         // set again.
         if (rigMode.Equals(known.Mode.Trim(), StringComparison.OrdinalIgnoreCase)) return;
@@ -812,7 +812,7 @@ public sealed partial class CwWindow : Form
         // -off, which is what FSKR mems were set by in practice; on a transverter
         // whose sideband is flipped there is no CAT number that is right anyway
         // (see _afsk).
-        bool sideband = known.Mode.ToUpperInvariant() is "LSB" or RttyHeader or "PKTLSB";
+        bool sideband = known.Mode.ToUpperInvariant() is "LSB" or "RTTY" or "PKTLSB";
         // For example, a click at 1185 with the line at 1085 is off by 100 Hz. The dial moves up
         // 100 Hz on USB and down 100 Hz on the sidebands listed above.
         long tuned = known.FreqHz + (long)Math.Round(sideband ? -off : off);
