@@ -178,7 +178,7 @@ private void PingTimeouts()
 {
     if (_pings.Count == 0) return;
     // ToList takes a snapshot because entries are removed from _pings inside the loop.
-    foreach (var (id, p) in _pings.Where(kv => (DateTime.UtcNow - kv.Value.Utc).TotalSeconds > 120).ToList())
+    foreach (var (id, p) in _pings.Where(kv => (DateTime.UtcNow - kv.Value.Utc).TotalSeconds > PingTimeoutS).ToList())
     {
         _pings.Remove(id);
         PingNote($"Ping {p.Call} ({id}): no answer within 2 minutes");

@@ -18,7 +18,7 @@ public sealed partial class CwWindow : Form
         if (InvokeRequired) { BeginInvoke(() => AppendDecoded(text)); return; }
         var now = DateTime.UtcNow;
         if (_lastDecodeAt != DateTime.MinValue && _txtDecoded.TextLength > 0
-            && (now - _lastDecodeAt).TotalSeconds > 6)
+            && (now - _lastDecodeAt).TotalSeconds > NewLineAfterSeconds)
         {
             // Long silence: break the line.
             _txtDecoded.SelectionStart  = _txtDecoded.TextLength;
@@ -317,14 +317,14 @@ public sealed partial class CwWindow : Form
     void LayoutMacroBar()
     {
         if (_macroButtons.Count == 0) return;
-        int pad = LogicalToDeviceUnits(2);
-        int gap = LogicalToDeviceUnits(2);
+        int pad = LogicalToDeviceUnits(MacroPad);
+        int gap = LogicalToDeviceUnits(MacroGap);
         int w   = LogicalToDeviceUnits(MacroBtnW);
         int h   = LogicalToDeviceUnits(MacroBtnH);
         int send  = LogicalToDeviceUnits(SendBtnW);
         int clear = LogicalToDeviceUnits(ClearBtnW);
         int sep   = LogicalToDeviceUnits(6);
-        int set   = LogicalToDeviceUnits(22);
+        int set   = LogicalToDeviceUnits(MacroSetH);
         int setH  = LogicalToDeviceUnits(MacroSetLabelH);
         int groupH = 2 * h + gap;
 

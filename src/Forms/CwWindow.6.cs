@@ -505,7 +505,7 @@ public sealed partial class CwWindow : Form
             WireHeard(_decoder);
             WireAnalysis();
             // OnCaptured drops every buffer during these 500 ms.
-            _captureWarmUntil = DateTime.UtcNow.AddMilliseconds(500);   // skip the initial burst
+            _captureWarmUntil = DateTime.UtcNow.AddMilliseconds(CaptureWarmupMs);   // skip the initial burst
             // Handlers are wired before Start so the first buffer is not lost.
             _capture.SamplesAvailable += OnCaptured;
             _capture.Failed += msg =>

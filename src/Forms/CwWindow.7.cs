@@ -116,7 +116,7 @@ public sealed partial class CwWindow : Form
         double drift = CentreFor(pair) - _waterfall.CursorHz;
         // Within 6 Hz counts as on frequency. It also zeroes the hold, so the five agreeing
         // estimates below must come one after another.
-        if (Math.Abs(drift) < 6)
+        if (Math.Abs(drift) < AfcDeadHz)
         {
             _afcHold = 0;
             return;
@@ -163,7 +163,7 @@ public sealed partial class CwWindow : Form
         double drift = peakHz - cursorHz;
         // A small offset clears the hold as well, so only consecutive peaks 6 Hz or more away add
         // up to a move.
-        if (Math.Abs(drift) < 6) return (cursorHz, 0);
+        if (Math.Abs(drift) < AfcDeadHz) return (cursorHz, 0);
 
         // A keying CW signal is a carrier, a space and a carrier - over half the sample is
         // space with nothing on it - so where the strongest bin is moves about on plain

@@ -574,7 +574,7 @@ namespace ShackAssistant.Forms
         private void ScrollRxToEnd()
         {
             if (_txtDecoded.IsHandleCreated)
-                SendMessage(_txtDecoded.Handle, WM_VSCROLL, 7 /* SB_BOTTOM */, IntPtr.Zero);
+                SendMessage(_txtDecoded.Handle, WM_VSCROLL, SB_BOTTOM, IntPtr.Zero);
         }
 
         private void StartNewLine()
