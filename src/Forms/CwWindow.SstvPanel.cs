@@ -637,22 +637,22 @@ namespace ShackAssistant.Forms
 
             // This is a bin count, not hertz. At 2 Hz per bin the 250 Hz target gives 125 bins;
             // hzPerBin is floored at 0.5, so that term never exceeds 500 bins.
-            int sliceHz = Math.Max(16, (int)(250 / Math.Max(0.5, hzPerBin)));
+            int sliceBins = Math.Max(16, (int)(250 / Math.Max(0.5, hzPerBin)));
             // This rounds up, so a short last slice still gets its own median. For example, 300
             // bins in 128-bin slices make 3 slices, the last one 44 bins wide.
-            int numSlices = (n + sliceHz - 1) / sliceHz;
+            int numSlices = (n + sliceBins - 1) / sliceBins;
             if (numSlices < 2) return;
 
             // Both buffers only ever grow and are reused from call to call. _profAt is replaced
             // together with _profDb so the two always have room for the same count.
             if (_profDb.Length < numSlices) { _profDb = new float[numSlices]; _profAt = new int[numSlices]; }
-            if (_chunkBuf.Length < sliceHz) _chunkBuf = new float[sliceHz];
+            if (_chunkBuf.Length < sliceBins) _chunkBuf = new float[sliceBins];
 
             // Each slice's median, and the bin it sits at
             int used = 0;
-            for (int start = 0; start < n; start += sliceHz)
+            for (int start = 0; start < n; start += sliceBins)
             {
-                int len = Math.Min(sliceHz, n - start);
+                int len = Math.Min(sliceBins, n - start);
                 Array.Copy(db, start, _chunkBuf, 0, len);
                 Array.Sort(_chunkBuf, 0, len);
                 // For an even length this takes the upper of the two middle values.
