@@ -524,9 +524,9 @@ public sealed partial class CwWindow : Form
     {
         // F1..F12 run the macro in that slot, wherever the focus is in the window.
         if (keyData >= Keys.F1 && keyData <= Keys.F12
-            && (int)(keyData - Keys.F1) < _macros.Count)
+            && keyData - Keys.F1 < _macros.Count)
         {
-            var m = _macros[(int)(keyData - Keys.F1)];
+            var m = _macros[keyData - Keys.F1];
             if (m.Text.Length > 0) { RunMacro(m); return true; }
             // The key is swallowed even for an empty slot.
             return true;                   // an empty slot does nothing, and doesn't go anywhere else

@@ -43,7 +43,7 @@ public sealed partial class CwWindow : Form
         _rxExtra.Status = HeardStatusFor;
         _rxExtra.ConfirmedOnly = _settings.GetBool("cw", "heard_confirmed_only", true);
         // Heard entries age out after 1 to 1440 minutes. Out-of-range settings are clamped.
-        _rxExtra.MaxAge = TimeSpan.FromMinutes((long)Math.Clamp(_settings.GetInt("cw", "heard_minutes", 30), 1, 1440));
+        _rxExtra.MaxAge = TimeSpan.FromMinutes(Math.Clamp(_settings.GetInt("cw", "heard_minutes", 30), 1, 1440));
         _rxExtra.CallPicked += (call) => TakeCallsign(call);
         _rxExtra.TuneTo += (hz) =>
         {
@@ -80,7 +80,7 @@ public sealed partial class CwWindow : Form
             }
             else if (lane.Kind is CwLanes.Kind.LowSquelch or CwLanes.Kind.HighSquelch)
             {
-                _meter.Threshold = (float)Math.Round((double)lane.ThresholdDb);
+                _meter.Threshold = (float)Math.Round(lane.ThresholdDb);
             }
             SetStatus($"Tuned decoder: filter {_waterfall.BandwidthHz:0} Hz, squelch {_meter.Threshold:0} dB (from {lane.Name})");
         };

@@ -111,7 +111,7 @@ public sealed partial class CwWindow
     {
         if (_bleepsMode && _bleepsPanel != null)
         {
-            List<(double Hz, Color Colour, string Label)> marks = ((IEnumerable<(double Hz, string Call)>)_bleepsStations)
+            List<(double Hz, Color Colour, string Label)> marks = _bleepsStations
                 .Select(s => (s.Hz, _bleepsPanel.ColourOf(s.Call), s.Call ?? "?")).ToList();
             BleepsSpeed speed = _bleepsPanel.Speed;
             // TxHz is the lower edge and CenterOffset moves it to the signal centre. The band is
@@ -155,7 +155,7 @@ public sealed partial class CwWindow
     {
         // A Queue has no RemoveAt, so it is rebuilt without the item. An index out of range
         // changes nothing.
-        List<string> kept = ((IEnumerable<string>)_bleepsOut).ToList();
+        List<string> kept = _bleepsOut.ToList();
         if (index < 0 || index >= kept.Count) return;
         kept.RemoveAt(index);
         _bleepsOut.Clear();
