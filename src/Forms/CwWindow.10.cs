@@ -257,7 +257,7 @@ public sealed partial class CwWindow : Form
             // Enter answers and Esc declines.
             AcceptButton = answer;
             CancelButton = none;
-            Update1();
+            ShowCountdown();
             _tick.Tick += (_, _) =>
             {
                 // The count drops before the test, so a start of 1 or less answers on the first
@@ -270,7 +270,7 @@ public sealed partial class CwWindow : Form
                     ByTimer = true;
                     DialogResult = DialogResult.Yes;
                 }
-                else { Update1(); }
+                else { ShowCountdown(); }
             };
             // The countdown starts only once the dialog is visible, so no time runs out before the
             // user can see it.
@@ -282,7 +282,7 @@ public sealed partial class CwWindow : Form
             UITheme.Apply(this);
         }
 
-        private void Update1() { _count.Text = $"Mode Master answers automatically in {_left} s - or click Don't answer."; }
+        private void ShowCountdown() { _count.Text = $"Mode Master answers automatically in {_left} s - or click Don't answer."; }
     }
 
     // One entry of the mode picker; the list shows its Text.
