@@ -10,7 +10,7 @@ namespace ShackAssistant.Forms;
 
 public sealed partial class CwWindow : Form
 {
-    private sealed partial class agf
+    private sealed partial class WindowHandlers
     {
         internal void OnReverseChanged(object s, EventArgs e)
         {
@@ -636,7 +636,7 @@ public sealed partial class CwWindow : Form
         }
     }
 
-    private sealed partial class ahl
+    private sealed partial class KgReceiverHandlers
     {
         public CwWindow owner;
         public KgStv.KgStvDecoder dec;
