@@ -16,27 +16,27 @@ public sealed partial class CwWindow : Form
         {
             // While the mode is being switched, the checkbox is set from code. This guard keeps
             // that value from being written to the RTTY settings and saved.
-            if (iab._switchingMode)
+            if (owner._switchingMode)
             {
                 return;
             }
-            iab._rtty.Reverse = iab._chkReverse.Checked;
-            iab.SaveRtty();
+            owner._rtty.Reverse = owner._chkReverse.Checked;
+            owner.SaveRtty();
         }
 
         internal void OnTuneClick(object s, EventArgs e)
         {
-            if (iab.Tuning)
+            if (owner.Tuning)
             {
-                iab.StopTune();
+                owner.StopTune();
                 return;
             }
-            iab.StartTune();
+            owner.StartTune();
         }
 
         internal void OnTxBarResize(object s, EventArgs e)
         {
-            iab.LayoutTxBar();
+            owner.LayoutTxBar();
         }
 
         internal void OnBandwidthChanged(object s, EventArgs e)
@@ -44,148 +44,148 @@ public sealed partial class CwWindow : Form
             // _syncingBw stops this handler from running again while the new bandwidth is applied.
             // The finally block clears it even if applying throws; otherwise every later slider
             // move would be ignored.
-            if (iab._syncingBw)
+            if (owner._syncingBw)
             {
                 return;
             }
-            iab._syncingBw = true;
+            owner._syncingBw = true;
             try
             {
-                iab._waterfall.BandwidthHz = iab._tbBandwidth.Value;
-                iab.UpdateBandwidthLabel();
+                owner._waterfall.BandwidthHz = owner._tbBandwidth.Value;
+                owner.UpdateBandwidthLabel();
             }
             finally
             {
-                iab._syncingBw = false;
+                owner._syncingBw = false;
             }
         }
 
         internal void OnSendClick(object s, EventArgs e)
         {
-            if (iab._txActive)
+            if (owner._txActive)
             {
-                iab.StopSending();
+                owner.StopSending();
                 return;
             }
-            iab.StartSending();
+            owner.StartSending();
         }
 
         internal void OnClearRxClick(object s, EventArgs e)
         {
-            iab.ClearRxText();
+            owner.ClearRxText();
         }
 
         internal void OnClearTxClick(object s, EventArgs e)
         {
-            iab.ClearTxBuffer();
+            owner.ClearTxBuffer();
         }
 
         internal void OnMacroBarResize(object s, EventArgs e)
         {
-            iab.LayoutMacroBar();
+            owner.LayoutMacroBar();
         }
 
         internal void OnMacroSetChanged(object s, EventArgs e)
         {
             // SelectedItem may be null or not a string, and then null is passed on.
-            iab.SelectMacroSet(iab._cboMacroSet.SelectedItem as string);
+            owner.SelectMacroSet(owner._cboMacroSet.SelectedItem as string);
         }
 
         internal void OnEditMacrosClick(object s, EventArgs e)
         {
-            iab.EditMacros(-1);
+            owner.EditMacros(-1);
         }
 
         internal void OnThresholdChanged(float db)
         {
-            iab._meter.Threshold = db;
-            iab.UpdateThresholdLabel();
+            owner._meter.Threshold = db;
+            owner.UpdateThresholdLabel();
         }
 
         internal void OnViewTabChanged(object s, EventArgs e)
         {
-            iab.WireAnalysis();
-            iab.ApplySkimmerTab();
+            owner.WireAnalysis();
+            owner.ApplySkimmerTab();
             // The view tab is saved on every change.
-            iab._settings.Set("cw", "view_tab", iab._view.SelectedIndex);
-            iab._settings.Save();
+            owner._settings.Set("cw", "view_tab", owner._view.SelectedIndex);
+            owner._settings.Save();
         }
 
         internal void OnTuned(double hz)
         {
-            iab.SetStatus($"Tuned to {hz:0} Hz");
+            owner.SetStatus($"Tuned to {hz:0} Hz");
         }
 
         internal void OnTxToneSet(double hz)
         {
-            iab.SetTxTone(hz);
+            owner.SetTxTone(hz);
         }
 
         internal void OnSignalClicked(double hz)
         {
             // Bleeps mode takes every click and skips the text handling below. Outside bleeps
             // mode, only text modes react to clicks.
-            if (iab._bleepsMode)
+            if (owner._bleepsMode)
             {
-                iab.BleepsClick(hz);
+                owner.BleepsClick(hz);
                 return;
             }
-            if (!iab._textMode)
+            if (!owner._textMode)
             {
                 return;
             }
             // This is worked out before _lastClickHz takes the new frequency at the end of the
             // method.
-            bool another = iab.IsAnotherSignal(hz);
-            string section = iab._rttyMode ? "rtty" : "cw";
+            bool another = owner.IsAnotherSignal(hz);
+            string section = owner._rttyMode ? "rtty" : "cw";
             if (another)
             {
                 // Settings are read from the current mode's section, so CW and RTTY keep separate
                 // choices. Clearing defaults to off; a new line is started instead.
-                if (iab._settings.GetBool(section, "clear_on_click", false))
+                if (owner._settings.GetBool(section, "clear_on_click", false))
                 {
-                    iab.ClearRxText();
+                    owner.ClearRxText();
                 }
                 else
                 {
-                    iab.StartNewLine();
+                    owner.StartNewLine();
                 }
             }
             // Unlike clearing the text, starting a new log entry defaults to on.
-            if (another && iab._settings.GetBool(section, "clear_log_on_click", true))
+            if (another && owner._settings.GetBool(section, "clear_log_on_click", true))
             {
-                iab._quickLog.NewSignal();
+                owner._quickLog.NewSignal();
             }
-            if (iab._rttyMode)
+            if (owner._rttyMode)
             {
-                if (iab._rtty.CatTune)
+                if (owner._rtty.CatTune)
                 {
                     // When the rig is retuned, the click frequency is replaced by the one returned
                     // and the waterfall cursor follows. A null result keeps the clicked frequency.
-                    double? tuned = iab.RigTuneForClick(hz);
+                    double? tuned = owner.RigTuneForClick(hz);
                     if (tuned.HasValue)
                     {
                         hz = tuned.Value;
-                        iab._waterfall.CursorHz = hz;
+                        owner._waterfall.CursorHz = hz;
                     }
                 }
                 // Apply and Reset run together under _decLock, so no other holder of that lock
                 // sees the new mark without the reset.
-                lock (iab._decLock)
+                lock (owner._decLock)
                 {
-                    iab._rttyRx?.Apply(iab._rtty, iab.MarkFor(hz), iab.AfskFlip);
-                    iab._rttyRx?.Reset();
+                    owner._rttyRx?.Apply(owner._rtty, owner.MarkFor(hz), owner.AfskFlip);
+                    owner._rttyRx?.Reset();
                 }
             }
             else
             {
-                iab.ReplayHistory(hz);
+                owner.ReplayHistory(hz);
             }
             // The AFC anchor and last click take the frequency after any rig retune, and the AFC
             // hold restarts from zero.
-            iab._afcAnchorHz = hz;
-            iab._lastClickHz = hz;
-            iab._afcHold = 0;
+            owner._afcAnchorHz = hz;
+            owner._lastClickHz = hz;
+            owner._afcHold = 0;
         }
 
         internal void OnSplitLinePaint(object s, PaintEventArgs e)
