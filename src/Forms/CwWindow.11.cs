@@ -244,10 +244,10 @@ public sealed partial class CwWindow : Form
             {
                 return;
             }
-            int colW = (width - Px(MacroSlots)) / 2;
+            int colW = (width - Px(12)) / 2;
             int noteH = Px(58);
             int buttonH = Px(24);
-            int top = Px(ClearBtnW);
+            int top = Px(46);
             // The sliders fill the space between top and the note and button below. At 100%
             // scaling a 300-pixel tab gives bottom = 300 - 24 - 4 - 58 - 6 = 208.
             int bottom = height - buttonH - Px(4) - noteH - Px(6);
@@ -605,7 +605,7 @@ public sealed partial class CwWindow : Form
         {
             int gap = owner.LogicalToDeviceUnits(2);
             int space = owner.LogicalToDeviceUnits(8);
-            int leftEnd = owner._chkAutoContrast.Right + owner.LogicalToDeviceUnits(MacroSetLabelH) + owner._chkVertical.Width + gap;
+            int leftEnd = owner._chkAutoContrast.Right + owner.LogicalToDeviceUnits(16) + owner._chkVertical.Width + gap;
             int speedW = space + space + lblWfSpeed.Width + gap + owner._cboWfSpeed.Width;
             // _colourRowNeed records the width the whole row needs. The orientation and speed
             // group is kept at the right edge but never left of leftEnd.

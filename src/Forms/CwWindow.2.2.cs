@@ -116,7 +116,7 @@ public sealed partial class CwWindow : Form
             Text = "Noise +10" };
         ctrl.Controls.Add(_lblFloor);
         _tbFloor = new TrackBar { AutoSize = false, Location = new Point(586, 2), Size = new Size(58, 22),
-            Minimum = -6, Maximum = MacroBtnH, TickStyle = TickStyle.None,
+            Minimum = -6, Maximum = 20, TickStyle = TickStyle.None,
             SmallChange = 1, LargeChange = 5, Value = 10 };
         _tbFloor.ValueChanged += (_, _) =>
         {
@@ -140,12 +140,12 @@ public sealed partial class CwWindow : Form
             ApplyColourSettings(); AutoTrackContrast();
         };
         ctrl.Controls.Add(_chkAutoContrast);
-        _lblContrast = new Label { Location = new Point(650, 4), Width = TuneBtnW, Height = LabH,
+        _lblContrast = new Label { Location = new Point(650, 4), Width = 76, Height = LabH,
             AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Arial", 9F),
             Text = "Contrast 55" };
         ctrl.Controls.Add(_lblContrast);
         _tbContrast = new TrackBar { AutoSize = false, Location = new Point(730, 2), Size = new Size(58, 22),
-            Minimum = MacroBtnH, Maximum = 90, TickStyle = TickStyle.None,
+            Minimum = 20, Maximum = 90, TickStyle = TickStyle.None,
             SmallChange = 5, LargeChange = 10, Value = 55 };
         _tbContrast.ValueChanged += (_, _) =>
         {
@@ -167,9 +167,9 @@ public sealed partial class CwWindow : Form
             AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Arial", 9F) };
         ctrl.Controls.Add(lblAudio);
         _tbBandwidth = new TrackBar { AutoSize = false, Location = new Point(558, 2), Size = new Size(68, 22),
-            Minimum = 40, Maximum = 250, TickStyle = TickStyle.None, SmallChange = 10, LargeChange = RxGainUnity, Value = 120 };
+            Minimum = 40, Maximum = 250, TickStyle = TickStyle.None, SmallChange = 10, LargeChange = 50, Value = 120 };
         ctrl.Controls.Add(_tbBandwidth);
-        _lblBandwidth = new Label { Location = new Point(630, 4), Width = ClearBtnW, Height = LabH,
+        _lblBandwidth = new Label { Location = new Point(630, 4), Width = 46, Height = LabH,
             AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Arial", 9F) };
         ctrl.Controls.Add(_lblBandwidth);
         ToolTipExtensions.Tip(_tips, _chkAutoContrast,
@@ -224,17 +224,17 @@ public sealed partial class CwWindow : Form
 
         var txBar = new Panel { Dock = DockStyle.Top, Height = RowH };
         // The mode box is made wide enough for its widest entry. Choice texts are measured in the
-        // regular font plus MacroSlots of padding, and the two headers in bold.
+        // regular font plus 12 px of padding, and the two headers in bold.
         int modeFit = 0;
         using (var pick = new Font("Arial", 9F))
         using (var heading = new Font(pick, FontStyle.Bold))
         {
-            foreach (var c in ModeChoices) modeFit = Math.Max(modeFit, TextRenderer.MeasureText(c.Text, pick).Width + MacroSlots);
+            foreach (var c in ModeChoices) modeFit = Math.Max(modeFit, TextRenderer.MeasureText(c.Text, pick).Width + 12);
             foreach (var h in new[] { CwHeader, RttyHeader }) modeFit = Math.Max(modeFit, TextRenderer.MeasureText(h, heading).Width);
         }
-        // The drop-down list's scroll bar width and another MacroSlots are added on top. modeWidth
+        // The drop-down list's scroll bar width and another 12 px are added on top. modeWidth
         // adds an 8 px gap, and every control to the right on this bar is offset by it.
-        modeFit += SystemInformation.VerticalScrollBarWidth + MacroSlots;
+        modeFit += SystemInformation.VerticalScrollBarWidth + 12;
         int modeWidth = modeFit + 8;
         _cboMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList,
             Font = new Font("Arial", 9F), Location = new Point(6, 2), Size = new Size(modeFit, 22) };
@@ -264,7 +264,7 @@ public sealed partial class CwWindow : Form
         // after the Slider call below; it is read later when _cwBarOnly is built.
         Label sliderCaption = null;
         _tbWpm = Slider("TX:", 120 + modeWidth, 5, 60, 1, 5, out _lblWpmSet);
-        _tbWpm.Value = MacroBtnH;
+        _tbWpm.Value = 20;
         // The slider works in integer steps, and the sending speed is its value divided by
         // KeyerGain.
         _tbWpm.ValueChanged += (_, _) => SetSendWpm(_tbWpm.Value / KeyerGain);
@@ -287,7 +287,7 @@ public sealed partial class CwWindow : Form
             "Show symbols the decoder could not turn into a character, as the raw elements: " +
             "<etttte>. Useful to see what it actually heard; noisy to read. Prosigns such as " +
             "<SK> are always shown.");
-        _chkCallFix = ToggleButton("Join/split", 442 + modeWidth, 2, TuneBtnW, 22);
+        _chkCallFix = ToggleButton("Join/split", 442 + modeWidth, 2, 76, 22);
         _chkCallFix.CheckedChanged += (_, _) =>
         {
             _cw.Settings.OfferCallFix = _chkCallFix.Checked; SaveSettings();
@@ -390,7 +390,7 @@ public sealed partial class CwWindow : Form
         _macroBar.Controls.Add(_btnRxClear);
 
         _cboMacroSet = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList,
-            Font = new Font("Arial", 8F), DropDownWidth = TextMinHeight };
+            Font = new Font("Arial", 8F), DropDownWidth = 180 };
         // Changing the macro set rebuilds the keys and saves the choice.
         _cboMacroSet.SelectedIndexChanged += (_, _) => { BuildMacroBar(); SaveMacros(); };
         _macroBar.Controls.Add(_cboMacroSet);

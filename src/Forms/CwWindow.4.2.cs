@@ -238,7 +238,7 @@ public sealed partial class CwWindow : Form
         int span = _macroBar.ClientSize.Width - margin * 2 - pad * 5 - setGap - LogicalToDeviceUnits(MacroSetMinW) - setGap - sendW - pad - clearW;
         // The key width has a floor, and when the bar is too narrow for any span, the default
         // width is kept.
-        if (span > 0) { w = Math.Max(LogicalToDeviceUnits(MacroSetLabelH), span / 6); }
+        if (span > 0) { w = Math.Max(LogicalToDeviceUnits(16), span / 6); }
         for (int i = 0; i < _macroButtons.Count; i++)
         {
             _macroButtons[i].SetBounds(margin + (i % 6) * (w + pad), margin + (i / 6) * (h + pad), w, h);

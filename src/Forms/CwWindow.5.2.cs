@@ -661,7 +661,7 @@ public sealed partial class CwWindow : Form
         _wfSmooth = null;
 
         // Frames per second of the vertical waterfall, as every Nth Tick frame.
-        int wfFps = Math.Clamp(_settings.GetInt("cw", "wf_fps", MacroBtnH), 5, MacroBtnH);
+        int wfFps = Math.Clamp(_settings.GetInt("cw", "wf_fps", 20), 5, 20);
         // Tick frames are counted against a 20 per second basis. Example: 10 fps draws every 2nd
         // frame.
         _wfEveryNth = Math.Max(1, (int)Math.Round(20.0 / wfFps));
@@ -675,7 +675,7 @@ public sealed partial class CwWindow : Form
 
         // The curve band: 3..30 dB.
         _waterfall.CurveDb = Math.Clamp(_settings.GetInt("cw", "wf_curve_db", 11), 3, 30);
-        _waterfall.Background = Math.Clamp(_settings.GetInt("cw", "wf_background", 8), 0, RxGainUnity) / 100f;
+        _waterfall.Background = Math.Clamp(_settings.GetInt("cw", "wf_background", 8), 0, 50) / 100f;
 
         ShowColourRow();
         _waterfall.Invalidate();
@@ -683,6 +683,6 @@ public sealed partial class CwWindow : Form
 
     /// <summary>Columns per second from the stored setting: a slow rate up to 70,
     /// then 100, and 200 for the fastest settings.</summary>
-    internal static int ColsPerSecFrom(int v) => v <= 70 ? RxGainUnity : v < WfMinHeight ? 100 : 200;
+    internal static int ColsPerSecFrom(int v) => v <= 70 ? 50 : v < 150 ? 100 : 200;
 
 }

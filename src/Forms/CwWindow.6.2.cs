@@ -290,7 +290,7 @@ public sealed partial class CwWindow : Form
             Location = new Point(436, 2),
             Size = new Size(64, 22),
             Minimum = 0,
-            Maximum = RxGainUnity,
+            Maximum = 50,
             TickStyle = TickStyle.None,
             SmallChange = 2,
             LargeChange = 5,
@@ -362,7 +362,7 @@ public sealed partial class CwWindow : Form
             _lblCurve.Text = $"Curve {_tbCurve.Value} dB";
             _tbCurve.Enabled = _lblCurve.Enabled = true;
 
-            _tbBackground.Value = Math.Clamp((int)Math.Round(_waterfall.Background * 100f), 0, RxGainUnity);
+            _tbBackground.Value = Math.Clamp((int)Math.Round(_waterfall.Background * 100f), 0, 50);
             _lblBackground.Text = $"Background {_tbBackground.Value}%";
             _tbBackground.Enabled = _lblBackground.Enabled = true;
 
@@ -969,7 +969,7 @@ public sealed partial class CwWindow : Form
             }
 
             ShowCwViewTabs(!rtty);
-            _meter.Threshold = rtty ? (float)_rtty.SquelchDb : _settings.GetInt("cw", "threshold_db", MacroSlots);
+            _meter.Threshold = rtty ? (float)_rtty.SquelchDb : _settings.GetInt("cw", "threshold_db", 12);
 
             _settings.Set("cw", "key_mode", _mode.ToString());
 

@@ -163,7 +163,7 @@ namespace ShackAssistant.Forms
             {
                 Graphics g = e.Graphics;
                 Rectangle frame = new Rectangle(0, 0, Width - 1, Height - 1);
-                using (SolidBrush bg = new SolidBrush(AppTheme.Pick(Color.FromArgb(245, 245, 248), Color.FromArgb(42, 42, ClearBtnW))))
+                using (SolidBrush bg = new SolidBrush(AppTheme.Pick(Color.FromArgb(245, 245, 248), Color.FromArgb(42, 42, 46))))
                     g.FillRectangle(bg, frame);
                 // Maps -60..0 dB onto the inner height. For example, -30 dB on a 62 px control
                 // gives (30/60)*60 = 30 px. Anything at -60 dB or below draws nothing, and
@@ -181,12 +181,12 @@ namespace ShackAssistant.Forms
                 }
                 // The overload state thickens the frame to 2 px and turns it red. The red strip
                 // below it makes the state visible even when the bar is low.
-                using (Pen p = new Pen(_overload ? Color.FromArgb(210, 40, 40) : Color.FromArgb(WfMinHeight, WfMinHeight, 155), _overload ? 2f : 1f))
+                using (Pen p = new Pen(_overload ? Color.FromArgb(210, 40, 40) : Color.FromArgb(150, 150, 155), _overload ? 2f : 1f))
                     g.DrawRectangle(p, frame);
                 if (_overload)
                 {
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(210, 40, 40)))
-                        g.FillRectangle(b, 2, 2, Width - 4, Math.Max(3, Height / MacroSlots));
+                        g.FillRectangle(b, 2, 2, Width - 4, Math.Max(3, Height / 12));
                 }
                 // The dotted mark sits at 80% of the fill range, which is -12 dB on the same
                 // scale. This is also where the bar turns amber.
@@ -259,7 +259,7 @@ namespace ShackAssistant.Forms
 
             private static void DrawArrow(Graphics g, Rectangle r, bool up)
             {
-                int h = Math.Max(8, Math.Min(r.Height - 6, MacroSlots));
+                int h = Math.Max(8, Math.Min(r.Height - 6, 12));
                 int w = Math.Max(6, h * 2 / 3);
                 int x = r.X + (r.Width - w) / 2;
                 int y = r.Y + (r.Height - h) / 2;
@@ -470,7 +470,7 @@ namespace ShackAssistant.Forms
                 int w = Width;
                 int h = Height;
                 float level = Math.Clamp(_snr / Scale, 0f, 1f);
-                using (SolidBrush bg = new SolidBrush(AppTheme.Pick(Color.FromArgb(238, 238, 240), Color.FromArgb(42, 42, ClearBtnW))))
+                using (SolidBrush bg = new SolidBrush(AppTheme.Pick(Color.FromArgb(238, 238, 240), Color.FromArgb(42, 42, 46))))
                     g.FillRectangle(bg, 0, 0, w, h);
                 // The bar turns green once the SNR reaches the threshold. This is the squelch-open
                 // indication.
@@ -493,7 +493,7 @@ namespace ShackAssistant.Forms
                     g.FillRectangle(tab, tx - tabW / 2f, 0f, tabW, tabH);
                     g.FillRectangle(tab, tx - tabW / 2f, h - tabH, tabW, tabH);
                 }
-                using (Pen border = new Pen(Color.FromArgb(WfMinHeight, WfMinHeight, 160)))
+                using (Pen border = new Pen(Color.FromArgb(150, 150, 160)))
                     g.DrawRectangle(border, 0, 0, w - 1, h - 1);
             }
         }

@@ -29,11 +29,11 @@ public sealed partial class CwWindow : Form
         // is kept.
         if (w < S(40) || h < S(80)) return;
 
-        // Each channel column gets half of what is left after S(MacroSlots).
-        int half = (w - S(MacroSlots)) / 2;
+        // Each channel column gets half of what is left after S(12).
+        int half = (w - S(12)) / 2;
         int noteH = S(58);
         int soundH = S(24);
-        int barTop = S(ClearBtnW);
+        int barTop = S(46);
 
         // The two bars stretch with the tab; the note and the button sit under them.
         int barH   = Math.Max(S(60), h - soundH - S(4) - noteH - S(6) - barTop);
@@ -252,7 +252,7 @@ public sealed partial class CwWindow : Form
         {
             int gap = LogicalToDeviceUnits(2), divPad = LogicalToDeviceUnits(8);
             // The V/H pair never moves left of Auto-normalize.
-            int stacked = _chkAutoContrast.Right + LogicalToDeviceUnits(MacroSetLabelH) + _chkVertical.Width + gap;
+            int stacked = _chkAutoContrast.Right + LogicalToDeviceUnits(16) + _chkVertical.Width + gap;
             int speedWidthGroup = divPad * 2 + lblWfSpeed.Width + gap + _cboWfSpeed.Width;
             // Room is kept at the right edge for the divider and the Speed label and box.
             _chkHorizontal.Left = Math.Max(stacked, bar.ClientSize.Width - divPad - _chkHorizontal.Width-speedWidthGroup);   // right-justified
