@@ -318,7 +318,7 @@ public sealed partial class CwWindow : Form
             },
             BandInfo = _bandInfo,
             Status = SetStatus,
-            DefaultMode = CwHeader,
+            DefaultMode = "CW",
             Logged = () => _txtSend.Focus()
         };
 

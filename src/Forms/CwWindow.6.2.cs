@@ -438,7 +438,7 @@ public sealed partial class CwWindow : Form
         SetStatus(on ? "Waterfall horizontal" : "Waterfall vertical");
     }
 
-    private string ModeName => _rttyMode ? RttyHeader : CwHeader;
+    private string ModeName => _rttyMode ? "RTTY" : "CW";
 
     private string WindowName => (_rttyMode ? "RTTY Master" : "CW Master") + (_afsk ? " (AFSK)" : "");
 
@@ -737,8 +737,8 @@ public sealed partial class CwWindow : Form
         }
 
         string mode = _afsk
-            ? SpotMode.ForRig(_rttyMode ? RttyHeader : "DATA", hz / 1e6, _settings.SpotDataAsPkt, false, _settings.RttyAfskUsb, false)
-            : _rttyMode ? RttyHeader : CwHeader;
+            ? SpotMode.ForRig(_rttyMode ? "RTTY" : "DATA", hz / 1e6, _settings.SpotDataAsPkt, false, _settings.RttyAfskUsb, false)
+            : _rttyMode ? "RTTY" : "CW";
 
         if (mode.Equals(rigMode.Trim(), StringComparison.OrdinalIgnoreCase))
         {
@@ -776,7 +776,7 @@ public sealed partial class CwWindow : Form
         string upper = rigMode.ToUpperInvariant();
         // On lower sideband the audio runs opposite to the RF, so the offset is subtracted. A
         // signal 100 Hz above the pitch needs the rig 100 Hz lower.
-        bool lowerSideband = upper == "LSB" || upper == RttyHeader || upper == "PKTLSB";
+        bool lowerSideband = upper == "LSB" || upper == "RTTY" || upper == "PKTLSB";
         long target = hz + (long)Math.Round(lowerSideband ? -offset : offset);
 
         _tuneRig?.Invoke(target);
