@@ -22,7 +22,7 @@ public sealed partial class CwWindow : Form
         // pane and the RX log, splitting separate overs. The first decode and an empty pane never
         // get a leading blank line.
         if (_lastDecodeAt != DateTime.MinValue && _txtDecoded.TextLength > 0
-            && (now - _lastDecodeAt).TotalSeconds > 6)
+            && (now - _lastDecodeAt).TotalSeconds > NewLineAfterSeconds)
         {
             _txtDecoded.SelectionStart = _txtDecoded.TextLength;
             _txtDecoded.SelectionLength = 0;
@@ -229,7 +229,7 @@ public sealed partial class CwWindow : Form
         if (_macroButtons.Count == 0) { return; }   // nothing built yet
 
         int margin = LogicalToDeviceUnits(2), pad = LogicalToDeviceUnits(2), w = LogicalToDeviceUnits(MacroBtnW), h = LogicalToDeviceUnits(MacroBtnH),
-            sendW = LogicalToDeviceUnits(SendBtnW), clearW = LogicalToDeviceUnits(ClearBtnW), setGap = LogicalToDeviceUnits(6), setH = LogicalToDeviceUnits(22),
+            sendW = LogicalToDeviceUnits(SendBtnW), clearW = LogicalToDeviceUnits(ClearBtnW), setGap = LogicalToDeviceUnits(6), setH = LogicalToDeviceUnits(MacroSetH),
             setLabelH = LogicalToDeviceUnits(MacroSetLabelH);
         // The Send button spans both rows of F-keys.
         int sendH = 2 * h + pad;   // the Send button spans both rows of F-keys

@@ -346,7 +346,7 @@ public sealed partial class CwWindow : Form
             _decoder.TextDecoded += AppendDecoded;
             WireAnalysis();
             // Samples arriving in the first 500 ms after start fall within _captureWarmUntil.
-            _captureWarmUntil = DateTime.UtcNow.AddMilliseconds(500);
+            _captureWarmUntil = DateTime.UtcNow.AddMilliseconds(CaptureWarmupMs);
             _capture.SamplesAvailable += OnCaptureSamples;
             _capture.Failed += msg => { if (IsDisposed) return;
                 BeginInvoke(new Action(() => { StopCapture(); SetStatus("Audio stopped: " + msg); })); };
