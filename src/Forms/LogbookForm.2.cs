@@ -133,9 +133,9 @@ public partial class LogbookForm : Form
             }
             finally { laying = false; }
         }
-        internal void OnLayoutTrigger1(object? s, EventArgs e) => LayoutTop();
-        internal void OnLayoutTrigger2(object? s, EventArgs e) => LayoutTop();
-        internal void OnLayoutTrigger3(object? s, EventArgs e) => LayoutTop();
+        internal void OnTopPanelResize(object? s, EventArgs e) => LayoutTop();
+        internal void OnFlowLayout(object? s, EventArgs e) => LayoutTop();
+        internal void OnCountSizeChanged(object? s, EventArgs e) => LayoutTop();
         internal void OnColumnHeaderClick(object? s, DataGridViewCellMouseEventArgs e)
             => owner.SortByColumn(e.ColumnIndex);
         internal void OnCellDoubleClick(object? s, DataGridViewCellEventArgs e)

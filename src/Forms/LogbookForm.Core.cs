@@ -129,9 +129,9 @@ public partial class LogbookForm : Form
         pnlTop.Controls.Add(flow);
         ev.flow = flow;
         ev.pnlTop = pnlTop;
-        pnlTop.Resize += ev.OnLayoutTrigger1;
-        flow.Layout += ev.OnLayoutTrigger2;
-        _lblCount.SizeChanged += ev.OnLayoutTrigger3;
+        pnlTop.Resize += ev.OnTopPanelResize;
+        flow.Layout += ev.OnFlowLayout;
+        _lblCount.SizeChanged += ev.OnCountSizeChanged;
 
         // Bottom: progress of the uploads and the Close button.
         var pnlBottom = new Panel { Dock = DockStyle.Bottom, Height = 36 };
