@@ -164,14 +164,14 @@ internal sealed class QuickLogPanel : UserControl
 
         // Design-pass coordinates for the contest's extra rows, scaled by Sx/Sy when they are built.
         _lx = 8;
-        // Matches cqt's default left and width, so contest rows line up with the standard boxes.
+        // Matches MakeBox's default left and width, so contest rows line up with the standard boxes.
         _fx = _lx + 78;
         _fw = 136;
         _rowH = LogDesignH;
 
         int y = 22;
         box.Controls.Add(Lb("Call:", y));
-        CallBox = cqt(y, casing: CharacterCasing.Upper);
+        CallBox = MakeBox(y, casing: CharacterCasing.Upper);
         CallBox.Font = new Font("Arial", 11, FontStyle.Bold);
         CallBox.Leave += (_, _) => Lookup();
         CallBox.KeyDown += (_, e) =>
@@ -187,19 +187,19 @@ internal sealed class QuickLogPanel : UserControl
         y += 30;
         var nameLbl = Lb("Name:", y);
         box.Controls.Add(nameLbl);
-        NameBox = cqt(y, casing: CharacterCasing.Normal);
+        NameBox = MakeBox(y, casing: CharacterCasing.Normal);
         box.Controls.Add(NameBox);
 
         y += LogDesignH;
         var locatorLbl = Lb("Locator:", y);
         box.Controls.Add(locatorLbl);
-        LocatorBox = cqt(y, casing: CharacterCasing.Upper);
+        LocatorBox = MakeBox(y, casing: CharacterCasing.Upper);
         box.Controls.Add(LocatorBox);
 
         y += LogDesignH;
         var freqLbl = Lb("Freq:", y);
         box.Controls.Add(freqLbl);
-        FreqBox = cqt(y, casing: CharacterCasing.Normal);
+        FreqBox = MakeBox(y, casing: CharacterCasing.Normal);
         box.Controls.Add(FreqBox);
 
         y += LogDesignH;
@@ -228,8 +228,8 @@ internal sealed class QuickLogPanel : UserControl
         y += LogDesignH;
         var exchLbl = Lb("Exch s/r:", y);
         box.Controls.Add(exchLbl);
-        ExchSentBox = cqt(y, 64, 86, CharacterCasing.Upper);
-        ExchRcvdBox = cqt(y, 64, 158, CharacterCasing.Upper);
+        ExchSentBox = MakeBox(y, 64, 86, CharacterCasing.Upper);
+        ExchRcvdBox = MakeBox(y, 64, 158, CharacterCasing.Upper);
         ExchSentBox.TextChanged += (_, _) => EntryChanged?.Invoke();
         ExchRcvdBox.TextChanged += (_, _) => EntryChanged?.Invoke();
         box.Controls.AddRange(new Control[] { ExchSentBox, ExchRcvdBox });
@@ -609,7 +609,7 @@ internal sealed class QuickLogPanel : UserControl
         base.Dispose(disposing);
     }
 
-    internal static TextBox cqt(int top,
+    internal static TextBox MakeBox(int top,
         int width = 136, int left = 86, CharacterCasing casing = CharacterCasing.Normal)
         => new()
         {
