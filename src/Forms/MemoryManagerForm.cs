@@ -63,7 +63,7 @@ internal sealed class MemoryManagerForm : Form
         _btnDeleteGroup.Click += (_, _) => DeleteGroup();
         var left = new Panel { Dock = DockStyle.Left, Width = 190, Padding = new Padding(8, 8, 4, 8) };
         left.Controls.Add(_groups);
-        left.Controls.Add(clx(DockStyle.Bottom, _btnAddGroup, _btnRenameGroup, _btnDeleteGroup));
+        left.Controls.Add(Row(DockStyle.Bottom, _btnAddGroup, _btnRenameGroup, _btnDeleteGroup));
 
         // Top of the list: search and Store current.
         _search = new TextBox { Width = 220, PlaceholderText = "Search", Margin = new Padding(0, 2, 12, 0) };
@@ -71,7 +71,7 @@ internal sealed class MemoryManagerForm : Form
         _tips.SetToolTip(_search, "Search in name, note and frequency.");
         _btnStore = Btn("Store current", "Store where the radio is now - frequency and mode - in the chosen group.");
         _btnStore.Click += (_, _) => StoreCurrent();
-        var top = clx(DockStyle.Top, _search, _btnStore);
+        var top = Row(DockStyle.Top, _search, _btnStore);
 
         _grid = new DataGridView
         {
@@ -125,7 +125,7 @@ internal sealed class MemoryManagerForm : Form
         _btnEdit.Click += (_, _) => EditSelected();
         _btnDelete.Click += (_, _) => DeleteSelected();
         _status = new Label { AutoSize = true, ForeColor = Color.DimGray, Margin = new Padding(12, 6, 0, 0) };
-        var bottom = clx(DockStyle.Bottom, _btnRecall, _btnNew, _btnEdit, _btnDelete, _status);
+        var bottom = Row(DockStyle.Bottom, _btnRecall, _btnNew, _btnEdit, _btnDelete, _status);
 
         var right = new Panel { Dock = DockStyle.Fill, Padding = new Padding(4, 2, 8, 2) };
         right.Controls.Add(_grid);
@@ -492,7 +492,7 @@ internal sealed class MemoryManagerForm : Form
         return b;
     }
 
-    internal static FlowLayoutPanel clx(DockStyle dock, params Control[] cs)
+    internal static FlowLayoutPanel Row(DockStyle dock, params Control[] cs)
     {
         var f = new FlowLayoutPanel
         {
