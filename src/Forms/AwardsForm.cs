@@ -556,13 +556,13 @@ public sealed class AwardsForm : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             HeaderText = def.Id == "DXCC" ? "Code" : def.Program != null ? "Reference" : "",
-            Width = cad(def.Program != null ? 92 : 50),
+            Width = Scaled(def.Program != null ? 92 : 50),
             SortMode = DataGridViewColumnSortMode.NotSortable,
         });
         _grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             HeaderText = def.Id == "VUCC" ? "Grid" : "Name",
-            Width = cad(def.Id == "VUCC" ? 70 : 210),
+            Width = Scaled(def.Id == "VUCC" ? 70 : 210),
             SortMode = DataGridViewColumnSortMode.NotSortable,
             DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleLeft },
         });
@@ -572,7 +572,7 @@ public sealed class AwardsForm : Form
         if (def.RowNote != null) _grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             HeaderText = def.RowNoteHeader,
-            Width = cad(96),
+            Width = Scaled(96),
             SortMode = DataGridViewColumnSortMode.NotSortable,
         });
         for (int i = 0; i < def.Columns.Count; i++)
@@ -584,7 +584,7 @@ public sealed class AwardsForm : Form
             {
                 Visible = !Filtered || i == main || r.Worked(i) > 0 && !SameAsFilter(col),
                 HeaderText = def.CreditNote != null ? $"{header}\n{r.Worked(i)}" : $"{header}\n{r.Worked(i)}/{r.Confirmed(i)}",
-                Width = Math.Max(cad(i == 0 ? 62 : 54), TextRenderer.MeasureText(header, _grid.ColumnHeadersDefaultCellStyle.Font).Width + cad(14)),
+                Width = Math.Max(Scaled(i == 0 ? 62 : 54), TextRenderer.MeasureText(header, _grid.ColumnHeadersDefaultCellStyle.Font).Width + Scaled(14)),
                 SortMode = DataGridViewColumnSortMode.NotSortable,
                 ToolTipText = $"{col.Header}: {r.Worked(i)} worked, {r.Confirmed(i)} confirmed" + (col.Target > 0 ? $" (award: {col.Target})" : ""),
             });
@@ -716,5 +716,5 @@ public sealed class AwardsForm : Form
         f.ShowDialog(this);
     }
 
-    private int cad(int px) => this.LogicalToDeviceUnits(px);
+    private int Scaled(int px) => this.LogicalToDeviceUnits(px);
 }
