@@ -161,32 +161,32 @@ public static class EqslService
     StringBuilder sb = new StringBuilder();
     sb.Append("ShackAssistant eQSL upload");
     // Text before the first tag is the free-form header that ADIF readers skip.
-    blo("ADIF_VER", "3.1.6");
-    blo("PROGRAMID", "ShackAssistant");
-    blo("EQSL_USER", user);
-    blo("EQSL_PSWD", password);
+    Field("ADIF_VER", "3.1.6");
+    Field("PROGRAMID", "ShackAssistant");
+    Field("EQSL_USER", user);
+    Field("EQSL_PSWD", password);
     sb.Append("<EOH>");
-    blo("CALL", (r.Callsign ?? "").ToUpperInvariant());
-    blo("QSO_DATE", (r.Date ?? "").Replace("-", ""));
+    Field("CALL", (r.Callsign ?? "").ToUpperInvariant());
+    Field("QSO_DATE", (r.Date ?? "").Replace("-", ""));
     string dig = new string((r.Time ?? "").Where(char.IsDigit).ToArray());
     // Keeps HHMM from any time form, e.g. "14:35:20" becomes "1435"; fewer than four digits are
     // passed on as they are.
-    blo("TIME_ON", dig.Length >= 4 ? dig[..4] : dig);
-    blo("BAND", QsoRecord.NormalizeBand(r.Band));
+    Field("TIME_ON", dig.Length >= 4 ? dig[..4] : dig);
+    Field("BAND", QsoRecord.NormalizeBand(r.Band));
     var (mode, submode) = AdifHelper.AdifMode(r.Mode, r.Submode);
-    blo("MODE", mode);
-    blo("SUBMODE", submode);
-    blo("RST_SENT", AdifHelper.RstForExport(r.Sent));
+    Field("MODE", mode);
+    Field("SUBMODE", submode);
+    Field("RST_SENT", AdifHelper.RstForExport(r.Sent));
     if ((r.Propagation ?? "").Trim().Equals("SAT", StringComparison.OrdinalIgnoreCase))
     {
-      blo("PROP_MODE", "SAT");
-      blo("SAT_NAME", r.Satellite);
+      Field("PROP_MODE", "SAT");
+      Field("SAT_NAME", r.Satellite);
     }
-    blo("APP_EQSL_QTH_NICKNAME", nickname);
+    Field("APP_EQSL_QTH_NICKNAME", nickname);
     sb.Append("<EOR>");
     return sb.ToString();
 
-    void blo(string tag, string v)
+    void Field(string tag, string v)
     {
       v = (v ?? "").Trim();
       if (v.Length > 0) sb.Append('<').Append(tag).Append(':').Append(v.Length).Append('>').Append(v);
