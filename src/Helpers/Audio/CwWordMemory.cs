@@ -104,7 +104,7 @@ namespace ShackAssistant.Helpers.Audio
                     string clean = w.Trim().ToUpperInvariant();
                     // Only 2 to 16 characters are counted, so one-letter abbreviations such as K
                     // or R are known only through Standard.
-                    if (clean.Length < 2 || clean.Length > 16) continue;
+                    if (clean.Length < MinLength || clean.Length > 16) continue;
                     // Only A-Z, 0-9 and '/'; a word with any other character, accented letters
                     // included, is dropped whole.
                     if (!clean.All(c => c is >= 'A' and <= 'Z' or >= '0' and <= '9' or '/')) continue;
