@@ -105,10 +105,10 @@ public static class CatCommand
         if (reply == null || length < 6) return null;
         for (int i = Math.Min(length, reply.Length) - 1; i >= 5; --i)
         {
-            if (reply[i] != 0xFD) continue;
+            if (reply[i] != CivEnd) continue;
             // Only the last FD in the reply is checked: FA before it means NG; anything else is
             // taken as no complaint.
-            return reply[i - 1] == 0xFA ? "the radio refused it (NG) - check the bytes" : null;
+            return reply[i - 1] == Rejected ? "the radio refused it (NG) - check the bytes" : null;
         }
         return null;
     }
@@ -139,7 +139,7 @@ public static class CatCommand
     {
         // Only the exact eight-byte form with a nonzero message number counts; a number of 0
         // already stops.
-        if (play.Length != 8 || play[0] != 0xFE || play[1] != 0xFE || play[7] != 0xFD
+        if (play.Length != 8 || play[0] != 0xFE || play[1] != 0xFE || play[7] != CivEnd
             || play[4] != 0x28 || play[5] != 0x00 || play[6] == 0x00)
             return null;
 

@@ -806,7 +806,7 @@ public sealed class HamlibClient : IDisposable
             // throws and becomes 0.
             int n = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
                 ? Convert.ToInt32(s[2..], 16) : int.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
-            return n > 0 && n < 0xE0 ? (byte)n : (byte)0; // not 0xE0, that is the PC
+            return n > 0 && n < CatCommand.Pc ? (byte)n : (byte)0; // not 0xE0, that is the PC
         }
         catch { return 0; }
     }
@@ -817,7 +817,7 @@ public sealed class HamlibClient : IDisposable
     {
         if (_civAddr == 0)
         { _lastD2Raw = "no CI-V address"; return -1; }
-        byte[] ask = [0xFE, 0xFE, _civAddr, CatCommand.Pc, 0x07, 0xD2, 0xFD];
+        byte[] ask = [0xFE, 0xFE, _civAddr, CatCommand.Pc, 0x07, 0xD2, CatCommand.CivEnd];
         var got = new List<byte>();
         // With a known echo, echo and reply are read together: 7 + 8 = 15 bytes. Otherwise the
         // read stops at the first FD, which may be only the echo.
@@ -883,7 +883,7 @@ public sealed class HamlibClient : IDisposable
         {
             if (b[i] != 0xFE || b[i + 1] != 0xFE || b[i + 2] != CatCommand.Pc || b[i + 3] != addr) continue;
             int j = i + 4;
-            while (j < b.Count && b[j] != 0xFD) j++;
+            while (j < b.Count && b[j] != CatCommand.CivEnd) j++;
             // An unterminated frame ends the search instead of moving on, so a cut-off read gives
             // null.
             if (j >= b.Count) return null;
@@ -939,7 +939,7 @@ public sealed class HamlibClient : IDisposable
             var got = Civ(Select(other), 6); // FB, or FA on refusal
             // Anything but a single FB, including no answer, counts as refused. It is logged once
             // until a select succeeds.
-            if (got == null || got.Length != 1 || got[0] != 0xFB)
+            if (got == null || got.Length != 1 || got[0] != CatCommand.Ack)
             {
                 if (!_otherWarned)
                     AppLogger.Hamlib.Info($"Satellite mode on {Where}: selecting {Name(other)} to read it was not accepted ({Hex(got)}) - checking satellite mode");
@@ -995,7 +995,7 @@ public sealed class HamlibClient : IDisposable
         for (int i = 0; i + 7 < b.Count; i++)
         {
             if (b[i] == 0xFE && b[i + 1] == 0xFE && b[i + 2] == CatCommand.Pc && b[i + 3] == addr
-                && b[i + 4] == 0x07 && b[i + 5] == 0xD2 && b[i + 7] == 0xFD && b[i + 6] <= 1)
+                && b[i + 4] == 0x07 && b[i + 5] == 0xD2 && b[i + 7] == CatCommand.CivEnd && b[i + 6] <= 1)
                 return b[i + 6];
         }
         return -1;
