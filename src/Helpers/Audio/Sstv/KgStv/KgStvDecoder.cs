@@ -300,7 +300,7 @@ public sealed class KgStvDecoder
     /// Data begins after 63 sync symbols and 108 header bits, one symbol each: 171 × 40 = 6840
     /// samples past the frame start.
     /// </summary>
-    private long DataStart => _frameStart + (63 + 108) * Sps;
+    private long DataStart => _frameStart + (63 + KgStvCode.HeaderCoded) * Sps;
 
     /// <summary>The sample index the frame needs before it can be decoded.</summary>
     private long NeedUntil()
@@ -330,7 +330,7 @@ public sealed class KgStvDecoder
     {
         if (_hdr == null)
         {
-            var raw = new byte[108];
+            var raw = new byte[KgStvCode.HeaderCoded];
             for (int i = 0; i < raw.Length; i++)
             {
                 raw[i] = Bit(_frameStart + (63 + i) * Sps);
@@ -338,7 +338,7 @@ public sealed class KgStvDecoder
 
             // Whitening is removed before Viterbi. 108 coded bits give 54 header bits.
             KgStvCode.Whiten(raw, raw.Length);
-            _hdr = KgHeader.From(KgStvCode.Viterbi(raw, 54));
+            _hdr = KgHeader.From(KgStvCode.Viterbi(raw, KgStvCode.HeaderBits));
             if (_hdr == null)
             {
                 // Bad header: step one symbol and hunt for sync again.
