@@ -390,7 +390,7 @@ public sealed partial class SstvDecoder
         // h is the start of the first leader. The break is at 300–310 ms, the start bit at
         // 610–640, the data bits from 640 and the stop bit at 880–910; each slot is measured
         // inside a margin.
-        double h = end - Ms(910);
+        double h = end - Ms(SstvEncoder.VisMs);
         double lead1 = Mean(h + Ms(50), h + Ms(250));
         double lead2 = Mean(h + Ms(360), h + Ms(560));
         double off = (lead1 + lead2) / 2 - Fc;
