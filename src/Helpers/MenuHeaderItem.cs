@@ -26,7 +26,7 @@ internal sealed class MenuHeaderItem : ToolStripMenuItem
 
         // Falls back to the system menu font, and then to a fixed font, when the item has no
         // owning strip.
-        Font body = (Owner as ToolStrip)?.Font ?? SystemFonts.MenuFont ?? new Font("Segoe UI", 9F);
+        Font body = Owner?.Font ?? SystemFonts.MenuFont ?? new Font("Segoe UI", 9F);
         using var font = new Font(body, FontStyle.Bold);
         var ink = Color.FromArgb(96, 96, 96);
 

@@ -66,7 +66,7 @@ internal static class Qo100
         // Zero or negative uplinks are rejected before any RX field is written.
         if (uplinkMhz <= 0) return false;
         // computation in exact decimal MHz
-        var downlinkMhz = uplinkMhz + (decimal)ToDownlinkHz / 1_000_000m;
+        var downlinkMhz = uplinkMhz + ToDownlinkHz / 1_000_000m;
         rec.FrequencyRx = downlinkMhz.ToString(CultureInfo.InvariantCulture);
         rec.BandRx = BandRx;
 

@@ -178,7 +178,7 @@ CREATE INDEX IF NOT EXISTS ix_qso_call ON qso(callsign);";
             for (int i = 0; i < QsoColumns.All.Count; i++) {
                 QsoColumns.Col column = QsoColumns.All[i];
                 if (column.IsBool) {
-                    column.Set(rec, (object)st.Int(at + i));
+                    column.Set(rec, st.Int(at + i));
                 } else {
                     column.Set(rec, st.Text(at + i));
                 }
@@ -341,7 +341,7 @@ CREATE INDEX IF NOT EXISTS ix_qso_call ON qso(callsign);";
                         }
                         if (contest != null) {
                             using (Sqlite.Stmt insert = db.Prepare("INSERT INTO contest (id,rec) VALUES (1,?)")) {
-                                insert.Bind(1, Write((object)contest));
+                                insert.Bind(1, Write(contest));
                                 insert.Run();
                             }
                         }

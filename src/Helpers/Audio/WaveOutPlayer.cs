@@ -76,7 +76,7 @@ namespace ShackAssistant.Helpers.Audio
                     if (waveOutGetPosition(_handle, ref t, Marshal.SizeOf<MMTIME>()) != 0) return -1;
                     // The driver may answer in a time format other than the one asked for. Bytes
                     // are halved into 16-bit mono samples, and any other format reports -1.
-                    long samples = t.wType == TimeSamples ? (long)t.u : t.wType == TimeBytes ? (long)(t.u / 2) : -1;
+                    long samples = t.wType == TimeSamples ? t.u : t.wType == TimeBytes ? (long)(t.u / 2) : -1;
                     return samples < 0 ? -1 : (int)(1000L * samples / Math.Max(1, SampleRate));
                 }
             }

@@ -323,7 +323,7 @@ public static class IcomLanDemo
                 // One slot in five carries a signal. The other hash bits then choose its offset,
                 // height and kind independently.
                 if (h % 5 != 0) continue;
-                long sig = k * 1500 + (long)((h >> 8) % 600);
+                long sig = k * 1500 + (h >> 8) % 600;
                 // The peak height runs from 40 to 129, which stays under AmpMax.
                 double amp = 40 + ((h >> 16) % 90);
                 double d = Math.Abs(f - sig);

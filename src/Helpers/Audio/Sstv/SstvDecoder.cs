@@ -275,7 +275,7 @@ public sealed partial class SstvDecoder
         double step1 = Ms(1), step = Ms(.25);
         double hi = Afc ? 1400 : 1350;
         // never look back into an image already decoded
-        double i = Math.Max(_base + Ms(3), (double)_freeHold);
+        double i = Math.Max(_base + Ms(3), _freeHold);
 
         // Stops 35 ms short of the newest sample so the neighbourhood after a pulse is already
         // buffered.
