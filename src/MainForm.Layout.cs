@@ -298,7 +298,7 @@ public partial class MainForm
             }
 
             // Contest captions and fields that were built stay hidden outside a contest
-            foreach ((Label label, Control field, bool isBuilt, int y, string baseText) in _contestFields)
+            foreach ((Label label, Control field, bool isBuilt, int _, string _) in _contestFields)
                 if (isBuilt)
                     label.Visible = field.Visible = false;
             shown = steps;

@@ -116,7 +116,6 @@ public static class EqslService
         $"{(trimmedTry.Error is null ? "ACCEPTED" : "refused as well")}");
       if (trimmedTry.Error is null)
       {
-        url = retry;
         page = retryPage;
         (file, nothing, error) = trimmedTry;
       }
@@ -131,7 +130,6 @@ public static class EqslService
       AppLogger.Eqsl.Info($"Inbox: second try with the symbols in the password unescaped - {(lightTry.Error is null ? "ACCEPTED" : "refused as well")}");
       if (lightTry.Error is null)
       {
-        url = retry;
         page = retryPage;
         (file, nothing, error) = lightTry;
       }

@@ -197,7 +197,6 @@ public sealed class BleepsReceiver : IAudioHistory
         // Two frames one hop apart go into one complex FFT, the first as the real part and the
         // second as the imaginary part.
         long a = f * se.Hop, b = (f + 1) * se.Hop;
-        var begin = Begin;
         for (int i = 0; i < se.Fn; i++)
         {
             re[i] = this[a + i];
