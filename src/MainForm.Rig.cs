@@ -28,7 +28,7 @@ public partial class MainForm
                 if (stack && name.Contains('+') != combos) continue;
                 var b = dut(name, tip);
                 b.Click += (_, _) => IcomLanControl.Request(s, value);
-                dul._rigChoices.Add((s, b, value));
+                form._rigChoices.Add((s, b, value));
                 row.Add(b);
             }
             return [.. row];
@@ -39,23 +39,23 @@ public partial class MainForm
             // Data counts as on when the value's high byte is nonzero. Turning it on sends 0x100
             // plus the mode's low byte clamped to 1..3: a low byte of 2 gives 0x102, and no mode
             // value gives 0x101.
-            var on = dul._rig.TryGetValue(Icom.Data, out var data) && data >> 8 != 0;
-            var filter = dul._rig.TryGetValue(Icom.Mode, out var mode) ? Math.Clamp(mode & 0xff, 1, 3) : 1;
+            var on = form._rig.TryGetValue(Icom.Data, out var data) && data >> 8 != 0;
+            var filter = form._rig.TryGetValue(Icom.Mode, out var mode) ? Math.Clamp(mode & 0xff, 1, 3) : 1;
             IcomLanControl.Request(Icom.Data, on ? 0 : 0x100 | filter);
         }
 
         internal void WidthChanged(object s, EventArgs e)
         {
-            var filter = dul._rig.TryGetValue(Icom.Mode, out var mode) ? mode >> 8 : 1;
-            dul._lblWidth.Text = IcomLanControl.WidthText(IcomLanControl.WidthHz(dul._tbWidth.Value, filter));
+            var mode = form._rig.TryGetValue(Icom.Mode, out var mv) ? mv >> 8 : 1;
+            form._lblWidth.Text = IcomLanControl.WidthText(IcomLanControl.WidthHz(form._tbWidth.Value, mode));
             // While _rxFilling is set, only the label follows the slider and nothing is sent to
             // the radio.
-            if (!dul._rxFilling)
-                IcomLanControl.Request(Icom.Width, dul._tbWidth.Value);
+            if (!form._rxFilling)
+                IcomLanControl.Request(Icom.Width, form._tbWidth.Value);
         }
 
         internal void ToggleShape(object s, EventArgs e) =>
-            IcomLanControl.Request(Icom.Shape, dul._rig.TryGetValue(Icom.Shape, out var v) && v == 1 ? 0 : 1);
+            IcomLanControl.Request(Icom.Shape, form._rig.TryGetValue(Icom.Shape, out var v) && v == 1 ? 0 : 1);
 
         internal TrackBar PbtBar(Icom set, Label val)
         {
@@ -65,20 +65,20 @@ public partial class MainForm
                 val.Text = PbtText(bar.Value);
                 // Same rule as the width slider: while _rxFilling is set the readout updates but
                 // no request goes out.
-                if (!dul._rxFilling)
+                if (!form._rxFilling)
                     IcomLanControl.Request(set, bar.Value);
             };
-            ToolTipExtensions.Tip(dul._scopeTips, bar, "Twin PBT: the middle (0) is no shift; both together narrow or move the passband.");
+            ToolTipExtensions.Tip(form._scopeTips, bar, "Twin PBT: the middle (0) is no shift; both together narrow or move the passband.");
             return bar;
         }
 
-        internal bool NotShapeOrPbt(Control c) => c != dul._btnShape && c != pbt;
+        internal bool NotShapeOrPbt(Control c) => c != form._btnShape && c != pbt;
 
         internal Button VfoKey(string text, int sel, string tip)
         {
             var b = dut(text, tip);
             b.Click += (_, _) => IcomLanControl.Request(Icom.Vfo, sel);
-            dul._vfoKeys.Add((b, sel));
+            form._vfoKeys.Add((b, sel));
             return b;
         }
 
@@ -86,7 +86,7 @@ public partial class MainForm
         internal void BankWheel(object s, MouseEventArgs e)
         {
             var banks = IcomLanScope.Banks;
-            var i = Array.IndexOf(banks, dul._memBank);
+            var i = Array.IndexOf(banks, form._memBank);
             // A bank not in the list restarts at the first one, whichever way the wheel turned.
             // Adding Length keeps the index non-negative: with 3 banks, index 0 and a downward
             // turn gives (0 - 1 + 3) % 3 = 2.
@@ -95,39 +95,39 @@ public partial class MainForm
         }
 
         internal void CycleAgc(object s, EventArgs e) =>
-            IcomLanControl.Request(Icom.Agc, dul._rig.TryGetValue(Icom.Agc, out var v) ? v % 3 + 1 : 2);
+            IcomLanControl.Request(Icom.Agc, form._rig.TryGetValue(Icom.Agc, out var v) ? v % 3 + 1 : 2);
 
         internal void PreampClick(object s, EventArgs e)
         {
-            dul.BuildStepMenus();
-            ShowDropInside(dul._preampMenu, dul._btnPreamp);
+            form.BuildStepMenus();
+            ShowDropInside(form._preampMenu, form._btnPreamp);
         }
 
         internal void AttClick(object s, EventArgs e)
         {
-            dul.BuildStepMenus();
-            ShowDropInside(dul._attMenu, dul._btnAtt);
+            form.BuildStepMenus();
+            ShowDropInside(form._attMenu, form._btnAtt);
         }
 
         internal void SetRfGain(int v)
         {
             IcomLanScope.RequestLevel(RxLevel.RfGain, v);
-            dul.MirrorLevel(RxLevel.RfGain, v);
+            form.MirrorLevel(RxLevel.RfGain, v);
         }
 
         internal void SetSquelch(int v)
         {
             IcomLanScope.RequestLevel(RxLevel.Squelch, v);
-            dul.MirrorLevel(RxLevel.Squelch, v);
+            form.MirrorLevel(RxLevel.Squelch, v);
         }
 
         /// <summary>
         /// The low bit holds the TX antenna and the high byte the RX antenna. With no value yet,
         /// both read as 0.
         /// </summary>
-        internal int AntennaTx() => dul._rig.TryGetValue(Icom.Antenna, out var v) ? v & 1 : 0;
+        internal int AntennaTx() => form._rig.TryGetValue(Icom.Antenna, out var v) ? v & 1 : 0;
 
-        internal int AntennaRx() => dul._rig.TryGetValue(Icom.Antenna, out var v) ? v >> 8 : 0;
+        internal int AntennaRx() => form._rig.TryGetValue(Icom.Antenna, out var v) ? v >> 8 : 0;
 
         /// <summary>
         /// Flips only the TX bit and keeps the RX byte. Since ^ binds tighter than |, 0x0201 (RX 2,
@@ -148,18 +148,18 @@ public partial class MainForm
             }
             menu.Opening += (_, _) =>
             {
-                var current = dul._rig.TryGetValue(set, out var v) ? v : -1;
+                var current = form._rig.TryGetValue(set, out var v) ? v : -1;
                 foreach (ToolStripMenuItem entry in menu.Items)
                     entry.Checked = (int)entry.Tag! == current;
             };
-            dul._stripPops.Add(menu);
+            form._stripPops.Add(menu);
             b.Click += (_, _) => ShowDropInside(menu, b);
             return b;
         }
 
-        internal void TxBarsInvalidated(object s, InvalidateEventArgs e) => dul._txBarsRepaint?.Invoke(s, e);
+        internal void TxBarsInvalidated(object s, InvalidateEventArgs e) => form._txBarsRepaint?.Invoke(s, e);
 
-        internal void SDialInvalidated(object s, InvalidateEventArgs e) => dul._sDialRepaint?.Invoke(s, e);
+        internal void SDialInvalidated(object s, InvalidateEventArgs e) => form._sDialRepaint?.Invoke(s, e);
 
         // Enter tunes the typed frequency (a beep if it doesn't parse); Escape restores the radio's.
         internal void RigFreqKeyDown(object s, KeyEventArgs e)
@@ -168,14 +168,14 @@ public partial class MainForm
             {
                 // Keeps the Enter key from reaching the text box as a keystroke.
                 e.SuppressKeyPress = true;
-                if (ParseFreqEntry(dul._txtRigFreq.Text) is { } hz)
+                if (ParseFreqEntry(form._txtRigFreq.Text) is { } hz)
                 {
-                    dul.TuneDisplayed(hz);
-                    dul._txtRigFreq.Text = FreqText(hz);
+                    form.TuneDisplayed(hz);
+                    form._txtRigFreq.Text = FreqText(hz);
                 }
                 else
                     SystemSounds.Beep.Play();
-                dul._txtRigFreq.SelectAll();
+                form._txtRigFreq.SelectAll();
                 return;
             }
             if (e.KeyCode == Keys.Escape)
@@ -183,9 +183,9 @@ public partial class MainForm
                 e.SuppressKeyPress = true;
                 // Escape, like leaving the box, clears _rigFreqShown before redisplaying, so typed
                 // text is discarded.
-                dul._rigFreqShown = "";
-                dul.ShowRigFreq(true);
-                dul._txtRigFreq.SelectAll();
+                form._rigFreqShown = "";
+                form.ShowRigFreq(true);
+                form._txtRigFreq.SelectAll();
             }
         }
 
@@ -194,27 +194,27 @@ public partial class MainForm
         /// handled. Otherwise a mouse click that focused the box would place the caret and drop the
         /// selection.
         /// </summary>
-        internal void RigFreqEnter(object s, EventArgs e) => dul.BeginInvoke(new Action(SelectRigFreqText));
+        internal void RigFreqEnter(object s, EventArgs e) => form.BeginInvoke(new Action(SelectRigFreqText));
 
-        internal void SelectRigFreqText() => dul._txtRigFreq?.SelectAll();
+        internal void SelectRigFreqText() => form._txtRigFreq?.SelectAll();
 
         internal void RigFreqLeave(object s, EventArgs e)
         {
-            dul._rigFreqShown = "";
-            dul.ShowRigFreq(true);
+            form._rigFreqShown = "";
+            form.ShowRigFreq(true);
         }
 
         internal void ToggleScopePause(object s, EventArgs e)
         {
-            dul._scopePaused = !dul._scopePaused;
-            dul.ShowScopeBlock();
-            dul.ShowRigSettings();
+            form._scopePaused = !form._scopePaused;
+            form.ShowScopeBlock();
+            form.ShowRigSettings();
         }
 
         internal void CycleScopeMode(object s, EventArgs e)
         {
-            var modes = RigFeatures.For(dul._stripRadio ?? "").ScopeModes;
-            var current = dul._rig.TryGetValue(Icom.ScopeFixed, out var v) ? v : 0;
+            var modes = RigFeatures.For(form._stripRadio ?? "").ScopeModes;
+            var current = form._rig.TryGetValue(Icom.ScopeFixed, out var v) ? v : 0;
             // With a mode list the index wraps at its length, so with 3 modes 2 goes to 0. Without
             // a list it toggles between 0 and 1, matching the CENTER/FIXED captions.
             IcomLanControl.Request(Icom.ScopeFixed, modes != null ? (current + 1) % modes.Length : current == 1 ? 0 : 1);
@@ -222,12 +222,12 @@ public partial class MainForm
 
         internal void ScopeRefChanged(object s, EventArgs e)
         {
-            if (!dul._rxFilling)
-                IcomLanControl.Request(Icom.ScopeRef, (int)(dul._nudRef.Value * 100));
+            if (!form._rxFilling)
+                IcomLanControl.Request(Icom.ScopeRef, (int)(form._nudRef.Value * 100));
         }
 
         internal void ToggleVbw(object s, EventArgs e) =>
-            IcomLanControl.Request(Icom.ScopeVbw, dul._rig.TryGetValue(Icom.ScopeVbw, out var v) && v == 1 ? 0 : 1);
+            IcomLanControl.Request(Icom.ScopeVbw, form._rig.TryGetValue(Icom.ScopeVbw, out var v) && v == 1 ? 0 : 1);
 
         // The scope's PTT button keys only while the left button is held on it.
         internal void ReleasePtt()
@@ -235,7 +235,7 @@ public partial class MainForm
             // The held flag makes repeated calls harmless, so only one unkey is sent per press.
             if (!held) return;
             held = false;
-            dul.MicPtt(false);
+            form.MicPtt(false);
         }
 
         internal void PttMouseDown(object s, MouseEventArgs e)
@@ -243,7 +243,7 @@ public partial class MainForm
             // A second left press while already held does not key again.
             if (e.Button != MouseButtons.Left || held) return;
             held = true;
-            dul.MicPtt(true);
+            form.MicPtt(true);
         }
 
         internal void PttMouseUp(object s, MouseEventArgs e)
@@ -255,12 +255,12 @@ public partial class MainForm
         {
             // Losing capture or being hidden ends the hold without a left mouse-up, so both also
             // release PTT.
-            if (!dul._btnScopePtt.Capture) ReleasePtt();
+            if (!form._btnScopePtt.Capture) ReleasePtt();
         }
 
         internal void PttVisibleChanged(object s, EventArgs e)
         {
-            if (!dul._btnScopePtt.Visible) ReleasePtt();
+            if (!form._btnScopePtt.Visible) ReleasePtt();
         }
 
         internal Label HeaderLabel(string t) => new()
@@ -276,19 +276,19 @@ public partial class MainForm
         // Every text a button may show, so its cell fits the widest.
         internal string[] CaptionsOf(Control c)
         {
-            if (c == dul._btnAgc) return ["AGC-FAST", "AGC-MID", "AGC-SLOW"];
+            if (c == form._btnAgc) return ["AGC-FAST", "AGC-MID", "AGC-SLOW"];
             // Each list also holds the bare caption with no value, so the cell fits that too.
-            if (c == dul._btnPreamp) return [.. IcomLanScope.Caps.Preamps.Select(p => p + " ▾").Append("P.AMP ▾")];
-            if (c == dul._btnAtt) return [.. IcomLanScope.Caps.AttDb.Select(d => "ATT " + d + " dB ▾").Append("ATT ▾")];
-            if (c == dul._btnScopeOn) return ["Scope ON", "Scope OFF"];
-            if (c == dul._btnScopeFixed) return RigFeatures.For(dul._stripRadio ?? "").ScopeModes ?? new[] { "CENTER", "FIXED" };
-            if (c == dul._btnVbw) return ["VBW NAR", "VBW WIDE"];
-            if (c == dul._btnShape) return ["SHARP", "SOFT"];
-            if (c == dul._btnToneFreq) return ["Tone 254.1 ▾"];
-            if (c == dul._btnTsqlFreq) return ["TSQL 254.1 ▾"];
+            if (c == form._btnPreamp) return [.. IcomLanScope.Caps.Preamps.Select(p => p + " ▾").Append("P.AMP ▾")];
+            if (c == form._btnAtt) return [.. IcomLanScope.Caps.AttDb.Select(d => "ATT " + d + " dB ▾").Append("ATT ▾")];
+            if (c == form._btnScopeOn) return ["Scope ON", "Scope OFF"];
+            if (c == form._btnScopeFixed) return RigFeatures.For(form._stripRadio ?? "").ScopeModes ?? new[] { "CENTER", "FIXED" };
+            if (c == form._btnVbw) return ["VBW NAR", "VBW WIDE"];
+            if (c == form._btnShape) return ["SHARP", "SOFT"];
+            if (c == form._btnToneFreq) return ["Tone 254.1 ▾"];
+            if (c == form._btnTsqlFreq) return ["TSQL 254.1 ▾"];
             // With no roofing list, only "R.FIL ▾" is measured.
-            if (c == dul._btnRoof)
-                return [.. (RigFeatures.For(dul._stripRadio ?? "").Roofings ?? Array.Empty<(string, int)>())
+            if (c == form._btnRoof)
+                return [.. (RigFeatures.For(form._stripRadio ?? "").Roofings ?? Array.Empty<(string, int)>())
                     .Select(r => "R.FIL " + r.Item1 + " ▾").Append("R.FIL ▾")];
             return [c.Text];
         }
@@ -304,7 +304,7 @@ public partial class MainForm
                 case NumericUpDown nud:
                     // The sample texts stand for the widest value each box shows, plus room for
                     // the spin buttons.
-                    return TextRenderer.MeasureText(nud == dul._nudRit ? "-9990" : "-20.0", font).Width + Dun(26);
+                    return TextRenderer.MeasureText(nud == form._nudRit ? "-9990" : "-20.0", font).Width + Dun(26);
                 case ComboBox combo:
                     // DefaultIfEmpty keeps Max from throwing on an empty combo box.
                     return combo.Items.Cast<string>().DefaultIfEmpty("").Max(text => TextRenderer.MeasureText(text, font).Width) + Dun(DeafSeconds);
@@ -312,9 +312,9 @@ public partial class MainForm
                     return capW;
                 case Label { Tag: "gap" }:
                     return Dun(8);
-                case Label lbl when lbl == dul._lblMemCh:
+                case Label lbl when lbl == form._lblMemCh:
                     return TextRenderer.MeasureText("Ch 999", lbl.Font).Width + Dun(4);
-                case Label lbl when lbl == dul._lblVfoMine || lbl == dul._lblVfoOther:
+                case Label lbl when lbl == form._lblVfoMine || lbl == form._lblVfoOther:
                     // Without banks the bank sample is empty and adds no width.
                     return new[] { "VFO B", "MAIN", "Ch 999", IcomLanScope.HasBanks ? "Bk 99  Ch 99" : "" }
                         .Max(text => TextRenderer.MeasureText(text, lbl.Font).Width) + Dun(10);
@@ -323,8 +323,8 @@ public partial class MainForm
                     return TextRenderer.MeasureText(lbl.Tag as string ?? "100%", font).Width + Dun(4);
                 case SMeterDial:
                     return Dun(210);
-                case TextBox box when box == dul._txtRigFreq || box == dul._txtOther:
-                    return dul.FreqBoxW(box.Font);
+                case TextBox box when box == form._txtRigFreq || box == form._txtOther:
+                    return form.FreqBoxW(box.Font);
                 default:
                     return CaptionsOf(c).Max(text => TextRenderer.MeasureText(text, c.Font).Width) + Dun(12);
             }
