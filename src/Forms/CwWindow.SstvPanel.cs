@@ -301,7 +301,7 @@ namespace ShackAssistant.Forms
             // The key-up delay is limited to 0–1000 ms and the tail to 0–3000 ms, with a default
             // of 300 ms.
             int delay = Math.Clamp(
-                _settings.GetInt(ModeSection, "tx_delay_ms", PingTimeoutS), 0, 1000);
+                _settings.GetInt(ModeSection, "tx_delay_ms", 120), 0, 1000);
             int tail = Math.Clamp(
                 _settings.GetInt(ModeSection, "ptt_tail_ms", 300), 0, 3000);
             _sstvPanel?.SetSending(true);
