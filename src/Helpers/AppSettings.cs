@@ -620,7 +620,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
     public bool SpotSetsMode { get => GetBool("hamlib_settings", "spot_sets_mode", true); set => Set("hamlib_settings", "spot_sets_mode", value); }
     public bool SpotDataAsPkt { get => GetBool("hamlib_settings", "spot_data_pktusb", true); set => Set("hamlib_settings", "spot_data_pktusb", value); }
     /// <summary>
-    /// When rtty afsk is not set, key_output 0 means FSK keying. An explicit afsk value always
+    /// When rtty afsk is not set, key_output 0 means AFSK keying. An explicit afsk value always
     /// overrides it.
     /// </summary>
     public bool RttyKeysFsk => !GetBool("rtty", "afsk", GetInt("rtty", "key_output", 0) == 0);
