@@ -191,7 +191,7 @@ namespace ShackAssistant.Helpers.Audio.Sstv.KgStv
             Msk(KgStvCode.Sync);
             // The header is always convolutionally coded and whitened. h.Conv governs only the
             // payload.
-            byte[] hb = KgStvCode.ConvEncode(h.ToBits(), 54);
+            byte[] hb = KgStvCode.ConvEncode(h.ToBits(), KgStvCode.HeaderBits);
             KgStvCode.Whiten(hb, hb.Length);
             Msk(hb);
 
