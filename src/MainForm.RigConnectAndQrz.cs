@@ -72,11 +72,7 @@ public partial class MainForm : Form
             _settings.RigDtr,
             _settings.RigRts);
 
-        if (_hamlib is not null)
-        {
-            var stale = _hamlib;
-            Task.Run(() => { try { stale.Disconnect(); stale.Dispose(); } catch { } });
-        }
+        if (_hamlib is { } stale) Task.Run(() => { try { stale.Disconnect(); stale.Dispose(); } catch { } });
         _hamlib = new HamlibClient(_settings.RigModel, serial, _settings.RigHost, _settings.RigNetPort,
                                    _settings.HamlibPollInterval);
 

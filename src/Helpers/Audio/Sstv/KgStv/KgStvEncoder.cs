@@ -46,16 +46,14 @@ namespace ShackAssistant.Helpers.Audio.Sstv.KgStv
                 for (int r = 0; r < 16; r++)
                     Buffer.BlockCopy(rgb, ((by * 16 + r) * 320 + bx * 16) * 3, tile, r * 48, 48);
 
-                // payload must fit the 12-bit length field; back sc off until it does
-                int usc = sc; byte[] jpg;
-                do { jpg = KgJpeg.Encode(tile, usc); } while (jpg.Length > 4095 && ++usc <= 15);
+                var (jpg, usc) = FitTile(tile, sc);
                 // This is seconds from the start of the audio: 40 samples per symbol plus the 50
                 // ms lead silence that Msk adds. The 256-symbol preamble alone puts the first
                 // block past 256*40/48000 + 0.05 ≈ 0.263 s. It is set even for omitted blocks, so
                 // index by*20+bx always matches its block.
                 starts[bi] = bits.Count * (double)Sps / Fs + 0.05;
                 if (omit == null || !omit.Contains(by * 20 + bx))
-                    Frame(bits, new KgHeader(0, 1, conv, fourLevel, bx, by, Math.Min(usc, 15), jpg.Length), jpg);
+                    Frame(bits, new KgHeader(0, 1, conv, fourLevel, bx, by, usc, jpg.Length), jpg);
                 // A call-sign frame follows every 10 grid positions, omitted blocks included.
                 if (++bi % DefaultSc == 0) CallFrame();
             }
@@ -175,14 +173,21 @@ namespace ShackAssistant.Helpers.Audio.Sstv.KgStv
                 var tile = new byte[16 * 16 * 3];
                 for (int r = 0; r < 16; r++)
                     Buffer.BlockCopy(rgb, ((by * 16 + r) * 320 + bx * 16) * 3, tile, r * 48, 48);
-                // payload must fit the 12-bit length field; back sc off until it does
-                int usc = sc; byte[] jpg;
-                do { jpg = KgJpeg.Encode(tile, usc); } while (jpg.Length > 4095 && ++usc <= 15);
-                Frame(bits, new KgHeader(0, 2, conv, fourLevel, bx, by, Math.Min(usc, 15), jpg.Length), jpg);
+                var (jpg, usc) = FitTile(tile, sc);
+                Frame(bits, new KgHeader(0, 2, conv, fourLevel, bx, by, usc, jpg.Length), jpg);
                 if (++n % DefaultSc == 0) CallFrame();
             }
             for (int i = 0; i < DefaultSc; i++) Frame(bits, new KgHeader(0, 3, conv, fourLevel, 20, 15, sc, 0), null);
             return Msk(bits, amplitude);
+        }
+
+        // A tile's payload must fit the 12-bit length field, so sc is backed off until it does (15
+        // at the most); the scale used goes into the header.
+        private static (byte[] Jpg, int Sc) FitTile(byte[] tile, int sc)
+        {
+            byte[] jpg;
+            do { jpg = KgJpeg.Encode(tile, sc); } while (jpg.Length > 4095 && ++sc <= 15);
+            return (jpg, Math.Min(sc, 15));
         }
 
         private static void Frame(List<double> o, KgHeader h, byte[] data)
