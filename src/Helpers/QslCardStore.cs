@@ -54,10 +54,10 @@ public static class QslCardStore
             var please = t.PleaseCover ?? new CardRect();
             var tnx = t.TnxCover ?? new CardRect();
             t.MaskMarks.Add(new MaskMarkItem { Name = "Please QSL",
-                When = MaskMarkWhen.QslReceived, Enabled = t.CoverEnabled,
+                When = MaskMarkWhen.QslNotReceived, Enabled = t.CoverEnabled,
                 Xmm = please.Xmm, Ymm = please.Ymm, Wmm = please.Wmm, Hmm = please.Hmm });
             t.MaskMarks.Add(new MaskMarkItem { Name = "TNX QSL",
-                When = MaskMarkWhen.QslNotReceived, Enabled = t.CoverEnabled,
+                When = MaskMarkWhen.QslReceived, Enabled = t.CoverEnabled,
                 Xmm = tnx.Xmm, Ymm = tnx.Ymm, Wmm = tnx.Wmm, Hmm = tnx.Hmm });
         }
         else

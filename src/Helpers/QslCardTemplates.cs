@@ -163,8 +163,8 @@ public class QslCardTemplate
         },
         MaskMarks = new List<MaskMarkItem>
         {
-            new() { Name = "Please QSL", When = MaskMarkWhen.QslReceived, Enabled = false },
-            new() { Name = "TNX QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false },
+            new() { Name = "Please QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false },
+            new() { Name = "TNX QSL", When = MaskMarkWhen.QslReceived, Enabled = false },
         },
     };
 
@@ -172,8 +172,8 @@ public class QslCardTemplate
     public static void SeedMaskMarks(List<MaskMarkItem> list)
     {
         // Appends without checking, so calling this twice gives duplicate marks.
-        list.Add(new MaskMarkItem { Name = "Please QSL", When = MaskMarkWhen.QslReceived, Enabled = false });
-        list.Add(new MaskMarkItem { Name = "TNX QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false });
+        list.Add(new MaskMarkItem { Name = "Please QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false });
+        list.Add(new MaskMarkItem { Name = "TNX QSL", When = MaskMarkWhen.QslReceived, Enabled = false });
     }
 }
 

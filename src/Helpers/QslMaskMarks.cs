@@ -133,8 +133,8 @@ public class QslCardTemplate
         },
         MaskMarks =
         {
-            new MaskMarkItem { Name = "Please QSL", When = MaskMarkWhen.QslReceived, Enabled = false },
-            new MaskMarkItem { Name = "TNX QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false },
+            new MaskMarkItem { Name = "Please QSL", When = MaskMarkWhen.QslNotReceived, Enabled = false },
+            new MaskMarkItem { Name = "TNX QSL", When = MaskMarkWhen.QslReceived, Enabled = false },
         },
     };
 
@@ -148,7 +148,7 @@ public class QslCardTemplate
         list.Add(new MaskMarkItem
         {
             Name = "Please QSL",
-            When = MaskMarkWhen.QslReceived,
+            When = MaskMarkWhen.QslNotReceived,
             Enabled = false,
         });
         // Order matters to callers that expect the Please QSL entry first and TNX QSL second, as
@@ -156,7 +156,7 @@ public class QslCardTemplate
         list.Add(new MaskMarkItem
         {
             Name = "TNX QSL",
-            When = MaskMarkWhen.QslNotReceived,
+            When = MaskMarkWhen.QslReceived,
             Enabled = false,
         });
     }

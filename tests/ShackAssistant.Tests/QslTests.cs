@@ -99,11 +99,15 @@ public class QslTests
         var card = QslCardTemplate.Default();
         var box = new RectangleF(10, 80, 8, 8);
         card.MaskMarks.Add(new MaskMarkItem { Kind = MaskMarkKind.Rect, Filled = true, When = MaskMarkWhen.QslNotReceived, Xmm = box.X, Ymm = box.Y, Wmm = box.Width, Hmm = box.Height });
+        var please = card.MaskMarks.Single(m => m.Name == "Please QSL");   // the built-in caption: none received yet
+        please.Enabled = true; please.Xmm = 60; please.Ymm = 80;
         using var ja = QslCardPrinter.RenderPreview(card, [qsos[0]], settings, 100);
         using var dl = QslCardPrinter.RenderPreview(card, [qsos[1]], settings, 100);
         Assert.True(Ink(ja, new RectangleF(20, 35, 40, 10), 100) > 0);    // {CALL} at 25, 40 mm
         Assert.True(Ink(ja, box, 100) > 0);
         Assert.Equal(0, Ink(dl, box, 100));
+        Assert.True(Ink(ja, new RectangleF(60, 80, 20, 5), 100) > 0);
+        Assert.Equal(0, Ink(dl, new RectangleF(60, 80, 20, 5), 100));
         Assert.False(Same(ja, dl));
     }
 }
