@@ -145,10 +145,12 @@ public sealed class CtdDraft
         }
         if (!_keep.Contains("MultWindowType") && MultListName.Trim().Length > 0)
             o.Add("MultWindowType=" + MultListName.Trim());
-        bool m2 = Mult2On && Mult2 != WizMult.None && !_keep.Contains("MultSqlString2"),
-             m3 = Mult3On && Mult3 != WizMult.None && !_keep.Contains("MultSqlString3");
-        if (m3 && !m2) m3 = false;
-        if (!_keep.Contains("NumMults")) o.Add($"NumMults={(m3 ? 3 : (m2 ? 2 : 1))}");
+        // A mult page kept from the file (k2/k3) is written back with Extra, and still counts.
+        bool k2 = _keep.Contains("MultSqlString2"), k3 = _keep.Contains("MultSqlString3"),
+             m2 = Mult2On && Mult2 != WizMult.None && !k2,
+             m3 = Mult3On && Mult3 != WizMult.None && !k3;
+        if (m3 && !m2 && !k2) m3 = false;
+        if (!_keep.Contains("NumMults")) o.Add($"NumMults={(m3 || k3 ? 3 : (m2 || k2 ? 2 : 1))}");
         if (!_keep.Contains("MultSqlString")) WriteMult(o, Mult1, Mult1Per, Mult1NotMine, Mult1Only, 1);
         if (m2) WriteMult(o, Mult2, Mult2Per, false, Mult2Only, 2);
         if (m3) WriteMult(o, Mult3, Mult3Per, false, Mult3Only, 3);

@@ -170,6 +170,22 @@ public class ContestTests
     }
 
     [Fact]
+    public void ADraftSavedBackCountsAKeptSecondMultiplierAndKeepsTheThird()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, ["[Contest]", "Name=TRY", "NumMults=3", "MultSqlString=WPXPrefix", "IsMultPer=1",
+            "MultSqlString2=Country", "IsMult2Per=2", "MultSqlString3=CQZONE", "IsMult3Per=2"]);
+        try
+        {
+            var saved = CtdFile.Parse(CtdDraft.Load(file).Build().Split('\n')).Raw;
+            Assert.Equal("3", saved["NumMults"]);
+            Assert.Equal("Country", saved["MultSqlString2"]);
+            Assert.Equal("CQZONE", saved["MultSqlString3"]);
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
     public void ComplianceCountsOnlyBreaksOfTheMinimumOffTime()
     {
         var contest = new ContestProfile { Raw = new() { ["MinimumOffTime"] = "60" } };
