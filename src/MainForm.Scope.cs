@@ -62,7 +62,7 @@ public partial class MainForm
         _btnSpan.FlatAppearance.BorderSize = 0;
         _spanMenu = new ContextMenuStrip();
         FillSpanMenu();
-        IcomLanScope.SpansChanged += () => { if (_spanMenu != null) FillSpanMenu(); };
+        IcomLanScope.SpansChanged += () => RunUi(FillSpanMenu);
         _spanMenu.Opening += (_, e) =>
         {
             // With no scope, the menu does not open at all.
@@ -76,7 +76,7 @@ public partial class MainForm
                 // first time: the radio's fixed spans are asked for on demand
                 IcomLanScope.RequestSpanList();
                 // This blocks the UI thread for up to 30 × 100 ms = 3 s, waiting for SpansChanged
-                // to fill the menu.
+                // to fill the menu; one raised on the radio's thread fills it only after this click.
                 for (var tries = 0; tries < 30 && _spanMenu.Items.Count == 0; tries++) System.Threading.Thread.Sleep(100);
                 if (_spanMenu.Items.Count == 0) { ShowInfo("Scope", "The radio has not listed its spans yet - one moment, then the Span menu again."); return; }
             }

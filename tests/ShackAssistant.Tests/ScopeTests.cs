@@ -4,6 +4,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using ShackAssistant.Forms;
 using ShackAssistant.Helpers.IcomLan;
+using ShackAssistant.Helpers.YaesuLan;
+using ShackAssistant.Stubs;
 using Xunit;
 
 namespace ShackAssistant.Tests;
@@ -57,5 +59,32 @@ public class ScopeTests
             IcomLanDemo.Stop();
             main.Dispose();   // Close would ask whether to quit
         }
+    }
+
+    [Fact]
+    public void SpanMenuTakesTheSpansAnScuRadioListsOnItsNetworkThread()
+    {
+        var main = new MainForm();
+        try
+        {
+            main.Show();
+            Application.DoEvents();
+            var menu = (ContextMenuStrip)Field(main, "_spanMenu");
+            var ui = System.Environment.CurrentManagedThreadId;
+            var threads = new System.Collections.Concurrent.ConcurrentBag<int>();
+            menu.ItemAdded += (_, _) => threads.Add(System.Environment.CurrentManagedThreadId);
+            // The bridge's login sets up the radio's remote, which lists the FTDX10's spans (from ±500 Hz).
+            using (var radio = new ScuRadioStandIn("op", "secret"))
+            using (var bridge = new YaesuLanBridge(new ScuConfig("127.0.0.1", radio.BasePort, "op", "secret",
+                       CatPort: radio.CatPort, AudioPort: radio.AudioPort, ScopePort: radio.ScopePort)))
+            {
+                Assert.True(bridge.WaitUp(System.TimeSpan.FromSeconds(10)), bridge.LastError);
+                Pump(5000, () => menu.Items.Count > 0 && (long)menu.Items[0].Tag! == 500);
+                Assert.Equal(500L, (long)menu.Items[0].Tag!);
+            }
+            // The menu is filled on the window's own thread, not the network's.
+            Assert.All(threads, t => Assert.Equal(ui, t));
+        }
+        finally { main.Dispose(); }
     }
 }
