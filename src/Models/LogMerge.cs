@@ -39,8 +39,10 @@ public static class LogMerge
             position[r.Uid] = i;
             have[r.Uid] = (r.Origin, r.OriginSeq);
         }
-        // Uids that already carry a tombstone; a change adding one of these is dropped.
+        // Uids that already carry a tombstone; its counter is what a change adding one of these
+        // must beat.
         var buried = new HashSet<string>(book.Gone.Select(t => t.Uid), StringComparer.Ordinal);
+        foreach (Tomb t in book.Gone) have.TryAdd(t.Uid, (t.Origin, t.Seq));
 
         var deleted = new HashSet<string>(StringComparer.Ordinal);    // rows gone from the book
         var replaced = new Dictionary<string, QsoRecord>(StringComparer.Ordinal);
@@ -87,8 +89,10 @@ public static class LogMerge
                 continue;
             }
 
-            // A tombstone here outranks an add that came through without a newer counter.
-            if (buried.Contains(c.Uid)) continue;           // deleted here after, so stays deleted
+            // A tombstone here outranks an add that came through without a newer counter; a newer
+            // one brings the row back and the tombstone goes.
+            if (buried.Contains(c.Uid) && c.Seq <= 0) continue;   // deleted here after, so stays deleted
+            if (buried.Remove(c.Uid)) book.Gone.RemoveAll(t => t.Uid == c.Uid);
             slot[c.Uid] = grown.Count;
             grown.Add(c.Rec);
             have[c.Uid] = (c.Origin, c.Seq);

@@ -423,7 +423,8 @@ CREATE INDEX IF NOT EXISTS ix_qso_call ON qso(callsign);";
             long seq = db.ScalarInt("SELECT IFNULL(MAX(change_seq),0) FROM qso");
             string now = UtcNow();
             if (added.Count > 0) {
-                using (Sqlite.Stmt insert = db.Prepare("INSERT INTO qso (uid,change_seq,origin_seq,deleted,qso_utc,origin,created_utc," + QsoColumns.NameList("") + ") VALUES (?,?,?,0,?,?,?," + string.Join(",", QsoColumns.All.Select(_ => "?")) + ")")) {
+                // OR REPLACE lets a row brought back by a merge take the place of its tombstone.
+                using (Sqlite.Stmt insert = db.Prepare("INSERT OR REPLACE INTO qso (uid,change_seq,origin_seq,deleted,qso_utc,origin,created_utc," + QsoColumns.NameList("") + ") VALUES (?,?,?,0,?,?,?," + string.Join(",", QsoColumns.All.Select(_ => "?")) + ")")) {
                     foreach (QsoRecord rec in added) {
                         insert.Bind(1, rec.Uid).Bind(2, ++seq).Bind(3, rec.OriginSeq).Bind(4, Utc(rec)).Bind(5, rec.Origin.Length > 0 ? rec.Origin : Origin).Bind(6, now);
                         Bind(insert, rec, 7);

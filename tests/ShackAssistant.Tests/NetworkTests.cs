@@ -207,6 +207,26 @@ public class NetworkTests
     }
 
     [Fact]
+    public void QsoDeletedHereComesBackWhenThePeerChangedItLater()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "sa-merge-" + Guid.NewGuid().ToString("N") + ".sadb");
+        var store = new SqliteLogStore(path);
+        var book = LogBook.New();
+        book.Records.Add(Qso("DL1ABC"));
+        store.Save(book);
+        var edited = Qso("DL1ABC");
+        (edited.Uid, edited.Origin, edited.OriginSeq, edited.Mode) = (book.Records[0].Uid, "OTHER-PC", 5, "SSB");
+        book.Records.Clear();
+        store.Save(book);                                   // leaves a tombstone with counter 1
+
+        Assert.Equal(1, LogMerge.Apply(book, [new LogChange(edited.Uid, edited) { Origin = "OTHER-PC", Seq = 5 }]).Added);
+        store.Save(book);
+        var saved = new SqliteLogStore(path).Load()!;
+        Assert.Equal("SSB", Assert.Single(saved.Records).Mode);
+        Assert.Empty(saved.Gone);
+    }
+
+    [Fact]
     public void AskingAPeerThatNeverAnswersEndsAtTheTimeout()
     {
         var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
