@@ -906,12 +906,16 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
     public void SaveAsync(LogBook book)
     {
         LogBook snap;
+        List<QsoRecord> live;
         HashSet<string> knewThen;
         lock (_gate)
         {
-            // A copy of the book, and the records this machine knew of, taken under the lock.
+            // A copy of the book, and the records this machine knew of, taken under the lock. The
+            // records are stamped first and copied, so the write never reads one the UI edits.
             snap = new LogBook { Version = book.Version, Contest = book.Contest, LogbookId = book.LogbookId };
-            snap.Records.AddRange(book.Records);
+            LogIdentity.Stamp(book.Records);
+            live = book.Records.ToList();
+            snap.Records.AddRange(live.Select(r => r.Clone()));
             foreach (var kv in book.Station) snap.Station[kv.Key] = kv.Value;
             knewThen = new HashSet<string>(_known.Keys, StringComparer.Ordinal);
         }
@@ -922,7 +926,15 @@ WHERE s.seen_utc > UTC_TIMESTAMP() - INTERVAL @s SECOND ORDER BY s.machine", con
         _unsent = false;   // this one is the attempt - whatever it finds, it answers
         Task.Run(() =>
         {
-            try { Write(snap, null, knewThen); }
+            try
+            {
+                lock (_gate)
+                {
+                    Write(snap, null, knewThen);
+                    // The book's own records take the stamps the write gave their copies.
+                    for (int i = 0; i < live.Count; i++) { live[i].Origin = snap.Records[i].Origin; live[i].OriginSeq = snap.Records[i].OriginSeq; }
+                }
+            }
             catch (Exception ex) when (LostConnection(ex))
             {
                 // No connection is no fault of the operator's: the work stays here, on this

@@ -189,4 +189,6 @@ public class QsoRecord
     /// </summary>
     [JsonIgnore]
     public Dictionary<string, string> RawFields { get; set; }
+
+    public QsoRecord Clone() => (QsoRecord)MemberwiseClone();
 }

@@ -272,7 +272,8 @@ CREATE INDEX IF NOT EXISTS ix_qso_call ON qso(callsign);";
             Stamp(book);
             // The records, station and metadata are copied here on the caller's thread, so the
             // background write never reads the live book while the UI edits it.
-            List<QsoRecord> records = book.Records.ToList();
+            List<QsoRecord> live = book.Records.ToList();
+            List<QsoRecord> records = live.Select(r => r.Clone()).ToList();
             var station = new Dictionary<string, string>(book.Station);
             ContestProfile contest = book.Contest;
             double version = book.Version;
@@ -290,7 +291,16 @@ CREATE INDEX IF NOT EXISTS ix_qso_call ON qso(callsign);";
             }
             Task.Run(() => {
                 try {
-                    Write(null, records, station, contest, version, id, baseline, tombs);
+                    lock (_gate) {
+                        Write(null, records, station, contest, version, id, baseline, tombs);
+                        // Write stamps the copies of the contacts it changed. The book's own
+                        // records take the same stamps before the gate opens, so the next save
+                        // compares them with what was written.
+                        for (int i = 0; i < live.Count; i++) {
+                            live[i].Origin = records[i].Origin;
+                            live[i].OriginSeq = records[i].OriginSeq;
+                        }
+                    }
                 } catch (Exception ex) {
                     AppLogger.App.Exception("Logbook database save", ex);
                 } finally {

@@ -61,6 +61,27 @@ public class DataTests
     }
 
     [Fact]
+    public void DatabaseKeepsEditsMadeWhileABackgroundSaveWrites()
+    {
+        string path = Path.Combine(TempDir(), "busy.sadb");
+        var store = new SqliteLogStore(path);
+        var first = new LogBook();
+        for (int i = 0; i < 1000; i++) first.AddRecord(Qso("DL" + i, "10:00:00"));
+        store.Save(first);
+        LogBook book = store.Load()!;
+        foreach (QsoRecord r in book.Records) r.Comment = "a";
+        store.SaveAsync(book);
+        // The operator goes on editing the contacts until the background save has committed.
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (store.CountWhere("comment<>''") == 0 && DateTime.UtcNow < until)
+            foreach (QsoRecord r in book.Records) r.Comment = r.Comment == "a" ? "b" : "a";
+        store.Save(book);
+
+        var saved = new SqliteLogStore(path).Load()!.Records.ToDictionary(r => r.Uid, r => r.Comment);
+        Assert.All(book.Records, r => Assert.Equal(r.Comment, saved[r.Uid]));
+    }
+
+    [Fact]
     public void OpenGoesByContentNotByName()
     {
         string dir = TempDir(), db = Path.Combine(dir, "renamed.sak"), json = Path.Combine(dir, "renamed.sadb");

@@ -69,6 +69,35 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ServerKeepsEditsMadeWhileAQueuedSaveWrites()
+    {
+        var target = NewBook();
+        try
+        {
+            var store = new NetworkLogStore(target);
+            var book = store.Load()!;
+            for (int i = 0; i < 1000; i++) book.Records.Add(Qso("DL" + i));
+            store.Save(book);
+            foreach (QsoRecord r in book.Records) r.Comment = "a";
+            store.SaveAsync(book);
+            // The operator goes on editing the contacts until the queued save has committed.
+            using (var con = new MySqlConnection(target.ConnectionString))
+            {
+                con.Open();
+                using var written = new MySqlCommand("SELECT COUNT(*) FROM qso WHERE comment<>''", con);
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (Convert.ToInt64(written.ExecuteScalar()) == 0 && DateTime.UtcNow < until)
+                    foreach (QsoRecord r in book.Records) r.Comment = r.Comment == "a" ? "b" : "a";
+            }
+            store.Save(book);
+
+            var saved = new NetworkLogStore(target).Load()!.Records.ToDictionary(r => r.Uid, r => r.Comment);
+            Assert.All(book.Records, r => Assert.Equal(r.Comment, saved[r.Uid]));
+        }
+        finally { NetworkLogStore.DropDatabase(Server, target.Database); }
+    }
+
+    [Fact]
     public void LogbookIsRenamedThenDeleted()
     {
         var target = NewBook();
